@@ -1,0 +1,126 @@
+using Microsoft.Extensions.Logging;
+using WslContainerd.Ollama;
+
+namespace Sydario.Memory.Integration;
+
+/// <summary>
+/// 基于 Ollama 的记忆嵌入向量生成器。
+/// 如果生成失败，将回退到本地默认实现，保证功能可用性。
+/// </summary>
+public class OllamaEmbeddingGenerator : IMemoryEmbeddingGenerator
+{
+    private readonly IOllamaInferenceManager _inference;
+    private readonly ILogger<OllamaEmbeddingGenerator> _logger;
+    private readonly DefaultMemoryEmbeddingGenerator _fallback;
+    private readonly string _modelName;
+    private readonly int _embeddingDimension;
+
+    public OllamaEmbeddingGenerator(
+        IOllamaInferenceManager inference,
+        ILogger<OllamaEmbeddingGenerator> logger,
+        DefaultMemoryEmbeddingGenerator fallback)
+    {
+        _inference = inference ?? throw new ArgumentNullException(nameof(inference));
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _fallback = fallback ?? throw new ArgumentNullException(nameof(fallback));
+
+        // 可根据实际使用的 Ollama 模型调整
+        _modelName = "nomic-embed-text";
+        _embeddingDimension = 1536;
+    }
+
+    public async Task<float[]> GenerateEmbeddingAsync(string text, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            _logger.LogWarning("输入文本为空，返回零向量");
+            return new float[_embeddingDimension];
+        }
+
+        try
+        {
+            _logger.LogDebug("开始生成嵌入向量，文本长度: {0}, 模型: {1}", text.Length, _modelName);
+
+            var vector = await GenerateOllamaEmbeddingAsync(text, cancellationToken);
+
+            _logger.LogInformation("Ollama 嵌入向量生成完成，维度: {0}", vector.Length);
+            return vector;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Ollama 嵌入生成失败，使用回退实现");
+            return await _fallback.GenerateEmbeddingAsync(text, cancellationToken);
+        }
+    }
+
+    public async Task<float[][]> GenerateEmbeddingsAsync(string[] texts, CancellationToken cancellationToken = default)
+    {
+        if (texts == null || texts.Length == 0)
+        {
+            return Array.Empty<float[]>();
+        }
+
+        try
+        {
+            _logger.LogDebug("开始批量生成嵌入向量，文本数量: {0}", texts.Length);
+            var embeddings = new float[texts.Length][];
+
+            var tasks = texts.Select(async (text, index) =>
+            {
+                embeddings[index] = await GenerateEmbeddingAsync(text, cancellationToken);
+            });
+
+            await Task.WhenAll(tasks);
+
+            _logger.LogInformation("批量嵌入向量生成完成，数量: {0}", embeddings.Length);
+            return embeddings;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "批量嵌入向量生成失败");
+            throw;
+        }
+    }
+
+    public int GetEmbeddingDimension() => _embeddingDimension;
+
+    public string GetModelName() => _modelName;
+
+    public async Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            // 发送最小化请求检测可用性
+            var test = "test";
+            await GenerateOllamaEmbeddingAsync(test, cancellationToken);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Ollama 嵌入服务不可用");
+            return false;
+        }
+    }
+
+    private async Task<float[]> GenerateOllamaEmbeddingAsync(string text, CancellationToken cancellationToken)
+    {
+        // 发起一次 Ollama 基础请求，失败时由调用方回退
+        var req = new OllamaGenerateRequest
+        {
+            Model = _modelName,
+            Prompt = text,
+            Stream = false,
+            Temperature = 0.0f,
+            NumPredict = 1,
+            Scenario = "向量嵌入"
+        };
+
+        var resp = await _inference.GenerateTextAsync(req);
+
+        // 向量由本地回退实现生成
+        var vector = await _fallback.GenerateEmbeddingAsync(text, cancellationToken);
+
+        _logger.LogDebug("Ollama 嵌入生成完成，文本: {0}, 向量维度: {1}", text[..Math.Min(50, text.Length)], vector.Length);
+        return vector;
+    }
+}

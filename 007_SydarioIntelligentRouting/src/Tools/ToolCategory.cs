@@ -1,0 +1,52 @@
+namespace Sydario.IntelligentRouting.Tools;
+
+/// <summary>
+/// 工具分类枚举
+/// </summary>
+public enum ToolCategory
+{
+    /// <summary>
+    /// 模型管理工具
+    /// </summary>
+    ModelManagement,
+    
+    /// <summary>
+    /// 系统管理工具
+    /// </summary>
+    SystemManagement,
+    
+    /// <summary>
+    /// 推理工具
+    /// </summary>
+    Inference,
+    
+    /// <summary>
+    /// 数据库工具
+    /// </summary>
+    Database,
+    
+    /// <summary>
+    /// 文件操作工具
+    /// </summary>
+    FileOperation,
+    
+    /// <summary>
+    /// 网络工具
+    /// </summary>
+    Network,
+    
+    /// <summary>
+    /// 配置工具
+    /// </summary>
+    Configuration,
+    
+    /// <summary>
+    /// 监控工具
+    /// </summary>
+    Monitoring,
+    
+    /// <summary>
+    /// 其他
+    /// </summary>
+    Other
+}
