@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# The one command that builds the whole solution and runs the tests. It installs what a new
+# machine lacks, starts PostgreSQL and the stand-ins under stubs/, then builds and tests.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+ROOT=$(pwd)
+bash scripts/start-postgres.sh
+# Stand-in executables (wsl, nvidia-smi ...) go first on PATH.
+for d in stubs/*/bin; do [ -d "$d" ] && export PATH="$ROOT/$d:$PATH"; done
+# Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.
+for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s"; done
+dotnet build Sydario.slnx -nologo -v q -clp:ErrorsOnly
+dotnet test tests/Sydario.Tests/Sydario.Tests.csproj --no-build -nologo -v q "$@"
