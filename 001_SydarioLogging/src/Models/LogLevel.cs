@@ -6,6 +6,11 @@ namespace Sydario.Logging.Models;
 public enum LogLevel
 {
     /// <summary>
+    /// 详细级别 - 比跟踪更细（外部适配器将其映射为 Debug）
+    /// </summary>
+    Verbose = -1,
+
+    /// <summary>
     /// 跟踪级别 - 详细的调试信息
     /// </summary>
     Trace = 0,

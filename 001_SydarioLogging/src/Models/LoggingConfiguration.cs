@@ -64,7 +64,7 @@ public class TransportConfiguration
     public Dictionary<string, object> Settings { get; set; } = new();
     
     /// <summary>
-    /// PostgreSQL数据库连接字符串（仅当Type为Database时有效）
+    /// PostgreSQL数据库连接字符串（仅当Type为PostgreSQL或Database时有效）
     /// </summary>
     public string? ConnectionString { get; set; }
 }

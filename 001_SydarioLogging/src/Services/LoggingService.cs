@@ -378,8 +378,8 @@ public class LoggingService : ILoggingService, IDisposable
     }
 
     /// <summary>
-    /// This disposes every transport, even those the caller added. Tasks that are still queued may
-    /// run against transports that have already been disposed.
+    /// This flushes and then disposes every transport, even those the caller added. Tasks that are
+    /// still queued may run against transports that have already been disposed.
     /// </summary>
     public void Dispose()
     {
@@ -387,6 +387,7 @@ public class LoggingService : ILoggingService, IDisposable
         {
             try
             {
+                transport.Flush();
                 transport.Dispose();
             }
             catch

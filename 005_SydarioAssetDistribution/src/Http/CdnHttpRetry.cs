@@ -65,9 +65,9 @@ internal static class CdnHttpRetry
             {
                 progress?.Report(new Models.AcquireProgress
                 {
-                    Phase = $"CDN 连接中断，正在重试（{attempt}/{maxAttempts}）…",
-                    BytesDownloaded = 0,
-                    BytesTotal = null
+                    Message = $"CDN 连接中断，正在重试（{attempt}/{maxAttempts}）…",
+                    BytesReceived = 0,
+                    TotalBytes = null
                 });
 
                 // Backoff doubles per attempt: 900 ms, then 1800 ms, then 3600 ms. Cancellation

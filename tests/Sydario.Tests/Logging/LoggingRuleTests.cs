@@ -1,0 +1,54 @@
+using Sydario.Logging.Models;
+using Sydario.Logging.Services;
+using Sydario.Logging.Transports;
+using Sydario.Logging.Utils;
+using Xunit;
+
+namespace Sydario.Tests.Logging;
+
+public class LoggingRuleTests
+{
+    [Theory]
+    [InlineData("端口 {0} / {1}", "端口 5432 / pg")]           // positional
+    [InlineData("端口 {Port} / {Name}", "端口 5432 / pg")]     // named, taken in order
+    [InlineData("{0} {1} {2}", "5432 pg {2}")]                 // too few args: placeholder kept
+    [InlineData("value {0:Q}", "value 5432")]                  // bad format specifier
+    [InlineData("{{literal}} {0} {", "{literal} 5432 {")]      // escaped and stray braces
+    public void SafeStringFormatter_never_throws(string message, string expected)
+    {
+        Assert.Equal(expected, SafeStringFormatter.Format(message, 5432, "pg"));
+    }
+
+    [Theory]
+    [InlineData(LogLevel.Warning, 2)] // Info and Debug dropped
+    [InlineData(LogLevel.Debug, 4)]
+    public void LoggingService_drops_entries_below_global_minimum(LogLevel minimum, int kept)
+    {
+        using var logging = new LoggingService(new LoggingConfiguration { GlobalMinimumLevel = minimum });
+        logging.LogDebug("d");
+        logging.LogInfo("i");
+        logging.LogWarning("w");
+        logging.LogError("e");
+
+        Assert.Equal(kept, logging.GetLogHistory().Count);
+    }
+
+    [Fact]
+    public async Task PostgreSQL_transport_skips_entries_below_its_minimum_level()
+    {
+        var module = "test-logging-" + Guid.NewGuid().ToString("N");
+        var transport = new PostgreSQLLogTransport(LoggingJobTests.ConnectionString) { MinimumLevel = LogLevel.Warning };
+        try
+        {
+            transport.Transport(new LogEntry { Level = LogLevel.Info, Module = module, Message = "skipped" });
+            transport.Transport(new LogEntry { Level = LogLevel.Warning, Module = module, Message = "sent" });
+
+            var rows = await new LogQueryService(LoggingJobTests.ConnectionString).QueryLogsAsync(module: module);
+            Assert.Equal("sent", Assert.Single(rows).Message);
+        }
+        finally
+        {
+            await LoggingJobTests.DeleteModuleRows(module);
+        }
+    }
+}
