@@ -10,4 +10,11 @@ for d in stubs/*/bin; do [ -d "$d" ] && export PATH="$ROOT/$d:$PATH"; done
 # Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.
 for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s"; done
 dotnet build Sydario.slnx -nologo -v q -clp:ErrorsOnly
-dotnet test tests/Sydario.Tests/Sydario.Tests.csproj --no-build -nologo -v q "$@"
+out=$(mktemp)
+set +e
+dotnet test tests/Sydario.Tests/Sydario.Tests.csproj --no-build -nologo -v q "$@" | tee "$out"
+rc=${PIPESTATUS[0]}
+set -e
+# The plain closing line: N passed, N failed.
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/Tests: \2 passed, \1 failed/p' "$out" | tail -n 1
+exit "$rc"
