@@ -34,7 +34,7 @@ internal sealed class ExternalProcessPortProxyElevator : IPortProxyElevator
         // nothing to apply.
         if (!File.Exists(_helperPath))
         {
-            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.HelperNotFound, "Helper not found: " + _helperPath, 1);
+            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.HelperMissing, "Helper not found: " + _helperPath, 1);
         }
 
         if (maps.Count == 0)
@@ -91,7 +91,7 @@ internal sealed class ExternalProcessPortProxyElevator : IPortProxyElevator
     {
         if (!File.Exists(_helperPath))
         {
-            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.HelperNotFound, "Helper not found: " + _helperPath, 1);
+            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.HelperMissing, "Helper not found: " + _helperPath, 1);
         }
 
         // The address is put straight into the command line, so it is limited to ASCII letters,
@@ -123,7 +123,7 @@ internal sealed class ExternalProcessPortProxyElevator : IPortProxyElevator
             using var process = Process.Start(startInfo);
             if (process is null)
             {
-                return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Error, "Failed to start elevation helper", 1);
+                return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Failed, "Failed to start elevation helper", 1);
             }
 
             // Cancellation stops the wait but leaves the elevated helper running.
@@ -133,12 +133,12 @@ internal sealed class ExternalProcessPortProxyElevator : IPortProxyElevator
         catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             _logger.LogWarning("User cancelled UAC for elevation helper");
-            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.UacCancelled, "UAC cancelled", 1223);
+            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Cancelled, "UAC cancelled", 1223);
         }
         catch (Exception ex)
         {
             _logger.LogError("Elevation helper failed: {Error}", ex.Message);
-            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Error, ex.Message, 1);
+            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Failed, ex.Message, 1);
         }
     }
 
@@ -152,7 +152,7 @@ internal sealed class ExternalProcessPortProxyElevator : IPortProxyElevator
         {
             0 => PortProxyElevationResult.Ok(null, "helper ok"),
             2 => PortProxyElevationResult.FromStatus(PortProxyElevationStatus.BadArguments, "helper bad arguments", 2),
-            3 => PortProxyElevationResult.FromStatus(PortProxyElevationStatus.WslIpNotFound, "helper could not resolve WSL IP", 3),
+            3 => PortProxyElevationResult.FromStatus(PortProxyElevationStatus.WslIpUnresolved, "helper could not resolve WSL IP", 3),
             _ => PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Failed, $"helper exit {exitCode}", exitCode)
         };
     }

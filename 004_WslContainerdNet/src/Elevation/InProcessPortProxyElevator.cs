@@ -26,7 +26,7 @@ internal sealed class InProcessPortProxyElevator : IPortProxyElevator
 
         if (string.IsNullOrWhiteSpace(connectAddress))
         {
-            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.WslIpNotFound, "connectAddress required for in-process elevator", 1);
+            return PortProxyElevationResult.FromStatus(PortProxyElevationStatus.WslIpUnresolved, "connectAddress required for in-process elevator", 1);
         }
 
         // Both addresses are put into netsh arguments, so they must pass the character check.
@@ -86,7 +86,7 @@ internal sealed class InProcessPortProxyElevator : IPortProxyElevator
         var ok = await DeleteCoreAsync(listenAddress, listenPort, cancellationToken);
         return ok
             ? PortProxyElevationResult.Ok(null, "deleted")
-            : PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Error, "delete failed", 1);
+            : PortProxyElevationResult.FromStatus(PortProxyElevationStatus.Failed, "delete failed", 1);
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ internal sealed class InProcessPortProxyElevator : IPortProxyElevator
         return true;
     }
 
-    private static async Task<Dictionary<int, string>> ShowAsync(CancellationToken ct)
+    internal static async Task<Dictionary<int, string>> ShowAsync(CancellationToken ct)
     {
         var (ok, output) = await RunNetshAsync("interface portproxy show v4tov4", ct);
         var map = new Dictionary<int, string>();

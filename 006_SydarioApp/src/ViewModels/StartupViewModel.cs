@@ -397,8 +397,8 @@ public class StartupViewModel : INotifyPropertyChanged
             // declined, or when the user answers No. Declined elevation and pending reboot skip
             // the prompt entirely.
             while (!wslHost.IsReady &&
-                   wslHost.Status != WslHostEnsureStatus.PendingReboot &&
-                   wslHost.Status != WslHostEnsureStatus.ElevationDeclined)
+                   wslHost.Status != WslHostEnsureStatus.NeedsReboot &&
+                   wslHost.Status != WslHostEnsureStatus.Cancelled)
             {
                 var failMsg = string.IsNullOrWhiteSpace(wslHost.Message) ? "WSL2 未就绪" : wslHost.Message;
                 var retry = false;
@@ -422,7 +422,7 @@ public class StartupViewModel : INotifyPropertyChanged
 
             // A pending reboot is checked before the generic not-ready branch. Otherwise it would
             // be reported as a plain failure without the restart offer.
-            if (wslHost.Status == WslHostEnsureStatus.PendingReboot)
+            if (wslHost.Status == WslHostEnsureStatus.NeedsReboot)
             {
                 _logManager.AddLog($"⚠️ {wslHost.Message}");
                 UpdateServiceStatus("程序启动自检", ServiceState.Failed, "需要重启以完成系统组件启用");

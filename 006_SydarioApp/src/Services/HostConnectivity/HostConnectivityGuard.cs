@@ -127,7 +127,7 @@ public sealed class HostConnectivityGuard : IHostConnectivityGuard
             return HostConnectivityResult.Of(HostConnectivityOutcome.ElevationCancelled, msg, failed);
         }
 
-        if (result.Status == PortProxyElevationStatus.HelperNotFound)
+        if (result.Status == PortProxyElevationStatus.HelperMissing)
         {
             var msg = "未找到提权助手 Sydario.ElevationHelper.exe，请重新构建/安装应用";
             log?.Invoke($"❌ {msg}");

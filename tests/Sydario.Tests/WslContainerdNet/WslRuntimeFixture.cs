@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Formats.Tar;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using WslContainerd.Logging.Abstractions;
+using WslContainerd.Net;
+using WslContainerd.Net.Abstractions;
+
+namespace Sydario.Tests.WslContainerdNet;
+
+/// <summary>
+/// IWslContainerdRuntime built by AddWslContainerdNet as the WPF app calls it, against the wsl stand-in
+/// (stubs/wsl/bin on PATH). The app folder holds the tools, start script and rootfs.tar the options
+/// point at; the distribution has its own name, so its state is this fixture's alone.
+/// </summary>
+public sealed class WslRuntimeFixture : IDisposable
+{
+    public string Dir { get; } = Directory.CreateTempSubdirectory("sydario-wsl-").FullName;
+    public string Distro { get; } = "sydario-test-" + Guid.NewGuid().ToString("N")[..8];
+    public string ImageTar => Path.Combine(Dir, "postgres-15.tar");
+    public string HelperPath => Path.Combine(Dir, "app", "Sydario.ElevationHelper.exe");
+    public List<string> Log { get; } = new();
+    public IWslContainerdRuntime Runtime { get; }
+
+    public WslRuntimeFixture()
+    {
+        var app = Path.Combine(Dir, "app");
+        var tools = Directory.CreateDirectory(Path.Combine(app, "tools", "linux", "bin")).FullName;
+        foreach (var tool in new[] { "nerdctl", "ctr", "containerd" })
+            File.WriteAllText(Path.Combine(tools, tool), "");
+        Directory.CreateDirectory(Path.Combine(app, "scripts"));
+        File.WriteAllText(Path.Combine(app, "scripts", "start-containerd.sh"),
+            "#!/bin/sh\r\n\"$WSL_CONTAINERD_TOOLS_DIR/containerd\" --config /etc/containerd/config.toml > /var/log/containerd.log 2>&1 &\r\n");
+        var distroDir = Directory.CreateDirectory(Path.Combine(app, "resources", "container-runtime", "custom-distro")).FullName;
+        WriteTar(Path.Combine(distroDir, "rootfs.tar"), ("etc/os-release", "ID=sydario\n"));
+        WriteTar(ImageTar,
+            ("config.json", """{"architecture":"amd64","os":"linux","config":{"Entrypoint":["docker-entrypoint.sh"],"Cmd":["postgres"]}}"""),
+            ("manifest.json", """[{"Config":"config.json","RepoTags":["postgres:15"],"Layers":[]}]"""));
+        File.WriteAllText(HelperPath, "");
+
+        var options = WslContainerdOptions.FromAppBaseDirectory(app, Distro, Path.Combine(Dir, "wsl"));
+        options.ElevationHelperPath = HelperPath;
+        Runtime = new ServiceCollection()
+            .AddWslContainerdNet(options, new ListLogger(Log), null)
+            .BuildServiceProvider()
+            .GetRequiredService<IWslContainerdRuntime>();
+    }
+
+    public void Dispose()
+    {
+        using (var p = Process.Start(new ProcessStartInfo("wsl.exe", $"--unregister {Distro}") { RedirectStandardOutput = true }))
+            p?.WaitForExit();
+        Directory.Delete(Dir, recursive: true);
+    }
+
+    private static void WriteTar(string path, params (string Name, string Text)[] entries)
+    {
+        using var writer = new TarWriter(File.Create(path));
+        foreach (var (name, text) in entries)
+            writer.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+    }
+
+    private sealed class ListLogger(List<string> lines) : IWslContainerdLogger
+    {
+        private void Add(string level, string message, object[] args)
+        {
+            lock (lines) lines.Add($"{level} {message} {string.Join(", ", args)}");
+        }
+
+        public void LogDebug(string message, params object[] args) => Add("DBG", message, args);
+        public void LogInformation(string message, params object[] args) => Add("INF", message, args);
+        public void LogWarning(string message, params object[] args) => Add("WRN", message, args);
+        public void LogError(string message, params object[] args) => Add("ERR", message, args);
+        public void LogError(Exception exception, string message, params object[] args) => Add("ERR", message + " " + exception.Message, args);
+        public void LogCritical(string message, params object[] args) => Add("CRT", message, args);
+        public void LogCritical(Exception exception, string message, params object[] args) => Add("CRT", message + " " + exception.Message, args);
+        public bool IsEnabled(WslContainerdLogLevel level) => true;
+    }
+}
