@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 ROOT=$(pwd)
 bash scripts/start-postgres.sh
 # Stand-in executables (wsl, nvidia-smi ...) go first on PATH.
-for d in stubs/*/bin; do [ -d "$d" ] && export PATH="$ROOT/$d:$PATH"; done
+for d in stubs/*/bin; do [ -d "$d" ] && ! ls "$d"/../*.csproj >/dev/null 2>&1 && export PATH="$ROOT/$d:$PATH"; done
 # Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.
 for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s"; done
 dotnet build Sydario.slnx -nologo -v q -clp:ErrorsOnly
