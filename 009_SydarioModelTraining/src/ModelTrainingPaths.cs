@@ -33,6 +33,11 @@ public static class ModelTrainingPaths
     /// </summary>
     public static string ModelsRoot => _modelsRoot ?? Path.Combine(AppContext.BaseDirectory, "data", "training", "models");
     public static string AdaptersRoot => _adaptersRoot ?? Path.Combine(AppContext.BaseDirectory, "data", "training", "adapters");
+    /// <summary>
+    /// PERSONAL 建模所需最低显存（GB），与 PersonalLoraOptions.MinVramGb 的默认值一致。
+    /// </summary>
+    public const double PersonalMinVramGb = 8.0;
+
     public static string ExportsRoot => _exportsRoot ?? Path.Combine(AppContext.BaseDirectory, "data", "training", "exports");
 
     private static string Require(string path, string name)

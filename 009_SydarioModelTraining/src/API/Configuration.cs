@@ -1,5 +1,6 @@
 namespace Sydario.ModelTraining.API;
 
+#if false // older duplicate of TrainingConfiguration in CreateTrainingTaskRequest.cs, the fuller copy, which builds
 /// <summary>
 /// 训练配置
 /// </summary>
@@ -70,6 +71,7 @@ public class TrainingConfiguration
     /// </summary>
     public Dictionary<string, object> ModelSpecificConfig { get; set; } = new();
 }
+#endif
 
 /// <summary>
 /// 优化器类型

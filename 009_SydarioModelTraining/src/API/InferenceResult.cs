@@ -15,7 +15,7 @@ public class InferenceResult
     /// <summary>
     /// 预测输出
     /// </summary>
-    public string PredictedOutput { get; set; } = string.Empty;
+    public string Output { get; set; } = string.Empty;
     
     /// <summary>
     /// 置信度
@@ -25,7 +25,7 @@ public class InferenceResult
     /// <summary>
     /// 推理延迟
     /// </summary>
-    public TimeSpan InferenceLatency { get; set; }
+    public TimeSpan ProcessingTime { get; set; }
     
     /// <summary>
     /// 模型ID

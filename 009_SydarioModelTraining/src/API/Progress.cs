@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace Sydario.ModelTraining.API;
 
+#if false // older duplicate of TrainingProgress in TrainingModels.cs, the fuller copy, which builds
 /// <summary>
 /// 训练进度
 /// </summary>
@@ -97,6 +98,7 @@ public class TrainingProgress
     /// </summary>
     public List<LogEntry> LogEntries { get; set; } = new();
 }
+#endif
 
 /// <summary>
 /// 训练指标
@@ -228,9 +230,21 @@ public enum TrainingPhase
     /// <summary>
     /// 已完成
     /// </summary>
-    Completion
+    Completion,
+
+    // 界面显示个人训练阶段时使用
+    Preparing,
+    DataPreparation,
+    Initialization,
+    ModelTraining,
+    Evaluation,
+    Saving,
+    Publishing,
+    Completed,
+    Failed
 }
 
+#if false // older duplicate of LogLevel in TrainingModels.cs, which builds
 /// <summary>
 /// 日志级别
 /// </summary>
@@ -261,3 +275,4 @@ public enum LogLevel
     /// </summary>
     Critical
 }
+#endif

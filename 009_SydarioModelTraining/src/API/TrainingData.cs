@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace Sydario.ModelTraining.API;
 
+#if false // older duplicate of TrainingData in CreateTrainingTaskRequest.cs, the fuller copy, which builds
 /// <summary>
 /// 训练数据
 /// </summary>
@@ -37,6 +38,7 @@ public class TrainingData
     /// </summary>
     public Dictionary<string, object> Metadata { get; set; } = new();
 }
+#endif
 
 /// <summary>
 /// 验证数据
@@ -87,7 +89,12 @@ public enum DataSourceType
     /// <summary>
     /// 流
     /// </summary>
-    Stream
+    Stream,
+
+    /// <summary>
+    /// 用户上传
+    /// </summary>
+    UserUploaded
 }
 
 /// <summary>

@@ -18,6 +18,7 @@ public class SubmitInferenceModelEnrollmentRequest
     public UserTrainedModel Model { get; set; } = null!;
 }
 
+#if false // older duplicate of TrainingTask in TrainingModels.cs, the fuller copy, which builds
 /// <summary>
 /// 训练任务
 /// </summary>
@@ -68,6 +69,7 @@ public class TrainingTask
     /// </summary>
     public TrainingPriority Priority { get; set; } = TrainingPriority.Normal;
 }
+#endif
 
 /// <summary>
 /// 训练任务状态
@@ -122,9 +124,14 @@ public enum TrainingTaskStatus
     /// <summary>
     /// 已暂停
     /// </summary>
-    Paused
+    Paused,
+
+    // 界面按个人训练任务状态使用
+    Pending,
+    Running
 }
 
+#if false // duplicate of TrainingPriority in TrainingModels.cs, which builds
 /// <summary>
 /// 训练优先级
 /// </summary>
@@ -150,6 +157,7 @@ public enum TrainingPriority
     /// </summary>
     Urgent
 }
+#endif
 
 /// <summary>
 /// 训练模型类型
@@ -199,5 +207,23 @@ public enum ModelType
     /// <summary>
     /// 文本嵌入模型
     /// </summary>
-    TextEmbedding
+    TextEmbedding,
+
+    // 以下为调用方（推理引擎、路由、界面）使用的类型
+    IntentRecognition,
+    UserProfiling,
+    ToolRoutingHeuristic,
+    ToolRoutingClassifier,
+    ReflexRoutingClassifier,
+    TransformerRouting,
+    Reflex,
+    Router,
+    RouterNetwork,
+    MoERouter,
+    ModalityClassifier,
+    ModelSelector,
+    Lightweight,
+    ReasoningSpecialized,
+    General,
+    Custom
 }

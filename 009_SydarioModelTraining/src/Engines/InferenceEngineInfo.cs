@@ -32,4 +32,25 @@ public class InferenceEngineInfo
     /// 引擎特性
     /// </summary>
     public Dictionary<string, object> Features { get; set; } = new();
+
+    /// <summary>
+    /// 支持的模型格式（InferenceEngine 填写）
+    /// </summary>
+    public string[] SupportedModelFormats { get; set; } = Array.Empty<string>();
+
+    /// <summary>
+    /// 支持的数据类型
+    /// </summary>
+    public string[] SupportedDataTypes { get; set; } = Array.Empty<string>();
+
+    /// <summary>
+    /// 最大/当前并发推理数
+    /// </summary>
+    public int MaxConcurrentInferences { get; set; }
+    public int CurrentConcurrentInferences { get; set; }
+
+    /// <summary>
+    /// 当前资源占用
+    /// </summary>
+    public ResourceUsage CurrentResourceUsage { get; set; } = new();
 }

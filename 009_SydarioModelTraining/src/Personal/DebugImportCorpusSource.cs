@@ -24,7 +24,7 @@ public sealed class DebugImportCorpusSource : ITrainingCorpusSource
         // back even when more imported rows exist.
         RoutingFeedbackData[] rows = await _persistence.GetRoutingFeedbackForTrainingAsync(
             userId,
-            includeIncorrect: false,
+            onlyCorrect: true,
             limit: Math.Max(1, options.MaxRecords),
             cancellationToken);
 

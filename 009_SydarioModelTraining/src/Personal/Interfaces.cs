@@ -182,7 +182,9 @@ public sealed class TrajectoryExportResult
     public int IncorrectCount { get; set; }
 }
 
+#if false // duplicate of ITrainingTrajectoryExporter.cs, the documented copy, which builds
 public interface ITrainingTrajectoryExporter
 {
     Task<TrajectoryExportResult> ExportJsonlAsync(string userId, string outputDirectory = null, CancellationToken cancellationToken = default);
 }
+#endif

@@ -23,12 +23,12 @@ public sealed class LiveConversationCorpusSource : ITrainingCorpusSource
         CorpusLoadOptions options,
         CancellationToken cancellationToken = default)
     {
-        // Fetched with includeIncorrect false, so the IncludeIncorrectFeedback check below can
+        // Fetched with onlyCorrect true, so the IncludeIncorrectFeedback check below can
         // only drop rows, never add incorrect ones. The limit is at least 1 even when MaxRecords
         // is zero or negative.
         RoutingFeedbackData[] rows = await _persistence.GetRoutingFeedbackForTrainingAsync(
             userId,
-            includeIncorrect: false,
+            onlyCorrect: true,
             limit: Math.Max(1, options.MaxRecords),
             cancellationToken);
 

@@ -96,7 +96,7 @@ public class AutoTrainingTriggerService
                 userId,
                 "Sydario-reflex",
                 ModelType.QuickResponse,
-                useCorrectOnly: true,
+                onlyCorrectFeedback: true,
                 minSamples: _minSamples,
                 cancellationToken);
 

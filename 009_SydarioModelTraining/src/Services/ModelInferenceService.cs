@@ -55,7 +55,7 @@ public class ModelInferenceService : IModelInferenceService
                     RequestId = request.RequestId,
                     Success = false,
                     ErrorMessage = "模型未部署或不可用",
-                    CompletedAt = DateTime.UtcNow
+                    EndTime = DateTime.UtcNow
                 };
             }
 
@@ -77,7 +77,7 @@ public class ModelInferenceService : IModelInferenceService
                 RequestId = request.RequestId,
                 Success = false,
                 ErrorMessage = ex.Message,
-                CompletedAt = DateTime.UtcNow
+                EndTime = DateTime.UtcNow
             };
         }
     }

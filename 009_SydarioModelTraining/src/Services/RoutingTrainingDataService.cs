@@ -105,7 +105,7 @@ public class RoutingTrainingDataService
         // inputs whose latest feedback was 👎 are blocked in both modes.
         var negativeInputBlocklist = RoutingNegativeInputStore.BuildFromFeedback(deduped);
         var feedbackForSamples = onlyCorrectFeedback ? positiveSelected : deduped;
-        var samples = _converter.ConvertToTrainingSamples(feedbackForSamples, includeNegativeSamples: false);
+        var samples = _converter.ConvertToTrainingSamples(feedbackForSamples, onlyCorrect: true);
 
         return new RoutingTrainingPackage
         {
@@ -140,7 +140,7 @@ public class RoutingTrainingDataService
             var positiveSelected = _converter.SelectPositiveForTraining(deduped);
             var negativeInputBlocklist = RoutingNegativeInputStore.BuildFromFeedback(deduped);
             var feedbackForSamples = onlyCorrectFeedback ? positiveSelected : deduped;
-            var samples = _converter.ConvertToTrainingSamples(feedbackForSamples, includeNegativeSamples: false);
+            var samples = _converter.ConvertToTrainingSamples(feedbackForSamples, onlyCorrect: true);
 
             return RoutingTrainingDataAnalyzer.Build(
                 allFeedback,

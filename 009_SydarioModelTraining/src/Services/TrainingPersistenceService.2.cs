@@ -1,4 +1,3 @@
-using Sydario.ModelTraining.Services.Interfaces;
 using Sydario.PostgreSQL;
 using Microsoft.Extensions.Options;
 using WslContainerd.Logging.Abstractions;
@@ -17,6 +16,7 @@ public partial class TrainingPersistenceService
     {
         try
         {
+            await TrainingSchema.EnsureAsync(_postgreSQLService);
             // An aggregate without GROUP BY returns one row even when the user has no feedback,
             // with zero counts and a null latest time.
             var result = await _postgreSQLService.ExecuteQueryAsync<dynamic>("sydario", @"
@@ -58,6 +58,7 @@ public partial class TrainingPersistenceService
     {
         try
         {
+            await TrainingSchema.EnsureAsync(_postgreSQLService);
             var sql = @"
                 SELECT id, user_id, user_input, system_response, routing_output,
                        is_correct, feedback_timestamp, feedback_reason,

@@ -1,6 +1,5 @@
 using System;
 using Sydario.ModelTraining.API;
-using Sydario.PostgreSQL.Interfaces;
 using Microsoft.Extensions.Logging;
 
 namespace Sydario.ModelTraining.Services;

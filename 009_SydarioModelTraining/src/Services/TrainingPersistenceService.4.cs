@@ -1,10 +1,5 @@
 using System.Text.Json;
-using Sydario.PostgreSQL.Services;
-using OutputColor = Sydario.ModelTraining.Core.ConsoleHelper.OutputColor;
-using Sydario.ModelTraining.Core;
-using ScopedLogging = Sydario.ModelTraining.Core.ConsoleHelper.ScopedLogging;
 using Microsoft.Extensions.Options;
-using Sydario.ModelTraining.Configurations;
 using Sydario.ModelTraining.API;
 
 namespace Sydario.ModelTraining.Services;

@@ -22,6 +22,8 @@ public partial class TrainingPersistenceService
     {
         try
         {
+            await TrainingSchema.EnsureAsync(_postgreSQLService);
+            await EnsureRoutingInferenceLogsTableAsync();
             var since = DateTime.UtcNow.AddDays(-lookbackDays);
             // The LEFT JOIN keeps every inference row, so inference_count counts all of them, and
             // linked_count counts only rows whose turn_id matched a feedback row. If one turn has

@@ -1,4 +1,3 @@
-using Sydario.ModelTraining.Data;
 using Sydario.ModelTraining.API;
 using Sydario.ModelTraining.Engines;
 using System.Collections.Concurrent;
