@@ -28,5 +28,20 @@ public enum ModelIntegrityStatus
     /// <summary>
     /// 正在验证中
     /// </summary>
-    Verifying
+    Verifying,
+
+    /// <summary>
+    /// 界面（006 ModelDataMappingService）使用的别名：校验失败 = 摘要不匹配
+    /// </summary>
+    CheckFailed = Mismatch,
+
+    /// <summary>
+    /// 别名：文件缺失 = 文件不存在
+    /// </summary>
+    FileCorrupted = NotFound,
+
+    /// <summary>
+    /// 别名：验证中 = 正在验证中
+    /// </summary>
+    Checking = Verifying
 }

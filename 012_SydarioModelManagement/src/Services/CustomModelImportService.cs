@@ -402,7 +402,9 @@ public sealed class CustomModelImportService : ICustomModelImportService
         var config = await _configs.GetConfigurationAsync(ollamaName).ConfigureAwait(false) ?? new ModelConfiguration
         {
             Id = Guid.NewGuid().ToString(),
-            CreatedAt = now
+            CreatedAt = now,
+            // A new record has no size category yet (the model's default is "medium"), so it is guessed below.
+            SizeCategory = string.Empty
         };
 
         config.Name = displayName;

@@ -164,7 +164,7 @@ namespace Sydario.ModelManagement.Services
             lock (_lockObject)
             {
                 return _downloadHistory
-                    .Where(h => h.State == DownloadState.Error)
+                    .Where(h => h.State == DownloadState.Failed)
                     .OrderByDescending(h => h.StartTime)
                     .ToList();
             }
@@ -264,7 +264,7 @@ namespace Sydario.ModelManagement.Services
 
                 stats.TotalDownloads = _downloadHistory.Count;
                 stats.SuccessfulDownloads = _downloadHistory.Count(h => h.State == DownloadState.Completed);
-                stats.FailedDownloads = _downloadHistory.Count(h => h.State == DownloadState.Error);
+                stats.FailedDownloads = _downloadHistory.Count(h => h.State == DownloadState.Failed);
                 stats.CancelledDownloads = _downloadHistory.Count(h => h.State == DownloadState.Cancelled);
 
                 var successfulDownloads = _downloadHistory.Where(h => h.State == DownloadState.Completed).ToList();

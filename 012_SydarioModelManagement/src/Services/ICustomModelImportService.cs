@@ -1,5 +1,4 @@
 using Sydario.ModelManagement.Services;
-using WslContainerd.Ollama.Models.Common;
 
 namespace Sydario.ModelManagement.Services;
 

@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using WslContainerd.Logging.Abstractions;
+using WslContainerd.Net.Abstractions;
+using WslContainerd.Ollama;
+using Xunit;
+
+namespace Sydario.Tests.Ollama;
+
+/// <summary>
+/// The Ollama library built as 006's AddSydarioServices registers it (same options, one manager of
+/// each kind composed by OllamaService), against the stand-in stubs/ollama on 127.0.0.1:11434.
+/// </summary>
+internal sealed class OllamaTestHost
+{
+    public static readonly Uri StubUri = new("http://127.0.0.1:11434/");
+
+    public List<string> Log { get; } = new();
+    public OllamaServiceOptions Options { get; } = new() { ImageName = "sydario/ollama:0.32.15", ContainerName = "sydario-ollama-v1" };
+    public IOllamaInferenceManager Inference { get; }
+    public IOllamaService Service { get; }
+    public OllamaModelResidentService Resident { get; }
+
+    public OllamaTestHost(IWslContainerdRuntime? runtime = null)
+    {
+        var logger = new TestLogger(Log);
+        Inference = new OllamaInferenceManager(logger);
+        Resident = new OllamaModelResidentService(Inference, logger);
+        Service = new OllamaService(
+            logger,
+            new OllamaContainerManager(logger, runtime!, Options),
+            new OllamaModelManager(logger),
+            Inference,
+            new OllamaGpuManager(logger),
+            new OllamaNetworkManager(logger, runtime!));
+    }
+
+    /// <summary>Starts the stand-in (idempotent) so the tests also run outside scripts/test.sh.</summary>
+    public static void EnsureStub([CallerFilePath] string sourceFile = "")
+    {
+        var dir = new DirectoryInfo(Path.GetDirectoryName(sourceFile)!);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Sydario.slnx"))) dir = dir.Parent;
+        Assert.NotNull(dir);
+        using var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir!.FullName, "stubs", "ollama", "start.sh"))
+        {
+            Environment = { ["OLLAMA_HOST"] = "127.0.0.1:11434" }
+        })!;
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+    }
+
+    public static string NewModel(string prefix = "sydtest") => $"{prefix}-{Guid.NewGuid():N}"[..20] + ":latest";
+
+    /// <summary>Queues the stand-in's next answer for a model (POST /_stub/next-reply).</summary>
+    public static async Task QueueReplyAsync(string model, string reply, string? thinking = null)
+    {
+        using var http = new HttpClient();
+        var resp = await http.PostAsJsonAsync(new Uri(StubUri, "_stub/next-reply"), new { model, reply, thinking });
+        resp.EnsureSuccessStatusCode();
+    }
+
+    private sealed class TestLogger(List<string> lines) : IWslContainerdLogger
+    {
+        private void Add(string level, string message, object[] args)
+        {
+            lock (lines) lines.Add($"{level} {message} {string.Join(", ", args)}");
+        }
+
+        public void LogDebug(string message, params object[] args) => Add("DBG", message, args);
+        public void LogInformation(string message, params object[] args) => Add("INF", message, args);
+        public void LogWarning(string message, params object[] args) => Add("WRN", message, args);
+        public void LogError(string message, params object[] args) => Add("ERR", message, args);
+        public void LogError(Exception exception, string message, params object[] args) => Add("ERR", message + " " + exception.Message, args);
+        public void LogCritical(string message, params object[] args) => Add("CRT", message, args);
+        public void LogCritical(Exception exception, string message, params object[] args) => Add("CRT", message + " " + exception.Message, args);
+        public bool IsEnabled(WslContainerdLogLevel level) => true;
+    }
+}
