@@ -3,14 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Milvus.Client;
-using WslContainerd.Network;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Linq;
 using Microsoft.Extensions.Logging;
 using WslContainerd.Logging;
-using WslContainerd.HostServices;
 using WslContainerd.Services.Abstractions;
 
 namespace WslContainerd.Milvus
@@ -178,7 +176,7 @@ namespace WslContainerd.Milvus
                         // This runs whether or not "Fields" was found, so if a result exposes both
                         // layouts, the same ids can be counted and queued twice.
                         var fieldsDataProperty = resultsType.GetProperty("FieldsData") ?? resultsType.GetProperty("OutputFieldsData");
-                        var fieldsData = fieldsDataProperty?.GetValue(dataTable) as System.Collections.IEnumerable;
+                        var fieldsData = (fieldsDataProperty?.GetValue(dataTable) ?? dataTable) as System.Collections.IEnumerable;
                         if (fieldsData != null)
                         {
                             found = true;
