@@ -4,7 +4,7 @@ using Sydario.PostgreSQL;
 namespace Sydario.ModelTraining;
 
 /// <summary>
-/// 训练模块持久化所读写的表（训练任务、用户模型、路由反馈、个人 LoRA 任务/产物/样本消费）。
+/// 训练模块持久化所读写的表（训练任务、用户模型、个人 LoRA 任务/产物/样本消费）；路由反馈表由 Sydario.PostgreSQL 启动时建立。
 /// 每个数据库（按连接串）在首次读写前建一次表；失败时下次调用重试。
 /// </summary>
 internal static class TrainingSchema
@@ -67,22 +67,6 @@ internal static class TrainingSchema
                 performance_metrics JSONB
             );
             CREATE INDEX IF NOT EXISTS idx_user_trained_models_user_type ON user_trained_models(user_id, model_type);
-
-            CREATE TABLE IF NOT EXISTS routing_feedback (
-                id UUID PRIMARY KEY,
-                user_id TEXT NOT NULL,
-                user_input TEXT NOT NULL,
-                system_response TEXT NOT NULL,
-                routing_output JSONB,
-                is_correct BOOLEAN NOT NULL,
-                feedback_timestamp TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-                feedback_reason TEXT,
-                session_id TEXT,
-                turn_id UUID,
-                metadata JSONB
-            );
-            CREATE INDEX IF NOT EXISTS idx_routing_feedback_user_time ON routing_feedback(user_id, feedback_timestamp DESC);
-            CREATE INDEX IF NOT EXISTS idx_routing_feedback_user_turn ON routing_feedback(user_id, turn_id) WHERE turn_id IS NOT NULL;
 
             CREATE TABLE IF NOT EXISTS datasets (
                 id UUID PRIMARY KEY,

@@ -70,6 +70,7 @@ CREATE TABLE IF NOT EXISTS routing_feedback (
     metadata JSONB
 );
 CREATE INDEX IF NOT EXISTS idx_routing_feedback_user_time ON routing_feedback(user_id, feedback_timestamp DESC);
+CREATE INDEX IF NOT EXISTS idx_routing_feedback_user_turn ON routing_feedback(user_id, turn_id) WHERE turn_id IS NOT NULL;
 
 CREATE TABLE IF NOT EXISTS interaction_events (
     id UUID PRIMARY KEY,
@@ -203,117 +204,6 @@ CREATE TABLE IF NOT EXISTS routing_evolution_proposals (
     created_at TIMESTAMPTZ NOT NULL DEFAULT NOW()
 );
 
-CREATE TABLE IF NOT EXISTS training_tasks (
-    id UUID PRIMARY KEY,
-    user_id TEXT NOT NULL,
-    model_name TEXT NOT NULL,
-    model_type TEXT NOT NULL,
-    purpose TEXT,
-    status TEXT NOT NULL,
-    configuration JSONB,
-    training_data_path TEXT,
-    validation_data_path TEXT,
-    enable_reflex BOOLEAN,
-    priority TEXT,
-    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    started_at TIMESTAMPTZ,
-    completed_at TIMESTAMPTZ,
-    progress JSONB,
-    result JSONB,
-    error_message TEXT,
-    resource_usage JSONB
-);
-
-CREATE TABLE IF NOT EXISTS user_trained_models (
-    id UUID PRIMARY KEY,
-    user_id TEXT NOT NULL,
-    model_name TEXT NOT NULL,
-    model_type TEXT NOT NULL,
-    version TEXT,
-    training_task_id UUID,
-    model_file_path TEXT,
-    model_size BIGINT,
-    accuracy REAL,
-    is_active BOOLEAN,
-    is_reflex_model BOOLEAN,
-    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    last_used_at TIMESTAMPTZ,
-    usage_count INT,
-    description TEXT,
-    estimated_response_time INTERVAL,
-    tags TEXT[],
-    performance_metrics JSONB
-);
-
-CREATE TABLE IF NOT EXISTS datasets (
-    id UUID PRIMARY KEY,
-    name TEXT NOT NULL UNIQUE,
-    description TEXT,
-    task_type TEXT,
-    source TEXT,
-    sample_count INT NOT NULL DEFAULT 0,
-    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    updated_at TIMESTAMPTZ NOT NULL DEFAULT NOW()
-);
-
-CREATE TABLE IF NOT EXISTS training_jobs (
-    id UUID PRIMARY KEY,
-    dataset_id UUID,
-    base_model TEXT,
-    job_type TEXT NOT NULL,
-    status TEXT NOT NULL,
-    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    started_at TIMESTAMPTZ,
-    completed_at TIMESTAMPTZ,
-    user_id TEXT,
-    product_name TEXT,
-    parent_artifact_id UUID,
-    artifact_id UUID,
-    progress_pct REAL,
-    purpose TEXT,
-    error_message TEXT,
-    metadata JSONB
-);
-
-CREATE TABLE IF NOT EXISTS model_artifacts (
-    id UUID PRIMARY KEY,
-    name TEXT NOT NULL,
-    version TEXT,
-    artifact_type TEXT NOT NULL,
-    base_model TEXT,
-    task_type TEXT,
-    dataset_id UUID,
-    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    is_active BOOLEAN NOT NULL DEFAULT FALSE,
-    activated_at TIMESTAMPTZ,
-    metadata JSONB,
-    user_id TEXT,
-    ollama_model_name TEXT,
-    parent_artifact_id UUID,
-    local_path TEXT,
-    engine_mode TEXT,
-    sample_count INT,
-    purpose TEXT
-);
-
-CREATE TABLE IF NOT EXISTS ollama_model_registrations (
-    ollama_model_name TEXT PRIMARY KEY,
-    base_model TEXT,
-    modelfile_content TEXT,
-    last_used_at TIMESTAMPTZ,
-    usage_count INT NOT NULL DEFAULT 0
-);
-
-CREATE TABLE IF NOT EXISTS training_sample_consumption (
-    id UUID PRIMARY KEY,
-    user_id TEXT NOT NULL,
-    sample_key TEXT NOT NULL,
-    artifact_id UUID NOT NULL,
-    job_id UUID,
-    product_name TEXT,
-    consumed_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
-    UNIQUE (user_id, sample_key, artifact_id)
-);
 COMMIT;
 ";
 

@@ -8,6 +8,8 @@ using Sydario.ModelTraining.Services;
 namespace Sydario.Tests.ModelTraining;
 
 /// <summary>One test per job of the training part, through the services as 006 registers them.</summary>
+// One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
+[Collection("PostgreSQL")]
 public class ModelTrainingJobTests
 {
     [Fact]

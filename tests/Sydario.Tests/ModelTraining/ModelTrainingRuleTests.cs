@@ -8,6 +8,8 @@ using Xunit;
 namespace Sydario.Tests.ModelTraining;
 
 /// <summary>Rules, branches and error paths the training jobs rest on.</summary>
+// One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
+[Collection("PostgreSQL")]
 public class ModelTrainingRuleTests
 {
     [Theory]

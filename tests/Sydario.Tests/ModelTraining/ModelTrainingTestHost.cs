@@ -27,6 +27,15 @@ internal sealed class ModelTrainingTestHost : IDisposable
         return root;
     });
 
+    /// <summary>As in the app, Sydario.PostgreSQL is started (its schema made) before training runs.</summary>
+    private static readonly Lazy<Task<IPostgreSQLService>> StartedPostgreSQL = new(async () =>
+    {
+        var fixture = new Sydario.Tests.PostgreSQL.PostgreSQLFixture();
+        await fixture.InitializeAsync();
+        await fixture.StartedAsync();
+        return fixture.Service;
+    });
+
     public string UserId { get; } = "mt-test-" + Guid.NewGuid().ToString("N");
     public ServiceProvider Services { get; }
     public RecordingOllama Ollama { get; } = new();
@@ -36,14 +45,7 @@ internal sealed class ModelTrainingTestHost : IDisposable
         _ = Root.Value;
         var services = new ServiceCollection();
         services.AddSingleton<IWslContainerdLogger>(new TestLogger());
-        services.AddSingleton<IPostgreSQLService>(p => new SydarioPostgreSQLService(
-            p.GetRequiredService<IWslContainerdLogger>(), null!, new PostgreSQLServiceOptions
-            {
-                DefaultUser = "sydario",
-                DefaultPassword = "change-me",
-                DefaultDatabase = "sydario",
-                ApplicationDatabase = "sydario"
-            }));
+        services.AddSingleton(StartedPostgreSQL.Value.GetAwaiter().GetResult());
         services.AddSingleton(new AutoTrainingOptions
         {
             MinSamples = minSamples,

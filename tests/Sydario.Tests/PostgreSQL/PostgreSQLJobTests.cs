@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Sydario.Tests.PostgreSQL;
 
+// One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
+[Collection("PostgreSQL")]
 public sealed class PostgreSQLJobTests(PostgreSQLFixture fx) : IClassFixture<PostgreSQLFixture>
 {
     private IPostgreSQLService Pg => fx.Service;

@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Sydario.Tests.PostgreSQL;
 
+// One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
+[Collection("PostgreSQL")]
 public sealed class PostgreSQLRuleTests(PostgreSQLFixture fx) : IClassFixture<PostgreSQLFixture>, IAsyncLifetime
 {
     private static readonly DateTime T0 = new(2026, 3, 2, 10, 0, 0, DateTimeKind.Utc);
