@@ -56,16 +56,4 @@ internal sealed class ModelManagementTestHost : IDisposable
             try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
         }
     }
-
-    private sealed class TestLogger : IWslContainerdLogger
-    {
-        public void LogDebug(string message, params object[] args) { }
-        public void LogInformation(string message, params object[] args) { }
-        public void LogWarning(string message, params object[] args) => Console.WriteLine("WARN " + message + " " + string.Join(" | ", args));
-        public void LogError(string message, params object[] args) => Console.WriteLine("ERR " + message + " " + string.Join(" | ", args));
-        public void LogError(Exception exception, string message, params object[] args) => Console.WriteLine("ERR " + message + " " + exception);
-        public void LogCritical(string message, params object[] args) { }
-        public void LogCritical(Exception exception, string message, params object[] args) { }
-        public bool IsEnabled(WslContainerdLogLevel level) => true;
-    }
 }

@@ -56,21 +56,4 @@ public sealed class PostgreSQLFixture : IAsyncLifetime
     }
 
     public static string NewUser() => "pgtest-" + Guid.NewGuid().ToString("N")[..10];
-
-    private sealed class TestLogger(List<string> lines) : IWslContainerdLogger
-    {
-        private void Add(string level, string message, object[] args)
-        {
-            lock (lines) lines.Add($"{level} {message} {string.Join(", ", args)}");
-        }
-
-        public void LogDebug(string message, params object[] args) => Add("DBG", message, args);
-        public void LogInformation(string message, params object[] args) => Add("INF", message, args);
-        public void LogWarning(string message, params object[] args) => Add("WRN", message, args);
-        public void LogError(string message, params object[] args) => Add("ERR", message, args);
-        public void LogError(Exception exception, string message, params object[] args) => Add("ERR", message + " " + exception.Message, args);
-        public void LogCritical(string message, params object[] args) => Add("CRT", message, args);
-        public void LogCritical(Exception exception, string message, params object[] args) => Add("CRT", message + " " + exception.Message, args);
-        public bool IsEnabled(WslContainerdLogLevel level) => true;
-    }
 }

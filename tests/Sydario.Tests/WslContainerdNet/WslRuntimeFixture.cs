@@ -41,7 +41,7 @@ public sealed class WslRuntimeFixture : IDisposable
         var options = WslContainerdOptions.FromAppBaseDirectory(app, Distro, Path.Combine(Dir, "wsl"));
         options.ElevationHelperPath = HelperPath;
         Runtime = new ServiceCollection()
-            .AddWslContainerdNet(options, new ListLogger(Log), null)
+            .AddWslContainerdNet(options, new TestLogger(Log), null)
             .BuildServiceProvider()
             .GetRequiredService<IWslContainerdRuntime>();
     }
@@ -58,22 +58,5 @@ public sealed class WslRuntimeFixture : IDisposable
         using var writer = new TarWriter(File.Create(path));
         foreach (var (name, text) in entries)
             writer.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
-    }
-
-    private sealed class ListLogger(List<string> lines) : IWslContainerdLogger
-    {
-        private void Add(string level, string message, object[] args)
-        {
-            lock (lines) lines.Add($"{level} {message} {string.Join(", ", args)}");
-        }
-
-        public void LogDebug(string message, params object[] args) => Add("DBG", message, args);
-        public void LogInformation(string message, params object[] args) => Add("INF", message, args);
-        public void LogWarning(string message, params object[] args) => Add("WRN", message, args);
-        public void LogError(string message, params object[] args) => Add("ERR", message, args);
-        public void LogError(Exception exception, string message, params object[] args) => Add("ERR", message + " " + exception.Message, args);
-        public void LogCritical(string message, params object[] args) => Add("CRT", message, args);
-        public void LogCritical(Exception exception, string message, params object[] args) => Add("CRT", message + " " + exception.Message, args);
-        public bool IsEnabled(WslContainerdLogLevel level) => true;
     }
 }
