@@ -1,5 +1,3 @@
-using Sydario.Logging.Consumers.FileLog;
-using Sydario.Logging.Handlers;
 using Sydario.Logging.Interfaces;
 using Sydario.Logging.Models;
 using Sydario.Logging.Services;
@@ -53,24 +51,13 @@ public static class LogManager
     }
 
     /// <summary>
-    /// Type: Console；PostgreSQL（或 Database，使用 ConnectionString）；File（Settings["FilePath"]，经 FileLogConsumer 写文件）。
+    /// Type: Console；PostgreSQL（或 Database，使用 ConnectionString）。
     /// 未知类型忽略。
     /// </summary>
-    private static ILogTransport? CreateTransport(TransportConfiguration config)
+    private static ILogTransport? CreateTransport(TransportConfiguration config) => config.Type.ToLowerInvariant() switch
     {
-        switch (config.Type.ToLowerInvariant())
-        {
-            case "console":
-                return new ConsoleLogTransport();
-            case "postgresql":
-            case "database":
-                return new PostgreSQLLogTransport(config.ConnectionString!);
-            case "file":
-                var handler = new GenericLogTransportHandler();
-                handler.RegisterConsumer(new FileLogConsumer(Convert.ToString(config.Settings.GetValueOrDefault("FilePath"))!));
-                return handler;
-            default:
-                return null;
-        }
-    }
+        "console" => new ConsoleLogTransport(),
+        "postgresql" or "database" => new PostgreSQLLogTransport(config.ConnectionString!),
+        _ => null
+    };
 }

@@ -17,8 +17,6 @@ public static class AssetDistributionServiceExtensions
         this IServiceCollection services,
         Func<IServiceProvider, string> dataRoot)
     {
-        services.AddOptions<AssetDistributionOptions>();
-
         services.AddHttpClient(HttpCdnAssetTransport.HttpClientName)
             .ConfigurePrimaryHttpMessageHandler(sp => HttpCdnHandlerFactory.Create(
                 TimeSpan.FromSeconds(sp.GetRequiredService<IOptions<AssetDistributionOptions>>().Value.Http.ConnectTimeoutSeconds)));

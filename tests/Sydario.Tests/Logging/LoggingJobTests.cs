@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Sydario.Logging;
+using Sydario.Logging.Consumers.FileLog;
+using Sydario.Logging.Handlers;
 using Sydario.Logging.Models;
 using Sydario.Logging.Services;
 using Sydario.Logging.Transports;
@@ -13,21 +15,21 @@ namespace Sydario.Tests.Logging;
 /// </summary>
 public class LoggingJobTests
 {
-    internal const string ConnectionString = "Host=127.0.0.1;Port=5432;Database=sydario;Username=sydario;Password=change-me";
+    private const string ConnectionString = "Host=127.0.0.1;Port=5432;Database=sydario;Username=sydario;Password=change-me";
 
     private static string UniqueModule() => "test-logging-" + Guid.NewGuid().ToString("N");
 
-    internal static async Task DeleteModuleRows(string module)
+    private static async Task DeleteModuleRows(string module)
     {
         await using var connection = new Npgsql.NpgsqlConnection(ConnectionString);
         await Dapper.SqlMapper.ExecuteAsync(connection, "DELETE FROM logs WHERE module = @module", new { module });
     }
 
     [Fact]
-    public async Task Entry_logged_through_LogManager_reaches_file_and_logs_table()
+    public async Task Entry_logged_through_LogManager_reaches_file_consumer_and_logs_table_above_transport_minimum()
     {
         var module = UniqueModule();
-        var filePath = Path.Combine(Path.GetTempPath(), module, "app.log");
+        var file = Path.Combine(Path.GetTempPath(), module + ".log");
         try
         {
             LogManager.Initialize(new LoggingConfiguration
@@ -36,24 +38,29 @@ public class LoggingJobTests
                 EnableAsyncProcessing = false,
                 Transports = new List<TransportConfiguration>
                 {
-                    new() { Type = "File", MinimumLevel = LogLevel.Info, Settings = { ["FilePath"] = filePath } },
-                    new() { Type = "PostgreSQL", MinimumLevel = LogLevel.Debug, ConnectionString = ConnectionString }
+                    new() { Type = "PostgreSQL", MinimumLevel = LogLevel.Info, ConnectionString = ConnectionString }
                 }
             });
-            var logging = LogManager.Instance;
+            var logging = (LoggingService)LogManager.Instance;
+            var fileHandler = new GenericLogTransportHandler { MinimumLevel = LogLevel.Info };
+            fileHandler.RegisterConsumer(new FileLogConsumer(file));
+            logging.AddTransport(fileHandler);
             logging.SetModule(module);
+            logging.LogDebug("below the transport minimum");
             logging.LogInfo("容器 {Name} 已启动, 端口 {Port}", "pg", 5432);
-            ((IDisposable)logging).Dispose(); // flushes the file consumer
+            logging.Dispose();
 
-            Assert.Contains($"[Info] [Standard] {module}: 容器 pg 已启动, 端口 5432", File.ReadAllText(filePath));
             var rows = await new LogQueryService(ConnectionString).QueryLogsAsync(module: module);
             var row = Assert.Single(rows);
             Assert.Equal("容器 pg 已启动, 端口 5432", row.Message);
+            var text = File.ReadAllText(file);
+            Assert.Contains("容器 pg 已启动, 端口 5432", text);
+            Assert.DoesNotContain("below the transport minimum", text);
         }
         finally
         {
             await DeleteModuleRows(module);
-            Directory.Delete(Path.GetDirectoryName(filePath)!, true);
+            File.Delete(file);
         }
     }
 

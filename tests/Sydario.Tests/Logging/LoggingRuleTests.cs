@@ -1,6 +1,5 @@
 using Sydario.Logging.Models;
 using Sydario.Logging.Services;
-using Sydario.Logging.Transports;
 using Sydario.Logging.Utils;
 using Xunit;
 
@@ -31,24 +30,5 @@ public class LoggingRuleTests
         logging.LogError("e");
 
         Assert.Equal(kept, logging.GetLogHistory().Count);
-    }
-
-    [Fact]
-    public async Task PostgreSQL_transport_skips_entries_below_its_minimum_level()
-    {
-        var module = "test-logging-" + Guid.NewGuid().ToString("N");
-        var transport = new PostgreSQLLogTransport(LoggingJobTests.ConnectionString) { MinimumLevel = LogLevel.Warning };
-        try
-        {
-            transport.Transport(new LogEntry { Level = LogLevel.Info, Module = module, Message = "skipped" });
-            transport.Transport(new LogEntry { Level = LogLevel.Warning, Module = module, Message = "sent" });
-
-            var rows = await new LogQueryService(LoggingJobTests.ConnectionString).QueryLogsAsync(module: module);
-            Assert.Equal("sent", Assert.Single(rows).Message);
-        }
-        finally
-        {
-            await LoggingJobTests.DeleteModuleRows(module);
-        }
     }
 }
