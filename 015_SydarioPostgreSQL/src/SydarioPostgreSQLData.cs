@@ -24,6 +24,33 @@ namespace Sydario.PostgreSQL
         private const string MessageColumns =
             "m.id, m.conversation_id, m.turn_id, m.role, m.content, m.created_at, m.tokens, m.importance, m.metadata::text AS metadata_json";
 
+        /// <summary>会话最近 @Limit 条，按时间升序。</summary>
+        private const string RecentMessagesSql = $@"
+                SELECT * FROM (
+                    SELECT {MessageColumns}
+                    FROM conversation_messages m
+                    WHERE m.conversation_id = @ConversationId
+                    ORDER BY m.created_at DESC, m.id DESC
+                    LIMIT @Limit
+                ) recent
+                ORDER BY created_at, id";
+
+        /// <summary>早于游标 (@CursorCreatedAt, @CursorMessageId) 的最近 @Limit 条，按时间升序。</summary>
+        private const string MessagesPageSql = $@"
+                SELECT * FROM (
+                    SELECT {MessageColumns}
+                    FROM conversation_messages m
+                    WHERE m.conversation_id = @ConversationId AND (m.created_at, m.id) < (@CursorCreatedAt, @CursorMessageId)
+                    ORDER BY m.created_at DESC, m.id DESC
+                    LIMIT @Limit
+                ) page
+                ORDER BY created_at, id";
+
+        private const string ConversationSelect = @"
+                SELECT c.id, c.user_id, c.title, c.created_at, c.updated_at,
+                       (SELECT COUNT(*) FROM conversation_messages m WHERE m.conversation_id = c.id)::int AS message_count
+                FROM conversations c";
+
         /// <summary>
         /// 每次启动执行；全部 CREATE TABLE/INDEX IF NOT EXISTS，可重复运行。
         /// 在一个事务内持有咨询锁，多个进程同时启动时不会并发建同一张表。
@@ -204,6 +231,122 @@ CREATE TABLE IF NOT EXISTS routing_evolution_proposals (
     created_at TIMESTAMPTZ NOT NULL DEFAULT NOW()
 );
 
+
+CREATE TABLE IF NOT EXISTS training_tasks (
+    id UUID PRIMARY KEY,
+    user_id TEXT NOT NULL,
+    model_name TEXT NOT NULL,
+    model_type TEXT NOT NULL,
+    purpose TEXT,
+    status TEXT NOT NULL,
+    configuration JSONB,
+    training_data_path TEXT,
+    validation_data_path TEXT,
+    enable_reflex BOOLEAN,
+    priority TEXT,
+    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    started_at TIMESTAMPTZ,
+    completed_at TIMESTAMPTZ,
+    progress JSONB,
+    result JSONB,
+    error_message TEXT,
+    resource_usage JSONB
+);
+CREATE INDEX IF NOT EXISTS idx_training_tasks_user_time ON training_tasks(user_id, created_at DESC);
+
+CREATE TABLE IF NOT EXISTS user_trained_models (
+    id UUID PRIMARY KEY,
+    user_id TEXT NOT NULL,
+    model_name TEXT NOT NULL,
+    model_type TEXT NOT NULL,
+    version TEXT,
+    training_task_id UUID,
+    model_file_path TEXT,
+    model_size BIGINT,
+    accuracy REAL,
+    is_active BOOLEAN,
+    is_reflex_model BOOLEAN,
+    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    last_used_at TIMESTAMPTZ,
+    usage_count INTEGER,
+    description TEXT,
+    estimated_response_time INTERVAL,
+    tags TEXT[],
+    performance_metrics JSONB
+);
+CREATE INDEX IF NOT EXISTS idx_user_trained_models_user_type ON user_trained_models(user_id, model_type);
+
+CREATE TABLE IF NOT EXISTS datasets (
+    id UUID PRIMARY KEY,
+    name TEXT NOT NULL UNIQUE,
+    description TEXT,
+    task_type TEXT,
+    source TEXT,
+    sample_count INTEGER,
+    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    updated_at TIMESTAMPTZ NOT NULL DEFAULT NOW()
+);
+
+CREATE TABLE IF NOT EXISTS training_jobs (
+    id UUID PRIMARY KEY,
+    dataset_id UUID,
+    base_model TEXT,
+    job_type TEXT NOT NULL,
+    status TEXT NOT NULL,
+    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    started_at TIMESTAMPTZ,
+    completed_at TIMESTAMPTZ,
+    user_id TEXT,
+    product_name TEXT,
+    parent_artifact_id UUID,
+    artifact_id UUID,
+    progress_pct REAL,
+    purpose TEXT,
+    error_message TEXT,
+    metadata JSONB
+);
+CREATE INDEX IF NOT EXISTS idx_training_jobs_user_time ON training_jobs(user_id, created_at DESC);
+
+CREATE TABLE IF NOT EXISTS model_artifacts (
+    id UUID PRIMARY KEY,
+    name TEXT NOT NULL,
+    version TEXT,
+    artifact_type TEXT NOT NULL,
+    base_model TEXT,
+    task_type TEXT,
+    dataset_id UUID,
+    created_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    is_active BOOLEAN NOT NULL DEFAULT FALSE,
+    activated_at TIMESTAMPTZ,
+    metadata JSONB,
+    user_id TEXT,
+    ollama_model_name TEXT,
+    parent_artifact_id UUID,
+    local_path TEXT,
+    engine_mode TEXT,
+    sample_count INTEGER,
+    purpose TEXT
+);
+CREATE INDEX IF NOT EXISTS idx_model_artifacts_user_time ON model_artifacts(user_id, created_at DESC);
+
+CREATE TABLE IF NOT EXISTS training_sample_consumption (
+    id UUID PRIMARY KEY,
+    user_id TEXT NOT NULL,
+    sample_key TEXT NOT NULL,
+    artifact_id UUID NOT NULL,
+    job_id UUID,
+    product_name TEXT,
+    consumed_at TIMESTAMPTZ NOT NULL DEFAULT NOW(),
+    UNIQUE (user_id, sample_key, artifact_id)
+);
+
+CREATE TABLE IF NOT EXISTS ollama_model_registrations (
+    ollama_model_name TEXT PRIMARY KEY,
+    base_model TEXT,
+    modelfile_content TEXT,
+    last_used_at TIMESTAMPTZ,
+    usage_count INTEGER NOT NULL DEFAULT 0
+);
 COMMIT;
 ";
 
@@ -282,73 +425,31 @@ COMMIT;
                 WHERE id = @Id",
                 new { Id = messageId, Patch = JsonSerializer.Serialize(patch) }) > 0;
 
-        /// <summary>最近 limit 条，按时间升序（dynamic 行：id, turn_id, role, content, created_at …）。</summary>
+        /// <summary>dynamic 行：id, turn_id, role, content, created_at …</summary>
         public async Task<IEnumerable<object>> GetRecentMessagesAsync(Guid conversationId, int limit)
-            => await _container.ExecuteQueryAsync<dynamic>(_database, @"
-                SELECT id, conversation_id, turn_id, role, content, created_at, tokens, importance, metadata::text AS metadata
-                FROM (
-                    SELECT * FROM conversation_messages
-                    WHERE conversation_id = @ConversationId
-                    ORDER BY created_at DESC, id DESC
-                    LIMIT @Limit
-                ) recent
-                ORDER BY created_at, id",
+            => await _container.ExecuteQueryAsync<dynamic>(_database, RecentMessagesSql,
                 new { ConversationId = conversationId, Limit = limit });
 
-        /// <summary>早于 (lastCreatedAt, lastId) 的最近 limit 条，按时间升序。</summary>
         public async Task<IEnumerable<object>> GetMessagesPageAsync(Guid conversationId, DateTime lastCreatedAt, Guid lastId, int limit)
-            => await _container.ExecuteQueryAsync<dynamic>(_database, @"
-                SELECT id, conversation_id, turn_id, role, content, created_at, tokens, importance, metadata::text AS metadata
-                FROM (
-                    SELECT * FROM conversation_messages
-                    WHERE conversation_id = @ConversationId AND (created_at, id) < (@LastCreatedAt, @LastId)
-                    ORDER BY created_at DESC, id DESC
-                    LIMIT @Limit
-                ) page
-                ORDER BY created_at, id",
-                new { ConversationId = conversationId, LastCreatedAt = ToUtc(lastCreatedAt), LastId = lastId, Limit = limit });
+            => await _container.ExecuteQueryAsync<dynamic>(_database, MessagesPageSql,
+                new { ConversationId = conversationId, CursorCreatedAt = ToUtc(lastCreatedAt), CursorMessageId = lastId, Limit = limit });
 
         public async Task<ConversationInfo?> GetConversationByIdAsync(Guid conversationId)
-            => (await _container.ExecuteQueryAsync<ConversationInfo>(_database, @"
-                SELECT c.id, c.user_id, c.title, c.created_at, c.updated_at,
-                       (SELECT COUNT(*) FROM conversation_messages m WHERE m.conversation_id = c.id)::int AS message_count
-                FROM conversations c
-                WHERE c.id = @Id",
+            => (await _container.ExecuteQueryAsync<ConversationInfo>(_database, ConversationSelect + " WHERE c.id = @Id",
                 new { Id = conversationId })).FirstOrDefault();
 
         public Task<IEnumerable<MessageInfo>> GetConversationMessagesAsync(Guid conversationId, int limit, CancellationToken cancellationToken)
-            => _container.ExecuteQueryAsync<MessageInfo>(_database, $@"
-                SELECT * FROM (
-                    SELECT {MessageColumns}
-                    FROM conversation_messages m
-                    WHERE m.conversation_id = @ConversationId
-                    ORDER BY m.created_at DESC, m.id DESC
-                    LIMIT @Limit
-                ) recent
-                ORDER BY created_at, id",
+            => _container.ExecuteQueryAsync<MessageInfo>(_database, RecentMessagesSql,
                 new { ConversationId = conversationId, Limit = limit });
 
         public Task<IEnumerable<MessageInfo>> GetConversationMessagesPageAsync(
             Guid conversationId, DateTime cursorCreatedAt, Guid cursorMessageId, int limit, CancellationToken cancellationToken)
-            => _container.ExecuteQueryAsync<MessageInfo>(_database, $@"
-                SELECT * FROM (
-                    SELECT {MessageColumns}
-                    FROM conversation_messages m
-                    WHERE m.conversation_id = @ConversationId AND (m.created_at, m.id) < (@CursorCreatedAt, @CursorMessageId)
-                    ORDER BY m.created_at DESC, m.id DESC
-                    LIMIT @Limit
-                ) page
-                ORDER BY created_at, id",
+            => _container.ExecuteQueryAsync<MessageInfo>(_database, MessagesPageSql,
                 new { ConversationId = conversationId, CursorCreatedAt = ToUtc(cursorCreatedAt), CursorMessageId = cursorMessageId, Limit = limit });
 
         public Task<IEnumerable<ConversationInfo>> GetRecentConversationsAsync(string userId, int limit)
-            => _container.ExecuteQueryAsync<ConversationInfo>(_database, @"
-                SELECT c.id, c.user_id, c.title, c.created_at, c.updated_at,
-                       (SELECT COUNT(*) FROM conversation_messages m WHERE m.conversation_id = c.id)::int AS message_count
-                FROM conversations c
-                WHERE c.user_id = @UserId
-                ORDER BY c.updated_at DESC
-                LIMIT @Limit",
+            => _container.ExecuteQueryAsync<ConversationInfo>(_database,
+                ConversationSelect + " WHERE c.user_id = @UserId ORDER BY c.updated_at DESC LIMIT @Limit",
                 new { UserId = userId, Limit = limit });
 
         /// <summary>
@@ -463,7 +564,6 @@ COMMIT;
                     m.MetadataJson
                 }),
                 transaction);
-            await connection.ExecuteAsync("UPDATE conversations SET updated_at = NOW() WHERE id = @Id", new { Id = conversationId }, transaction);
             await transaction.CommitAsync(cancellationToken);
         }
 
@@ -535,10 +635,10 @@ COMMIT;
                 LIMIT @Limit",
                 new { UserId = userId, SessionId = sessionId, SinceUtc = ToUtc(sinceUtc), Limit = limit })).ToList();
 
-        public async Task<DateTime?> GetInsightCursorAsync(string userId, string source, CancellationToken cancellationToken)
-            => (await _container.ExecuteQueryAsync<DateTime>(_database,
+        public Task<DateTime?> GetInsightCursorAsync(string userId, string source, CancellationToken cancellationToken)
+            => _container.ExecuteScalarAsync<DateTime?>(_database,
                 "SELECT cursor_at FROM insight_cursors WHERE user_id = @UserId AND source = @Source",
-                new { UserId = userId, Source = source })).Cast<DateTime?>().FirstOrDefault();
+                new { UserId = userId, Source = source });
 
         public Task UpsertInsightCursorAsync(string userId, string source, DateTime cursorAt, CancellationToken cancellationToken)
             => _container.ExecuteNonQueryAsync(_database, @"

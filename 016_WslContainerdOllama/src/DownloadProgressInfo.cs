@@ -7,8 +7,7 @@ public enum DownloadState
     Downloading,
     Completed,
     Failed,
-    Cancelled,
-    Error
+    Cancelled
 }
 
 /// <summary>
@@ -27,7 +26,7 @@ public class DownloadProgressInfo
     public DownloadState State { get; set; }
     public string? ErrorMessage { get; set; }
 
-    public bool IsFailed => State is DownloadState.Failed or DownloadState.Error;
+    public bool IsFailed => State == DownloadState.Failed;
 
     public static DownloadProgressInfo CreateStart(string modelName) => new()
     {

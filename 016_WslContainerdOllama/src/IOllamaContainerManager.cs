@@ -6,7 +6,7 @@ namespace WslContainerd.Ollama;
 public interface IOllamaContainerManager
 {
     /// <summary>启动容器；给出 storagePath 时把它挂为容器内的模型目录。</summary>
-    Task<bool> StartAsync(string? storagePath = null, Action<string>? logCallback = null);
+    Task<bool> StartAsync(string? storagePath, Action<string>? logCallback);
 
     Task<bool> StopAsync();
 

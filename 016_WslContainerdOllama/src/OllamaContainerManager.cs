@@ -21,7 +21,7 @@ public sealed class OllamaContainerManager : IOllamaContainerManager
         _options = options ?? new OllamaServiceOptions();
     }
 
-    public async Task<bool> StartAsync(string? storagePath = null, Action<string>? logCallback = null)
+    public async Task<bool> StartAsync(string? storagePath, Action<string>? logCallback)
     {
         try
         {

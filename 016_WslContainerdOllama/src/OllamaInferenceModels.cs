@@ -66,7 +66,6 @@ public static class OllamaInternalMessageRole
 {
     public const short User = 0;
     public const short Assistant = 1;
-    public const short System = 2;
     public const short Tool = 3;
 }
 

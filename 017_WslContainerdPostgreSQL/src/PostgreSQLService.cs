@@ -98,11 +98,7 @@ namespace WslContainerd.PostgreSQL
                 }
                 logCallback?.Invoke("✅ PostgreSQL 服务已就绪");
 
-                if (!await CreateDatabaseAsync(_options.ApplicationDatabase, logCallback))
-                {
-                    return false;
-                }
-                return true;
+                return await CreateDatabaseAsync(_options.ApplicationDatabase, logCallback);
             }
             catch (Exception ex)
             {
@@ -197,29 +193,21 @@ namespace WslContainerd.PostgreSQL
         }
 
         /// <summary>
-        /// 获取服务状态
+        /// 获取服务状态（各项探测自行处理异常，不会抛出）
         /// </summary>
         public async Task<ServiceStatus> GetStatusAsync()
         {
-            try
-            {
-                var isRunning = await IsRunningAsync();
-                var version = await GetVersionAsync();
-                var isHealthy = await TestConnectionAsync();
+            var isRunning = await IsRunningAsync();
+            var version = await GetVersionAsync();
+            var isHealthy = await TestConnectionAsync();
 
-                return new ServiceStatus(ServiceName, DisplayName, isRunning ? ServiceState.Running : ServiceState.Stopped)
-                {
-                    Version = version,
-                    Port = PostgreSQLPort,
-                    IsHealthy = isHealthy,
-                    HealthCheckMessage = isHealthy ? "数据库连接正常" : "无法连接数据库"
-                };
-            }
-            catch (Exception ex)
+            return new ServiceStatus(ServiceName, DisplayName, isRunning ? ServiceState.Running : ServiceState.Stopped)
             {
-                _logger.LogError(ex, "获取 PostgreSQL 状态时发生异常");
-                return new ServiceStatus(ServiceName, DisplayName, ServiceState.Error, ex.Message);
-            }
+                Version = version,
+                Port = PostgreSQLPort,
+                IsHealthy = isHealthy,
+                HealthCheckMessage = isHealthy ? "数据库连接正常" : "无法连接数据库"
+            };
         }
 
         /// <summary>
@@ -248,15 +236,8 @@ namespace WslContainerd.PostgreSQL
         /// </summary>
         public async Task<string> GetServiceInfoAsync()
         {
-            try
-            {
-                var status = await GetStatusAsync();
-                return $"{status.Version} - {status.State} - 端口: {PostgreSQLPort} - 容器: {_options.ContainerName}";
-            }
-            catch (Exception ex)
-            {
-                return $"PostgreSQL 服务信息获取失败: {ex.Message}";
-            }
+            var status = await GetStatusAsync();
+            return $"{status.Version} - {status.State} - 端口: {PostgreSQLPort} - 容器: {_options.ContainerName}";
         }
 
         /// <summary>

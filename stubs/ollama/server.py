@@ -5,7 +5,7 @@ It runs no model. It answers the endpoints WslContainerd.Ollama calls, computing
 from the request:
   GET  /api/version, /api/tags, /api/ps
   POST /api/show, /api/pull (streamed progress lines), /api/create, /api/generate, /api/chat,
-       /api/embed, /api/embeddings
+       /api/embed
   DELETE /api/delete
 Models (manifests and blobs, in Ollama's own folder layout) are kept in a folder; loaded models
 (/api/ps) are kept in the process.
@@ -14,9 +14,9 @@ Models (manifests and blobs, in Ollama's own folder layout) are kept in a folder
   message for chat): "<model>: <prompt words, in reverse order>", cut to options.num_predict
   tokens (done_reason "length") else done_reason "stop". With "think": true a thinking text
   derived from the prompt comes first.
-- embed: words (each Han character counts as one) of the text are hashed into the vector (dimension: "dimensions" of the request,
-  else the model's embedding length, 768 by default), then L2-normalised; the same text gives
-  the same vector, different texts give different ones.
+- embed: words (each Han character counts as one) of the text are hashed into a vector of the
+  request's "dimensions" (768 when none is asked), then L2-normalised; the same text gives the
+  same vector, different texts give different ones.
 - pull: any well-formed name can be pulled; its size is derived from the name.
 
 Test hook (not part of Ollama's API):
@@ -109,10 +109,6 @@ def model_size(manifest):
     return sum(layer.get("size", 0) for layer in manifest.get("layers", []))
 
 
-def embedding_length(name, manifest):
-    return int((manifest or {}).get("sydario_stub", {}).get("embedding_length") or DEFAULT_DIM)
-
-
 def tokens(text):
     return [t for t in TOKEN_RE.findall(text or "") if t]
 
@@ -141,18 +137,8 @@ class Handler(BaseHTTPRequestHandler):
 
     # ---- plumbing
     def body(self):
-        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
-            raw = b""
-            while True:
-                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if size == 0:
-                    self.rfile.readline()
-                    break
-                raw += self.rfile.read(size)
-                self.rfile.readline()
-        else:
-            n = int(self.headers.get("Content-Length") or 0)
-            raw = self.rfile.read(n) if n else b""
+        n = int(self.headers.get("Content-Length") or 0)
+        raw = self.rfile.read(n) if n else b""
         return json.loads(raw) if raw.strip() else {}
 
     def send_json(self, obj, code=200):
@@ -183,13 +169,7 @@ class Handler(BaseHTTPRequestHandler):
 
     # ---- routes
     def do_GET(self):
-        if self.path == "/":
-            data = b"Ollama is running"
-            self.send_response(200)
-            self.send_header("Content-Length", str(len(data)))
-            self.end_headers()
-            self.wfile.write(data)
-        elif self.path == "/api/version":
+        if self.path == "/api/version":
             self.send_json({"version": VERSION})
         elif self.path == "/api/tags":
             models = []
@@ -243,7 +223,7 @@ class Handler(BaseHTTPRequestHandler):
         route = {
             "/api/show": self.show, "/api/pull": self.pull, "/api/create": self.create,
             "/api/generate": self.generate, "/api/chat": self.chat, "/api/embed": self.embed,
-            "/api/embeddings": self.embeddings, "/_stub/next-reply": self.next_reply,
+            "/_stub/next-reply": self.next_reply,
         }.get(self.path)
         if route is None:
             return self.send_json({"error": "not found"}, 404)
@@ -256,41 +236,30 @@ class Handler(BaseHTTPRequestHandler):
             manifest = read_manifest(name) if name else None
         if manifest is None:
             return self.not_found(raw)
-        family = name.split(":")[0].split("/")[-1]
-        embedding = "embed" in family
         self.send_json({
             "modelfile": manifest.get("sydario_stub", {}).get("modelfile", f"FROM {name}\n"),
-            "parameters": "", "template": "{{ .Prompt }}",
-            "details": {"format": "gguf", "family": family},
-            "model_info": {"general.architecture": family,
-                           f"{family}.embedding_length": embedding_length(name, manifest)},
-            "capabilities": ["embedding"] if embedding else ["completion"],
+            "details": {"format": "gguf", "family": name.split(":")[0].split("/")[-1]},
             "modified_at": now_iso()})
 
     def pull(self, req):
         raw = (req.get("model") or req.get("name") or "").strip()
         name = normalize(raw)
-        stream = req.get("stream", True)
         if not NAME_RE.match(name):
             return self.send_json({"error": f"pull model manifest: invalid model name '{raw}'"}, 400)
         size = 20_000_000 + int(hashlib.sha256(name.encode()).hexdigest()[:6], 16) * 10
         digest = "sha256:" + hashlib.sha256(("layer:" + name).encode()).hexdigest()
-        if stream:
-            self.start_stream()
-            self.chunk({"status": "pulling manifest"})
-            for i in range(1, 6):
-                self.chunk({"status": f"pulling {digest[7:19]}", "digest": digest, "total": size,
-                            "completed": size * i // 5})
-                time.sleep(0.01)
-            self.chunk({"status": "verifying sha256 digest"})
-            self.chunk({"status": "writing manifest"})
+        self.start_stream()
+        self.chunk({"status": "pulling manifest"})
+        for i in range(1, 6):
+            self.chunk({"status": f"pulling {digest[7:19]}", "digest": digest, "total": size,
+                        "completed": size * i // 5})
+            time.sleep(0.01)
+        self.chunk({"status": "verifying sha256 digest"})
+        self.chunk({"status": "writing manifest"})
         with LOCK:
             write_model(name, size, {"source": "pull"})
-        if stream:
-            self.chunk({"status": "success"})
-            self.end_stream()
-        else:
-            self.send_json({"status": "success"})
+        self.chunk({"status": "success"})
+        self.end_stream()
 
     def create(self, req):
         raw = (req.get("model") or req.get("name") or "").strip()
@@ -313,13 +282,10 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send_json({"error": f"base '{base}' is neither a model nor a file"}, 400)
             write_model(name, size, {"source": "create", "from": base,
                                      "modelfile": modelfile or f"FROM {base}\n"})
-        if req.get("stream", True):
-            self.start_stream()
-            for status in ("parsing modelfile", "creating model layer", "writing manifest", "success"):
-                self.chunk({"status": status})
-            self.end_stream()
-        else:
-            self.send_json({"status": "success"})
+        self.start_stream()
+        for status in ("parsing modelfile", "creating model layer", "writing manifest", "success"):
+            self.chunk({"status": status})
+        self.end_stream()
 
     def load(self, name):
         """Marks the model loaded; returns the load time in ns (0 when it already was)."""
@@ -428,29 +394,15 @@ class Handler(BaseHTTPRequestHandler):
         self.chunk(last)
         self.end_stream()
 
-    def embedding_dim(self, req):
-        raw = req.get("model") or ""
-        name = normalize(raw)
-        if self.load(name) is None:
-            self.not_found(raw)
-            return None
-        dim = req.get("dimensions")
-        with LOCK:
-            return int(dim) if isinstance(dim, int) and dim > 0 else embedding_length(name, read_manifest(name))
-
     def embed(self, req):
-        dim = self.embedding_dim(req)
-        if dim is None:
-            return
+        raw = req.get("model") or ""
+        if self.load(normalize(raw)) is None:
+            return self.not_found(raw)
         inputs = req.get("input")
         inputs = [inputs] if isinstance(inputs, str) else (inputs or [])
-        self.send_json({"model": req.get("model"), "embeddings": [embed(t, dim) for t in inputs]})
-
-    def embeddings(self, req):
-        dim = self.embedding_dim(req)
-        if dim is None:
-            return
-        self.send_json({"embedding": embed(req.get("prompt") or "", dim)})
+        dim = req.get("dimensions")
+        dim = dim if isinstance(dim, int) and dim > 0 else DEFAULT_DIM
+        self.send_json({"model": raw, "embeddings": [embed(t, dim) for t in inputs]})
 
     def next_reply(self, req):
         if not isinstance(req.get("reply"), str):

@@ -21,7 +21,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task EnsureDatasetAsync(Guid datasetId, string name, int sampleCount, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         // Upsert keyed on the name column: if a dataset with this name exists, its original id is
         // kept and only the sample count and timestamp change, so the row's id can differ from
         // datasetId.
@@ -40,7 +39,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task InsertJobAsync(PersonalTrainingJob job, Guid datasetId, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         const string sql = @"
             INSERT INTO training_jobs (
                 id, dataset_id, base_model, job_type, status, created_at,
@@ -66,7 +64,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task UpdateJobAsync(PersonalTrainingJob job, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         const string sql = @"
             UPDATE training_jobs SET
                 status = @Status,
@@ -99,7 +96,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task InsertArtifactAsync(PersonalModelArtifact artifact, Guid? datasetId, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         const string sql = @"
             INSERT INTO model_artifacts (
                 id, name, version, artifact_type, base_model, task_type, dataset_id,
@@ -134,7 +130,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
     /// </summary>
     public async Task DeactivateOtherArtifactsAsync(string userId, Guid keepId, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         const string sql = @"
             UPDATE model_artifacts SET is_active = false
             WHERE user_id = @UserId AND id <> @KeepId AND artifact_type = 'lora';";
@@ -153,7 +148,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
         // from a user with no models.
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             var rows = await _pg.ExecuteQueryAsync<dynamic>("sydario", sql, new { UserId = userId });
             return rows.Select(MapArtifact).ToList();
         }
@@ -166,7 +160,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task<PersonalModelArtifact?> GetArtifactAsync(Guid id, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         const string sql = @"
             SELECT id, user_id, name, version, base_model, ollama_model_name, local_path,
                    parent_artifact_id, is_active, created_at, metadata
@@ -208,7 +201,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             var rows = await _pg.ExecuteQueryAsync<dynamic>("sydario", sql, new
             {
                 Name = trimmed,
@@ -235,7 +227,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
                 LIMIT @Limit;";
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             var rows = await _pg.ExecuteQueryAsync<dynamic>("sydario", sql, new { UserId = userId, Limit = limit });
             return rows.Select(MapJob).ToList();
         }
@@ -248,7 +239,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
 
     public async Task SetActiveArtifactAsync(Guid artifactId, string userId, bool active, CancellationToken ct = default)
     {
-        await TrainingSchema.EnsureAsync(_pg);
         // Other artifacts are cleared before this one is set, so at most one LoRA stays active per
         // user once both statements succeed; they are two separate statements, not one
         // transaction.
@@ -277,7 +267,6 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
                   AND status IN ('pending', 'running');";
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             // Returns the number of rows changed; on a database error it logs and returns 0, the
             // same as when nothing was interrupted.
             var rows = await _pg.ExecuteNonQueryAsync("sydario", sql, new { Reason = reason });

@@ -20,7 +20,6 @@ public sealed class PersonalModelManager : IPersonalModelManager
 
     public async Task<PersonalModelArtifact> GetActiveArtifactAsync(string userId, CancellationToken cancellationToken = default)
     {
-        await TrainingSchema.EnsureAsync(_postgres);
         // Returns one row even if several are active; which one comes back is not fixed without an
         // ORDER BY.
         var rows = await _postgres.ExecuteQueryAsync<PersonalModelArtifact>(PostgreSQLNaming.Schema, """
@@ -39,7 +38,6 @@ public sealed class PersonalModelManager : IPersonalModelManager
 
     public async Task<PersonalModelArtifact> GetArtifactByIdAsync(Guid artifactId, CancellationToken cancellationToken = default)
     {
-        await TrainingSchema.EnsureAsync(_postgres);
         var rows = await _postgres.ExecuteQueryAsync<PersonalModelArtifact>(PostgreSQLNaming.Schema, """
             SELECT id AS Id, user_id AS UserId, name AS Name, version AS Version, base_model AS BaseModel,
                    ollama_model_name AS OllamaModelName, local_path AS LocalPath, parent_artifact_id AS ParentArtifactId,
@@ -55,7 +53,6 @@ public sealed class PersonalModelManager : IPersonalModelManager
 
     public async Task<List<PersonalModelArtifact>> ListArtifactsAsync(string userId, CancellationToken cancellationToken = default)
     {
-        await TrainingSchema.EnsureAsync(_postgres);
         var rows = await _postgres.ExecuteQueryAsync<PersonalModelArtifact>(PostgreSQLNaming.Schema, """
             SELECT id AS Id, user_id AS UserId, name AS Name, version AS Version, base_model AS BaseModel,
                    ollama_model_name AS OllamaModelName, local_path AS LocalPath, parent_artifact_id AS ParentArtifactId,
@@ -74,7 +71,6 @@ public sealed class PersonalModelManager : IPersonalModelManager
     /// </summary>
     public async Task EnsureOllamaModelAsync(PersonalModelArtifact artifact, CancellationToken cancellationToken = default)
     {
-        await TrainingSchema.EnsureAsync(_postgres);
         if (string.IsNullOrWhiteSpace(artifact.OllamaModelName)) return;
 
         var sb = new StringBuilder();
@@ -108,7 +104,6 @@ public sealed class PersonalModelManager : IPersonalModelManager
     /// </summary>
     public async Task ActivateAsync(Guid artifactId, CancellationToken cancellationToken = default)
     {
-        await TrainingSchema.EnsureAsync(_postgres);
         await _postgres.ExecuteNonQueryAsync(PostgreSQLNaming.Schema, """
             UPDATE model_artifacts SET is_active = FALSE
             WHERE user_id = (SELECT user_id FROM model_artifacts WHERE id = @Id);

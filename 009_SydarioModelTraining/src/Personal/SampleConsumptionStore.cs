@@ -34,7 +34,6 @@ public sealed class SampleConsumptionStore : ISampleConsumptionStore
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             var rows = await _pg.ExecuteQueryAsync<dynamic>("sydario", """
                 SELECT DISTINCT sample_key
                 FROM training_sample_consumption
@@ -68,7 +67,6 @@ public sealed class SampleConsumptionStore : ISampleConsumptionStore
 
         try
         {
-            await TrainingSchema.EnsureAsync(_pg);
             // Each batch is its own statement, so a failure partway leaves earlier batches
             // written; the per-key fallback then repeats them and the conflict clause skips the
             // rows already present.

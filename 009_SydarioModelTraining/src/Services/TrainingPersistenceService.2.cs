@@ -16,7 +16,6 @@ public partial class TrainingPersistenceService
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             // An aggregate without GROUP BY returns one row even when the user has no feedback,
             // with zero counts and a null latest time.
             var result = await _postgreSQLService.ExecuteQueryAsync<dynamic>("sydario", @"
@@ -58,7 +57,6 @@ public partial class TrainingPersistenceService
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             var sql = @"
                 SELECT id, user_id, user_input, system_response, routing_output,
                        is_correct, feedback_timestamp, feedback_reason,

@@ -22,7 +22,6 @@ public partial class TrainingPersistenceService
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             await EnsureRoutingInferenceLogsTableAsync();
             var since = DateTime.UtcNow.AddDays(-lookbackDays);
             // The LEFT JOIN keeps every inference row, so inference_count counts all of them, and

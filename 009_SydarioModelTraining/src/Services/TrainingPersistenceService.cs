@@ -30,7 +30,6 @@ public partial class TrainingPersistenceService
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             _logger.LogInformation("保存训练任务到数据库: 任务ID={TaskId}", task.Id);
 
             // Only status, timing, progress, result, error and resource usage change on a repeat
@@ -103,7 +102,6 @@ public partial class TrainingPersistenceService
         // missing task from a read error.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"
                 SELECT id, user_id, model_name, model_type, purpose, status,
                        configuration, training_data_path, validation_data_path,
@@ -141,7 +139,6 @@ public partial class TrainingPersistenceService
         // query failed.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"
                 SELECT id, user_id, model_name, model_type, purpose, status,
                        configuration, training_data_path, validation_data_path,
@@ -173,7 +170,6 @@ public partial class TrainingPersistenceService
     {
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             _logger.LogInformation("保存用户训练模型到数据库: 模型ID={ModelId}", model.Id);
 
             // Only last_used_at, usage_count, is_active and performance_metrics change on a repeat
@@ -239,7 +235,6 @@ public partial class TrainingPersistenceService
         // already inactive are not included.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             // The model to keep is excluded but never activated here. Its is_active flag stays
             // whatever it already was.
             const string sql = @"
@@ -280,7 +275,6 @@ public partial class TrainingPersistenceService
         // error all give false.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"DELETE FROM user_trained_models WHERE id = @ModelId;";
 
             var affected = await _postgreSQLService.ExecuteNonQueryAsync("sydario", sql, new { ModelId = Guid.Parse(modelId) });
@@ -301,7 +295,6 @@ public partial class TrainingPersistenceService
         // The filter is by id only, with no user check, so any user's model can be returned.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"
                 SELECT id, user_id, model_name, model_type, version, training_task_id,
                        model_file_path, model_size, accuracy, is_active, is_reflex_model,
@@ -331,7 +324,6 @@ public partial class TrainingPersistenceService
         // Models are ordered newest first by created_at.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"
                 SELECT id, user_id, model_name, model_type, version, training_task_id,
                        model_file_path, model_size, accuracy, is_active, is_reflex_model,
@@ -366,7 +358,6 @@ public partial class TrainingPersistenceService
         // rule applies.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             const string sql = @"
                 SELECT id, user_id, model_name, model_type, version, training_task_id,
                        model_file_path, model_size, accuracy, is_active, is_reflex_model,
@@ -410,7 +401,6 @@ public partial class TrainingPersistenceService
         // inserted otherwise. Without one, every call adds a new row.
         try
         {
-            await TrainingSchema.EnsureAsync(_postgreSQLService);
             _logger.LogInformation("保存路由反馈: 用户ID={UserId}, 是否正确={IsCorrect}", userId, isCorrect);
 
             // The timestamp is taken once, so the update and insert paths record the same time.

@@ -1,6 +1,6 @@
 // Stand-in for the Milvus server's boolean expression filter: parses just the forms
-// WslContainerd.Milvus (011) builds: field == "x", field != '', field in [1, 2] / ["a", "b"],
-// joined by "and". Strings may escape \" and \\.
+// WslContainerd.Milvus (011) builds: field == "x", field != '', field in [1, 2] / ["a", "b"].
+// Strings may escape \" and \\.
 using System.Globalization;
 using System.Text;
 
@@ -14,30 +14,23 @@ internal static class FilterExpression
         var tokens = Tokenize(expression);
         var pos = 0;
         string Next() => pos < tokens.Count ? tokens[pos++] : throw new FormatException($"unexpected end of expression: {expression}");
-        var conditions = new List<Func<Dictionary<string, object>, bool>>();
-        while (true)
+        var field = Next();
+        collection.Field(field);
+        var op = Next();
+        var values = new List<string>();
+        if (op == "in")
         {
-            var field = Next();
-            collection.Field(field);
-            var op = Next();
-            var values = new List<string>();
-            if (op == "in")
+            if (Next() != "[") throw new FormatException($"expected [ in: {expression}");
+            for (var t = Next(); t != "]"; t = Next())
             {
-                if (Next() != "[") throw new FormatException($"expected [ in: {expression}");
-                for (var t = Next(); t != "]"; t = Next())
-                {
-                    if (t != ",") values.Add(Literal(t, expression));
-                }
+                if (t != ",") values.Add(Literal(t, expression));
             }
-            else if (op is "==" or "!=") values.Add(Literal(Next(), expression));
-            else throw new FormatException($"unsupported operator {op} in: {expression}");
-            var negate = op == "!=";
-            conditions.Add(row => values.Contains(Convert.ToString(row[field], CultureInfo.InvariantCulture) ?? string.Empty) != negate);
-            if (pos == tokens.Count) break;
-            var join = Next();
-            if (join is not ("and" or "&&")) throw new FormatException($"unsupported operator {join} in: {expression}");
         }
-        return row => conditions.All(c => c(row));
+        else if (op is "==" or "!=") values.Add(Literal(Next(), expression));
+        else throw new FormatException($"unsupported operator {op} in: {expression}");
+        if (pos != tokens.Count) throw new FormatException($"unsupported expression: {expression}");
+        var negate = op == "!=";
+        return row => values.Contains(Convert.ToString(row[field], CultureInfo.InvariantCulture) ?? string.Empty) != negate;
     }
 
     /// <summary>Quoted tokens keep a leading marker quote so they can be told from bare words.</summary>
@@ -61,7 +54,7 @@ internal static class FilterExpression
                 tokens.Add(sb.ToString());
             }
             else if (ch is '[' or ']' or ',') { tokens.Add(ch.ToString()); i++; }
-            else if (ch is '=' or '!' or '&')
+            else if (ch is '=' or '!')
             {
                 tokens.Add(s.Substring(i, Math.Min(2, s.Length - i))); i += 2;
             }

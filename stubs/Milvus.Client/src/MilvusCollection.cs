@@ -23,7 +23,7 @@ public sealed class MilvusCollection
 
     internal MilvusCollection(MilvusClient client, string name) => (_client, Name) = (client, name);
 
-    public string Name { get; }
+    private string Name { get; }
 
     private StoredCollection Stored => MilvusClient.Store.TryGetValue(_client.Key(Name), out var c)
         ? c : throw new InvalidOperationException($"collection {Name} not found");
@@ -95,15 +95,15 @@ public sealed class MilvusCollection
     }
 
     /// <summary>One index per vector field; asking again for the same index is a no-op, a different one fails.</summary>
-    public Task CreateIndexAsync(string fieldName, IndexType? indexType = null, SimilarityMetricType? metricType = null,
-        string? indexName = null, IDictionary<string, string>? extraParams = null, CancellationToken cancellationToken = default)
+    public Task CreateIndexAsync(string fieldName, IndexType indexType, SimilarityMetricType metricType,
+        string indexName, IDictionary<string, string> extraParams, CancellationToken cancellationToken = default)
     {
         var c = Stored;
         lock (c)
         {
             if (c.Field(fieldName).DataType != MilvusDataType.FloatVector)
                 throw new InvalidOperationException($"field {fieldName} is not a vector field");
-            var wanted = (indexName ?? fieldName, indexType ?? IndexType.Flat, metricType ?? SimilarityMetricType.L2);
+            var wanted = (indexName, indexType, metricType);
             if (c.Indexes.TryGetValue(fieldName, out var existing) && existing != wanted)
                 throw new InvalidOperationException($"field {fieldName} already has index {existing.IndexName}");
             c.Indexes[fieldName] = wanted;
@@ -185,7 +185,6 @@ public sealed class MilvusCollection
         return metric switch
         {
             SimilarityMetricType.L2 => (float)Math.Sqrt(l2),
-            SimilarityMetricType.Ip => (float)dot,
             _ => na == 0 || nb == 0 ? 0f : (float)(dot / Math.Sqrt(na * nb)),
         };
     }

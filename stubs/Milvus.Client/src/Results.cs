@@ -28,7 +28,7 @@ public sealed class SearchResults
 
     public MilvusIds Ids { get; }
 
-    /// <summary>Distance for L2, similarity for Cosine and Ip, one per hit.</summary>
+    /// <summary>Distance for L2, similarity for Cosine, one per hit.</summary>
     public IReadOnlyList<float> Scores { get; }
 
     /// <summary>One column per requested output field, one value per hit.</summary>

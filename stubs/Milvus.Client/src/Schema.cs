@@ -4,12 +4,12 @@ namespace Milvus.Client;
 
 public enum MilvusDataType { Int64, VarChar, FloatVector }
 
-public enum ConsistencyLevel { Strong, Session, Bounded, Eventually }
+public enum ConsistencyLevel { Strong, Session }
 
-public enum IndexType { Flat, IvfFlat }
+public enum IndexType { IvfFlat }
 
-/// <summary>How search distances are computed: L2 (smaller is nearer), Cosine and Ip (larger is nearer).</summary>
-public enum SimilarityMetricType { L2, Cosine, Ip }
+/// <summary>How search distances are computed: L2 (smaller is nearer), Cosine (larger is nearer).</summary>
+public enum SimilarityMetricType { L2, Cosine }
 
 public sealed class FieldSchema
 {
@@ -17,21 +17,19 @@ public sealed class FieldSchema
     public MilvusDataType DataType { get; private init; }
     public bool IsPrimaryKey { get; private init; }
     public bool AutoId { get; private init; }
-    public bool IsPartitionKey { get; private init; }
-    public string? Description { get; private init; }
     public long MaxLength { get; private init; }
     public long Dimension { get; private init; }
 
     public static FieldSchema Create(string name, MilvusDataType dataType, bool isPrimaryKey = false,
         bool autoId = false, bool isPartitionKey = false, string? description = null)
-        => new() { Name = name, DataType = dataType, IsPrimaryKey = isPrimaryKey, AutoId = autoId, IsPartitionKey = isPartitionKey, Description = description };
+        => new() { Name = name, DataType = dataType, IsPrimaryKey = isPrimaryKey, AutoId = autoId };
 
     public static FieldSchema CreateVarchar(string name, long maxLength, bool isPrimaryKey = false,
         bool autoId = false, bool isPartitionKey = false, string? description = null)
-        => new() { Name = name, DataType = MilvusDataType.VarChar, MaxLength = maxLength, IsPrimaryKey = isPrimaryKey, AutoId = autoId, IsPartitionKey = isPartitionKey, Description = description };
+        => new() { Name = name, DataType = MilvusDataType.VarChar, MaxLength = maxLength, IsPrimaryKey = isPrimaryKey, AutoId = autoId };
 
     public static FieldSchema CreateFloatVector(string name, long dimension, string? description = null)
-        => new() { Name = name, DataType = MilvusDataType.FloatVector, Dimension = dimension, Description = description };
+        => new() { Name = name, DataType = MilvusDataType.FloatVector, Dimension = dimension };
 }
 
 public sealed class CollectionSchema

@@ -24,6 +24,7 @@ public class MilvusRuleTests(MilvusFixture fx)
 
         var left = await Milvus.SearchVectorsAsync(collection, [1, 0], topK: 10);
         Assert.Equal(ids.Where(id => id != target).Order(), left.Select(h => (string)h.Metadata["memory_id"]).Order());
+        Assert.True(await Milvus.DropCollectionAsync(collection));
     }
 
     [Theory]
@@ -39,5 +40,6 @@ public class MilvusRuleTests(MilvusFixture fx)
             .Select(i => new KnowledgeChunkVectorRow { ChunkId = "c" + i, UserId = "u1", DocumentId = "d", Vector = [i, 1] }).ToList()));
 
         Assert.Equal(expected, (await Milvus.SearchKnowledgeChunksAsync(collection, [0, 1], topK, userId)).Length);
+        Assert.True(await Milvus.DropCollectionAsync(collection));
     }
 }

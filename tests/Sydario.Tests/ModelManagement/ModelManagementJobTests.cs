@@ -2,6 +2,7 @@ using System.Text;
 using Sydario.ModelManagement.Interfaces;
 using Sydario.ModelManagement.Models;
 using Sydario.ModelManagement.Services;
+using Sydario.Tests.Ollama;
 using WslContainerd.Ollama;
 using Xunit;
 
@@ -45,36 +46,43 @@ public sealed class ModelManagementJobTests
         const string model = "qwen3.5:35b-a3b";
         var preferencesService = host.Get<IUserPreferencesService>();
         var preferences = await preferencesService.GetUserPreferencesAsync();
-        preferences.DefaultStoragePath = OllamaForTests.ModelsDir;
+        preferences.DefaultStoragePath = OllamaTestHost.ModelsDir;
         await preferencesService.SaveUserPreferencesAsync(preferences);
         var management = host.Get<IModelManagementService>();
-        Assert.Equal(OllamaForTests.ModelsDir, await management.GetDefaultStoragePathAsync());
+        Assert.Equal(OllamaTestHost.ModelsDir, await management.GetDefaultStoragePathAsync());
 
-        var reports = new List<DownloadProgressInfo>();
-        var started = DateTime.UtcNow;
-        Assert.True(await management.DownloadModelAsync(model, new InlineProgress<DownloadProgressInfo>(reports.Add)));
-        Assert.NotEmpty(reports);
-        var status = await management.GetDownloadStatusAsync(model);
-        Assert.Equal((DownloadState.Completed, 100), (status.State, status.Progress));
-        var config = await management.GetModelAsync(model);
-        Assert.True(File.Exists(config!.StoragePath));
-        Assert.False(string.IsNullOrEmpty(config.IntegrityDigest));
-
-        var history = host.Get<IDownloadHistoryService>();
-        await history.AddDownloadHistoryAsync(new DownloadHistory
+        try
         {
-            ModelName = model, StartTime = started, EndTime = DateTime.UtcNow,
-            State = status.State, Progress = status.Progress, FileSize = config.FileSize
-        });
-        Assert.True(Assert.Single(await history.GetDownloadHistoryByModelAsync(model)).IsSuccessful);
-        Assert.Equal(1, (await history.GetDownloadStatisticsAsync()).SuccessfulDownloads);
+            var reports = new List<DownloadProgressInfo>();
+            var started = DateTime.UtcNow;
+            Assert.True(await management.DownloadModelAsync(model, new InlineProgress<DownloadProgressInfo>(reports.Add)));
+            Assert.NotEmpty(reports);
+            var status = await management.GetDownloadStatusAsync(model);
+            Assert.Equal((DownloadState.Completed, 100), (status.State, status.Progress));
+            var config = await management.GetModelAsync(model);
+            Assert.True(File.Exists(config!.StoragePath));
+            Assert.False(string.IsNullOrEmpty(config.IntegrityDigest));
 
-        Assert.True(await management.VerifyModelIntegrityAsync(model));
-        Assert.Equal(ModelIntegrityStatus.Verified, (await management.GetModelAsync(model))!.IntegrityStatus);
+            var history = host.Get<IDownloadHistoryService>();
+            await history.AddDownloadHistoryAsync(new DownloadHistory
+            {
+                ModelName = model, StartTime = started, EndTime = DateTime.UtcNow,
+                State = status.State, Progress = status.Progress, FileSize = config.FileSize
+            });
+            Assert.True(Assert.Single(await history.GetDownloadHistoryByModelAsync(model)).IsSuccessful);
+            Assert.Equal(1, (await history.GetDownloadStatisticsAsync()).SuccessfulDownloads);
 
-        Assert.True(await management.DeleteModelAsync(model));
-        Assert.False(await host.Get<IOllamaService>().IsModelDownloadedAsync(model));
-        Assert.False(File.Exists(config.StoragePath));
+            Assert.True(await management.VerifyModelIntegrityAsync(model));
+            Assert.Equal(ModelIntegrityStatus.Verified, (await management.GetModelAsync(model))!.IntegrityStatus);
+
+            Assert.True(await management.DeleteModelAsync(model));
+            Assert.False(await host.Get<IOllamaService>().IsModelDownloadedAsync(model));
+            Assert.False(File.Exists(config.StoragePath));
+        }
+        finally
+        {
+            await host.Get<IOllamaService>().DeleteModelAsync(model);
+        }
     }
 
     [Fact]

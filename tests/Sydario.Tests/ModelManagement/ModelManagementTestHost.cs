@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Sydario.ModelManagement.Interfaces;
 using Sydario.ModelManagement.Services;
+using Sydario.Tests.Ollama;
 using WslContainerd.Logging.Abstractions;
 using WslContainerd.Ollama;
 
@@ -24,7 +25,8 @@ internal sealed class ModelManagementTestHost : IDisposable
         Root = root ?? Directory.CreateTempSubdirectory("sydario-mm-").FullName;
         var services = new ServiceCollection();
         services.AddSingleton<IWslContainerdLogger>(new TestLogger());
-        services.AddSingleton<IOllamaService>(p => OllamaForTests.Create(p.GetRequiredService<IWslContainerdLogger>()));
+        // IOllamaService as 006 composes it; these jobs use only its HTTP side, not the container runtime.
+        services.AddSingleton(new OllamaTestHost().Service);
         services.AddSingleton<IModelConfigurationService>(p =>
             new ModelConfigurationService(p.GetRequiredService<IWslContainerdLogger>(), ConfigPath));
         services.AddSingleton<IModelIntegrityService, ModelIntegrityService>();

@@ -4,18 +4,19 @@ using Sydario.ModelTraining;
 using Sydario.ModelTraining.API;
 using Sydario.ModelTraining.Personal;
 using Sydario.ModelTraining.Services;
+using Sydario.Tests.PostgreSQL;
 
 namespace Sydario.Tests.ModelTraining;
 
 /// <summary>One test per job of the training part, through the services as 006 registers them.</summary>
 // One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
 [Collection("PostgreSQL")]
-public class ModelTrainingJobTests
+public class ModelTrainingJobTests(PostgreSQLFixture pg) : IClassFixture<PostgreSQLFixture>
 {
     [Fact]
     public async Task RoutingTask_FromLabelledSamples_TrainsWithMlNetAndWritesModelFiles()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
 
         var (task, model) = await host.TrainRoutingModelAsync(
             ModelTrainingTestHost.RoutingSamples(ModelTrainingTestHost.WeatherVsMemory));
@@ -34,7 +35,7 @@ public class ModelTrainingJobTests
     [Fact]
     public async Task TrainedModel_Deployed_InfersLabelAndScore_RollbackReturnsToPreviousModel()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         var training = host.Get<IModelTrainingService>();
         var inference = host.Get<IModelInferenceService>();
         var (_, first) = await host.TrainRoutingModelAsync(ModelTrainingTestHost.RoutingSamples(ModelTrainingTestHost.WeatherVsMemory));
@@ -63,7 +64,7 @@ public class ModelTrainingJobTests
     [Fact]
     public async Task RoutingFeedback_BecomesSamples_AutoTriggerFiresOnlyWhenCountAndCooldownAllow()
     {
-        using var host = new ModelTrainingTestHost(minSamples: 6, cooldownDays: 7);
+        using var host = new ModelTrainingTestHost(pg, minSamples: 6, cooldownDays: 7);
         var persistence = host.Get<TrainingPersistenceService>();
         var trigger = host.Get<AutoTrainingTriggerService>();
         var trained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -90,39 +91,9 @@ public class ModelTrainingJobTests
     }
 
     [Fact]
-    public async Task PersonalArtifactStore_SavesAndListsArtifact()
-    {
-        using var host = new ModelTrainingTestHost();
-        var store = host.Get<IPersonalArtifactStore>();
-        var artifact = new PersonalModelArtifact
-        {
-            Id = Guid.NewGuid(),
-            UserId = host.UserId,
-            Name = "personal-" + host.UserId,
-            Version = "v1",
-            BaseModel = "qwen2.5:1.5b",
-            OllamaModelName = "me-" + host.UserId + ":latest",
-            IsActive = true,
-            CreatedAt = DateTime.UtcNow,
-            SampleCount = 42,
-            EngineMode = "personal",
-            Purpose = "test"
-        };
-
-        await store.InsertArtifactAsync(artifact, datasetId: null);
-        var listed = await store.ListArtifactsAsync(host.UserId);
-
-        var saved = Assert.Single(listed);
-        Assert.Equal(artifact.Id, saved.Id);
-        Assert.Equal(42, saved.SampleCount);
-        Assert.Equal("personal", saved.EngineMode);
-        Assert.Equal(artifact.Id, (await store.FindByOllamaModelNameAsync("me-" + host.UserId))!.Id);
-    }
-
-    [Fact]
     public async Task PersonalRouterTraining_WithoutGpu_PublishesBootstrapArtifactAndConsumesSamples()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         var persistence = host.Get<TrainingPersistenceService>();
         foreach (var (input, action) in ModelTrainingTestHost.WeatherVsMemory.Take(5))
             await persistence.SaveRoutingFeedbackAsync(host.UserId, input, "ok", "{\"next_action\":\"" + action + "\"}", isCorrect: true);
@@ -145,6 +116,8 @@ public class ModelTrainingJobTests
         Assert.Contains("will it rain tomorrow => weather_lookup", created.SystemPrompt);
         var artifact = Assert.Single(await personal.ListArtifactsAsync(host.UserId));
         Assert.Equal(created.Model, artifact.OllamaModelName);
+        Assert.Equal((5, "bootstrap"), (artifact.SampleCount, artifact.EngineMode));
+        Assert.Equal(artifact.Id, (await host.Get<IPersonalArtifactStore>().FindByOllamaModelNameAsync(created.Model + ":latest"))!.Id);
         Assert.Equal(0, await personal.CountPendingSamplesAsync(host.UserId, continueFromParent: true));
         Assert.True(await personal.ActivateArtifactAsync(host.UserId, artifact.Id));
         Assert.Equal(new[] { created.Model }, host.Ollama.Bound);
@@ -153,12 +126,11 @@ public class ModelTrainingJobTests
     [Fact]
     public async Task TrajectoryExporter_WritesRedactedJsonlFile()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         await host.Get<TrainingPersistenceService>().SaveRoutingFeedbackAsync(
             host.UserId, "mail bob@example.com about it", "done", "{\"next_action\":\"send_mail\"}", isCorrect: true);
-        var dir = Directory.CreateTempSubdirectory("sydario-traj-").FullName;
 
-        var result = await host.Get<ITrainingTrajectoryExporter>().ExportJsonlAsync(host.UserId, dir);
+        var result = await host.Get<IPersonalLoraTrainingService>().ExportTrajectoriesAsync(host.UserId);
 
         Assert.Equal(1, result.RecordCount);
         Assert.Equal(1, result.CorrectCount);
@@ -166,6 +138,5 @@ public class ModelTrainingJobTests
         using var doc = JsonDocument.Parse(line);
         Assert.Equal("mail [email] about it", doc.RootElement.GetProperty("user_input").GetString());
         Assert.Equal("send_mail", doc.RootElement.GetProperty("next_action").GetString());
-        Directory.Delete(dir, recursive: true);
     }
 }

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using Sydario.ModelTraining.API;
-using Sydario.ModelTraining.Engines;
 using Sydario.ModelTraining.Personal;
 using Sydario.ModelTraining.Services;
+using Sydario.Tests.PostgreSQL;
 using Xunit;
 
 namespace Sydario.Tests.ModelTraining;
@@ -10,7 +10,7 @@ namespace Sydario.Tests.ModelTraining;
 /// <summary>Rules, branches and error paths the training jobs rest on.</summary>
 // One at a time: each start makes the schema, whose DDL must not run beside these tests' writes.
 [Collection("PostgreSQL")]
-public class ModelTrainingRuleTests
+public class ModelTrainingRuleTests(PostgreSQLFixture pg) : IClassFixture<PostgreSQLFixture>
 {
     [Theory]
     // Too few samples for ML.NET: an exact training input is answered from the exemplar index.
@@ -21,7 +21,7 @@ public class ModelTrainingRuleTests
     [InlineData(0, "something unrelated", "weather_lookup")]
     public async Task StatsFallbackModel_IsDeployedAndAnswersRouting(int memoryRows, string input, string expected)
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         var rows = ModelTrainingTestHost.WeatherVsMemory.Take(memoryRows == 0 ? 5 : 2)
             .Concat(ModelTrainingTestHost.WeatherVsMemory.Skip(8).Take(memoryRows == 0 ? 0 : 1)).ToArray();
 
@@ -42,7 +42,7 @@ public class ModelTrainingRuleTests
     [InlineData("wrong route", "{\"next_action\":\"answer\"}", false, false)]    // 👎 feedback: blocklist, not a sample
     public async Task FeedbackThatCannotTeachRouting_IsLeftOutOfTrainingSamples(string input, string routingJson, bool isCorrect, bool refuse)
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         var persistence = host.Get<TrainingPersistenceService>();
         await persistence.SaveRoutingFeedbackAsync(host.UserId, "will it rain tomorrow", "ok", "{\"next_action\":\"weather_lookup\"}", true);
         await persistence.SaveRoutingFeedbackAsync(host.UserId, input, "ok", routingJson, isCorrect,
@@ -58,7 +58,7 @@ public class ModelTrainingRuleTests
     [Fact]
     public async Task UserTrainedModel_IsFoundByIdInTheStore()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
         var persistence = host.Get<TrainingPersistenceService>();
         var model = new UserTrainedModel
         {
@@ -88,7 +88,7 @@ public class ModelTrainingRuleTests
     [Fact]
     public async Task InferenceOnAModelThatIsNotDeployed_Fails()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
 
         var result = await host.Get<IModelInferenceService>().InferAsync(new InferenceRequest { ModelId = Guid.NewGuid().ToString(), Input = "hi" });
 
@@ -99,10 +99,10 @@ public class ModelTrainingRuleTests
     [Fact]
     public async Task WithoutAnNvidiaDevice_GpuMonitorReadsNothingAndVramGateLetsTrainingGoAhead()
     {
-        using var host = new ModelTrainingTestHost();
+        using var host = new ModelTrainingTestHost(pg);
 
         var read = host.Get<IGpuResourceMonitor>().TryGetGpuUsage(out var memoryMb, out var utilization);
-        var gate = await new VramGate(new ResourceCoordinator()).CheckForPersonalTrainingAsync();
+        var gate = await host.Get<IPersonalLoraTrainingService>().CheckVramGateAsync();
 
         Assert.False(read);
         Assert.Equal((0, 0), (memoryMb, utilization));

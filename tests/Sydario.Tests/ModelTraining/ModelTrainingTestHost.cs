@@ -8,44 +8,33 @@ using Sydario.ModelTraining.Engines;
 using Sydario.ModelTraining.Personal;
 using Sydario.ModelTraining.Services;
 using Sydario.PostgreSQL;
+using Sydario.Tests.PostgreSQL;
 using WslContainerd.Logging.Abstractions;
-using WslContainerd.PostgreSQL;
 
 namespace Sydario.Tests.ModelTraining;
 
 /// <summary>
 /// Registers the model-training services the way 006's AddApplicationServices does (same
 /// constructors and arguments), over the real PostgreSQL on 127.0.0.1:5432. Each host works for
-/// its own unique user id and removes that user's rows on Dispose.
+/// its own unique user id and its own model/adapter/export folders, and removes that user's rows
+/// and those folders on Dispose.
 /// </summary>
 internal sealed class ModelTrainingTestHost : IDisposable
 {
-    private static readonly Lazy<string> Root = new(() =>
-    {
-        var root = Directory.CreateTempSubdirectory("sydario-training-").FullName;
-        ModelTrainingPaths.Configure(Path.Combine(root, "models"), Path.Combine(root, "adapters"), Path.Combine(root, "exports"));
-        return root;
-    });
-
-    /// <summary>As in the app, Sydario.PostgreSQL is started (its schema made) before training runs.</summary>
-    private static readonly Lazy<Task<IPostgreSQLService>> StartedPostgreSQL = new(async () =>
-    {
-        var fixture = new Sydario.Tests.PostgreSQL.PostgreSQLFixture();
-        await fixture.InitializeAsync();
-        await fixture.StartedAsync();
-        return fixture.Service;
-    });
+    private readonly string _root = Directory.CreateTempSubdirectory("sydario-training-").FullName;
 
     public string UserId { get; } = "mt-test-" + Guid.NewGuid().ToString("N");
     public ServiceProvider Services { get; }
     public RecordingOllama Ollama { get; } = new();
 
-    public ModelTrainingTestHost(int minSamples = 100, int cooldownDays = 7, int manualMinSamples = 4)
+    /// <summary>As in the app, Sydario.PostgreSQL is started (its schema made) before training runs.</summary>
+    public ModelTrainingTestHost(PostgreSQLFixture postgres, int minSamples = 100, int cooldownDays = 7, int manualMinSamples = 4)
     {
-        _ = Root.Value;
+        ModelTrainingPaths.Configure(Path.Combine(_root, "models"), Path.Combine(_root, "adapters"), Path.Combine(_root, "exports"));
+        postgres.StartedAsync().GetAwaiter().GetResult();
         var services = new ServiceCollection();
         services.AddSingleton<IWslContainerdLogger>(new TestLogger());
-        services.AddSingleton(StartedPostgreSQL.Value.GetAwaiter().GetResult());
+        services.AddSingleton(postgres.Service);
         services.AddSingleton(new AutoTrainingOptions
         {
             MinSamples = minSamples,
@@ -211,6 +200,7 @@ internal sealed class ModelTrainingTestHost : IDisposable
             Console.WriteLine("cleanup of datasets failed: " + ex.Message);
         }
         Services.Dispose();
+        Directory.Delete(_root, recursive: true);
     }
 
     internal sealed class RecordingOllama : IPersonalRouterOllamaBinder, IOllamaModelfilePublisher

@@ -45,25 +45,24 @@ public sealed class OllamaJobTests
         OllamaInferenceManager.CallCompleted += OnCall;
         try
         {
-            await OllamaTestHost.QueueReplyAsync(model, "plain answer");
+            // The stand-in answers "<model>: <prompt words in reverse order>".
             var generated = await _host.Inference.GenerateTextAsync(new OllamaGenerateRequest { Model = model, Prompt = "q", Scenario = "test" });
-            Assert.Equal("plain answer", generated.Response);
+            Assert.Equal($"{model}: q", generated.Response);
 
-            await OllamaTestHost.QueueReplyAsync(model, "streamed answer here", thinking: "let me think");
             var thinking = new List<string>();
             var streamed = await _host.Inference.GenerateTextStreamAsync(
-                new OllamaGenerateRequest { Model = model, Prompt = "q", Think = true }, thinking.Add, null);
-            Assert.Equal("streamed answer here", streamed.Response);
-            Assert.Equal("let me think", string.Concat(thinking));
+                new OllamaGenerateRequest { Model = model, Prompt = "streamed answer", Think = true }, thinking.Add, null);
+            Assert.Equal($"{model}: answer streamed", streamed.Response);
+            Assert.NotEmpty(thinking);
+            Assert.Equal(string.Concat(thinking), streamed.Thinking);
             Assert.Equal("stop", streamed.DoneReason);
 
-            await OllamaTestHost.QueueReplyAsync(model, "chat answer");
             var chat = await _host.Inference.ChatAsync(new OllamaChatRequest
             {
                 Model = model,
                 Messages = [new() { Role = "user", Content = "hello" }]
             });
-            Assert.Equal("chat answer", chat.Message!.Content);
+            Assert.Equal($"{model}: hello", chat.Message!.Content);
 
             var chunks = new List<string>();
             await _host.Service.StreamChatAsync(model, "one two three", chunks.Add);

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using WslContainerd.Logging.Abstractions;
 using WslContainerd.Net.Abstractions;
 using WslContainerd.Ollama;
@@ -14,7 +12,12 @@ namespace Sydario.Tests.Ollama;
 /// </summary>
 internal sealed class OllamaTestHost
 {
-    public static readonly Uri StubUri = new("http://127.0.0.1:11434/");
+    private static readonly string RepoRoot = FindRepoRoot();
+
+    /// <summary>The stand-in's models folder (OLLAMA_MODELS, else &lt;repo&gt;/.state/ollama/models), in Ollama's layout.</summary>
+    public static string ModelsDir { get; } = Environment.GetEnvironmentVariable("OLLAMA_MODELS") is { Length: > 0 } env
+        ? Path.GetFullPath(env)
+        : Path.Combine(RepoRoot, ".state", "ollama", "models");
 
     public List<string> Log { get; } = new();
     public OllamaServiceOptions Options { get; } = new() { ImageName = "sydario/ollama:0.32.15", ContainerName = "sydario-ollama-v1" };
@@ -37,12 +40,9 @@ internal sealed class OllamaTestHost
     }
 
     /// <summary>Starts the stand-in (idempotent) so the tests also run outside scripts/test.sh.</summary>
-    public static void EnsureStub([CallerFilePath] string sourceFile = "")
+    public static void EnsureStub()
     {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(sourceFile)!);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Sydario.slnx"))) dir = dir.Parent;
-        Assert.NotNull(dir);
-        using var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir!.FullName, "stubs", "ollama", "start.sh"))
+        using var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(RepoRoot, "stubs", "ollama", "start.sh"))
         {
             Environment = { ["OLLAMA_HOST"] = "127.0.0.1:11434" }
         })!;
@@ -52,11 +52,10 @@ internal sealed class OllamaTestHost
 
     public static string NewModel(string prefix = "sydtest") => $"{prefix}-{Guid.NewGuid():N}"[..20] + ":latest";
 
-    /// <summary>Queues the stand-in's next answer for a model (POST /_stub/next-reply).</summary>
-    public static async Task QueueReplyAsync(string model, string reply, string? thinking = null)
+    private static string FindRepoRoot()
     {
-        using var http = new HttpClient();
-        var resp = await http.PostAsJsonAsync(new Uri(StubUri, "_stub/next-reply"), new { model, reply, thinking });
-        resp.EnsureSuccessStatusCode();
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Sydario.slnx"))) dir = dir.Parent;
+        return dir!.FullName;
     }
 }

@@ -18,7 +18,7 @@ public sealed class PostgreSQLJobTests(PostgreSQLFixture fx) : IClassFixture<Pos
         Assert.True(await fx.Wsl.Runtime.IsContainerRunningAsync(fx.Options.ContainerName));
         var container = Assert.Single(await fx.Wsl.Runtime.ListContainersAsync(), c => c.Name == fx.Options.ContainerName);
         Assert.Contains("sydario/postgres:15", container.Image);
-        foreach (var table in new[] { "conversations", "conversation_messages", "routing_feedback", "interaction_events", "insight_reports", "shell_command_runs", "training_tasks" })
+        foreach (var table in new[] { "conversations", "conversation_messages", "routing_feedback", "interaction_events", "insight_reports", "shell_command_runs", "routing_strategy_packs" })
             Assert.True(await Pg.ExecuteScalarAsync<bool>(PostgreSQLFixture.Database, "SELECT to_regclass(@t) IS NOT NULL", new { t = table }), table);
         Assert.True(await Pg.TestConnectionAsync());
     }

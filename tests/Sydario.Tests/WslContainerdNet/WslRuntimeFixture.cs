@@ -16,7 +16,7 @@ namespace Sydario.Tests.WslContainerdNet;
 public sealed class WslRuntimeFixture : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("sydario-wsl-").FullName;
-    public string Distro { get; } = "sydario-test-" + Guid.NewGuid().ToString("N")[..8];
+    private string Distro { get; } = "sydario-test-" + Guid.NewGuid().ToString("N")[..8];
     public string ImageTar => Path.Combine(Dir, "postgres-15.tar");
     public string HelperPath => Path.Combine(Dir, "app", "Sydario.ElevationHelper.exe");
     public List<string> Log { get; } = new();
