@@ -39,6 +39,15 @@ internal sealed class ContainerImageManager : IContainerImageManager
     }
 
     /// <summary>
+    /// 镜像引用的规范形式：nerdctl 把 "nginx:1.27"、"library/nginx:1.27" 与 "docker.io/library/nginx:1.27" 视为同一镜像
+    /// </summary>
+    private static string NormalizeReference(string reference)
+    {
+        var name = reference.StartsWith("docker.io/", StringComparison.Ordinal) ? reference["docker.io/".Length..] : reference;
+        return name.StartsWith("library/", StringComparison.Ordinal) ? name["library/".Length..] : name;
+    }
+
+    /// <summary>
     /// 拉取容器镜像（使用nerdctl pull命令）
     /// </summary>
     /// <param name="imageName">镜像名称</param>
@@ -247,7 +256,7 @@ internal sealed class ContainerImageManager : IContainerImageManager
 
                 // The name taken from the load output is checked again for metacharacters, because
                 // it comes from command output and not from the caller.
-                if (!string.IsNullOrEmpty(originalImageName) && originalImageName != targetImageName
+                if (!string.IsNullOrEmpty(originalImageName) && NormalizeReference(originalImageName) != NormalizeReference(targetImageName)
                     && !ContainsShellMetacharacters(originalImageName))
                 {
                     logCallback?.Invoke($"🏷️ 重命名镜像: {originalImageName} -> {targetImageName}");

@@ -36,6 +36,17 @@ public sealed class WslContainerdRuntimeTests(WslRuntimeFixture fx) : IClassFixt
     }
 
     [Fact]
+    public async Task Archive_already_named_as_the_target_keeps_its_image()
+    {
+        Assert.True(await Runtime.EnsureEnvironmentAsync(fx.Log.Add), string.Join("\n", fx.Log));
+        Assert.True(await Runtime.LoadImageAsync(fx.ImageTar, "postgres:15", fx.Log.Add), string.Join("\n", fx.Log));
+
+        Assert.True(await Runtime.ImageExistsAsync("postgres:15"));
+        // The other tests of this class expect the image under its alias name only.
+        Assert.True(await Runtime.RemoveImageAsync("postgres:15"));
+    }
+
+    [Fact]
     public async Task Container_runs_logs_stops_and_is_removed()
     {
         await EnsureImageAsync();
