@@ -127,7 +127,11 @@ public enum ModelType
     /// <summary>向量嵌入模型</summary>
     Embedding,
     /// <summary>重排序模型</summary>
-    Rerank
+    Rerank,
+    /// <summary>用户训练模型</summary>
+    UserTrained,
+    /// <summary>Ollama 模型</summary>
+    Ollama
 }
 
 /// <summary>

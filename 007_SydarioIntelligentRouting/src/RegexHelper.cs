@@ -89,6 +89,13 @@ public static partial class RegexHelper
     #region 能力扩展标签正则表达式
 
     /// <summary>
+    /// 代码或数学符号检测
+    /// </summary>
+    [GeneratedRegex("```|[{}\\[\\]=<>+*/^%∑∫√≠≤≥]|\\b(def|class|function|return)\\b",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    public static partial Regex CodeOrMathSymbolRegex();
+
+    /// <summary>
     /// 代码生成检测
     /// </summary>
     [GeneratedRegex("写代码|编写代码|代码生成|编写程序|编程|写(.)*的函数|实现(.)*功能|code\\s*generation|coding",

@@ -17,6 +17,3 @@ global using Microsoft.Extensions.Hosting;
 global using Microsoft.Extensions.DependencyInjection;
 global using Microsoft.Extensions.Caching.Memory;
 global using WslContainerd.Logging;
-global using Sydario.ModelManagement.Abstractions.Models;
-global using Sydario.IntelligentRouting.Abstractions;
-global using Sydario.IntelligentRouting.Abstractions.Models;

@@ -62,7 +62,7 @@ public class TaskPersistence
 
             // 使用 conversations 表存储任务轨迹
             await _pgService.UpsertConversationAsync(
-                conversationId: taskId,  // 使用 taskId 作为 conversationId
+                id: taskId,  // 使用 taskId 作为 conversationId
                 userId: userId,
                 title: $"[后台任务] {taskType}",
                 metadata: traceMetadata

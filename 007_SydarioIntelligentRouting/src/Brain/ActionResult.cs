@@ -159,14 +159,12 @@ public class ActionResult
         response.BehaviorTrajectory = Sydario.IntelligentRouting.Behavior.BehaviorTrajectoryBuilder.FromThinkingContext(
             context: context,
             source: Source,
-            traceCacheHit: 0,
-            answeredOutcome: answeredOutcome,
+            latencyMs: 0,
+            outcome: answeredOutcome,
             referencedMessageIds: context.ReferencedMessageIds?.Select(id => id.ToString("N")).ToList(),
-            learnChipObserved: null,
             intentId: context.IntentId?.ToString("N"),
-            topicSliceId: null,
-            channel: "chat",
-            assistantResponse: content);
+            trigger: "chat",
+            finalText: content);
 
         // ModelSource/FactLock 不在此处设置
 

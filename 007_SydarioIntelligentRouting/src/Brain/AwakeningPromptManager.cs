@@ -14,12 +14,9 @@ using Sydario.IntelligentRouting.Prompt;
 using Sydario.IntelligentRouting.Prompt.Pack;
 using Sydario.IntelligentRouting.Prompt.Product;
 using Sydario.IntelligentRouting.Prompt.Recipe;
-using Sydario.IntelligentRouting.Platform;
 using Sydario.IntelligentRouting.Profile;
 using Sydario.IntelligentRouting.Tools;
-using Sydario.IntelligentRouting.Tools.Impl;
 using Sydario.IntelligentRouting.Context;
-using Sydario.IntelligentRouting.Attachment;
 using Sydario.IntelligentRouting.Orchestration;
 
 namespace Sydario.IntelligentRouting.Brain

@@ -11,10 +11,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Sydario.IntelligentRouting.Core.Models;
-using Sydario.IntelligentRouting.Providers;
-using Sydario.IntelligentRouting.Routing;
 using Sydario.IntelligentRouting.Memory;
-using Sydario.IntelligentRouting.PromptEngine;
 using Sydario.IntelligentRouting.Tools;
 using Sydario.PostgreSQL;
 
@@ -378,10 +375,10 @@ namespace Sydario.IntelligentRouting.Context
                     // 步骤1：创建或更新 conversations 父记录
                     // ==================================================================================
                     await _pgService.UpsertConversationAsync(
-                        conversationId: conversationGuid,
+                        id: conversationGuid,
                         userId: userId,
                         title: $"对话-{sessionId.Substring(0, Math.Min(8, sessionId.Length))}",
-                        workspaceId: null
+                        metadata: null
                     );
 
                     // ==================================================================================
@@ -392,15 +389,15 @@ namespace Sydario.IntelligentRouting.Context
                     // User input is seq 0 and the AI response is seq 1 under the same turn id,
                     // which orders the pair within the turn.
                     await _pgService.AddConversationMessageAsync(
-                        messageId: userMsgId,
+                        id: userMsgId,
                         conversationId: conversationGuid,
                         turnId: turnGuid,
-                        seq: 0,
+                        role: 0,
                         content: turn.UserInput ?? string.Empty,
-                        startedAt: default,
-                        tokenCount: (turn.UserInput?.Length ?? 0) / 4, // 近似估算
-                        priority: (short)Math.Min((int)(turn.Importance * 3f), 3),
-                        extraMeta: new Dictionary<string, object>
+                        createdAt: default,
+                        tokens: (turn.UserInput?.Length ?? 0) / 4, // 近似估算
+                        importance: (short)Math.Min((int)(turn.Importance * 3f), 3),
+                        metadata: new Dictionary<string, object>
                         {
                             ["timestamp"] = (turn.UserTimestamp ?? DateTime.UtcNow).ToString("O")
                         }
@@ -412,15 +409,15 @@ namespace Sydario.IntelligentRouting.Context
                     var aiMsgId = Guid.NewGuid();
 
                     await _pgService.AddConversationMessageAsync(
-                        messageId: aiMsgId,
+                        id: aiMsgId,
                         conversationId: conversationGuid,
                         turnId: turnGuid,
-                        seq: 1,
+                        role: 1,
                         content: turn.AssistantResponse ?? string.Empty,
-                        startedAt: default,
-                        tokenCount: (turn.AssistantResponse?.Length ?? 0) / 4, // 近似估算
-                        priority: (short)Math.Min((int)(turn.Importance * 3f), 3),
-                        extraMeta: new Dictionary<string, object>
+                        createdAt: default,
+                        tokens: (turn.AssistantResponse?.Length ?? 0) / 4, // 近似估算
+                        importance: (short)Math.Min((int)(turn.Importance * 3f), 3),
+                        metadata: new Dictionary<string, object>
                         {
                             ["timestamp"] = (turn.AssistantTimestamp ?? DateTime.UtcNow).ToString("O")
                         }

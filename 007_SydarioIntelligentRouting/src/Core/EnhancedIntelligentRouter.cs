@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Brain;
 using Sydario.IntelligentRouting.Tools;
-using Sydario.IntelligentRouting.Candidate;
-using Sydario.IntelligentRouting.Monitoring;
 using Sydario.IntelligentRouting.Reflex;
 using Sydario.IntelligentRouting.Concurrency;
 using Sydario.IntelligentRouting.Observability;
@@ -18,6 +16,8 @@ using Sydario.IntelligentRouting.Telemetry;
 using WslContainerd.Logging.Abstractions;
 
 namespace Sydario.IntelligentRouting.Core;
+using RoutingDecision = Sydario.IntelligentRouting.Core.Models.RoutingDecision;
+using ModelConfiguration = Sydario.IntelligentRouting.Models.ModelConfiguration;
 
 /// <summary>
 /// 增强的智能路由器
@@ -344,10 +344,10 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
                     input.UserId,
                     input.SessionId,
                     agentResponse.Source ?? "router_brain",
-                    (string?)null,
+                    Array.Empty<string>(),
                     stopwatch.ElapsedMilliseconds,
                     finalResponse,
-                    source: "chat");
+                    trigger: "chat");
                 trajectory.Outcome = outcome;
                 trajectory.Rounds = Math.Max(1, agentResponse.ThinkingRounds);
                 trajectory.DecisionTier = agentResponse.DecisionTier;

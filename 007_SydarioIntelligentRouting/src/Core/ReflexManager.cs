@@ -3,6 +3,7 @@ using System.Text;
 using System.Collections.Generic;
 using Sydario.ModelTraining.API;
 using Sydario.IntelligentRouting.Reflex;
+using Sydario.IntelligentRouting.Core.Models;
 using WslContainerd.Logging.Abstractions;
 
 namespace Sydario.IntelligentRouting.Core;

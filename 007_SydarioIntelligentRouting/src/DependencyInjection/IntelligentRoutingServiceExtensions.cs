@@ -174,6 +174,15 @@ public static class IntelligentRoutingServiceExtensions
         services.AddSingleton(provider => new IdentityRenameTool(
             provider.GetRequiredService<IAgentIdentityService>(),
             provider.GetRequiredService<IWslContainerdLogger>()));
+        // ToolRegistrationService takes the inference tool from the container and discovers the
+        // model-management tool there.
+        services.AddSingleton(provider => new OllamaInferenceTool(
+            provider.GetRequiredService<IOllamaInferenceManager>(),
+            provider.GetRequiredService<IWslContainerdLogger>(),
+            provider.GetService<OllamaModelResidentService>()));
+        services.AddSingleton(provider => new ModelManagementTool(
+            provider.GetRequiredService<IModelManagementService>(),
+            provider.GetRequiredService<IWslContainerdLogger>()));
         // Classifier, consent, run store, bridge and executor are all singletons, so any state
         // they keep is shared across every session.
         services.AddSingleton<IShellRiskClassifier, ShellRiskClassifier>();
@@ -252,10 +261,8 @@ public static class IntelligentRoutingServiceExtensions
         });
 
         // Every argument after the logger is named, so the order of the optional parameters
-        // doesn't matter. The analyzer, selector and dialogue manager are passed as null even
-        // though IIntentAnalyzer, IModelSelector and IContextAwareDialogueManager are registered
-        // below, so this router does not get them through these parameters. The root provider is
-        // handed in, and it lives as long as this singleton does.
+        // doesn't matter. The root provider is handed in, and it lives as long as this singleton
+        // does.
         services.AddSingleton<IIntelligentRouter>(provider =>
         {
             return new EnhancedIntelligentRouter(
@@ -267,12 +274,9 @@ public static class IntelligentRoutingServiceExtensions
                 provider.GetRequiredService<ConversationStateManager>(),
                 provider.GetRequiredService<ILanguageRouter>(),
                 provider.GetRequiredService<IWslContainerdLogger>(),
-                intentAnalyzer: null,
-                modelSelector: null,
-                dialogueManager: null,
                 serviceProvider: provider,
-                metrics: provider.GetRequiredService<Sydario.IntelligentRouting.Core.GrowthRuntimeMetrics>(),
-                reflexExecutor: provider.GetRequiredService<Sydario.IntelligentRouting.Reflex.ReflexTemplateExecutor>(),
+                growthMetrics: provider.GetRequiredService<Sydario.IntelligentRouting.Core.GrowthRuntimeMetrics>(),
+                reflexTemplateExecutor: provider.GetRequiredService<Sydario.IntelligentRouting.Reflex.ReflexTemplateExecutor>(),
                 interactionEventStore: provider.GetService<Sydario.IntelligentRouting.Telemetry.IInteractionEventStore>());
         });
 

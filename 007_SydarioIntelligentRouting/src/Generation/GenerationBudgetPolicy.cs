@@ -47,7 +47,7 @@ public static class GenerationBudgetPolicy
     }
 
     /// <summary>根据请求意图与深度标记解析首轮 think + 预算。</summary>
-    public static (bool think, GenBudgetTier tier) ResolveInitial(GenerationBudgetRequest request)
+    public static (bool Think, GenBudgetTier Tier) ResolveInitial(GenerationBudgetRequest request)
     {
         // Explicit long-form overrides every other flag and goes straight to Unlimited.
         if (request.ExplicitLongForm)

@@ -272,8 +272,7 @@ public class IntelligentModelSelector : IModelSelector
         
         // 获取适合该任务类型的已安装模型
         var suitableModels = await _modelConfigurationService.GetModelsByTagsAsync(
-            new List<string> { modelTag }, 
-            includeUninstalled: false);
+            new List<string> { modelTag });
         
         // 优先选择已安装的模型
         var anyInstalled = suitableModels.FirstOrDefault(m => m.IsInstalled);
@@ -299,8 +298,7 @@ public class IntelligentModelSelector : IModelSelector
         
         // 最后回退到通用模型
         var allModels = await _modelConfigurationService.GetModelsByTagsAsync(
-            new List<string> { "text" }, 
-            includeUninstalled: false);
+            new List<string> { "text" });
         // The first installed "text" model is preferred, otherwise any returned "text" model. An
         // empty list falls through to the placeholder.
         var fallbackModel = allModels.FirstOrDefault(m => m.IsInstalled) ?? allModels.FirstOrDefault();

@@ -161,7 +161,7 @@ public static class OllamaModelResolver
     }
 
     private static string? FirstInstalledMatch(
-        IReadOnlyList<ModelConfiguration> installed,
+        IReadOnlyList<Sydario.ModelManagement.Models.ModelConfiguration> installed,
         params string?[] candidates)
     {
         foreach (var candidate in candidates)
@@ -183,7 +183,7 @@ public static class OllamaModelResolver
         return null;
     }
 
-    internal static string? Tag(IReadOnlyList<ModelConfiguration> list, string tag)
+    internal static string? Tag(IReadOnlyList<Sydario.ModelManagement.Models.ModelConfiguration> list, string tag)
     {
         return list.FirstOrDefault(m =>
             m.Tags.Any(t => string.Equals(t, tag, StringComparison.OrdinalIgnoreCase)))

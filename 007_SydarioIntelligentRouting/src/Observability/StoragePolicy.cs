@@ -1,5 +1,4 @@
 using WslContainerd.Logging.Abstractions;
-using Sydario.IntelligentRouting.Core.Interfaces;
 using Sydario.IntelligentRouting.Core.Models;
 
 namespace Sydario.IntelligentRouting.Observability

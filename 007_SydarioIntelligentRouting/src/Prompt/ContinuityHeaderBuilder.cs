@@ -91,7 +91,7 @@ public sealed class ContinuityHeaderBuilder : IContinuityHeaderBuilder
             // Window is the 30 days ending at next UTC midnight, so today is fully included.
             var to = DateTime.UtcNow.Date.AddDays(1);
             var from = to.AddDays(-30);
-            var (messages, _) = await _pg.QueryMessagesByUserTimeRangeAsync(
+            var (messages, _, _) = await _pg.QueryMessagesByUserTimeRangeAsync(
                 userId, from, to, limit: 40, cancellationToken: ct);
             // Walks backwards to pick the newest user message.
             for (var i = messages.Count - 1; i >= 0; i--)

@@ -155,7 +155,7 @@ public sealed class ReflexConditionedInputFactory : IReflexConditionedInputFacto
         var formatted = ConditionedTrainingInputBuilder.FormatPriorTurns(
             turns,
             maxTurns: 4,
-            maxCharsPerLine: 400);
+            maxCharsPerMessage: 400);
 
         return string.IsNullOrWhiteSpace(formatted) ? null : formatted;
     }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using Sydario.IntelligentRouting.Core.Interfaces;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Intent;
 using Sydario.IntelligentRouting.SystemClock;

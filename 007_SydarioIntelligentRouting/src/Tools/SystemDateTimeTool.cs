@@ -22,6 +22,8 @@ public sealed class SystemDateTimeTool : ITool
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
+    public const string ToolName = "system_datetime";
+
     public string Name => "system_datetime";
 
     public string Description =>

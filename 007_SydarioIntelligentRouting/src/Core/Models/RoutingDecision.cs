@@ -1,3 +1,5 @@
+using Sydario.IntelligentRouting.Models;
+
 namespace Sydario.IntelligentRouting.Core.Models;
 
 /// <summary>

@@ -50,4 +50,40 @@ public class UserInput
     /// 防止反射学偏后形成「学偏→昧断」的表引正反馈。满足 Trainer 学习意图（硬改 010-004 决策 3/4）。
     /// </summary>
     public bool SkipHabit { get; set; }
+
+    /// <summary>本轮显式引用的历史消息 ID。</summary>
+    public List<Guid> ReferencedMessageIds { get; set; } = new();
+
+    /// <summary>本轮引用的消息条目（宿主程序的引用项，路由层不解读）。</summary>
+    public IReadOnlyList<object> ReferencedMessages { get; set; } = Array.Empty<object>();
+
+    /// <summary>附件清单 JSON。</summary>
+    public string? AttachedFilesJson { get; set; }
+
+    /// <summary>附件数量。</summary>
+    public int AttachedFilesCount { get; set; }
+
+    /// <summary>生图加载气泡已由界面显示。</summary>
+    public bool ImageGenerationLoadingAlreadyShown { get; set; }
+
+    /// <summary>用户要求强制检索知识库。</summary>
+    public bool ForceKbSearch { get; set; }
+
+    /// <summary>用户要求全链路推理。</summary>
+    public bool FullChainReasoning { get; set; }
+
+    /// <summary>用户要求深度思考。</summary>
+    public bool DeepThink { get; set; }
+
+    /// <summary>用户要求强制生图。</summary>
+    public bool ForceImageGeneration { get; set; }
+
+    /// <summary>本轮引用的知识库文档 ID。</summary>
+    public List<Guid> CitedKnowledgeDocuments { get; set; } = new();
+
+    /// <summary>发送时冻结的当前情绪。</summary>
+    public string? FrozenCurrentEmotion { get; set; }
+
+    /// <summary>消息片段（宿主程序的发送模型，路由层不解读）。</summary>
+    public IReadOnlyList<object> MessageParts { get; set; } = Array.Empty<object>();
 }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Sydario.IntelligentRouting.Abstractions;
 
 namespace Sydario.IntelligentRouting.Impl.Evaluation;
 
