@@ -27,6 +27,7 @@ internal sealed class RoutingTestHost : IDisposable
     public string PromptPackRoot => Path.Combine(Root, "config", "prompt-pack");
     public List<string> Log { get; } = new();
     public ServiceProvider Services { get; }
+    public RecordingInference Inference { get; }
 
     public RoutingTestHost(PostgreSQLFixture postgres, Action<IServiceCollection>? configure = null)
     {
@@ -37,7 +38,8 @@ internal sealed class RoutingTestHost : IDisposable
         var services = new ServiceCollection();
         services.AddSingleton<IWslContainerdLogger>(new TestLogger(Log));
         services.AddSingleton(postgres.Service);
-        services.AddSingleton(ollama.Inference);
+        Inference = new RecordingInference(ollama.Inference);
+        services.AddSingleton<IOllamaInferenceManager>(Inference);
         services.AddSingleton(ollama.Service);
         services.AddSingleton(ollama.Resident);
         services.AddSingleton<IModelConfigurationService>(p => new ModelConfigurationService(p.GetRequiredService<IWslContainerdLogger>(), config));
@@ -72,6 +74,35 @@ internal sealed class RoutingTestHost : IDisposable
     {
         Assert.True(await Get<IToolRegistrationService>().InitializeAllToolsAsync(), string.Join("\n", Log));
         await Sydario.IntelligentRouting.Bootstrap.IntelligentRoutingBootstrap.EnsureRoutingDataAsync(Services);
+    }
+
+    /// <summary>
+    /// A model of its own on the stand-in, installed and chosen as the router model in the settings,
+    /// so replies queued for it reach only this host's turns.
+    /// </summary>
+    public async Task<string> InstallRouterModelAsync()
+    {
+        var model = OllamaTestHost.NewModel("router");
+        Assert.True(await Get<IOllamaService>().DownloadModelAsync(model));
+        await Get<IModelConfigurationService>().SaveConfigurationAsync(new Sydario.ModelManagement.Models.ModelConfiguration
+        {
+            Id = model, Name = model, OllamaName = model, DownloadedAt = DateTime.UtcNow, FileSize = 1, Tags = new() { "router", "text" }
+        });
+        var preferences = Get<IUserPreferencesService>();
+        var prefs = await preferences.GetUserPreferencesAsync();
+        prefs.DefaultRouterModelId = model;
+        prefs.DefaultTextModelId = model;
+        await preferences.SaveUserPreferencesAsync(prefs);
+        return model;
+    }
+
+    /// <summary>Queues the stand-in's next answer for the model (POST /_stub/next-reply).</summary>
+    public static async Task QueueReplyAsync(string model, string reply)
+    {
+        using var http = new HttpClient();
+        var response = await http.PostAsync("http://127.0.0.1:11434/_stub/next-reply",
+            new StringContent(System.Text.Json.JsonSerializer.Serialize(new { reply, model }), System.Text.Encoding.UTF8, "application/json"));
+        response.EnsureSuccessStatusCode();
     }
 
     public void Dispose()
