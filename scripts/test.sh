@@ -5,6 +5,14 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 ROOT=$(pwd)
 bash scripts/start-postgres.sh
+# The document vision worker stand-in hands OCR on to tesseract with English and Simplified Chinese.
+langs=$(tesseract --list-langs 2>/dev/null || true)
+if ! grep -qx eng <<<"$langs" || ! grep -qx chi_sim <<<"$langs"; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq tesseract-ocr tesseract-ocr-eng tesseract-ocr-chi-sim >/dev/null
+fi
+# Redis (the opt-in cache of 002) is Debian's redis-server on 127.0.0.1:6379, for its test.
+command -v redis-server >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq redis-server >/dev/null; }
+redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --save '' --appendonly no --daemonize yes >/dev/null
 # Stand-in executables (wsl, nvidia-smi ...) go first on PATH.
 for d in stubs/*/bin; do [ -d "$d" ] && ! ls "$d"/../*.csproj >/dev/null 2>&1 && export PATH="$ROOT/$d:$PATH"; done
 # Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.

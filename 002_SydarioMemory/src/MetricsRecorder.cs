@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 
-namespace Sydario.Memory;
+namespace Sydario.Memory.Monitoring;
 
 /// <summary>
 /// 向量检索指标记录器（极简实现）。

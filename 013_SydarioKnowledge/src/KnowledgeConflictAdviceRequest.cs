@@ -20,12 +20,12 @@ public sealed class KnowledgeConflictAdviceRequest
     /// </summary>
     public string? NewTextSample { get; init; }
 
-    public string? ExistingTextSample { get; init; }
+    public string? ExistingTextSample { get; set; }
 
     public IReadOnlyList<string>? NewTags { get; init; }
 
     public IReadOnlyList<string>? ExistingTags { get; init; }
 
     /// <summary>若为 true，启发式偏向「保留两者」（例如手动加菜单）。</summary>
-    public bool? PreferKeepBothHint { get; init; }
+    public bool? PreferKeepBothHint { get; set; }
 }

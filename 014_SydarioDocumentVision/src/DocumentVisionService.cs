@@ -612,7 +612,7 @@ public sealed class DocumentVisionService : IDocumentVisionService
 
         // Hybrid means the page had layer text but still needed OCR. OCR text wins whenever it is
         // non-blank.
-        page.ExtractionMode = string.IsNullOrWhiteSpace(layer.Text) ? PageExtractionMode.Ocr : PageExtractionMode.Hybrid;
+        page.ExtractionMode = string.IsNullOrWhiteSpace(layer.Text) ? PageExtractionMode.Ocr : PageExtractionMode.Mixed;
         page.Text = string.IsNullOrWhiteSpace(ocr.Text) ? layer.Text : ocr.Text;
         page.Blocks = ocr.Blocks;
         page.MeanConfidence = ocr.MeanConfidence;

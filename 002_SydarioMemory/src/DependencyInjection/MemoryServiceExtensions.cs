@@ -92,7 +92,7 @@ public static class MemoryServiceExtensions
                 .AddScoped<Cache.IDistributedCacheManager, Cache.DistributedCacheManager>();
 
             services
-                .Configure<Cache.RedisCacheOptions>(configuration.GetSection("MemorySystem:RedisCache"));
+                .Configure<RedisCacheOptions>(configuration.GetSection("MemorySystem:RedisCache"));
             services
                 .Configure<Cache.DistributedCacheOptions>(configuration.GetSection("MemorySystem:DistributedCache"));
         }
@@ -253,7 +253,7 @@ public static class MemoryServiceExtensions
     public static IServiceCollection AddRedisCache(
         this IServiceCollection services,
         string connectionString,
-        Action<Cache.RedisCacheOptions>? configureRedisOptions = null,
+        Action<RedisCacheOptions>? configureRedisOptions = null,
         Action<Cache.DistributedCacheOptions>? configureDistributedOptions = null)
     {
         // 注册Redis连接
@@ -271,7 +271,7 @@ public static class MemoryServiceExtensions
         {
             // Without a callback only the connection string is set; other RedisCacheOptions keep
             // whatever defaults or bound values they have.
-            services.Configure<Cache.RedisCacheOptions>(o => o.ConnectionString = connectionString);
+            services.Configure<RedisCacheOptions>(o => o.ConnectionString = connectionString);
         }
 
         // No default is applied here, so DistributedCacheOptions keep their defaults or any values

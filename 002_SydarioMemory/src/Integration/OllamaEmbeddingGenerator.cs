@@ -104,21 +104,9 @@ public class OllamaEmbeddingGenerator : IMemoryEmbeddingGenerator
 
     private async Task<float[]> GenerateOllamaEmbeddingAsync(string text, CancellationToken cancellationToken)
     {
-        // 发起一次 Ollama 基础请求，失败时由调用方回退
-        var req = new OllamaGenerateRequest
-        {
-            Model = _modelName,
-            Prompt = text,
-            Stream = false,
-            Temperature = 0.0f,
-            NumPredict = 1,
-            Scenario = "向量嵌入"
-        };
-
-        var resp = await _inference.GenerateTextAsync(req);
-
-        // 向量由本地回退实现生成
-        var vector = await _fallback.GenerateEmbeddingAsync(text, cancellationToken);
+        // 向量由 Ollama 的 embed 接口生成，失败时由调用方回退
+        var vector = await _inference.EmbedAsync(_modelName, text, cancellationToken)
+            ?? throw new InvalidOperationException($"Ollama 未返回嵌入向量: {_modelName}");
 
         _logger.LogDebug("Ollama 嵌入生成完成，文本: {0}, 向量维度: {1}", text[..Math.Min(50, text.Length)], vector.Length);
         return vector;

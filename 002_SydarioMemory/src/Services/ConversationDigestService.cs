@@ -70,7 +70,7 @@ public sealed class ConversationDigestService : IConversationDigestService
         // At most 200 messages are read for the whole range. Busy ranges are therefore summarised
         // only from the rows returned, and the same rows feed both the daily and the weekly pass.
         var (messages, _, _) = await _pg.QueryMessagesByUserTimeRangeAsync(
-            userId, from, to, maxRows: 200, cancellationToken: cancellationToken).ConfigureAwait(false);
+            userId, from, to, limit: 200, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (messages.Count == 0)
         {
             return 0;

@@ -113,7 +113,7 @@ public class IntelligentContextBuilder
     /// 获取最近 N 轮（user+assistant 成对）对话，供统一编排"会话区"注入。
     /// 实现策略：使用短期记忆按 created_at 逆序获取最近消息，然后按 turn_id 分组成对，最后取前 maxTurns 组并按时间顺序返回。
     /// </summary>
-    public async Task<List<Sydario.IntelligentRouting.Prompt.ConversationTurn>> GetConversationTurnsAsync(
+    public async Task<List<Sydario.IntelligentRouting.Context.ConversationTurn>> GetConversationTurnsAsync(
         string userId,
         string sessionId,
         int maxTurns,
@@ -126,11 +126,11 @@ public class IntelligentContextBuilder
             if (!Guid.TryParse(sessionId, out var mid))
             {
                 _logger.LogWarning("会话ID不是UUID，跳过会话区: {SessionId}", sessionId);
-                return new List<Sydario.IntelligentRouting.Prompt.ConversationTurn>();
+                return new List<Sydario.IntelligentRouting.Context.ConversationTurn>();
             }
 
             // 取最近 50 条（尽量覆盖），再基于 turn_id 聚类成对后裁剪
-            var shortTerm = await _postgreSql.GetRecentMessagesAsync(mid, 50);
+            var shortTerm = (await _postgreSql.GetRecentMessagesAsync(mid, 50)).Cast<dynamic>();
 
             // Each turn_id is parsed as a Guid; a value that does not parse throws and, via the
             // catch below, empties the whole section.
@@ -146,7 +146,7 @@ public class IntelligentContextBuilder
                 .Take(maxTurns)
                 .ToList();
 
-            var pairs = new List<Sydario.IntelligentRouting.Prompt.ConversationTurn>();
+            var pairs = new List<Sydario.IntelligentRouting.Context.ConversationTurn>();
             foreach (var g in groups)
             {
                 // 取同组内最早 user 和最早 assistant，避免重复
@@ -158,11 +158,11 @@ public class IntelligentContextBuilder
 
                 // A turn with only an assistant message gets a placeholder user text and takes the
                 // assistant timestamp.
-                pairs.Add(new Sydario.IntelligentRouting.Prompt.ConversationTurn
+                pairs.Add(new Sydario.IntelligentRouting.Context.ConversationTurn
                 {
                     UserInput = u?.content ?? "(无)",
-                    AiResponse = a?.content ?? string.Empty,
-                    Timestamp = u?.created_at ?? a!.created_at
+                    AssistantResponse = a?.content ?? string.Empty,
+                    UserTimestamp = u?.created_at ?? a!.created_at
                 });
             }
 
@@ -176,7 +176,7 @@ public class IntelligentContextBuilder
         {
             // Any failure degrades to an empty section instead of failing the whole context.
             _logger.LogWarning("会话区拼装失败: {0}", e.Message);
-            return new List<Sydario.IntelligentRouting.Prompt.ConversationTurn>();
+            return new List<Sydario.IntelligentRouting.Context.ConversationTurn>();
         }
     }
 
@@ -192,8 +192,8 @@ public class IntelligentContextBuilder
         {
             sb.AppendLine($"- 用户: {t.UserInput}");
             // Turns with no assistant reply show only the user line.
-            if (!string.IsNullOrEmpty(t.AiResponse))
-                sb.AppendLine($"- 助手: {t.AiResponse}");
+            if (!string.IsNullOrEmpty(t.AssistantResponse))
+                sb.AppendLine($"- 助手: {t.AssistantResponse}");
         }
         sb.AppendLine();
         return sb.ToString();

@@ -208,8 +208,8 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
                     _logger.LogInformation("首轮检索前进行 Milvus 就绪校验（UUID 样本）");
                     var ready = await _milvusService.EnsureUuidSampleReadyAsync(
                         _options.Storage.Milvus.CollectionName,
-                        sampleSize: 10,
-                        log: m => _logger.LogInformation(m));
+                        sampleTopK: 10,
+                        logCallback: m => _logger.LogInformation(m));
                     _logger.LogInformation(ready ? "Milvus 就绪校验通过" : "Milvus 就绪校验未通过，后续检索将尝试同步清理");
                 }
                 catch (Exception ex)

@@ -25,7 +25,7 @@ namespace Sydario.Memory.Tools
             Items.Add((memoryId, vector));
         }
 
-        public static (string id, float score)[] SearchTopK(float[] query, int k)
+        public static (string memoryId, float distance)[] SearchTopK(float[] query, int k)
         {
             if (query == null || query.Length == 0) return Array.Empty<(string, float)>();
             // An empty index yields an empty result, not an error.

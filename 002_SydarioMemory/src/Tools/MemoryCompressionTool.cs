@@ -62,6 +62,11 @@ namespace Sydario.Memory.Tools
         public bool IsAvailable => true;
 
         /// <summary>
+        /// 支持的意图类型
+        /// </summary>
+        public Sydario.IntelligentRouting.Intent.IntentType[] SupportedIntents => new[] { Sydario.IntelligentRouting.Intent.IntentType.Management, Sydario.IntelligentRouting.Intent.IntentType.TaskExecution };
+
+        /// <summary>
         /// 支持的参数
         /// </summary>
         public ToolParameter[] SupportedParameters => new[]

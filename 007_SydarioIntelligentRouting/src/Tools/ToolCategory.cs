@@ -46,6 +46,31 @@ public enum ToolCategory
     Monitoring,
     
     /// <summary>
+    /// 数据处理工具（文档识别等）
+    /// </summary>
+    DataProcessing,
+    
+    /// <summary>
+    /// 记忆工具
+    /// </summary>
+    Memory,
+    
+    /// <summary>
+    /// 核心工具（上下文构建等）
+    /// </summary>
+    Core,
+    
+    /// <summary>
+    /// 数据检索工具
+    /// </summary>
+    Data,
+    
+    /// <summary>
+    /// 知识库检索与统计工具
+    /// </summary>
+    DataSearch,
+    
+    /// <summary>
     /// 其他
     /// </summary>
     Other

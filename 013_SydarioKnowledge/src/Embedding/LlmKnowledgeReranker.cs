@@ -83,7 +83,7 @@ public sealed class LlmKnowledgeReranker : IKnowledgeReranker
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             cts.CancelAfter(_timeout);
 
-            var raw = await _llm.CompleteAsync(prompt, maxTokens: 80, timeout: _timeout, ct: cts.Token)
+            var raw = await _llm.CompleteAsync(prompt, maxTokens: 80, timeout: _timeout, cancellationToken: cts.Token)
                 .ConfigureAwait(false);
             // Any reply that is empty, holds no bracketed array, is not valid JSON or has the
             // wrong length yields null and sends the whole list to the fallback.

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using Sydario.Knowledge.Attached;
-using Sydario.Knowledge.Knowledge;
 using Sydario.Knowledge.Parsing;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Intent;

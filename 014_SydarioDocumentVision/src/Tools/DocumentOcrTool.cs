@@ -40,6 +40,8 @@ public sealed class DocumentOcrTool : ITool
 
     public bool IsAvailable => true;
 
+    public Sydario.IntelligentRouting.Intent.IntentType[] SupportedIntents => new[] { Sydario.IntelligentRouting.Intent.IntentType.Analysis, Sydario.IntelligentRouting.Intent.IntentType.DataAnalysis };
+
     public ToolParameter[] SupportedParameters => new[]
     {
         new ToolParameter
