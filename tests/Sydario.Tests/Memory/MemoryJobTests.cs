@@ -145,6 +145,8 @@ public sealed class MemoryJobTests : IClassFixture<PostgreSQLFixture>, IDisposab
             await pg.AddConversationMessageAsync(Guid.NewGuid(), session, turn, 1, answer, DateTime.UtcNow.AddSeconds(-1));
         }
         Assert.Null(await _host.Get<ILatestDigestLookup>().GetLatestDigestPreviewAsync(_host.User));
+        var opening = _host.Get<Sydario.IntelligentRouting.Proactive.IProactiveSessionOpenService>();
+        Assert.False((await opening.TryOpenAsync(_host.User, "s1"))!.ShouldSpeak);
 
         var written = await _host.Get<IConversationDigestService>().BuildDigestsForUserAsync(_host.User);
 
@@ -155,6 +157,10 @@ public sealed class MemoryJobTests : IClassFixture<PostgreSQLFixture>, IDisposab
         foreach (var question in new[] { "plan a trip to Kyoto", "book the train", "what about hotels" })
             Assert.Contains("- " + question, preview);
         Assert.DoesNotContain("three options", preview);
+        // The next session opens with a continuity line built from that digest.
+        var line = (await opening.TryOpenAsync(_host.User, "s2"))!;
+        Assert.True(line.ShouldSpeak);
+        Assert.Contains("plan a trip to Kyoto", line.Content);
     }
 
     [Fact]
