@@ -135,7 +135,7 @@ public partial class ImageWorkbenchWindow : Window
         {
             var job = await _svc.SubmitAsync(new ImageGenSubmitRequest
             {
-                Kind = _editMode ? ImageGenJobKind.ImageEdit : ImageGenJobKind.TextToImage,
+                Kind = _editMode ? ImageGenJobKind.Edit : ImageGenJobKind.TextToImage,
                 Prompt = prompt,
                 ModelId = model,
                 AspectRatio = aspect,

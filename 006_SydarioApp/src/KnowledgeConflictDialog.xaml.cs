@@ -63,7 +63,7 @@ public partial class KnowledgeConflictDialog : Window
 
     private void Overwrite_Click(object sender, RoutedEventArgs e)
     {
-        Decision = KnowledgeImportDecision.OverwriteExisting;
+        Decision = KnowledgeImportDecision.Overwrite;
         DialogResult = true;
         Close();
     }

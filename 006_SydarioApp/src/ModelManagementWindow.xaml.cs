@@ -41,7 +41,7 @@ namespace Sydario.App
         /// <summary>
         /// Optional. When it is absent, availability falls back to the image and personal checks.
         /// </summary>
-        private readonly IOllamaService? _ollamaService;
+        private readonly WslContainerd.Ollama.IOllamaService? _ollamaService;
         /// <summary>
         /// Fully qualified to avoid clashing with another logger type of the same name.
         /// </summary>
@@ -84,7 +84,7 @@ namespace Sydario.App
                 // null for this gate.
                 _requiredModelsGate = serviceProvider.GetService<IRequiredModelsGate>();
                 // Same for Ollama: null is allowed.
-                _ollamaService = serviceProvider.GetService<IOllamaService>();
+                _ollamaService = serviceProvider.GetService<WslContainerd.Ollama.IOllamaService>();
                 // The logger is required here, although its uses elsewhere are null-guarded.
                 _logger = serviceProvider.GetRequiredService<WslContainerd.Logging.Abstractions.IWslContainerdLogger>();
 
@@ -909,7 +909,7 @@ namespace Sydario.App
             try
             {
                 // 打开推荐下载窗口
-                var recommendedWindow = new RecommendedModelsWindow(_modelManagementService);
+                var recommendedWindow = new RecommendedModelsWindow(_modelManagementService, (Application.Current as App)?.Services.GetService<ICdnModelImportService>());
                 // Owner keeps the dialog above this window.
                 recommendedWindow.Owner = this;
                 // ShowDialog blocks until the recommendation window closes. The reload afterwards

@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Sydario.App.Contracts.Settings;
 using Sydario.App.Utils;
-using Sydario.ModelManagement.Core;
 using Sydario.ModelTraining.API;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -18,6 +18,8 @@ using System.Collections.ObjectModel;
 using WslContainerd.Ollama;
 using Sydario.ModelTraining.Personal;
 using Sydario.ModelTraining.Services;
+using ModelType = Sydario.ModelTraining.API.ModelType;
+using DataFormat = Sydario.ModelTraining.API.DataFormat;
 
 namespace Sydario.App
 {
@@ -1406,7 +1408,7 @@ namespace Sydario.App
                     }
 
                     var configService = app.Services.GetService<IModelConfigurationService>();
-                    var ollama = app.Services.GetService<IOllamaService>();
+                    var ollama = app.Services.GetService<WslContainerd.Ollama.IOllamaService>();
                     if (configService != null && ollama != null)
                     {
                         var all = await configService.GetModelsByTagsAsync(new List<string> { "router" });

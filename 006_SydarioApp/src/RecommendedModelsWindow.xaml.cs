@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Sydario.App.Components.ModelManagement;
 using Sydario.App.ImageGen;
-using Sydario.Logging.Abstractions;
 using Sydario.AssetDistribution.Models;
 using Sydario.App.Services;
 using Sydario.App.Utils;
@@ -454,8 +453,7 @@ public partial class RecommendedModelsWindow : Window
                         ollamaName,
                         displayName,
                         cdnProgress,
-                        cancellationToken,
-                        allowManifestFallback: true).ConfigureAwait(false),
+                        cancellationToken).ConfigureAwait(false),
                     cancellationToken).ConfigureAwait(true);
                 ollamaProgress.Report(new OllamaDownloadInfo
                 {

@@ -663,12 +663,12 @@ public partial class SettingsWindow : Window
     {
         // The first dialog is not styled as dangerous; only the second, final dialog uses the
         // danger style. Cancelling either one aborts.
-        if (!ConfirmDangerDialog.Show(this, firstTitle, firstMessage, firstConfirm, "取消", isDanger: false))
+        if (!ConfirmDangerDialog.Show(this, firstTitle, firstMessage, firstConfirm, "取消", emphasizeDanger: false))
         {
             return false;
         }
 
-        return ConfirmDangerDialog.Show(this, secondTitle, secondMessage, secondConfirm, "取消", isDanger: true);
+        return ConfirmDangerDialog.Show(this, secondTitle, secondMessage, secondConfirm, "取消", emphasizeDanger: true);
     }
 
     private async Task RunDangerousOpAsync(
@@ -949,7 +949,7 @@ public partial class SettingsWindow : Window
                 return;
             }
 
-            var status = await trigger.GetTrainingReadinessAsync(userId, includeQualityReport: true).ConfigureAwait(true);
+            var status = await trigger.GetTrainingReadinessAsync(userId, light: false).ConfigureAwait(true);
             // Shows only the lightweight counts; the full quality report is left to the training
             // window.
             sb.AppendLine($"训练进度: 👍 {status.CorrectFeedbackCount} / {status.RequiredSamples}  ·  可训练样本≈{status.UsableSampleCount}  ·  总计 {status.TotalFeedbackCount}（👎 {status.IncorrectFeedbackCount}）");

@@ -135,11 +135,11 @@ public partial class SystemInternalToolsPane
     {
         return category switch
         {
-            ToolCategory.Model => "模型",
-            ToolCategory.System => "系统",
+            ToolCategory.ModelManagement => "模型",
+            ToolCategory.SystemManagement => "系统",
             ToolCategory.Inference => "推理",
             ToolCategory.Memory => "记忆",
-            ToolCategory.File => "文件",
+            ToolCategory.FileOperation => "文件",
             ToolCategory.Network => "网络",
             ToolCategory.Configuration => "配置",
             ToolCategory.Monitoring => "监控",

@@ -4,32 +4,18 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using Microsoft.Extensions.DependencyInjection;
-using Sydario.ModelManagement.Infrastructure;
-using Sydario.ModelManagement.Core;
 using Sydario.Knowledge;
-using Sydario.App.Controls;
-using Sydario.App.Testing;
 using Sydario.App.Utils;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Microsoft.Win32;
-using Sydario.Memory.API;
-using Sydario.Memory.Infrastructure;
-using Sydario.Memory.Database;
-using Sydario.App.Contracts.ConversationSummary;
-using Sydario.App.Contracts.UserIntent;
 using Sydario.App.Services;
-using Sydario.App.Contracts.Settings;
-using Sydario.App.Testing.Models;
 using Sydario.App.Workspace.Host;
-using Sydario.App.Workspace.Navigation;
 using Sydario.App.Workspace.Chrome;
 using Sydario.App.Workspace.Panes.Chat;
-using Sydario.Logging.Events;
 using Sydario.Logging.Models;
-using Sydario.Logging.Query;
 
 namespace Sydario.App;
 

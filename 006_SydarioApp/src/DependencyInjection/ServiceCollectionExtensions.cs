@@ -609,8 +609,8 @@ public static class ServiceCollectionExtensions
                     "off" => new Sydario.Knowledge.Embedding.PassThroughKnowledgeReranker(),
                     "llm" => new Sydario.Knowledge.Embedding.LlmKnowledgeReranker(
                         provider.GetRequiredService<Sydario.Knowledge.IKnowledgeLocalLlm>(),
-                        fallbackReranker: lexicalFallback,
-                        promptPackService: promptPackService),
+                        fallback: lexicalFallback,
+                        promptPack: promptPackService),
                     // §5.3.2 Phase 1：ONNX 模式当前降级为确定性词面重排
                     "onnx" => lexicalFallback,
                     _ => lexicalFallback,
@@ -915,12 +915,12 @@ public static class ServiceCollectionExtensions
             // 个性化模型预览分支与机械训练核（P4，spec personalized-model-branching.md geometry）
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.LiveConversationCorpusSource>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.DebugImportCorpusSource>();
-            services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, App.Services.KnowledgeBaseCorpusSource>();
+            services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, global::Sydario.App.Services.KnowledgeBaseCorpusSource>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.Behavior24hCorpusSourceStub>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.MultimodalCorpusSourceStub>();
             // §1.5：Ollama Runtime HTTP 绑定（加载 / 卸载预览模型）与 Modelfile 发布
-            services.AddSingleton<ModelTraining.Personal.IPersonalRouterOllamaBinder, App.Services.PersonalRouterOllamaBinder>();
-            services.AddSingleton<ModelTraining.Personal.IOllamaModelfilePublisher, App.Services.OllamaModelfilePublisher>();
+            services.AddSingleton<ModelTraining.Personal.IPersonalRouterOllamaBinder, global::Sydario.App.Services.PersonalRouterOllamaBinder>();
+            services.AddSingleton<ModelTraining.Personal.IOllamaModelfilePublisher, global::Sydario.App.Services.OllamaModelfilePublisher>();
             services.AddSingleton<ModelTraining.Personal.ISampleConsumptionStore, ModelTraining.Personal.SampleConsumptionStore>();
             services.AddSingleton<ModelTraining.Personal.IPersonalArtifactStore, ModelTraining.Personal.PersonalArtifactStore>();
             // P8 训练轨迹导出：语料+工具+最终回答 → ChatML JSONL / DPO
@@ -992,7 +992,6 @@ public static class ServiceCollectionExtensions
                     provider.GetRequiredService<WslContainerd.PostgreSQL.PostgreSQLServiceOptions>(),
                     provider.GetRequiredService<WslContainerd.Ollama.OllamaServiceOptions>(),
                     provider.GetRequiredService<WslContainerd.Milvus.MilvusServiceOptions>(),
-                    paths,
                     logger);
             });
 

@@ -248,7 +248,7 @@ public static class ComfyImageGenClient
             weights,
             nodes,
             job.Request.UseLightning ? ImageGenPaths.FindLightningLoraFileName(paths) : null,
-            uploadedSourceNames: uploaded,
+            uploadedEditImages: uploaded,
             localEditSourcePath: localEditSource);
 
         if (job.Kind == ImageGenJobKind.Edit)

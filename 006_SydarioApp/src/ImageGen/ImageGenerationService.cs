@@ -61,10 +61,10 @@ public sealed class ImageGenerationService : IImageGenerationService
     }
 
     /// <inheritdoc />
-    public IReadOnlyList<(string Id, string DisplayName)> ListInstalledGenModels()
+    public IReadOnlyList<(string Value, string DisplayText)> ListInstalledGenModels()
         => ListInstalled("qwen-image-2512", "image");
 
-    public IReadOnlyList<(string Id, string DisplayName)> ListInstalledEditModels()
+    public IReadOnlyList<(string Value, string DisplayText)> ListInstalledEditModels()
         => ListInstalled("qwen-image-edit", "image_edit");
 
     /// <summary>

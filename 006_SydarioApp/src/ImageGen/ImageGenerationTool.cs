@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Sydario.IntelligentRouting.Core.Models;
+using Sydario.IntelligentRouting.Intent;
 using Sydario.IntelligentRouting.Tools;
 using WslContainerd.Logging.Abstractions;
 
@@ -27,6 +28,7 @@ public sealed class ImageGenerationTool : ITool
     public string Version => "1.0.0";
     public ToolCategory Category => ToolCategory.Media;
     public int Priority => 4;
+    public IntentType[] SupportedIntents => new[] { IntentType.Generation, IntentType.Conversation };
     public bool IsAvailable => true;
     public ToolParameter[] SupportedParameters => new[]
     {

@@ -1,20 +1,5 @@
 namespace Sydario.App.ImageGen;
 
-public enum ImageGenJobKind
-{
-    Generate,
-    Edit
-}
-
-public enum ImageGenJobStatus
-{
-    Queued,
-    Running,
-    Done,
-    Failed,
-    Canceled
-}
-
 public sealed class ImageGenSubmitRequest
 {
     public ImageGenJobKind Kind { get; init; }

@@ -1,4 +1,4 @@
-namespace Sydario.App.Models;
+namespace Sydario.App.Utils;
 
 /// <summary>会话 / 后台发送管线使用的<b>发送模型</b>（Part + MIME）。</summary>
 public sealed class MessagePartDto

@@ -82,13 +82,10 @@ public sealed class IntentEmbeddingModelBootstrap : IIntentEmbeddingModelBootstr
                 Message = "正在下载对话理解模型…"
             });
 
-            // resolveDependencies is false because only this single model is needed.
             await _import.ImportFromCdnAsync(
                 ollamaName,
-                modelDir: null,
                 progress: progress,
-                cancellationToken: cancellationToken,
-                resolveDependencies: false).ConfigureAwait(false);
+                cancellationToken: cancellationToken).ConfigureAwait(false);
 
             // 导入默认写入数据目录被重定向后的 models 路径；查默认存储 + data/models 两处
             if (!IsPresent(modelsDir, ollamaName) && !IsPresent(_paths.ModelsDir, ollamaName))

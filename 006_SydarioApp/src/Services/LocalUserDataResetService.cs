@@ -20,10 +20,10 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
     private const string MemoryCollectionName = "memory_vectors";
 
     private readonly IPostgreSQLService _postgreSql;
-    private readonly IMilvusService _milvus;
+    private readonly WslContainerd.Milvus.IMilvusService _milvus;
     private readonly IUserPreferencesService _userPreferences;
     private readonly IDownloadHistoryService _downloadHistory;
-    private readonly IOllamaService _ollama;
+    private readonly WslContainerd.Ollama.IOllamaService _ollama;
     private readonly IWslContainerdRuntime _runtime;
     private readonly PostgreSQLServiceOptions _pgOptions;
     private readonly OllamaServiceOptions _ollamaOptions;
@@ -32,10 +32,10 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
 
     public LocalUserDataResetService(
         IPostgreSQLService postgreSql,
-        IMilvusService milvus,
+        WslContainerd.Milvus.IMilvusService milvus,
         IUserPreferencesService userPreferences,
         IDownloadHistoryService downloadHistory,
-        IOllamaService ollama,
+        WslContainerd.Ollama.IOllamaService ollama,
         IWslContainerdRuntime runtime,
         PostgreSQLServiceOptions pgOptions,
         OllamaServiceOptions ollamaOptions,

@@ -14,14 +14,14 @@ public sealed class MilvusKnowledgeVectorStore : IKnowledgeVectorStore
     /// <summary>知识库 chunk 向量集合名。</summary>
     public const string DefaultCollectionName = "sydario_kb_chunks";
 
-    private readonly IMilvusService _milvus;
+    private readonly WslContainerd.Milvus.IMilvusService _milvus;
     private readonly IKnowledgeEmbeddingGenerator _embedder;
     private readonly ILogger<MilvusKnowledgeVectorStore>? _logger;
 
     public string CollectionName { get; }
 
     public MilvusKnowledgeVectorStore(
-        IMilvusService milvus,
+        WslContainerd.Milvus.IMilvusService milvus,
         IKnowledgeEmbeddingGenerator embedder,
         ILogger<MilvusKnowledgeVectorStore>? logger = null,
         string? collectionName = null)

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
-using Sydario.App.Controls;
 using Sydario.App.Services;
 
 namespace Sydario.App.Shell;

@@ -1,4 +1,3 @@
-using Sydario.App.ViewModels;
 
 namespace Sydario.App.Utils;
 

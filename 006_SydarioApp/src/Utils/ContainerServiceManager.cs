@@ -6,7 +6,6 @@ using WslContainerd.Logging.Abstractions;
 using WslContainerd.Milvus;
 using WslContainerd.Net.Abstractions;
 using WslContainerd.Ollama;
-using WslContainerd.Services.Abstractions;
 
 namespace Sydario.App.Utils;
 

@@ -29,7 +29,7 @@ public static class StartupLogger
   try
   {
    // 使用LogManager初始化日志服务（只使用Evolux.Logging）
-   LogManager.Initialize(new LoggingConfiguration
+   Sydario.Logging.LogManager.Initialize(new LoggingConfiguration
    {
     GlobalMinimumLevel = LogLevel.Info,
     EnableAsyncProcessing = false,
@@ -48,7 +48,7 @@ public static class StartupLogger
    });
    
    // 获取日志服务实例（单例）
-   _loggingService = LogManager.Instance;
+   _loggingService = Sydario.Logging.LogManager.Instance;
    _loggingService.SetModule("SydarioApp.Startup");
    
    _isInitialized = true;

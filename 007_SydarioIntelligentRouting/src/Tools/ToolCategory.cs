@@ -71,6 +71,16 @@ public enum ToolCategory
     DataSearch,
     
     /// <summary>
+    /// 媒体工具（图片生成）
+    /// </summary>
+    Media,
+
+    /// <summary>
+    /// 系统工具（图片编辑）
+    /// </summary>
+    SystemTools,
+
+    /// <summary>
     /// 其他
     /// </summary>
     Other

@@ -79,6 +79,9 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
         Assert.True(asked.RequiresUserInput);
         Assert.Contains("Which city do you mean?", asked.Response);
 
+        // The turn's rolling digest asks the same model in the background: let it be answered first.
+        for (var i = 0; i < 100 && !_host.Inference.Prompts.Any(p => p.StartsWith("[会话滚动摘要]")); i++)
+            await Task.Delay(100);
         await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "A table in Lyon is noted." }));
         var continued = await RouteAsync("Lyon");
         Assert.False(continued.RequiresUserInput);

@@ -5,12 +5,22 @@ namespace Sydario.Tests.Routing;
 /// <summary>Hands every call on to the real inference manager and keeps the generate prompts that reach the model.</summary>
 internal sealed class RecordingInference(IOllamaInferenceManager inner) : IOllamaInferenceManager
 {
-    public List<string> Prompts { get; } = new();
+    private readonly List<string> _prompts = new();
 
-    public Task<OllamaGenerateResponse> GenerateTextAsync(OllamaGenerateRequest request, CancellationToken? cancellationToken = null)
+    /// <summary>A copy: background work of a turn may still be calling the model.</summary>
+    public IReadOnlyList<string> Prompts { get { lock (_prompts) return _prompts.ToList(); } }
+
+    /// <summary>Recorded once the model has answered, as "[scenario] prompt".</summary>
+    public async Task<OllamaGenerateResponse> GenerateTextAsync(OllamaGenerateRequest request, CancellationToken? cancellationToken = null)
     {
-        lock (Prompts) Prompts.Add(request.Prompt ?? string.Empty);
-        return inner.GenerateTextAsync(request, cancellationToken);
+        try
+        {
+            return await inner.GenerateTextAsync(request, cancellationToken);
+        }
+        finally
+        {
+            lock (_prompts) _prompts.Add($"[{request.Scenario}] {request.Prompt}");
+        }
     }
 
     public Task<OllamaGenerateResponse> GenerateTextStreamAsync(OllamaGenerateRequest request, Action<string>? onThinkingChunk, Action<string>? onChunk, CancellationToken cancellationToken = default)

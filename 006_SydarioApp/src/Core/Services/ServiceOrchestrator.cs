@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using WslContainerd.Net.Abstractions;
-using WslContainerd.Services.Abstractions;
 using Sydario.App.Core.Interfaces;
 using Sydario.App.Models;
 using Sydario.App.Services;

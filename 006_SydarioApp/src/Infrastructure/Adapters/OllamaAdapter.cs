@@ -163,7 +163,7 @@ namespace Sydario.App.Infrastructure.Adapters
                 // any other outcome with CanLaunch false counts as failure.
                 return result.CanLaunch
                     || result.Outcome == HostConnectivityOutcome.Repaired
-                    || result.Outcome == HostConnectivityOutcome.AlreadyHealthy;
+                    || result.Outcome == HostConnectivityOutcome.Healthy;
             }
 
             return await _ollamaService.FixPortMappingAsync();

@@ -266,16 +266,16 @@ public sealed class DataInsightService : IDataInsightService
         IReadOnlyList<MessageInfo> messages,
         InsightDomainStats domain)
     {
-        var userTexts = messages.Where(m => m.Role == DataAccess.MessageRole.User).Select(m => m.Content ?? "").Where(s => s.Length > 0).ToList();
+        var userTexts = messages.Where(m => m.Role == MessageRole.User).Select(m => m.Content ?? "").Where(s => s.Length > 0).ToList();
         var topics = ExtractRoughTopics(userTexts);
         // Only the first 12 messages are sampled, each cut to 120 characters; any role besides
         // user and assistant is tagged T.
-        var gists = messages.Take(12).Select(m => $"[{(m.Role == DataAccess.MessageRole.User ? "U" : m.Role == DataAccess.MessageRole.Assistant ? "A" : "T")}] {Truncate(m.Content ?? "", 120)}");
+        var gists = messages.Take(12).Select(m => $"[{(m.Role == MessageRole.User ? "U" : m.Role == MessageRole.Assistant ? "A" : "T")}] {Truncate(m.Content ?? "", 120)}");
         return new
         {
             messageCount = messages.Count,
-            userMessages = messages.Count(m => m.Role == DataAccess.MessageRole.User),
-            assistantMessages = messages.Count(m => m.Role == DataAccess.MessageRole.Assistant),
+            userMessages = messages.Count(m => m.Role == MessageRole.User),
+            assistantMessages = messages.Count(m => m.Role == MessageRole.Assistant),
             topics,
             gists,
             domain = new { domain.FeedbackCount, domain.KbDocumentCount, domain.ShellRunCount }

@@ -11,21 +11,18 @@ using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Sydario.IntelligentRouting.Core;
 using Sydario.IntelligentRouting.Core.Models;
+using InputType = Sydario.IntelligentRouting.Core.Models.InputType;
 using Sydario.IntelligentRouting.Memory;
 using Sydario.IntelligentRouting.Orchestration;
 using Sydario.IntelligentRouting.Proactive;
 using Sydario.IntelligentRouting.Profile;
 using Sydario.IntelligentRouting.Prompt;
-using Sydario.IntelligentRouting.Compression;
-using Sydario.IntelligentRouting.RelationLineage;
 using Sydario.IntelligentRouting.Tools;
 using Sydario.App.Utils;
 using NAudio.Wave;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using Sydario.ModelTraining.Core.Models;
 using Sydario.Memory.Models;
-using Sydario.Memory.Retention;
 
 namespace Sydario.App.Workspace.Panes.Chat;
 
@@ -804,7 +801,7 @@ public partial class WorkspaceChatPane : UserControl
                     AddAIMessage(
                         result.Content,
                         turnId: turnId,
-                        feedbackMessageId: messageId);
+                        messageId: messageId);
                     ScrollToBottom();
                 });
 

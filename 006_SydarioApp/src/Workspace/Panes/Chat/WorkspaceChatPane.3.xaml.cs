@@ -16,16 +16,12 @@ using System.Diagnostics;
 using Sydario.Knowledge;
 using Sydario.Knowledge.Models;
 using Sydario.IntelligentRouting.Core;
-using Sydario.App.Knowledge;
-using Sydario.Knowledge.Search;
 using System.Threading;
 using System.Threading.Tasks;
 using Sydario.ModelTraining.Services;
-using Sydario.ModelTraining.Embedding;
 using System.Text;
 using System.Text.Json;
 using Sydario.App.Utils;
-using Sydario.App.Windows;
 
 namespace Sydario.App.Workspace.Panes.Chat
 {
@@ -81,9 +77,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
                 turnId,
                 role: 0,
                 content: input.Content,
-                timestamp: input.Timestamp,
-                latencyMs: null,
-                processingTier: 0,
+                createdAt: input.Timestamp,
                 metadata: metaForDb);
         }
         else
@@ -279,7 +273,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
                 var persistence = sp.GetService<TrainingPersistenceService>();
                 if (persistence is null)
                 {
-                    ShowFeedbackToast("反馈服务未就绪，无法保存", isWarning: true, anchorMessage: anchorMessage);
+                    ShowFeedbackToast("反馈服务未就绪，无法保存", isError: true, anchorMessage: anchorMessage);
                     return false;
                 }
 
@@ -363,7 +357,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
                         systemResponse,
                         routingOutputJson,
                         isCorrect,
-                        reason: reason,
+                        feedbackReason: reason,
                         sessionId: sessionId,
                         turnId: turnId,
                         metadata: metadata).ConfigureAwait(false);
@@ -399,7 +393,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
             }
             catch (Exception ex)
             {
-                ShowFeedbackToast($"反馈保存失败: {ex.Message}", isWarning: true, anchorMessage: anchorMessage);
+                ShowFeedbackToast($"反馈保存失败: {ex.Message}", isError: true, anchorMessage: anchorMessage);
                 return false;
             }
         }
@@ -477,7 +471,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
                                         await Dispatcher.InvokeAsync(() =>
                                             ShowFeedbackToast(
                                                 "习惯已更新（已自动发布低风险改进）",
-                                                isWarning: false,
+                                                isError: false,
                                                 anchorMessage: anchorMessage));
                                     }
                                     else
@@ -487,7 +481,7 @@ private async Task StoreUserMessageAsync(UserInput input, Guid turnId, Guid mess
                                                 sandbox.Passed
                                                     ? "已生成习惯改进提案（沙箱通过）；可在调试窗发布/回滚"
                                                     : "已生成提案但沙箱未通过，未发布",
-                                                isWarning: !sandbox.Passed,
+                                                isError: !sandbox.Passed,
                                                 anchorMessage: anchorMessage));
                                     }
                                 }

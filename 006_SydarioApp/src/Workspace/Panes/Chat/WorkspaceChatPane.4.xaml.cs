@@ -12,8 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Sydario.App.Utils;
-using Sydario.App.AppServices;
-using Sydario.App.Services.Knowledge;
 using Sydario.App.Services.Voice;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.PostgreSQL;
@@ -68,8 +66,8 @@ public partial class WorkspaceChatPane : UserControl
                     trainingService,
                     logger,
                     minSamples: opts?.MinSamples ?? 100,
-                    cooldownDays: opts?.CooldownDays ?? 7,
-                    manualTrainingMinSamples: opts?.ManualTrainingMinSamples ?? 4);
+                    trainingCooldownDays: opts?.CooldownDays ?? 7,
+                    manualMinSamples: opts?.ManualTrainingMinSamples ?? 4);
             }
 
             // 检查并触发训练
@@ -81,7 +79,7 @@ public partial class WorkspaceChatPane : UserControl
                 // The toast touches UI elements, so it is shown on the dispatcher thread.
                 await Dispatcher.InvokeAsync(() =>
                 {
-                    ShowFeedbackToast("🧠 反馈已达阈值，已自动启动路由模型训练", isNegative: false, anchorMessage: anchorMessage);
+                    ShowFeedbackToast("🧠 反馈已达阈值，已自动启动路由模型训练", isError: false, anchorMessage: anchorMessage);
                 });
 
                 // 刷新路由模型训练状态
@@ -133,15 +131,13 @@ public partial class WorkspaceChatPane : UserControl
                 mergedMetadata["session_id"] = input.SessionId;
 
                 await postgreSQLService.AddConversationMessageAsync(
-                    messageId: messageId,
+                    id: messageId,
                     conversationId: conversationId,
                     turnId: turnId,
                     role: 1,
                     content: aiResponse,
                     createdAt: DateTime.UtcNow,
-                    tokenCount: null,
-                    sentiment: 0,
-                    metadataJson: mergedMetadata);
+                    metadata: mergedMetadata);
                 // When PostgreSQL is available, the memory store is not written at all.
                 return;
             }
@@ -250,7 +246,7 @@ public partial class WorkspaceChatPane : UserControl
             // 查询额外一条用于判断是否存在更多历史消息
             var messagesResult = await postgreSQLService.GetConversationMessagesAsync(
                 sessionConversationId,
-                maxRecords: _historyInitialLoadCount + 1,
+                limit: _historyInitialLoadCount + 1,
                 cancellationToken: cts.Token);
 
             // Queried with one extra row: if more than _historyInitialLoadCount rows come back,
@@ -347,7 +343,7 @@ public partial class WorkspaceChatPane : UserControl
                 conversationId: _conversationIdCache.Value,
                 cursorCreatedAt: _oldestMessageCreatedAt.Value,
                 cursorMessageId: _oldestMessageId.Value,
-                maxRecords: batchSize,
+                limit: batchSize,
                 cancellationToken: cts.Token);
 
             // Same one-extra probe as the initial load. With _historyPageSize 20, batchSize is 21.
@@ -442,13 +438,13 @@ public partial class WorkspaceChatPane : UserControl
             AddAIMessage(
                 message.Content,
                 turnId: message.TurnId,
-                routingOutput: routingOutput,
-                userInputForTurn: userInputForTurn,
+                routingOutputJson: routingOutput,
+                userInput: userInputForTurn,
                 messageId: message.Id,
                 createdAt: message.CreatedAt,
                 references: references,
                 isRefreshRevision: isRefreshRevision,
-                isHistory: true,
+                fromHistory: true,
                 parts: dtos);
         }
     }
@@ -606,10 +602,9 @@ public partial class WorkspaceChatPane : UserControl
             : CreateAIMessageElement(
                 content,
                 turnId: message.TurnId,
-                routingOutput: routingOutput,
-                userInputForTurn: userInputForTurn, isRefreshRevision: isRefreshRevision,
-                isPendingTraining: false,
-                isHistory: true,
+                routingOutputJson: routingOutput,
+                userInput: userInputForTurn, isRefreshRevision: isRefreshRevision,
+                enableFeedbackActions: false,
                 parts: dtos);
 
         return WrapBubbleWithActions(bubbleElement, meta);

@@ -14,15 +14,11 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Sydario.App.Utils;
 using Sydario.App.Services;
-using Sydario.App.Knowledge;
-using Sydario.App.Orchestration;
 using WpfShapes = System.Windows.Shapes;
 using WpfControls = System.Windows.Controls;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using Sydario.App.Workspace.Host;
-using Sydario.App.Workspace.Panes.Knowledge;
-using Sydario.App.Workspace.Panes.Settings;
 
 namespace Sydario.App.Workspace.Panes.Chat;
 

@@ -7,10 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Sydario.App.Services.Identity;
 using Sydario.App.Services.Voice;
 using Sydario.App.Utils;
-using Sydario.App.Utils.DebugLog;
 using Sydario.IntelligentRouting.Feedback;
 using Sydario.IntelligentRouting.Profile;
 using Microsoft.Extensions.DependencyInjection;
@@ -221,7 +219,7 @@ public partial class WorkspaceChatPane
             {
                 if (part.Kind == MessagePartKind.Audio)
                 {
-                    stackPanel.Children.Add(CreateBubbleAudioBar(part, isUser: true));
+                    stackPanel.Children.Add(CreateBubbleAudioBar(part, isUserBubble: true));
                 }
                 else if (part.Kind == MessagePartKind.Image && !string.IsNullOrWhiteSpace(part.FilePath))
                 {
@@ -452,15 +450,15 @@ public partial class WorkspaceChatPane
                     thumbsUpButton.IsEnabled = false;
                     thumbsDownButton.IsEnabled = false;
 
-                    var extras = BuildFeedbackMetadataExtras(routingOutputJson, recordedAsDown: false);
+                    var extras = BuildFeedbackMetadataExtras(routingOutputJson, isDown: false);
                     var ok = await HandleFeedbackAsync(
                         turnId!.Value,
                         routingOutputJson!,
                         userInput ?? string.Empty,
                         message,
-                        feedbackFelt: true,
-                        aiRow: FindChatRow(aiMessageBorder),
-                        metadataExtras: extras);
+                        isCorrect: true,
+                        anchorMessage: FindChatRow(aiMessageBorder),
+                        extraMetadata: extras);
 
                     feedbackStatusText.Text = ok ? "已记录 👍" : "保存失败";
                     feedbackStatusText.Foreground = ok
@@ -473,7 +471,7 @@ public partial class WorkspaceChatPane
                     thumbsUpButton.IsEnabled = false;
                     thumbsDownButton.IsEnabled = false;
 
-                    var extras = BuildFeedbackMetadataExtras(routingOutputJson, recordedAsDown: true);
+                    var extras = BuildFeedbackMetadataExtras(routingOutputJson, isDown: true);
                     // Marks this first save as the plain thumbs-down, recorded before any
                     // complaint chips are chosen.
                     extras["feedback_stage"] = "default_down";
@@ -482,9 +480,9 @@ public partial class WorkspaceChatPane
                         routingOutputJson!,
                         userInput ?? string.Empty,
                         message,
-                        feedbackFelt: false,
-                        aiRow: FindChatRow(aiMessageBorder),
-                        metadataExtras: extras);
+                        isCorrect: false,
+                        anchorMessage: FindChatRow(aiMessageBorder),
+                        extraMetadata: extras);
 
                     feedbackStatusText.Text = ok ? "已记录 👎" : "保存失败";
                     feedbackStatusText.Foreground = ok
@@ -506,7 +504,7 @@ public partial class WorkspaceChatPane
                     if (chipPick == null)
                         return;
 
-                    var extrasUp = BuildFeedbackMetadataExtras(routingOutputJson, recordedAsDown: true);
+                    var extrasUp = BuildFeedbackMetadataExtras(routingOutputJson, isDown: true);
                     extrasUp["feedback_stage"] = "chips_override";
                     if (chipPick.ChipIds.Count > 0)
                         extrasUp["feedback_chips"] = chipPick.ChipIds;
@@ -533,10 +531,10 @@ public partial class WorkspaceChatPane
                         routingOutputJson!,
                         userInput ?? string.Empty,
                         message,
-                        feedbackFelt: false,
-                        aiRow: FindChatRow(aiMessageBorder),
-                        metadataExtras: extrasUp,
-                        showActionToastOnSuccess: false);
+                        isCorrect: false,
+                        anchorMessage: FindChatRow(aiMessageBorder),
+                        extraMetadata: extrasUp,
+                        runSideEffects: false);
 
                     feedbackStatusText.Text = okUp ? "已记录 👎 · 已补充" : "已记录 👎 · 补充保存失败";
                     feedbackStatusText.Foreground = okUp

@@ -1,12 +1,10 @@
 using Sydario.App.Services;
-using Sydario.App.State;
 using Sydario.App.Utils;
 using Sydario.App.Workspace.Panes.Chat.Controls;
-using Sydario.IntelligentRouting.Core.Interfaces;
 using Sydario.IntelligentRouting.Core.Models;
+using InputType = Sydario.IntelligentRouting.Core.Models.InputType;
 using Sydario.ModelManagement.Services;
 using Microsoft.Win32;
-using Sydario.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
@@ -225,9 +223,9 @@ public partial class WorkspaceChatPane
             AddUserMessage(
                 userDisplayText,
                 messageId,
-                referencedMessageIds: selectedReferences,
-                pendingAttachments: pendingAttachmentList,
-                pendingDocs: kbDocRefs,
+                references: selectedReferences,
+                attachments: pendingAttachmentList,
+                knowledgeCitations: kbDocRefs,
                 parts: composerParts);
             ScrollToBottom();
 

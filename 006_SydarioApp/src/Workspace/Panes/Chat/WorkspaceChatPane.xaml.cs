@@ -1,5 +1,3 @@
-using Sydario.App.Configuration.Settings;
-using Sydario.App.Image;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -14,42 +12,21 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Sydario.App.Auth.Models;
-using Sydario.App.Auth.Services;
-using Sydario.App.Chat.Services;
-using Sydario.App.Dialog.Cognitive;
 using Sydario.IntelligentRouting;
 using Sydario.IntelligentRouting.Core.Models;
+using InputType = Sydario.IntelligentRouting.Core.Models.InputType;
 using Sydario.IntelligentRouting.Orchestration;
-using Sydario.Image.Generation.Services;
-using Sydario.Image.Generation.Models;
 using Sydario.IntelligentRouting.Prompt;
 using Sydario.IntelligentRouting.Profile;
 using Sydario.DocumentVision;
-using Sydario.DocumentVision.Models;
-using Sydario.DocumentVision.Services;
-using Sydario.Knowledge.Core.Models;
 using Sydario.Logging;
 using Sydario.ModelTraining.Services;
 using Sydario.PostgreSQL;
 using Sydario.App.Utils;
-using Sydario.App.Voice.Services;
 using Sydario.App.Workspace;
 using Sydario.App.Workspace.Panes.Chat.Controls;
-using Sydario.App.Workspace.Panes.Chat.Left;
-using Sydario.App.Workspace.Panes.Chat.Left.Models;
-using Sydario.AssetDistribution.DependencyInjection;
 using Sydario.Knowledge.DependencyInjection;
-using Sydario.Memory.Core.Interfaces;
 using Sydario.Memory.DependencyInjection;
-using Sydario.Memory.Infrastructure;
-using MemoryEmbeddingHealth = Sydario.Memory.Infrastructure.MemoryEmbeddingHealth;
-// 与 WinForms / Configuration.Settings.ModelConfiguration 区分
-using ModelCfg = Sydario.IntelligentRouting.Core.Configuration.ModelConfiguration;
-using EmbeddingCfg = Sydario.IntelligentRouting.Core.Configuration.EmbeddingConfiguration;
-using RerankerCfg = Sydario.IntelligentRouting.Core.Configuration.RerankerConfiguration;
-using EmbeddingModelPointer = Sydario.IntelligentRouting.Core.Configuration.ModelConfiguration;
-using VectorStoreSvc = Sydario.PostgreSQL.IVectorStoreService;
 
 namespace Sydario.App.Workspace.Panes.Chat
 {
@@ -118,7 +95,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                 // active card lets a new one be shown.
                 if (_activeChatImageJobId is { } active
                     && _imageJobCards.TryGetValue(active, out var activeCard)
-                    && activeCard.JobState is ChatImageJobState.Pending or ChatImageJobState.Loading)
+                    && activeCard.JobState is ChatImageJobState.Placeholder or ChatImageJobState.Loading)
                     return;
 
                 ShowImageJobPlaceholder();
@@ -166,12 +143,10 @@ namespace Sydario.App.Workspace.Panes.Chat
                 var info = new FileInfo(normalized);
                 parts.Add(new MessagePartDto
                 {
-                    PartType = "image",
-                    Uri = normalized,
-                    Filename = info.Name,
-                    MimeType = GuessImageMime(info.Name),
-                    IsGenerated = true,
-                    SortOrder = order++
+                    Kind = MessagePartKind.Image,
+                    FilePath = normalized,
+                    Mime = GuessImageMime(info.Name),
+                    Order = order++
                 });
             }
 
@@ -803,7 +778,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                 identityProposal,
                 isRefreshRevision,
                 !fromHistory,
-                showAssistantResponseActions: true,
+                enableSpeakAction: true,
                 parts: safeParts), meta, trackTime: !isTransient);
 
             // Refresh visibility is only resynced for a real reply that has a turn id and routing

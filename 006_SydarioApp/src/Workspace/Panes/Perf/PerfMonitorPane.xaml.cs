@@ -67,7 +67,7 @@ public partial class PerfMonitorPane : UserControl
             var app = Application.Current as App;
             if (app == null) return;
 
-            var ollamaService = app.Services.GetService<IOllamaService>();
+            var ollamaService = app.Services.GetService<WslContainerd.Ollama.IOllamaService>();
             var runtime = app.Services.GetService<WslContainerd.Net.Abstractions.IWslContainerdRuntime>();
             var logger = app.Services.GetService<IWslContainerdLogger>();
 
