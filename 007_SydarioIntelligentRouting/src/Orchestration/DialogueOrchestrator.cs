@@ -146,9 +146,9 @@ namespace Sydario.IntelligentRouting.Orchestration
             string sessionKey,
             UserInput input,
             DialogueIntentKind kind,
-            Guid? userMessageId,
-            IReadOnlyList<Guid> referencedIds,
-            bool isHeavy)
+            Guid? userMessageId = null,
+            IReadOnlyList<Guid>? referencedIds = null,
+            bool isHeavy = false)
         {
             lock (_gate)
             {

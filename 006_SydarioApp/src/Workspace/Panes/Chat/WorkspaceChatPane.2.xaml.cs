@@ -578,16 +578,8 @@ public partial class WorkspaceChatPane : UserControl
 
             await Dispatcher.InvokeAsync(() =>
             {
-                AddAIMessage(
-                    content,
-                    turnId: turnId,
-                    feedbackMessageId: assistantMessageId,
-                    feedbackUserInput: userMessage,
-                    routingOutput: routingOutputJson,
-                    triggeringUserMessageId: userMessageId,
-                    referencedMessages: assistantRefs,
-                    imageParts: imageParts);
-                ScrollToBottom();
+                AddFinalAssistantReply(content, turnId, routingOutputJson, userMessage, routingResult,
+                    assistantMessageId, assistantRefs, isRefreshRevision, imageParts);
             });
 
             var assistantMetadata = new Dictionary<string, object?>

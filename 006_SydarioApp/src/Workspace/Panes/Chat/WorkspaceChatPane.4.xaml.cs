@@ -428,7 +428,7 @@ public partial class WorkspaceChatPane : UserControl
                 attachments: attachments,
                 knowledgeCitations: knowledgeCitations,
                 parts: dtos,
-                isHistory: true);
+                fromHistory: true);
         }
         else if (message.Role == 1)
         {

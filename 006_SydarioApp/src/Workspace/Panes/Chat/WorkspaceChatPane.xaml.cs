@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using Sydario.App.Chat.Services;
 using Sydario.IntelligentRouting;
 using Sydario.IntelligentRouting.Core.Models;
 using InputType = Sydario.IntelligentRouting.Core.Models.InputType;
@@ -486,8 +487,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                     intent,
                     orchestrator,
                     sessionKey,
-                    referencedIds ?? Array.Empty<Guid>(),
-                    forcePlainAssistant: forceImageGen);
+                    referencedIds ?? Array.Empty<Guid>());
             }
             finally
             {
@@ -605,8 +605,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                     input,
                     DialogueIntentKind.NormalChat,
                     userMessageId,
-                    Array.Empty<Guid>(),
-                    skipHabit: true);
+                    Array.Empty<Guid>());
 
                 try
                 {

@@ -1,0 +1,54 @@
+using Sydario.IntelligentRouting.Brain;
+using Sydario.IntelligentRouting.Profile;
+using Sydario.IntelligentRouting.Shell;
+using Xunit;
+
+namespace Sydario.Tests.Routing;
+
+/// <summary>The rules a chat turn rests on: reading the model's decision, shell risk, names and profile publishing.</summary>
+public sealed class RoutingRuleTests
+{
+    [Fact]
+    public async Task Decision_is_read_from_a_fenced_block_and_free_or_cut_text_is_incomplete()
+    {
+        var parser = new RouterDecisionParser(new TestLogger());
+
+        var tool = await parser.ParseAsync("```json\n{\"next_action\": \"call_tool\", \"tool_calls\": [{\"tool\": \"date_resolve\", \"params\": {\"offset\": -1}, \"reason\": \"yesterday\"}]}\n```");
+        Assert.Equal("call_tool", tool.NextAction);
+        Assert.Equal("date_resolve", Assert.Single(tool.ToolCalls!).Tool);
+
+        var asked = await parser.ParseAsync("{\"next_action\":\"ask_user\",\"ask_user\":\"哪一天？\"}");
+        Assert.Equal(("ask_user", "哪一天？"), (asked.NextAction, asked.AskUser));
+
+        Assert.Equal("incomplete", (await parser.ParseAsync("just some words")).NextAction);
+        Assert.Equal("incomplete", (await parser.ParseAsync("{\"next_action\": \"call_tool\", \"tool_calls\": [{\"tool\": \"date_")).NextAction);
+    }
+
+    [Fact]
+    public void Shell_risk_is_safe_for_reading_high_for_destroying_and_medium_otherwise()
+    {
+        var classifier = new ShellRiskClassifier();
+
+        Assert.Equal(ShellRiskLevel.Safe, classifier.Classify("dir", "/tmp"));
+        Assert.Equal(ShellRiskLevel.High, classifier.Classify("rd /s /q C:\\data", "/tmp"));
+        Assert.Equal(ShellRiskLevel.High, classifier.Classify("format D:", "/tmp"));
+        Assert.Equal(ShellRiskLevel.Medium, classifier.Classify("mkdir build", "/tmp"));
+    }
+
+    [Fact]
+    public async Task Names_and_profile_layers_follow_the_rename_and_publish_rules()
+    {
+        Assert.True(IdentityNameValidation.IsValidRenameCandidate("小阳"));
+        Assert.False(IdentityNameValidation.IsValidRenameCandidate("小阳？"));
+        Assert.False(IdentityNameValidation.IsValidRenameCandidate(new string('a', 32)));
+
+        Assert.True(IdentityRenameUtteranceParser.TryParse("叫我小明", out var kind, out var name));
+        Assert.Equal((IdentityRenameKind.UserAddress, "小明"), (kind, name));
+        Assert.False(IdentityRenameUtteranceParser.TryParse("你叫什么", out _, out _));
+
+        var gate = new TocProfilePublishGate();
+        Assert.False(await gate.CanAutoPublishAsync("identity.agent_name", 0.99));
+        Assert.False(await gate.CanAutoPublishAsync("style.reply", 0.5));
+        Assert.True(await gate.CanAutoPublishAsync("style.reply", 0.9));
+    }
+}
