@@ -36,7 +36,7 @@ public sealed class KnowledgeEmbeddingQueue : IAsyncDisposable
         // fails after disposal has completed the writer.
         _channel = Channel.CreateUnbounded<Guid>(new UnboundedChannelOptions
         {
-            SingleReader = true,
+            SingleReader = false, // a single-reader channel cannot Count (PendingApproximate)
             SingleWriter = false
         });
         _worker = Task.Run(ProcessLoopAsync);

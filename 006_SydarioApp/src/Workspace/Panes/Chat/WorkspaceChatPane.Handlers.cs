@@ -334,20 +334,20 @@ public partial class WorkspaceChatPane
             {
                 // Fire and forget: the composer is already cleared, and errors after this point
                 // are not caught by the handler below.
-                _ = ProcessSendWithOrchestratorAsync(
+                _ = SubmitUserMessageAsync(
                     effectiveMessage,
-                    messageId,
-                    referencedMessageIds,
-                    selectedReferences,
-                    filesJson,
-                    sealedAttachments.Count,
-                    useKb,
+                    inputType,
                     useKnowledgeTree,
                     deepThink,
+                    referencedMessageIds,
+                    sealedAttachments.Count,
+                    filesJson,
+                    composerParts,
+                    useKb,
                     imageGeneration,
                     kbDocRefs,
-                    inputType,
-                    composerParts);
+                    messageId,
+                    selectedReferences);
             }
 
             ScrollToBottom();
