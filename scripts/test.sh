@@ -13,6 +13,9 @@ fi
 # Redis (the opt-in cache of 002) is Debian's redis-server on 127.0.0.1:6379, for its test.
 command -v redis-server >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq redis-server >/dev/null; }
 redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --save '' --appendonly no --daemonize yes >/dev/null
+# The Piper stand-in hands speech to espeak-ng; the Ollama stand-in transcribes audio with pocketsphinx.
+command -v espeak-ng >/dev/null && command -v pocketsphinx_continuous >/dev/null && [ -d /usr/share/pocketsphinx/model/en-us ] || {
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq espeak-ng pocketsphinx pocketsphinx-en-us >/dev/null; }
 # Stand-in executables (wsl, nvidia-smi ...) go first on PATH.
 for d in stubs/*/bin; do [ -d "$d" ] && ! ls "$d"/../*.csproj >/dev/null 2>&1 && export PATH="$ROOT/$d:$PATH"; done
 # Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.

@@ -14,6 +14,9 @@ Models (manifests and blobs, in Ollama's own folder layout) are kept in a folder
   message for chat): "<model>: <prompt words, in reverse order>", cut to options.num_predict
   tokens (done_reason "length") else done_reason "stop". With "think": true a thinking text
   derived from the prompt comes first.
+- audio: a WAV handed in as an image (the speech-to-text call: chat's user message "images", or
+  generate's "images") is answered with its transcript, which Debian's pocketsphinx (US English
+  model) makes from the audio, resampled to 16 kHz mono.
 - embed: words (each Han character counts as one) of the text are hashed into a vector of the
   request's "dimensions" (768 when none is asked), then L2-normalised; the same text gives the
   same vector, different texts give different ones.
@@ -27,13 +30,19 @@ Settings (environment variables):
   OLLAMA_HOST         host:port to listen on (default 127.0.0.1:11434)
   OLLAMA_MODELS       models folder (default <repo>/.state/ollama/models)
 """
+import array
+import base64
 import hashlib
+import io
 import json
 import math
 import os
 import re
+import subprocess
+import tempfile
 import threading
 import time
+import wave
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -117,6 +126,44 @@ def derived_reply(model, prompt):
     words = (prompt or "").split()
     body = " ".join(reversed(words[-40:])) if words else "(empty)"
     return f"{model}: {body}"
+
+
+def audio_of(images):
+    """The first image that is a WAV file, as bytes; None when there is none."""
+    for b64 in images or []:
+        try:
+            data = base64.b64decode(b64)
+        except (ValueError, TypeError):
+            continue
+        if data[:4] == b"RIFF" and data[8:12] == b"WAVE":
+            return data
+    return None
+
+
+def transcribe(wav_bytes):
+    """Speech to text by pocketsphinx, after turning the WAV into 16 kHz 16-bit mono."""
+    with wave.open(io.BytesIO(wav_bytes)) as w:
+        ch, width, rate, frames = w.getnchannels(), w.getsampwidth(), w.getframerate(), w.readframes(w.getnframes())
+    if width != 2:
+        return ""
+    samples = memoryview(frames).cast("h")
+    mono = [sum(samples[i:i + ch]) // ch for i in range(0, len(samples) - ch + 1, ch)]
+    n = len(mono) * 16000 // rate
+    out = []
+    for i in range(n):
+        x = i * rate / 16000
+        j = int(x)
+        a, b = mono[j], mono[min(j + 1, len(mono) - 1)]
+        out.append(int(a + (b - a) * (x - j)))
+    with tempfile.NamedTemporaryFile(suffix=".wav") as f:
+        with wave.open(f.name, "wb") as o:
+            o.setnchannels(1)
+            o.setsampwidth(2)
+            o.setframerate(16000)
+            o.writeframes(array.array("h", out).tobytes())
+        done = subprocess.run(["pocketsphinx_continuous", "-infile", f.name, "-logfn", "/dev/null"],
+                              capture_output=True, text=True)
+    return " ".join(done.stdout.split())
 
 
 def embed(text, dim):
@@ -305,7 +352,7 @@ class Handler(BaseHTTPRequestHandler):
                     return REPLIES.pop(i)
         return None
 
-    def answer(self, req, prompt):
+    def answer(self, req, prompt, audio=None):
         """Shared by generate and chat: (done_reason, answer) or ("missing"|"unload", None)."""
         raw = req.get("model") or ""
         name = normalize(raw)
@@ -321,7 +368,7 @@ class Handler(BaseHTTPRequestHandler):
             with LOCK:
                 LOADED.pop(name, None)
         queued = self.take_reply(name)
-        reply = queued["reply"] if queued else derived_reply(raw, prompt)
+        reply = queued["reply"] if queued else transcribe(audio) if audio else derived_reply(raw, prompt)
         thinking = ""
         if req.get("think"):
             thinking = (queued or {}).get("thinking") or f"The request has {len(tokens(prompt))} tokens; answering."
@@ -341,7 +388,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def generate(self, req):
         prompt = req.get("prompt") or ""
-        reason, a = self.answer(req, prompt)
+        reason, a = self.answer(req, prompt, audio_of(req.get("images")))
         model = req.get("model")
         if reason == "missing":
             return self.not_found(model)
@@ -366,8 +413,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def chat(self, req):
         messages = req.get("messages") or []
-        prompt = next((m.get("content") or "" for m in reversed(messages) if m.get("role") == "user"), "")
-        reason, a = self.answer(req, prompt)
+        user = next((m for m in reversed(messages) if m.get("role") == "user"), {})
+        prompt = user.get("content") or ""
+        reason, a = self.answer(req, prompt, audio_of(user.get("images")))
         model = req.get("model")
         if reason == "missing":
             return self.not_found(model)
