@@ -57,6 +57,7 @@ namespace Sydario.ModelTraining.Engines {
                     ModelType.IntentClassification => TrainRoutingDecisionModelAsync(task, progressCallback, cts.Token),
                     ModelType.QuickResponse => TrainRoutingDecisionModelAsync(task, progressCallback, cts.Token),
                     ModelType.ContextUnderstanding => TrainRoutingDecisionModelAsync(task, progressCallback, cts.Token),
+                    ModelType.Reflex => TrainRoutingDecisionModelAsync(task, progressCallback, cts.Token),
                     _ => throw new NotSupportedException($"不支持的模型类型: {task.ModelType}")
                 };
             } catch (Exception ex) {

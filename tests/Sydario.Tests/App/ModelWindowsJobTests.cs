@@ -188,3 +188,85 @@ public sealed class ModelWindowsJobTests(PostgreSQLFixture postgres) : IClassFix
         public void Report(T value) => report(value);
     }
 }
+/// <summary>
+/// ModelTrainingWindow followed through the code: the reflex training from the stored feedback,
+/// deploy, inference and roll back; the AutoTraining settings it reads are the trigger's.
+/// </summary>
+[Collection("PostgreSQL")]
+public sealed class ModelTrainingWindowJobTests(PostgreSQLFixture postgres) : IClassFixture<PostgreSQLFixture>
+{
+    [Fact]
+    public async Task Reflex_model_is_trained_from_stored_feedback_deployed_inferred_and_rolled_back()
+    {
+        OllamaTestHost.EnsureStub();
+        await postgres.StartedAsync();
+        var previous = (Environment.GetEnvironmentVariable("AutoTraining__MinSamples"), Environment.GetEnvironmentVariable("AutoTraining__ManualTrainingMinSamples"));
+        Environment.SetEnvironmentVariable("AutoTraining__MinSamples", "7");
+        Environment.SetEnvironmentVariable("AutoTraining__ManualTrainingMinSamples", "5");
+        try
+        {
+            await using var provider = new ServiceCollection().AddApplicationServices().BuildServiceProvider();
+            var user = PostgreSQLFixture.NewUser();
+            var persistence = provider.GetRequiredService<global::Sydario.ModelTraining.Services.TrainingPersistenceService>();
+            foreach (var (input, action) in Sydario.Tests.ModelTraining.ModelTrainingTestHost.WeatherVsMemory)
+                await persistence.SaveRoutingFeedbackAsync(user, input, "ok", "{\"next_action\":\"" + action + "\"}", isCorrect: true,
+                    sessionId: "s-" + user, turnId: Guid.NewGuid());
+
+            // The minimum the window checks and the trigger's, both from the AutoTraining settings.
+            Assert.Equal(5, provider.GetRequiredService<global::Sydario.ModelTraining.Configuration.AutoTrainingOptions>().ManualTrainingMinSamples);
+            var readiness = await provider.GetRequiredService<global::Sydario.ModelTraining.Services.AutoTrainingTriggerService>()
+                .GetTrainingReadinessAsync(user, default, true);
+            Assert.Equal(7, readiness.RequiredSamples);
+
+            var training = provider.GetRequiredService<global::Sydario.ModelTraining.API.IModelTrainingService>();
+            var notifier = provider.GetRequiredService<global::Sydario.ModelTraining.API.ITrainingLifecycleNotifier>();
+            async Task<global::Sydario.ModelTraining.API.UserTrainedModel> TrainAsync()
+            {
+                // As StartReflexTrainingButton_Click: the stored samples, the first 20% for validation.
+                var package = await provider.GetRequiredService<global::Sydario.ModelTraining.Services.RoutingTrainingDataService>()
+                    .PrepareTrainingPackageFromFeedbackAsync(user, true);
+                var samples = package.TrainingData.Samples;
+                Assert.True(samples.Length >= 5);
+                var validationCount = Math.Max(1, (int)(samples.Length * 0.2f));
+                var task = await training.CreateTrainingTaskAsync(new global::Sydario.ModelTraining.API.CreateTrainingTaskRequest
+                {
+                    UserId = user, ModelName = "Sydario-reflex", ModelType = global::Sydario.ModelTraining.API.ModelType.Reflex,
+                    Purpose = "覆盖更新条件反射模型", EnableReflex = true,
+                    Configuration = new global::Sydario.ModelTraining.API.TrainingConfiguration { Epochs = 10, LearningRate = 0.01f, BatchSize = 8, ValidationSplit = 0.2f },
+                    TrainingData = new global::Sydario.ModelTraining.API.TrainingData { SourceType = global::Sydario.ModelTraining.API.DataSourceType.UserUploaded, Samples = samples.Skip(validationCount).ToArray(), Format = global::Sydario.ModelTraining.API.DataFormat.Json },
+                    ValidationData = new global::Sydario.ModelTraining.API.TrainingData { SourceType = global::Sydario.ModelTraining.API.DataSourceType.UserUploaded, Samples = samples.Take(validationCount).ToArray(), Format = global::Sydario.ModelTraining.API.DataFormat.Json },
+                    NegativeInputBlocklist = package.NegativeInputBlocklist
+                });
+                var done = new TaskCompletionSource<global::Sydario.ModelTraining.API.UserTrainedModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+                EventHandler<global::Sydario.ModelTraining.API.UserTrainedModel> handler = (_, m) => { if (m.TrainingTaskId == task.Id) done.TrySetResult(m); };
+                notifier.TrainingCompleted += handler;
+                try
+                {
+                    Assert.True(await training.StartTrainingAsync(task.Id, _ => { }));
+                    var finished = await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(120)));
+                    var stored = await persistence.GetTrainingTaskAsync(task.Id);
+                    Assert.True(finished == done.Task, $"training did not complete: {stored?.Status} {stored?.ErrorMessage ?? stored?.Result?.ErrorMessage}");
+                    return await done.Task;
+                }
+                finally { notifier.TrainingCompleted -= handler; }
+            }
+
+            var first = await TrainAsync();
+            var second = await TrainAsync();
+            var deployed = await training.DeployTrainedModelAsync(second.Id);
+            var result = await provider.GetRequiredService<global::Sydario.ModelTraining.API.IModelInferenceService>().InferAsync(
+                new global::Sydario.ModelTraining.API.InferenceRequest { ModelId = deployed.ModelId, Input = "will it rain tonight" });
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Contains("weather_lookup", result.Output);
+
+            var rolledBack = await training.RollbackActiveModelAsync(user, global::Sydario.ModelTraining.API.ModelType.Reflex);
+            Assert.Equal(first.Id, rolledBack!.Id);
+            Assert.True((await training.ListUserModelsAsync(user)).Single(m => m.Id == first.Id).IsActive);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("AutoTraining__MinSamples", previous.Item1);
+            Environment.SetEnvironmentVariable("AutoTraining__ManualTrainingMinSamples", previous.Item2);
+        }
+    }
+}
