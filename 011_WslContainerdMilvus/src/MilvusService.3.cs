@@ -50,19 +50,17 @@ public partial class MilvusService : IMilvusService, IServiceModule
             async Task<List<string>> SampleNormalizedMemoryIdsAsync(int topK)
             {
                 // The query vector is all zeros and fixed at 768 dimensions; a collection whose
-                // memory_vector field has a different dimension makes the search throw, which the
+                // vector field has a different dimension makes the search throw, which the
                 // outer catch turns into false.
                 ReadOnlyMemory<float> qv = new float[768];
                 var vectors = new List<ReadOnlyMemory<float>> { qv };
                 var parameters = new SearchParameters();
                 parameters.OutputFields.Add("memory_id");
-                parameters.OutputFields.Add("user_id");
-                parameters.OutputFields.Add("created_at");
                 // 👇 关键：设置 param 等价于在命令里的 --param "{...}"
                 parameters.ExtraParameters["nprobe"] = "256";
                 parameters.ExtraParameters["search_k"] = "1000";
 
-                var results = await coll.SearchAsync("memory_vector", vectors, SimilarityMetricType.Cosine, topK, parameters);
+                var results = await coll.SearchAsync("vector", vectors, SimilarityMetricType.Cosine, topK, parameters);
 
                 const int dim = 768;
                 var ids = new HashSet<string>();

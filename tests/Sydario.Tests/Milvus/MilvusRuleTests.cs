@@ -42,4 +42,19 @@ public class MilvusRuleTests(MilvusFixture fx)
         Assert.Equal(expected, (await Milvus.SearchKnowledgeChunksAsync(collection, [0, 1], topK, userId)).Length);
         Assert.True(await Milvus.DropCollectionAsync(collection));
     }
+
+    [Fact]
+    public async Task UuidSampleCheck_SearchesTheVectorFieldOfTheMemoryCollection()
+    {
+        var collection = "uuid_" + Guid.NewGuid().ToString("N");
+        Assert.True(await Milvus.CreateCollectionAsync(collection, 768));
+        var vector = new float[768];
+        vector[0] = 1;
+        Assert.True(await Milvus.InsertVectorsAsync(collection, [vector],
+            [new Dictionary<string, object> { ["memory_id"] = Guid.NewGuid().ToString() }]));
+
+        var log = new List<string>();
+        Assert.True(await Milvus.EnsureUuidSampleReadyAsync(collection, logCallback: log.Add), string.Join("\n", log));
+        Assert.True(await Milvus.DropCollectionAsync(collection));
+    }
 }
