@@ -104,13 +104,13 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
         await using var router = await RouterModel.InstallAsync(provider);
         // With a referenced message the context router asks first whether more history is needed.
         await RoutingTestHost.QueueReplyAsync(router.Model, "{\"need_more_history\": false, \"turn_count\": 0, \"message_count\": 0, \"reason\": \"referenced\"}");
-        await RoutingTestHost.QueueReplyAsync(router.Model, Decision("call_tool", new
+        await RoutingTestHost.QueueReplyAsync(router.Model, RoutingTestHost.Decision("call_tool", new
         {
             tool_calls = new[] { new { tool = ReferencedDocumentsPrepareTool.ToolName, @params = new { user_id = user, session_id = sessionId }, reason = "attached file" } }
         }));
         // 006's digester asks the chat model for the document's digest while the tool prepares it.
         await RoutingTestHost.QueueReplyAsync(router.Model, "{\"summary\": \"Launch plan: orbital launch on 14 May.\", \"toc\": [{\"title\": \"Launch plan\"}], \"key_points\": [\"14 May, 06:40\"]}");
-        await RoutingTestHost.QueueReplyAsync(router.Model, Decision("direct_answer", new { direct_answer = "The launch is on 14 May." }));
+        await RoutingTestHost.QueueReplyAsync(router.Model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "The launch is on 14 May." }));
         var turn = await SendAsync(provider, sessionId, "When is the launch?", input =>
         {
             input.Context["referenced_message_ids"] = new List<string> { earlierId.ToString("N") };
@@ -124,15 +124,6 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
         Assert.Contains("The launch is on 14 May.", turn.Reply);
         // The round after the tool is asked with the prepared document (its digest and evidence).
         Assert.Contains(recorder!.Prompts, p => p.StartsWith("[路由大脑决策]") && p.Contains("orbital launch"));
-    }
-
-    private static string Decision(string nextAction, object rest)
-    {
-        var fields = JsonSerializer.SerializeToNode(rest)!.AsObject();
-        fields["next_action"] = nextAction;
-        fields["understanding"] = "test";
-        fields["confidence"] = 0.9;
-        return fields.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 
     /// <summary>A model of the test's own chosen as the router model, so queued replies reach only its turns; the settings are put back after.</summary>

@@ -28,15 +28,6 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
 
     private UserInput Input(string text) => new() { Content = text, UserId = _user, SessionId = "chat-" + _user };
 
-    private static string Decision(string nextAction, object rest)
-    {
-        var fields = JsonSerializer.SerializeToNode(rest)!.AsObject();
-        fields["next_action"] = nextAction;
-        fields["understanding"] = "test";
-        fields["confidence"] = 0.9;
-        return fields.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-    }
-
     private async Task<RoutingResult> RouteAsync(string text, List<string>? progress = null)
         => await _host.Get<IIntelligentRouter>().RouteAsync(Input(text),
             onProgressBubble: s => { progress?.Add(s); return Task.CompletedTask; },
@@ -46,7 +37,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
     public async Task Plain_question_gets_the_model_direct_answer()
     {
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "Paris is the capital of France." }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "Paris is the capital of France." }));
 
         var result = await RouteAsync("What is the capital of France?");
 
@@ -58,7 +49,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
     public async Task Tool_decision_runs_the_tool_and_its_result_reaches_the_reply()
     {
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("call_tool", new
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("call_tool", new
         {
             tool_calls = new[] { new { tool = "date_resolve", @params = new { offset = 1, unit = "day", anchor = "today" }, reason = "tomorrow" } }
         }));
@@ -73,7 +64,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
     public async Task Question_to_the_user_is_the_reply_and_the_answer_continues_the_turn()
     {
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("ask_user", new { ask_user = "Which city do you mean?" }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("ask_user", new { ask_user = "Which city do you mean?" }));
 
         var asked = await RouteAsync("Book me a table for dinner.");
         Assert.True(asked.RequiresUserInput);
@@ -82,7 +73,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
         // The turn's rolling digest asks the same model in the background: let it be answered first.
         for (var i = 0; i < 100 && !_host.Inference.Prompts.Any(p => p.StartsWith("[会话滚动摘要]")); i++)
             await Task.Delay(100);
-        await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "A table in Lyon is noted." }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "A table in Lyon is noted." }));
         var continued = await RouteAsync("Lyon");
         Assert.False(continued.RequiresUserInput);
         Assert.Contains("A table in Lyon is noted.", continued.Response);
@@ -106,7 +97,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
     public async Task Reply_in_another_language_is_routed_back_to_the_user_language()
     {
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "巴黎是法国的首都。" }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "巴黎是法国的首都。" }));
         await RoutingTestHost.QueueReplyAsync(model, "Paris is the capital of France.");
 
         var result = await RouteAsync("What is the capital of France?");
@@ -123,7 +114,7 @@ public sealed class ChatTurnJobTests : IClassFixture<PostgreSQLFixture>, IDispos
         Directory.CreateDirectory(Path.GetDirectoryName(active)!);
         var builtIn = Sydario.IntelligentRouting.Prompt.Pack.PromptPackDefaults.Get(protocol);
         File.WriteAllText(active, builtIn + "\nOVERRIDE-MARKER-7731: 只用 JSON 回答。");
-        await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "好的。" }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "好的。" }));
 
         await RouteAsync("讲讲大海");
 

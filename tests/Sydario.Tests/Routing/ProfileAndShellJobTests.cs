@@ -36,14 +36,6 @@ public sealed class ProfileAndShellJobTests : IClassFixture<PostgreSQLFixture>, 
 
     private UserInput Input(string text) => new() { Content = text, UserId = _user, SessionId = "s-" + _user };
 
-    private static string Decision(string nextAction, object rest)
-    {
-        var fields = JsonSerializer.SerializeToNode(rest)!.AsObject();
-        fields["next_action"] = nextAction;
-        fields["confidence"] = 0.9;
-        return fields.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-    }
-
     [Fact]
     public async Task Rename_is_proposed_by_identity_rename_stored_on_confirm_and_used_by_the_next_prompt()
     {
@@ -64,7 +56,7 @@ public sealed class ProfileAndShellJobTests : IClassFixture<PostgreSQLFixture>, 
         Assert.Equal("小阳", (await identity.GetIdentityAsync(_user)).AgentName);
 
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("direct_answer", new { direct_answer = "好的。" }));
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("direct_answer", new { direct_answer = "好的。" }));
         await _host.Get<IIntelligentRouter>().RouteAsync(Input("讲讲大海"));
         Assert.Contains(_host.Inference.Prompts, p => p.Contains("小阳"));
     }
@@ -155,7 +147,7 @@ public sealed class ProfileAndShellJobTests : IClassFixture<PostgreSQLFixture>, 
     public async Task Chat_turn_deciding_on_shell_command_runs_it_and_reports_progress()
     {
         var model = await _host.InstallRouterModelAsync();
-        await RoutingTestHost.QueueReplyAsync(model, Decision("call_tool", new
+        await RoutingTestHost.QueueReplyAsync(model, RoutingTestHost.Decision("call_tool", new
         {
             tool_calls = new[] { new { tool = "shell_command", @params = new { command = "echo turn-shell-ok" }, reason = "run it" } }
         }));

@@ -96,6 +96,16 @@ internal sealed class RoutingTestHost : IDisposable
         return model;
     }
 
+    /// <summary>A router decision as the model writes it (the JSON RouterDecisionParser reads), non-ASCII kept as is.</summary>
+    public static string Decision(string nextAction, object rest)
+    {
+        var fields = System.Text.Json.JsonSerializer.SerializeToNode(rest)!.AsObject();
+        fields["next_action"] = nextAction;
+        fields["understanding"] = "test";
+        fields["confidence"] = 0.9;
+        return fields.ToJsonString(new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+    }
+
     /// <summary>Queues the stand-in's next answer for the model (POST /_stub/next-reply).</summary>
     public static async Task QueueReplyAsync(string model, string reply)
     {
