@@ -50,16 +50,18 @@ public class AutoTrainingTriggerService
         string userId,
         CancellationToken cancellationToken = default,
         bool ignoreCooldown = false,
-        string triggerSource = "background")
+        string triggerSource = "background",
+        int? minSamples = null)
     {
+        var requiredSamples = minSamples ?? _minSamples;
         try
         {
             _logger.LogInformation("检查自动训练触发条件: 用户={UserId}, 最少样本={MinSamples}, 冷却天数={CooldownDays}",
-                userId, _minSamples, _trainingCooldownDays);
+                userId, requiredSamples, _trainingCooldownDays);
 
             // The sample threshold is applied before the cooldown, so when data is short the task
             // list is never loaded.
-            if (!await _trainingDataService.HasEnoughFeedbackForTrainingAsync(userId, _minSamples, cancellationToken))
+            if (!await _trainingDataService.HasEnoughFeedbackForTrainingAsync(userId, requiredSamples, cancellationToken))
             {
                 _logger.LogDebug("反馈数据不足，跳过自动训练: 用户={UserId}", userId);
                 return false;
@@ -97,7 +99,7 @@ public class AutoTrainingTriggerService
                 "Sydario-reflex",
                 ModelType.QuickResponse,
                 onlyCorrectFeedback: true,
-                minSamples: _minSamples,
+                minSamples: requiredSamples,
                 cancellationToken);
 
             if (task == null)
@@ -243,9 +245,8 @@ public class AutoTrainingTriggerService
         => GetTrainingReadinessAsync(userId, cancellationToken);
 
     /// <summary>
-    /// The manual path uses its own lower gate, 4 by default, and skips the cooldown.
-    /// CheckAndTriggerAutoTrainingAsync still applies the full minimum, so fewer samples than that
-    /// still return false.
+    /// The manual path uses its own lower gate, 4 by default, all the way through, and skips the
+    /// cooldown.
     /// </summary>
     public async Task<bool> StartManualTrainingFromFeedbackAsync(string userId, CancellationToken cancellationToken = default)
     {
@@ -258,7 +259,8 @@ public class AutoTrainingTriggerService
             return false;
         }
 
-        return await CheckAndTriggerAutoTrainingAsync(userId, cancellationToken, ignoreCooldown: true, triggerSource: "manual");
+        return await CheckAndTriggerAutoTrainingAsync(userId, cancellationToken, ignoreCooldown: true, triggerSource: "manual",
+            minSamples: _manualMinSamples);
     }
 }
 

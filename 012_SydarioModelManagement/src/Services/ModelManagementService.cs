@@ -637,11 +637,13 @@ namespace Sydario.ModelManagement.Services
                 {
                     if (await _ollamaService.IsModelDownloadedAsync(config.OllamaName))
                     {
-                        // Overwrites StoragePath with a <name>.bin path under the current root on
-                        // every call, replacing any manifest path set by download or registration,
-                        // and saves each installed config.
-                        config.StoragePath = Path.Combine(_defaultStoragePath, $"{config.OllamaName}.bin");
-                        await _configurationService.SaveConfigurationAsync(config);
+                        // Like GetModelAsync, fills StoragePath only when it is empty and leaves a
+                        // path set by download or registration alone.
+                        if (string.IsNullOrEmpty(config.StoragePath))
+                        {
+                            config.StoragePath = Path.Combine(_defaultStoragePath, $"{config.OllamaName}.bin");
+                            await _configurationService.SaveConfigurationAsync(config);
+                        }
                         installedModels.Add(config);
                     }
                 }
@@ -667,8 +669,7 @@ namespace Sydario.ModelManagement.Services
                     return null;
                 }
 
-                // Unlike GetInstalledModelsAsync, this fills StoragePath only when it is empty and
-                // leaves an existing path alone.
+                // Fills StoragePath only when it is empty and leaves an existing path alone.
                 if (await _ollamaService.IsModelDownloadedAsync(config.OllamaName) && 
                     string.IsNullOrEmpty(config.StoragePath))
                 {

@@ -1,6 +1,7 @@
 using Sydario.ModelManagement.Interfaces;
 using Sydario.ModelManagement.Models;
 using Sydario.ModelManagement.Services;
+using Sydario.Tests.Ollama;
 using WslContainerd.Ollama;
 using Xunit;
 
@@ -61,6 +62,32 @@ public sealed class ModelManagementRuleTests
         Assert.Equal("a", Assert.Single(await history.GetFailedDownloadsAsync()).ModelName);
         var statistics = await history.GetDownloadStatisticsAsync();
         Assert.Equal((2, 1, 1), (statistics.TotalDownloads, statistics.SuccessfulDownloads, statistics.FailedDownloads));
+    }
+
+    [Fact]
+    public async Task Reading_the_installed_list_keeps_the_downloaded_path_and_verification()
+    {
+        using var host = new ModelManagementTestHost();
+        const string model = "qwen2.5-omni:3b";
+        // The models live where Ollama keeps them, as in the download job.
+        var preferences = await host.Get<IUserPreferencesService>().GetUserPreferencesAsync();
+        preferences.DefaultStoragePath = OllamaTestHost.ModelsDir;
+        await host.Get<IUserPreferencesService>().SaveUserPreferencesAsync(preferences);
+        var management = host.Get<IModelManagementService>();
+        try
+        {
+            Assert.True(await management.DownloadModelAsync(model));
+            var downloadedPath = (await management.GetModelAsync(model))!.StoragePath;
+
+            var installed = Assert.Single(await management.GetInstalledModelsAsync(), m => m.OllamaName == model);
+            Assert.Equal(downloadedPath, installed.StoragePath);
+            Assert.Equal(downloadedPath, (await management.GetModelAsync(model))!.StoragePath);
+            Assert.True(await management.VerifyModelIntegrityAsync(model));
+        }
+        finally
+        {
+            await host.Get<IOllamaService>().DeleteModelAsync(model);
+        }
     }
 
     [Fact]

@@ -91,6 +91,31 @@ public class ModelTrainingJobTests(PostgreSQLFixture pg) : IClassFixture<Postgre
     }
 
     [Fact]
+    public async Task ManualTrainingFromFeedback_KeepsItsOwnMinimum_AutoTriggerKeepsTheFullOne()
+    {
+        using var host = new ModelTrainingTestHost(pg, minSamples: 100, manualMinSamples: 4);
+        var persistence = host.Get<TrainingPersistenceService>();
+        var trigger = host.Get<AutoTrainingTriggerService>();
+        var trained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Get<ITrainingLifecycleNotifier>().TrainingCompleted += (_, _) => trained.TrySetResult();
+        async Task SaveAsync(IEnumerable<(string Input, string Action)> rows)
+        {
+            foreach (var (input, action) in rows)
+                await persistence.SaveRoutingFeedbackAsync(host.UserId, input, "ok", "{\"next_action\":\"" + action + "\"}", isCorrect: true);
+        }
+
+        await SaveAsync(ModelTrainingTestHost.WeatherVsMemory.Take(2));
+        Assert.False(await trigger.StartManualTrainingFromFeedbackAsync(host.UserId));
+
+        await SaveAsync(ModelTrainingTestHost.WeatherVsMemory.Skip(2));
+        Assert.False(await trigger.CheckAndTriggerAutoTrainingAsync(host.UserId));
+        Assert.True(await trigger.StartManualTrainingFromFeedbackAsync(host.UserId));
+        var tasks = await host.WaitForTasksAsync(t => t.Length == 1 && t[0].Status != TrainingTaskStatus.Created);
+        Assert.NotEqual(TrainingTaskStatus.Created, Assert.Single(tasks).Status);
+        await trained.Task.WaitAsync(TimeSpan.FromSeconds(120));
+    }
+
+    [Fact]
     public async Task PersonalRouterTraining_WithoutGpu_PublishesBootstrapArtifactAndConsumesSamples()
     {
         using var host = new ModelTrainingTestHost(pg);
