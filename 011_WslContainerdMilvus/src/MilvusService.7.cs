@@ -15,7 +15,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
 {
     /// <summary>
     /// 搜索相似向量：按 L2 距离取最近的 topK 条，Score = 1/(1+距离)，越近越大，按 Score 从高到低返回，
-    /// 带主键 id 与 memory_id、text 元数据；集合不存在或出错时返回空数组
+    /// 带主键 id 与 memory_id、text、vector 元数据；集合不存在或出错时返回空数组
     /// </summary>
     public async Task<VectorSearchResult[]> SearchVectorsAsync(string collectionName, float[] queryVector, int topK = 10, string? filter = null)
     {
@@ -33,16 +33,18 @@ public partial class MilvusService : IMilvusService, IServiceModule
             var parameters = new SearchParameters { Expression = string.IsNullOrWhiteSpace(filter) ? null : filter };
             parameters.OutputFields.Add("memory_id");
             parameters.OutputFields.Add("text");
+            parameters.OutputFields.Add("vector");
             parameters.ExtraParameters["nprobe"] = "8";
             var results = await collection.SearchAsync("vector", new List<ReadOnlyMemory<float>> { queryVector }, SimilarityMetricType.L2, topK, parameters);
 
             var memoryIds = results.FieldsData.OfType<FieldData<string>>().First(f => f.Name == "memory_id").Data;
             var texts = results.FieldsData.OfType<FieldData<string>>().First(f => f.Name == "text").Data;
+            var vectors = results.FieldsData.OfType<FloatVectorFieldData>().First(f => f.Name == "vector").Data;
             return results.Scores.Select((distance, i) => new VectorSearchResult
             {
                 Id = results.Ids.LongIds?[i] ?? 0,
                 Score = 1f / (1f + distance),
-                Metadata = new Dictionary<string, object> { ["memory_id"] = memoryIds[i], ["text"] = texts[i] }
+                Metadata = new Dictionary<string, object> { ["memory_id"] = memoryIds[i], ["text"] = texts[i], ["vector"] = vectors[i].ToArray() }
             }).ToArray();
         }
         catch (Exception ex)

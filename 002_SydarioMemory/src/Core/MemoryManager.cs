@@ -602,7 +602,11 @@ public class MemoryManager : IMemoryManager
                 var sample = memoryIds.Take(2).ToArray();
                 _logger.LogInformation("PG 批量查询 memory_id 列表: {0} 个，样本: {1}", memoryIds.Length, string.Join(", ", sample));
                 var pgMemories = await _storage.GetBatchAsync(memoryIds, cancellationToken);
-                memories.AddRange(pgMemories.Where(m => m != null));
+                // The vector collection holds no user field, so rows of other users are dropped here;
+                // each memory takes its stored vector from the search for the relevance scoring.
+                memories.AddRange(pgMemories.Where(m => m != null && m.UserId == userId));
+                foreach (var memory in memories)
+                    memory.Embedding ??= vectorResults.FirstOrDefault(r => r.MemoryId == memory.Id)?.Metadata.GetValueOrDefault("vector") as float[];
                 var foundCount = memories.Count;
                 // For example, 8 valid ids and 6 rows found gives 2 missing, which is logged as a
                 // warning without failing the call.

@@ -112,44 +112,39 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
     /// <param name="memoryId">记忆ID</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>向量嵌入，如果不存在返回null</returns>
-    public Task<float[]?> GetVectorAsync(string memoryId, CancellationToken cancellationToken = default)
+    public async Task<float[]?> GetVectorAsync(string memoryId, CancellationToken cancellationToken = default)
     {
         try
         {
             _logger.LogDebug("开始获取向量嵌入: {0}", memoryId);
-            
-            var filter = new Dictionary<string, object>
-            {
-                ["memory_id"] = memoryId
-            };
 
-            var results = Array.Empty<Dictionary<string, object>>(); // 简化处理
+            var results = (await SearchByMemoryIdAsync(memoryId)).Select(r => r.Metadata).ToArray();
             
             if (results == null || results.Length == 0)
             {
                 _logger.LogDebug("向量嵌入不存在: {0}", memoryId);
-                return Task.FromResult<float[]?>(null);
+                return null;
             }
 
             var result = results[0];
             
-            if (result.ContainsKey("embedding"))
+            if (result.ContainsKey("vector"))
             {
-                var vectorData = result["embedding"];
+                var vectorData = result["vector"];
                 if (vectorData is float[] floatArray)
                 {
                     _logger.LogDebug("向量嵌入获取成功: {0}", memoryId);
-                    return Task.FromResult<float[]?>(floatArray);
+                    return floatArray;
                 }
             }
             
             _logger.LogWarning("向量嵌入数据格式错误: {0}", memoryId);
-            return Task.FromResult<float[]?>(null);
+            return null;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "向量嵌入获取失败: {0}", memoryId);
-            return Task.FromResult<float[]?>(null);
+            return null;
         }
     }
 
@@ -159,24 +154,25 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
     /// <param name="memoryId">记忆ID</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>删除任务</returns>
-    public Task<bool> DeleteVectorAsync(string memoryId, CancellationToken cancellationToken = default)
+    public async Task<bool> DeleteVectorAsync(string memoryId, CancellationToken cancellationToken = default)
     {
         try
         {
             _logger.LogDebug("开始删除向量嵌入: {0}", memoryId);
-            
-            var expr = new Dictionary<string, object>
+
+            if (!await _milvusService.DeleteInCollectionByMemoryIdAsync(_options.Storage.Milvus.CollectionName, memoryId))
             {
-                ["memory_id"] = memoryId
-            };
+                _logger.LogWarning("向量嵌入删除失败: {0}", memoryId);
+                return false;
+            }
 
             _logger.LogInformation("向量嵌入删除成功: {0}", memoryId);
-            return Task.FromResult(true);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "向量嵌入删除失败: {0}", memoryId);
-            return Task.FromResult(false);
+            return false;
         }
     }
 
@@ -469,11 +465,11 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
     /// <param name="vectors">向量列表</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>存储任务</returns>
-    public Task<bool> StoreVectorsBatchAsync(VectorData[] vectors, CancellationToken cancellationToken = default)
+    public async Task<bool> StoreVectorsBatchAsync(VectorData[] vectors, CancellationToken cancellationToken = default)
     {
         if (vectors == null || vectors.Length == 0)
         {
-            return Task.FromResult(true);
+            return true;
         }
 
         try
@@ -490,13 +486,20 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
                 ["created_at"] = vector.Metadata.GetValueOrDefault("created_at", DateTime.UtcNow)
             }).ToArray();
 
+            if (!await _milvusService.InsertVectorsAsync(
+                    _options.Storage.Milvus.CollectionName, vectors.Select(v => v.Embedding).ToArray(), insertData))
+            {
+                _logger.LogWarning("批量存储向量嵌入失败，数量: {0}", vectors.Length);
+                return false;
+            }
+
             _logger.LogInformation("批量存储向量嵌入成功，数量: {0}", vectors.Length);
-            return Task.FromResult(true);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "批量存储向量嵌入失败，数量: {0}", vectors.Length);
-            return Task.FromResult(false);
+            return false;
         }
     }
 
@@ -506,11 +509,11 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
     /// <param name="memoryIds">记忆ID列表</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>删除任务</returns>
-    public Task<int> DeleteVectorsBatchAsync(string[] memoryIds, CancellationToken cancellationToken = default)
+    public async Task<int> DeleteVectorsBatchAsync(string[] memoryIds, CancellationToken cancellationToken = default)
     {
         if (memoryIds == null || memoryIds.Length == 0)
         {
-            return Task.FromResult(0);
+            return 0;
         }
 
         try
@@ -520,21 +523,19 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
             var deletedCount = 0;
             foreach (var memoryId in memoryIds)
             {
-                var expr = new Dictionary<string, object>
+                if (await DeleteVectorAsync(memoryId, cancellationToken))
                 {
-                    ["memory_id"] = memoryId
-                };
-
-                deletedCount++;
+                    deletedCount++;
+                }
             }
 
             _logger.LogInformation("批量删除向量嵌入成功，数量: {Count}", deletedCount);
-            return Task.FromResult(deletedCount);
+            return deletedCount;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "批量删除向量嵌入失败，数量: {Count}", memoryIds.Length);
-            return Task.FromResult(0);
+            return 0;
         }
     }
 
@@ -544,28 +545,38 @@ public class MemoryMilvusStorage : IMemoryVectorStorage
     /// <param name="memoryId">记忆ID</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>是否存在</returns>
-    public Task<bool> ExistsAsync(string memoryId, CancellationToken cancellationToken = default)
+    public async Task<bool> ExistsAsync(string memoryId, CancellationToken cancellationToken = default)
     {
         try
         {
             _logger.LogDebug("检查向量是否存在: {MemoryId}", memoryId);
 
-            var filter = new Dictionary<string, object>
-            {
-                ["memory_id"] = memoryId
-            };
-
-            var results = Array.Empty<Dictionary<string, object>>(); // 简化处理
+            var results = await SearchByMemoryIdAsync(memoryId);
             var exists = results != null && results.Length > 0;
 
             _logger.LogDebug("向量存在检查完成: {MemoryId}, 存在: {Exists}", memoryId, exists);
-            return Task.FromResult(exists);
+            return exists;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "向量存在检查失败: {MemoryId}", memoryId);
-            return Task.FromResult(false);
+            return false;
         }
+    }
+
+    /// <summary>
+    /// 按 memory_id 过滤检索该条向量记录；查询向量取集合维度的零向量，只用于满足检索接口
+    /// </summary>
+    private async Task<WslContainerd.Milvus.Models.VectorSearchResult[]> SearchByMemoryIdAsync(string memoryId)
+    {
+        var collectionName = _options.Storage.Milvus.CollectionName;
+        var dimension = (await _milvusService.GetCollectionInfoAsync(collectionName))?.Dimension ?? 0;
+        if (dimension <= 0)
+        {
+            return Array.Empty<WslContainerd.Milvus.Models.VectorSearchResult>();
+        }
+        var escaped = memoryId.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        return await _milvusService.SearchVectorsAsync(collectionName, new float[dimension], 1, $"memory_id == \"{escaped}\"");
     }
 
 }

@@ -480,6 +480,8 @@ public static class ServiceCollectionExtensions
 
             // 注入内存系统（ySpec memory-system.yaml 落地）
             Sydario.Memory.DependencyInjection.MemoryServiceExtensions.AddMemorySystem(services, runtimeConfiguration);
+            // Memory vectors from Ollama's embedding model (MemorySystemOptions names nomic-embed-text).
+            Sydario.Memory.DependencyInjection.MemoryServiceExtensions.UseOllamaEmbeddingGenerator(services);
 
             // P3-A 文档多模态旁路（geometry §3.4）：注册默认旁路实现（无 DB 回调 / 无 OCR 进程）
             // F3.11a：须在 AddKnowledgeBase 之前/之后均可（TryAddSingleton）；此处保持显式声明便于审计。

@@ -2,11 +2,21 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Sydario.App.DependencyInjection;
+using Sydario.IntelligentRouting.Core.Models;
+using Sydario.IntelligentRouting.Tools;
 using Sydario.Memory.Cache;
+using Sydario.Memory.Core;
 using Sydario.Memory.DependencyInjection;
+using Sydario.Memory.Integration;
+using Sydario.Memory.Models;
 using Sydario.Memory.Monitoring;
 using Sydario.Memory.Performance;
+using Sydario.Tests.Ollama;
+using Sydario.Tests.PostgreSQL;
 using WslContainerd.Logging.Abstractions;
+using WslContainerd.Milvus;
+using WslContainerd.Ollama;
 using Xunit;
 
 namespace Sydario.Tests.Memory;
@@ -109,5 +119,80 @@ public sealed class MemoryRuleTests
         var stats = await alerts.GetAlertStatisticsAsync();
         Assert.Equal((1L, 0L, 1L), (stats.TotalAlerts, stats.ActiveAlerts, stats.ResolvedAlerts));
         Assert.Empty(await alerts.GetAlertHistoryAsync(new AlertFilter { Statuses = [AlertStatus.Active] }));
+    }
+}
+
+/// <summary>Rules of memory retrieval, compression and delete over PostgreSQL and the Milvus stand-in.</summary>
+[Collection("PostgreSQL")]
+public sealed class MemoryStoreRuleTests(PostgreSQLFixture postgres) : IClassFixture<PostgreSQLFixture>
+{
+    private static async Task<MemoryResult[]> RetrieveAsync(MemoryTestHost host, string query, int maxCount)
+    {
+        var found = await host.RunAsync("memory_retrieval", new() { ["user_id"] = host.User, ["query"] = query, ["max_count"] = maxCount });
+        Assert.True(found.Success, found.ErrorMessage);
+        return (MemoryResult[])found.Data!;
+    }
+
+    [Fact]
+    public async Task Retrieval_returns_only_the_asking_users_memories()
+    {
+        using var host = new MemoryTestHost(postgres);
+        await host.StartAsync();
+        var bob = "bob-" + host.User;
+        Assert.True((await host.RunAsync("memory_storage", new() { ["user_id"] = bob, ["content"] = "safe code is 4471" })).Success);
+        await host.StoreAsync("the safe is in the office");
+
+        var hits = await RetrieveAsync(host, "What is the safe code?", 5);
+        Assert.NotEmpty(hits);
+        Assert.All(hits, h => Assert.Equal(host.User, h.Memory!.UserId));
+    }
+
+    [Fact]
+    public async Task Retrieval_ranks_by_the_meaning_of_the_stored_vectors()
+    {
+        using var host = new MemoryTestHost(postgres);
+        await host.StartAsync();
+        var cat = await host.StoreAsync("my cat is called Tom");
+        await host.StoreAsync("I like salted peanuts");
+        await host.StoreAsync("the dentist appointment is on Monday");
+
+        var hits = await RetrieveAsync(host, "What is my cat called?", 3);
+        Assert.Equal(cat, hits[0].Memory!.Id);
+        Assert.True(hits[0].SemanticSimilarity > hits.Skip(1).Max(h => h.SemanticSimilarity));
+    }
+
+    [Fact]
+    public async Task Compression_with_the_programs_embeddings_keeps_unrelated_memories_apart()
+    {
+        OllamaTestHost.EnsureStub();
+        await postgres.StartedAsync();
+        await using var provider = new ServiceCollection().AddApplicationServices().BuildServiceProvider();
+        Assert.True(await provider.GetRequiredService<IOllamaService>().DownloadModelAsync("nomic-embed-text"));
+        Assert.True(await provider.GetRequiredService<IToolRegistrationService>().InitializeAllToolsAsync());
+        var registry = provider.GetRequiredService<IToolRegistry>();
+        var user = "memtest-" + Guid.NewGuid().ToString("N")[..10];
+        Task<ToolResult> RunAsync(string tool, Dictionary<string, object> parameters)
+            => registry.GetTool(tool)!.ExecuteAsync(new UserInput { Content = "", UserId = user, SessionId = "s1" }, parameters);
+        foreach (var content in new[] { "I like tea.", "I own cars." })
+            Assert.True((await RunAsync("memory_storage", new() { ["user_id"] = user, ["content"] = content })).Success);
+
+        Assert.True((await RunAsync("memory_compression", new() { ["user_id"] = user })).Success);
+        var left = await provider.GetRequiredService<IMemoryManager>().RetrieveMemoriesAsync(new MemoryQuery { UserId = user });
+        Assert.Equal(new[] { "I like tea.", "I own cars." }, left.Select(r => r.Memory!.Content).Order());
+    }
+
+    [Fact]
+    public async Task Deleting_a_memory_deletes_its_vector()
+    {
+        using var host = new MemoryTestHost(postgres);
+        await host.StartAsync();
+        var id = await host.StoreAsync("the garage door code is 1234");
+        var vector = await host.Get<IMemoryEmbeddingGenerator>().GenerateEmbeddingAsync("the garage door code is 1234");
+        async Task<bool> InCollectionAsync() => (await host.Get<IMilvusService>().SearchVectorsAsync(host.Collection, vector, 10))
+            .Any(r => r.Metadata["memory_id"].ToString() == id);
+        Assert.True(await InCollectionAsync());
+
+        Assert.True(await host.Get<IMemoryManager>().DeleteMemoryAsync(id));
+        Assert.False(await InCollectionAsync());
     }
 }
