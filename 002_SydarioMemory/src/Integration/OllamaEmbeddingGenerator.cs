@@ -26,7 +26,7 @@ public class OllamaEmbeddingGenerator : IMemoryEmbeddingGenerator
 
         // 可根据实际使用的 Ollama 模型调整
         _modelName = "nomic-embed-text";
-        _embeddingDimension = 1536;
+        _embeddingDimension = 768; // nomic-embed-text 的向量维度
     }
 
     public async Task<float[]> GenerateEmbeddingAsync(string text, CancellationToken cancellationToken = default)

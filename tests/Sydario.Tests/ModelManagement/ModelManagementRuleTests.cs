@@ -81,6 +81,7 @@ public sealed class ModelManagementRuleTests
 
             var installed = Assert.Single(await management.GetInstalledModelsAsync(), m => m.OllamaName == model);
             Assert.Equal(downloadedPath, installed.StoragePath);
+            Assert.True(installed.IsInstalled);
             Assert.Equal(downloadedPath, (await management.GetModelAsync(model))!.StoragePath);
             Assert.True(await management.VerifyModelIntegrityAsync(model));
         }
