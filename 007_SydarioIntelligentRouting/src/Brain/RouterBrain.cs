@@ -37,6 +37,7 @@ public class RouterBrain
     private const string SourceL0 = "policy_l0";
     private const string SourceHabit = "habit_step";
     private const string SourceRouter = "router_brain";
+    private const string SourceComposer = "composer_switch";
 
     private readonly IOllamaInferenceManager _inferenceManager;
     private readonly AwakeningPromptManager _promptManager;
@@ -414,6 +415,12 @@ public class RouterBrain
         if (turn.Locale == null)
             turn.Locale = _localeProvider.ResolveLocale(context);
 
+        if (allowL0 && ComposerSwitchDecision(context) is { } composer)
+        {
+            _logger.LogInformation("输入框开关: 调用 {Tool}", composer.ToolCalls![0].Tool);
+            return (composer, SourceComposer);
+        }
+
         if (allowL0 && !context.UserInput.SkipHabit && _policyEngine.TryMatch(content, out var l0)
             && _tierOptions.Accepts(DecisionTier.L0, l0.Confidence))
         {
@@ -507,6 +514,36 @@ public class RouterBrain
         _slotTelemetry?.RecordOutcome(PromptPackPaths.ContractProtocol(turn.Locale ?? "zh"),
             !RouterOutputCompleteness.IsIncompleteDecision(decision));
         return (decision, SourceRouter);
+    }
+
+    /// <summary>
+    /// The composer's switches in the turn's context: 出图 (with image generation ready) calls the
+    /// image generation tool with the user's text as the prompt; 知识库, or cited documents, run
+    /// knowledge retrieval on the user's text first, limited to the cited documents.
+    /// </summary>
+    private RouterDecision? ComposerSwitchDecision(ThinkingContext context)
+    {
+        var input = context.UserInput;
+        if (ChatTurnContextKeys.IsTruthy(input.Context, ChatTurnContextKeys.ForceImageGen)
+            && ChatTurnContextKeys.IsTruthy(input.Context, ChatTurnContextKeys.ImageGenReady)
+            && _toolRegistry.GetTool("ImageGenerationTool") != null)
+            return ToolDecision("ImageGenerationTool", new Dictionary<string, object> { ["prompt"] = input.Content });
+
+        var cited = ChatTurnContextKeys.GetStringList(input.Context, ChatTurnContextKeys.CitedKbDocumentIds);
+        if (cited.Count == 0 && !ChatTurnContextKeys.IsTruthy(input.Context, ChatTurnContextKeys.ForceKbSearch))
+            return null;
+        var parameters = new Dictionary<string, object> { ["user_id"] = input.UserId, ["query"] = input.Content };
+        if (cited.Count > 0)
+            parameters["document_ids"] = string.Join(",", cited);
+        return ToolDecision("knowledge_retrieval", parameters);
+
+        RouterDecision ToolDecision(string tool, Dictionary<string, object> parameters) => new()
+        {
+            Understanding = input.Content,
+            NextAction = "call_tool",
+            ToolCalls = new List<ToolCallRequest> { new() { Tool = tool, Params = parameters } },
+            Confidence = 1.0,
+        };
     }
 
     /// <summary>Corrections applied to every decision before it runs, in a fixed order.</summary>

@@ -7,7 +7,9 @@ using Sydario.IntelligentRouting.Core;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Orchestration;
 using Sydario.IntelligentRouting.Tools;
+using Sydario.Knowledge;
 using Sydario.Knowledge.Attached;
+using Sydario.Knowledge.Models;
 using Sydario.Knowledge.Tools;
 using Sydario.ModelManagement.Interfaces;
 using Sydario.ModelTraining.Services;
@@ -126,6 +128,75 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
         Assert.Contains(recorder!.Prompts, p => p.StartsWith("[路由大脑决策]") && p.Contains("orbital launch"));
     }
 
+    [Fact]
+    public async Task Knowledge_switch_runs_retrieval_on_the_message_before_the_answer()
+    {
+        await using var provider = await StartAsync();
+        var token = Guid.NewGuid().ToString("N")[..10];
+        await ImportAsync(provider, $"ferry-{token}.txt", $"渡轮 {token} 每天 07:15 从港口出发。");
+
+        // The 知识库 switch as SubmitUserMessageAsync puts it; the stand-in queues no decision.
+        var turn = await SendAsync(provider, Guid.NewGuid().ToString(), $"渡轮 {token} 几点出发？",
+            input => input.Context["force_kb_search"] = true);
+
+        Assert.Contains("07:15", turn.Reply);
+    }
+
+    [Fact]
+    public async Task Message_with_a_file_a_captured_region_and_a_cited_document_keeps_retrieval_to_the_cited_one()
+    {
+        await using var provider = await StartAsync();
+        var user = provider.GetRequiredService<ILocalUserIdentityService>().UserId;
+        var token = Guid.NewGuid().ToString("N")[..10];
+        var cited = await ImportAsync(provider, $"plan-a-{token}.txt", $"计划 {token} 的预算是 4200 欧元。");
+        await ImportAsync(provider, $"plan-b-{token}.txt", $"计划 {token} 的预算是 9900 欧元。");
+        var dir = Directory.CreateTempSubdirectory("sydario-chat-").FullName;
+        var file = Path.Combine(dir, "notes.txt");
+        File.WriteAllText(file, "Notes for the meeting.");
+        // As RegionCaptureOverlay saves a capture: a PNG under the temp folder's SydarioScreenshots.
+        var region = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SydarioScreenshots")).FullName, $"shot_{token}.png");
+        File.WriteAllBytes(region, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="));
+
+        // As the send handler: the pending files sealed into files_json, the cited document from KnowledgeCiteDialog.
+        var sessionId = Guid.NewGuid().ToString();
+        var filesJson = ReferencedFileSealHelper.ToFilesJson(
+            ReferencedFileSealHelper.SealFiles(user, sessionId, new[] { (file, "notes.txt"), (region, Path.GetFileName(region)) }));
+        var citedIds = new List<string> { cited.ToString("N") };
+        var turn = await SendAsync(provider, sessionId, $"计划 {token} 的预算是多少？", input =>
+        {
+            input.Context["attached_files_count"] = 2;
+            input.Context["attached_files_json"] = filesJson;
+            input.Context["cited_kb_document_ids"] = citedIds;
+            input.Context["cited_kb_filenames"] = new List<string> { $"plan-a-{token}.txt" };
+        }, storedMetadata: new() { ["referenced_files"] = filesJson, ["cited_kb_document_ids"] = citedIds });
+
+        // The reply cites what retrieval found: the cited document only.
+        Assert.Contains("4200", turn.Reply);
+        Assert.DoesNotContain($"plan-b-{token}", turn.Reply);
+        var stored = (await provider.GetRequiredService<IPostgreSQLService>().GetConversationMessagesAsync(Guid.Parse(sessionId), limit: 51)).First();
+        Assert.Contains("notes.txt", stored.MetadataJson);
+        Assert.Contains($"shot_{token}.png", stored.MetadataJson);
+        Assert.Contains(cited.ToString("N"), stored.MetadataJson);
+    }
+
+    /// <summary>Imports a text file into the program user's knowledge base and waits until it is embedded.</summary>
+    private static async Task<Guid> ImportAsync(IServiceProvider provider, string name, string text)
+    {
+        var kb = provider.GetRequiredService<IKnowledgeBaseService>();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("sydario-kb-").FullName, name);
+        File.WriteAllText(path, text);
+        await kb.EnsureReadyAsync();
+        var result = await kb.ImportAsync(new KnowledgeImportRequest
+        {
+            SourcePath = path, UserId = provider.GetRequiredService<ILocalUserIdentityService>().UserId,
+            OnConflictAsync = _ => Task.FromResult(KnowledgeImportDecision.KeepBoth)
+        });
+        Assert.True(result.Success, result.Message);
+        for (var i = 0; i < 300 && (await kb.GetAsync(result.DocumentId!.Value))?.MetadataJson?.Contains("\"embed_ready\"") != true; i++)
+            await Task.Delay(100);
+        return result.DocumentId!.Value;
+    }
+
     /// <summary>A model of the test's own chosen as the router model, so queued replies reach only its turns; the settings are put back after.</summary>
     private sealed class RouterModel(IUserPreferencesService preferences, string model, string? router, string? text) : IAsyncDisposable
     {
@@ -176,7 +247,7 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
     /// (StoreUserMessageAsync), the intent begun, RouteAsync, the reply stored (StoreAssistantMessageAsync).
     /// </summary>
     internal static async Task<PaneTurn> SendAsync(IServiceProvider services, string sessionId, string message,
-        Action<UserInput>? context = null)
+        Action<UserInput>? context = null, List<string>? progress = null, Dictionary<string, object?>? storedMetadata = null)
     {
         var pg = services.GetRequiredService<IPostgreSQLService>();
         var orchestrator = services.GetRequiredService<DialogueOrchestrator>();
@@ -192,14 +263,17 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
         context?.Invoke(input);
         var conversationId = Guid.Parse(sessionId);
         await pg.UpsertConversationAsync(conversationId, user, $"对话-{sessionId[..8]}", null);
+        var metadata = new Dictionary<string, object?> { ["user_id"] = user, ["session_id"] = sessionId };
+        foreach (var (key, value) in storedMetadata ?? new()) metadata[key] = value;
         await pg.AddConversationMessageAsync(userMessageId, conversationId, turnId, role: 0, content: message,
-            createdAt: input.Timestamp, metadata: new Dictionary<string, object?> { ["user_id"] = user, ["session_id"] = sessionId });
+            createdAt: input.Timestamp, metadata: metadata);
 
         var intent = orchestrator.BeginIntent(sessionKey, input, DialogueIntentKind.UserMessage, userMessageId, Array.Empty<Guid>(), true);
         using (await orchestrator.AcquireComputeAsync(intent, intent.Cts.Token))
         {
             var result = await services.GetRequiredService<IIntelligentRouter>().RouteAsync(input,
-                initialMailbox: orchestrator.DrainMailbox(intent), progressScope: BehaviorProgressScope.MainChat);
+                initialMailbox: orchestrator.DrainMailbox(intent), progressScope: BehaviorProgressScope.MainChat,
+                onProgressBubble: line => { progress?.Add(line); return Task.CompletedTask; });
             Assert.True(result.IsSuccess, result.ErrorMessage);
             await orchestrator.WaitForPresentationTurnAsync(intent, intent.Cts.Token);
             var reply = result.EnhancedPrompt;

@@ -4,7 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Sydario.App.Configuration;
 using Sydario.App.DependencyInjection;
 using Sydario.App.ImageGen;
+using Sydario.IntelligentRouting.Brain;
 using Sydario.IntelligentRouting.Core.Models;
+using Sydario.IntelligentRouting.Tools;
 using Sydario.ModelManagement.Interfaces;
 using Sydario.Tests.PostgreSQL;
 using Xunit;
@@ -48,6 +50,35 @@ public sealed class ImageJobTests(PostgreSQLFixture postgres) : IClassFixture<Po
         Assert.Equal(File.ReadAllBytes(picture), File.ReadAllBytes(Path.Combine(setup.ComfyDir, "input", Path.GetFileName(picture))));
         Assert.Equal((1376, 768), PngSize((string)edited.Data!));
         Assert.NotEqual(File.ReadAllBytes(picture), File.ReadAllBytes((string)edited.Data!));
+    }
+
+    [Fact]
+    public async Task Image_switch_turn_draws_the_message_and_reports_the_picture_job()
+    {
+        await using var setup = await SetUpAsync();
+        var provider = setup.Provider;
+        Assert.True(await provider.GetRequiredService<IToolRegistrationService>().InitializeAllToolsAsync());
+        // On Windows the tool scan registers 006's image tools; here Sydario.App's types cannot be
+        // listed without the desktop assemblies, so the tool is registered as the scan does.
+        Assert.True(await provider.GetRequiredService<IToolRegistry>().RegisterToolAsync(
+            (ImageGenerationTool)provider.GetService(typeof(ImageGenerationTool))!));
+        var readiness = await provider.GetRequiredService<IImageGenerationService>().GetReadinessAsync(default);
+
+        // The 出图 switch and the readiness as SubmitUserMessageAsync puts them; no queued decision.
+        var progress = new List<string>();
+        var turn = await ChatPaneJobTests.SendAsync(provider, Guid.NewGuid().ToString(), "画一只雪地里的红狐狸", input =>
+        {
+            input.Context["force_image_gen"] = true;
+            input.Context["image_gen_ready"] = readiness.ImageGenModelReady;
+        }, progress);
+
+        Assert.Contains("已为您生成图片。", turn.Reply);
+        // The picture job card's signals, as ShowProgressBubble hands them to HandleChatImageJobSignal.
+        var signals = progress.Select(p => ChatImageJobSignals.TryParse(p, out var kind, out var payload) ? (kind, payload) : default)
+            .Where(s => s.kind != null).ToList();
+        Assert.Equal(new[] { "start", "done" }, signals.Select(s => s.kind));
+        Assert.StartsWith(ImageGenPaths.GeneratedDir(setup.Paths), signals[1].payload);
+        Assert.True(File.Exists(signals[1].payload));
     }
 
     [Fact]

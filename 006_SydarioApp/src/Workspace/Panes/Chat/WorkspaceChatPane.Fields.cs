@@ -92,6 +92,39 @@ public partial class WorkspaceChatPane : UserControl
         };
         LoadMoreHistoryButton.Click += async (_, _) => await LoadOlderMessagesAsync();
         MicButton.Click += (_, _) => StartVoiceRecording();
+        AttachFileButton.Click += (_, _) => AttachFiles();
+        CaptureRegionButton.Click += (_, _) => CaptureRegion();
+        CiteKbButton.Click += (_, _) => CiteKnowledgeDocuments();
+    }
+
+    /// <summary>Attach button: the chosen files wait in the strip until the next send.</summary>
+    private void AttachFiles()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true, Title = "选择要附带的文件" };
+        if (dialog.ShowDialog() != true) return;
+        foreach (var path in dialog.FileNames)
+            _pendingAttachments.Add((path, Path.GetFileName(path)));
+        UpdateAttachmentStripUi();
+    }
+
+    /// <summary>Capture button: the selected screen region, saved as a PNG, is attached like a file.</summary>
+    private void CaptureRegion()
+    {
+        var overlay = new RegionCaptureOverlay();
+        if (overlay.ShowDialog() != true || string.IsNullOrEmpty(overlay.SavedPngPath)) return;
+        _pendingAttachments.Add((overlay.SavedPngPath, Path.GetFileName(overlay.SavedPngPath)));
+        UpdateAttachmentStripUi();
+    }
+
+    /// <summary>Cite button: the ready knowledge documents picked in the dialog are cited by the next send.</summary>
+    private void CiteKnowledgeDocuments()
+    {
+        var kb = (Application.Current as App)?.Services?.GetService<Sydario.Knowledge.IKnowledgeBaseService>();
+        if (kb is null) return;
+        var dialog = new KnowledgeCiteDialog(kb, GetCurrentUserId()) { Owner = Window.GetWindow(this) };
+        if (dialog.ShowDialog() != true) return;
+        _pendingKbDocuments.AddRange(dialog.SelectedDocuments);
+        UpdateAttachmentStripUi();
     }
 
     public void AttachHost(IWorkspaceHost host)
