@@ -31,6 +31,8 @@ public sealed class KnowledgeBaseJobTests(PostgreSQLFixture postgres) : IClassFi
         DocumentVisionTestHost.InstallWorker();
         await postgres.StartedAsync();
         await using var provider = new ServiceCollection().AddApplicationServices().BuildServiceProvider();
+        // The knowledge vectors come from the memory embedder, Ollama's nomic-embed-text (IntentEmbeddingModelBootstrap installs it).
+        Assert.True(await provider.GetRequiredService<WslContainerd.Ollama.IOllamaService>().DownloadModelAsync("nomic-embed-text"));
         var kb = provider.GetRequiredService<IKnowledgeBaseService>();
         var user = provider.GetRequiredService<ILocalUserIdentityService>().UserId;
         Assert.IsType<DocumentVisionKnowledgePdfProvider>(provider.GetRequiredService<IKnowledgePdfTextProvider>());
