@@ -192,8 +192,7 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
             OnConflictAsync = _ => Task.FromResult(KnowledgeImportDecision.KeepBoth)
         });
         Assert.True(result.Success, result.Message);
-        for (var i = 0; i < 300 && (await kb.GetAsync(result.DocumentId!.Value))?.MetadataJson?.Contains("\"embed_ready\"") != true; i++)
-            await Task.Delay(100);
+        await KnowledgeBaseJobTests.WaitEmbeddedAsync(kb, result.DocumentId!.Value);
         return result.DocumentId!.Value;
     }
 
@@ -230,7 +229,10 @@ public sealed class ChatPaneJobTests(PostgreSQLFixture postgres) : IClassFixture
 
     internal sealed record PaneTurn(string Input, Guid TurnId, Guid UserMessageId, string Reply, string RoutingJson);
 
-    private async Task<ServiceProvider> StartAsync(Action<IServiceCollection>? configure = null)
+    private Task<ServiceProvider> StartAsync(Action<IServiceCollection>? configure = null) => StartAsync(postgres, configure);
+
+    /// <summary>As App.OnStartup: AddApplicationServices, the tools, then the routing seed data.</summary>
+    internal static async Task<ServiceProvider> StartAsync(PostgreSQLFixture postgres, Action<IServiceCollection>? configure = null)
     {
         OllamaTestHost.EnsureStub();
         await postgres.StartedAsync();

@@ -113,7 +113,7 @@ public sealed class KnowledgeBaseJobTests(PostgreSQLFixture postgres) : IClassFi
         return n > 0 ? v.Select(x => (float)(x / n)).ToArray() : v;
     }
 
-    private static async Task WaitEmbeddedAsync(IKnowledgeBaseService kb, Guid id)
+    internal static async Task WaitEmbeddedAsync(IKnowledgeBaseService kb, Guid id)
     {
         string? metadata = null;
         for (var i = 0; i < 300; i++)

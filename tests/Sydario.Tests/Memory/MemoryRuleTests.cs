@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Sydario.App.DependencyInjection;
 using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Tools;
 using Sydario.Memory.Cache;
@@ -12,7 +11,6 @@ using Sydario.Memory.Integration;
 using Sydario.Memory.Models;
 using Sydario.Memory.Monitoring;
 using Sydario.Memory.Performance;
-using Sydario.Tests.Ollama;
 using Sydario.Tests.PostgreSQL;
 using WslContainerd.Logging.Abstractions;
 using WslContainerd.Milvus;
@@ -164,11 +162,8 @@ public sealed class MemoryStoreRuleTests(PostgreSQLFixture postgres) : IClassFix
     [Fact]
     public async Task Compression_with_the_programs_embeddings_keeps_unrelated_memories_apart()
     {
-        OllamaTestHost.EnsureStub();
-        await postgres.StartedAsync();
-        await using var provider = new ServiceCollection().AddApplicationServices().BuildServiceProvider();
+        await using var provider = await Sydario.Tests.App.ChatPaneJobTests.StartAsync(postgres);
         Assert.True(await provider.GetRequiredService<IOllamaService>().DownloadModelAsync("nomic-embed-text"));
-        Assert.True(await provider.GetRequiredService<IToolRegistrationService>().InitializeAllToolsAsync());
         var registry = provider.GetRequiredService<IToolRegistry>();
         var user = "memtest-" + Guid.NewGuid().ToString("N")[..10];
         Task<ToolResult> RunAsync(string tool, Dictionary<string, object> parameters)
