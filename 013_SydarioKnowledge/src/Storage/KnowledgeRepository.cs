@@ -568,6 +568,7 @@ public sealed class KnowledgeRepository
 
         // 软删除过滤：用户可选择性地从检索中移除（searchable=false 表示不参与检索/推理）
         where.Append(" AND COALESCE((d.metadata->>'searchable')::boolean, TRUE) = TRUE");
+        var filters = where.ToString();
 
         if (terms.Count > 0)
         {
@@ -609,12 +610,12 @@ public sealed class KnowledgeRepository
         var rows = await _pg.ExecuteQueryAsync<SearchHitRow>(DatabaseName, sql, p);
         var list = rows.ToList().Select(MapHit).ToList();
 
-        // When terms match nothing, this falls back to the newest chunks of all searchable ready
-        // documents with score 0.5, ignoring the document, date and tag filters; with no terms the
+        // When terms match nothing, this falls back to the newest chunks that pass the same user,
+        // status, document, date, tag and searchable filters, with score 0.5; with no terms the
         // main query has already returned those chunks with score 1.0.
         if (list.Count == 0 && terms.Count > 0)
         {
-            rows = await _pg.ExecuteQueryAsync<SearchHitRow>(DatabaseName, """
+            rows = await _pg.ExecuteQueryAsync<SearchHitRow>(DatabaseName, $"""
                 SELECT d.id AS DocumentId,
                        c.id AS ChunkId,
                        d.original_filename AS OriginalFilename,
@@ -626,12 +627,10 @@ public sealed class KnowledgeRepository
                        d.metadata::text AS MetadataJson
                 FROM kb_chunks c
                 JOIN kb_documents d ON d.id = c.document_id
-                WHERE d.user_id = @UserId AND d.status = 'ready'
-                  AND COALESCE(d.superseded, FALSE) = FALSE
-                  AND COALESCE((d.metadata->>'searchable')::boolean, TRUE) = TRUE
+                {filters}
                 ORDER BY d.created_at DESC, c.chunk_index ASC
                 LIMIT @Limit
-                """, new { UserId = query.UserId, Limit = max });
+                """, p);
             list = rows.ToList().Select(MapHit).ToList();
         }
 

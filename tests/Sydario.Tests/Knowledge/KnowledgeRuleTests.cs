@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Sydario.Tests.Knowledge;
 
-/// <summary>The knowledge base's rules: duplicates, tampering, unconfirmed conflicts, renames.</summary>
+/// <summary>The knowledge base's rules: duplicates, tampering, unconfirmed conflicts, renames, search filters.</summary>
 [Collection("PostgreSQL")]
 public sealed class KnowledgeRuleTests(PostgreSQLFixture postgres) : IClassFixture<PostgreSQLFixture>, IAsyncLifetime
 {
@@ -61,5 +61,22 @@ public sealed class KnowledgeRuleTests(PostgreSQLFixture postgres) : IClassFixtu
         Assert.False((await _kb.Kb.RenameAsync(id, "someone-else", "letter")).Success);
         Assert.True((await _kb.Kb.RenameAsync(id, _kb.User, "letter")).Success);
         Assert.Equal("letter.txt", (await _kb.Kb.GetAsync(id))!.OriginalFilename);
+    }
+
+    [Fact]
+    public async Task A_search_whose_words_match_nothing_keeps_its_document_filter_in_the_fallback()
+    {
+        var lighthouse = await _kb.ImportAsync(_kb.Write("lighthouse.txt", "The lighthouse on the north cape was lit in 1871 and automated in 1986."));
+        var orchard = await _kb.ImportAsync(_kb.Write("orchard.txt", "The orchard grows twelve apple varieties and is pruned every February."));
+
+        var cited = await _kb.Kb.SearchAsync(new KnowledgeSearchQuery { UserId = _kb.User, Query = "灯塔是哪一年建成的？", DocumentIds = [lighthouse] });
+        Assert.NotEmpty(cited);
+        Assert.All(cited, h => Assert.Equal(lighthouse, h.DocumentId));
+
+        Assert.Empty(await _kb.Kb.SearchAsync(new KnowledgeSearchQuery { UserId = _kb.User, Query = "灯塔是哪一年建成的？", DocumentIds = [Guid.NewGuid()] }));
+
+        var unfiltered = await _kb.Kb.SearchAsync(new KnowledgeSearchQuery { UserId = _kb.User, FilenameKeyword = "volcano" });
+        Assert.Equal(new[] { orchard, lighthouse }, unfiltered.Select(h => h.DocumentId).Distinct());
+        Assert.All(unfiltered, h => Assert.Equal(0.5, h.Score));
     }
 }
