@@ -994,7 +994,8 @@ public static class ServiceCollectionExtensions
                     provider.GetRequiredService<WslContainerd.PostgreSQL.PostgreSQLServiceOptions>(),
                     provider.GetRequiredService<WslContainerd.Ollama.OllamaServiceOptions>(),
                     provider.GetRequiredService<WslContainerd.Milvus.MilvusServiceOptions>(),
-                    logger);
+                    logger,
+                    provider.GetRequiredService<Sydario.Memory.Integration.IMemoryEmbeddingGenerator>().GetEmbeddingDimension());
             });
 
             // Calendar day content pipeline (spec §2.5 contract C7/C8; GUI T9.3)

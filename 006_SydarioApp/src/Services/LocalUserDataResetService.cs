@@ -29,6 +29,7 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
     private readonly OllamaServiceOptions _ollamaOptions;
     private readonly MilvusServiceOptions _milvusOptions;
     private readonly IWslContainerdLogger _logger;
+    private readonly int _memoryVectorDimension;
 
     public LocalUserDataResetService(
         IPostgreSQLService postgreSql,
@@ -40,7 +41,8 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
         PostgreSQLServiceOptions pgOptions,
         OllamaServiceOptions ollamaOptions,
         MilvusServiceOptions milvusOptions,
-        IWslContainerdLogger logger)
+        IWslContainerdLogger logger,
+        int memoryVectorDimension)
     {
         _postgreSql = postgreSql;
         _milvus = milvus;
@@ -52,6 +54,7 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
         _ollamaOptions = ollamaOptions;
         _milvusOptions = milvusOptions;
         _logger = logger;
+        _memoryVectorDimension = memoryVectorDimension;
     }
 
     /// <summary>
@@ -93,12 +96,12 @@ public sealed class LocalUserDataResetService : ILocalUserDataResetService
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // The collection is dropped and recreated empty with dimension 1536, so stored vectors
-            // must keep that size.
+            // The collection is dropped and recreated empty with the dimension of the memory
+            // embedding generator, so the vectors stored after the reset fit it.
             await _milvus.DropCollectionAsync(MemoryCollectionName);
             try
             {
-                await _milvus.CreateCollectionAsync(MemoryCollectionName, 1536);
+                await _milvus.CreateCollectionAsync(MemoryCollectionName, _memoryVectorDimension);
                 completed.Add("已清除并重建记忆向量集合");
             }
             catch (Exception createEx)

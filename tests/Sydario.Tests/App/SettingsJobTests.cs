@@ -6,8 +6,11 @@ using Sydario.App.DependencyInjection;
 using Sydario.App.Services;
 using Sydario.App.Services.HostConnectivity;
 using Sydario.App.Services.TestDataImport;
+using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Profile;
 using Sydario.IntelligentRouting.Prompt.Pack;
+using Sydario.Memory.Models;
+using Sydario.Memory.Tools;
 using Sydario.ModelManagement.Interfaces;
 using Sydario.ModelManagement.Models;
 using Sydario.PostgreSQL;
@@ -79,9 +82,10 @@ public sealed class SettingsJobTests(PostgreSQLFixture postgres) : IClassFixture
     }
 
     [Fact]
-    public async Task Clearing_user_data_empties_conversations_and_resets_preferences()
+    public async Task Clearing_user_data_empties_conversations_and_resets_preferences_and_new_memories_are_found_again()
     {
         await using var provider = await StartAsync();
+        Assert.True(await provider.GetRequiredService<WslContainerd.Ollama.IOllamaService>().DownloadModelAsync("nomic-embed-text"));
         var database = provider.GetRequiredService<IPostgreSQLService>();
         var conversation = Guid.NewGuid();
         await database.UpsertConversationAsync(conversation, PostgreSQLFixture.NewUser(), "to be cleared");
@@ -97,6 +101,14 @@ public sealed class SettingsJobTests(PostgreSQLFixture postgres) : IClassFixture
         Assert.Contains("已清除数据库中的对话、记忆、训练与成长数据", result.CompletedSteps);
         Assert.Null(await database.GetConversationByIdAsync(conversation));
         Assert.True(string.IsNullOrEmpty((await preferencesService.GetUserPreferencesAsync()).GetDefaultModelId(ModelTags.Code)));
+
+        // The recreated memory collection takes the vectors of the program's memory embedder.
+        using var scope = provider.CreateScope();
+        var user = PostgreSQLFixture.NewUser();
+        var input = new UserInput { Content = "", UserId = user, SessionId = "s1" };
+        Assert.True((await scope.ServiceProvider.GetRequiredService<MemoryStorageTool>().ExecuteAsync(input, new() { ["user_id"] = user, ["content"] = "my cat is called Tom" })).Success);
+        var found = await scope.ServiceProvider.GetRequiredService<MemoryRetrievalTool>().ExecuteAsync(input, new() { ["user_id"] = user, ["query"] = "what is my cat called" });
+        Assert.Equal("my cat is called Tom", Assert.Single((MemoryResult[])found.Data!).Memory!.Content);
     }
 
     [Fact]
