@@ -152,6 +152,8 @@ public sealed class ConversationDigestService : IConversationDigestService
             Importance = MemoryImportance.Medium,
             Tags = new[] { SourceMetadata, periodKind },
             CreatedAt = DateTime.SpecifyKind(periodStart, DateTimeKind.Utc),
+            // Counted from CreatedAt, the digest lives until its period ends.
+            ExpirationTime = periodEnd - periodStart,
             Metadata = new Dictionary<string, object>
             {
                 ["source"] = SourceMetadata,

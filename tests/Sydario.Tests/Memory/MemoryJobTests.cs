@@ -151,6 +151,7 @@ public sealed class MemoryJobTests : IClassFixture<PostgreSQLFixture>, IDisposab
         var written = await _host.Get<IConversationDigestService>().BuildDigestsForUserAsync(_host.User);
 
         Assert.Equal(2, written); // today's and this week's
+        Assert.Equal(2, (await Manager.RetrieveMemoriesAsync(new MemoryQuery { UserId = _host.User, Keyword = "摘要" })).Length);
         var preview = await _host.Get<ILatestDigestLookup>().GetLatestDigestPreviewAsync(_host.User);
         Assert.NotNull(preview);
         Assert.Matches("^(日|周)摘要 ", preview);
