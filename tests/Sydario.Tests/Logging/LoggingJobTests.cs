@@ -43,11 +43,15 @@ public class LoggingJobTests
             });
             var logging = (LoggingService)LogManager.Instance;
             var fileHandler = new GenericLogTransportHandler { MinimumLevel = LogLevel.Info };
-            fileHandler.RegisterConsumer(new FileLogConsumer(file));
+            var consumer = new FileLogConsumer(file);
+            fileHandler.RegisterConsumer(consumer);
             logging.AddTransport(fileHandler);
             logging.SetModule(module);
             logging.LogDebug("below the transport minimum");
             logging.LogInfo("容器 {Name} 已启动, 端口 {Port}", "pg", 5432);
+            fileHandler.Flush();
+            // The history reads the current log file, before any rotation.
+            Assert.Contains(consumer.GetLogHistory(), e => e.Level == LogLevel.Info && e.Message.EndsWith("容器 pg 已启动, 端口 5432"));
             logging.Dispose();
 
             var rows = await new LogQueryService(ConnectionString).QueryLogsAsync(module: module);

@@ -180,7 +180,7 @@ namespace Sydario.Logging.Consumers.FileLog
 
                 // 删除所有相关的日志文件
                 var pattern = _fileName + "_*" + _fileExtension;
-                foreach (var file in Directory.GetFiles(_directory, pattern))
+                foreach (var file in Directory.GetFiles(_directory, pattern).Append(_filePath))
                 {
                     try
                     {
@@ -210,7 +210,7 @@ namespace Sydario.Logging.Consumers.FileLog
             // 读取所有相关的日志文件
             var pattern = _fileName + "_*" + _fileExtension;
             // Ascending name order exports entries oldest file first.
-            var logFiles = Directory.GetFiles(_directory, pattern).OrderBy(f => f);
+            var logFiles = Directory.GetFiles(_directory, pattern).OrderBy(f => f).Append(_filePath);
 
             foreach (var logFile in logFiles)
             {
@@ -297,8 +297,8 @@ namespace Sydario.Logging.Consumers.FileLog
 
             var result = new List<LogEntry>();
             var pattern = _fileName + "_*" + _fileExtension;
-            // Descending name order visits the newest rotated file first.
-            var logFiles = Directory.GetFiles(_directory, pattern).OrderByDescending(f => f);
+            // The current file is read first, then rotated files in descending name order, newest first.
+            var logFiles = new[] { _filePath }.Concat(Directory.GetFiles(_directory, pattern).OrderByDescending(f => f));
 
             foreach (var logFile in logFiles)
             {
@@ -412,8 +412,8 @@ namespace Sydario.Logging.Consumers.FileLog
                     entry.Timestamp = DateTime.Parse(parts[0].TrimStart('['));
                     // A level name that fails to parse throws. The catch turns this into a false
                     // return, so the line is skipped. Category is not read and keeps its default.
-                    entry.Level = Enum.Parse<LogLevel>(parts[1].TrimStart('['));
-                    entry.Module = parts[2].TrimStart('[');
+                    entry.Level = Enum.Parse<LogLevel>(parts[1].TrimStart(' ', '['));
+                    entry.Module = parts[2].TrimStart(' ', '[');
                     entry.Message = parts[3].Trim();
                     return true;
                 }
