@@ -98,7 +98,10 @@ public class GenericLogTransportHandler : ILogTransport, ILogConsumerRegistry
     /// </summary>
     public void Flush()
     {
-        ProcessLogs();
+        while (!_logBuffer.IsEmpty)
+        {
+            ProcessLogs();
+        }
     }
 
     #region ILogConsumerRegistry 实现
@@ -297,6 +300,8 @@ public class GenericLogTransportHandler : ILogTransport, ILogConsumerRegistry
         // The timer is disposed before consumers so no tick dispatches to an already disposed
         // consumer.
         _updateTimer?.Dispose();
+        
+        Flush();
         
         // 释放所有消费者资源
         foreach (var consumer in _consumers.Values)
