@@ -45,10 +45,10 @@ public class HealthCheckLogEntry : LogEntry
     /// <summary>
     /// 转换为文本格式
     /// </summary>
-    public string ToText()
+    public override string ToText()
     {
-        // This ToText hides LogEntry.ToText instead of overriding it. A call through a LogEntry
-        // reference uses the base format, which omits the service and health status.
+        // This ToText overrides LogEntry.ToText. A call through a LogEntry
+        // reference uses this format, which includes the service and health status.
         var result = $"[{Timestamp:yyyy-MM-dd HH:mm:ss.fff}] [{Level}] [{Category}] {Module}: {ServiceName} {CheckType} - {(IsHealthy ? "健康" : "异常")} ({Duration.TotalMilliseconds:F0}ms)";
         
         if (!string.IsNullOrEmpty(Details))

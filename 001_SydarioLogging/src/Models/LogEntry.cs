@@ -55,7 +55,7 @@ public class LogEntry
     /// <summary>
     /// 转换为文本格式
     /// </summary>
-    public string ToText()
+    public virtual string ToText()
     {
         // Timestamp defaults to local time, not UTC, so it differs from the UTC cutoffs used in
         // cleanup.

@@ -39,9 +39,9 @@ public class PerformanceLogEntry : LogEntry
     /// <summary>
     /// 转换为文本格式
     /// </summary>
-    public string ToText()
+    public override string ToText()
     {
-        // This hides LogEntry.ToText the same way the health-check entry does. Duration is rounded
+        // This overrides LogEntry.ToText the same way the health-check entry does. Duration is rounded
         // to whole milliseconds, so 12.6 ms shows as 13ms.
         var result = $"[{Timestamp:yyyy-MM-dd HH:mm:ss.fff}] [{Level}] [{Category}] {Module}: {OperationName} - {(IsSuccess ? "成功" : "失败")} ({Duration.TotalMilliseconds:F0}ms)";
         
