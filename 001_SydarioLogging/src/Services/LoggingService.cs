@@ -59,9 +59,8 @@ public class LoggingService : ILoggingService, IDisposable
     /// </summary>
     public void Log(string message)
     {
-        // A message with no arguments is logged at Trace. Under the default Info minimum it is
-        // dropped.
-        Log(LogLevel.Trace, LogCategory.Standard, message, Array.Empty<object>());
+        // A message with no arguments is logged at Info.
+        Log(LogLevel.Info, LogCategory.Standard, message, Array.Empty<object>());
     }
 
     /// <summary>
@@ -317,8 +316,8 @@ public class LoggingService : ILoggingService, IDisposable
             {
                 try
                 {
-                    // Console transports are only written to in development mode. Outside it,
-                    // entries never reach any ConsoleLogTransport.
+                    // Console transports are written to synchronously in development mode. Outside
+                    // it, they are handled together with the other transports.
                     consoleTransport.Transport(entry);
                 }
                 catch (Exception)
@@ -329,7 +328,7 @@ public class LoggingService : ILoggingService, IDisposable
         }
 
         // 处理其他传输器
-        foreach (var transport in _transports.Where(t => !(t is ConsoleLogTransport)).ToList())
+        foreach (var transport in _transports.Where(t => !_isDevelopmentMode || !(t is ConsoleLogTransport)).ToList())
         {
             // With async processing on, each transport receives a fire-and-forget task, so the
             // order of entries across calls is not guaranteed. ToList takes a snapshot of the list
