@@ -23,6 +23,7 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
     
     // 活跃操作管理
     private readonly ConcurrentDictionary<string, AsyncProcessingResult> _activeOperations = new();
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _operationCancellations = new();
     private readonly SemaphoreSlim _processingSemaphore;
     private readonly Timer _cleanupTimer;
 
@@ -64,6 +65,9 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
         // are never added, so GetProcessingStatusAsync and CancelOperationAsync cannot see their
         // operation ids. The entry is the same object that is returned, so later status changes
         // are visible through both.
+        var operationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _operationCancellations.TryAdd(operationId, operationCts);
+        cancellationToken = operationCts.Token;
         _activeOperations.TryAdd(operationId, result);
 
         // The permit is released only when acquired is true. If WaitAsync throws on cancellation,
@@ -76,8 +80,8 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
             await _processingSemaphore.WaitAsync(cancellationToken);
             acquired = true;
             
-            // This overwrites any Cancelled status set by CancelOperationAsync while the call was
-            // waiting for a permit. A cancel request made during the wait does not stop the work.
+            // A cancel request made by CancelOperationAsync during the wait stops the work here.
+            cancellationToken.ThrowIfCancellationRequested();
             result.Status = AsyncProcessingStatus.InProgress;
             
             // 模拟异步处理步骤
@@ -168,6 +172,8 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
         {
             if (acquired)
                 _processingSemaphore.Release();
+            _operationCancellations.TryRemove(operationId, out _);
+            operationCts.Dispose();
         }
 
         return result;
@@ -451,8 +457,8 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
     }
 
     /// <summary>
-    /// This only marks the shared result as Cancelled. It does not signal any token, so running
-    /// work continues and ProcessMemoryAsync can later overwrite the status.
+    /// This marks the shared result as Cancelled and signals the operation's token, so
+    /// ProcessMemoryAsync stops at its next step.
     /// </summary>
     public Task<bool> CancelOperationAsync(string operationId, CancellationToken cancellationToken = default)
     {
@@ -462,6 +468,16 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
             {
                 result.Status = AsyncProcessingStatus.Cancelled;
                 result.CompletedAt = DateTime.UtcNow;
+                if (_operationCancellations.TryGetValue(operationId, out var operationCts))
+                {
+                    try
+                    {
+                        operationCts.Cancel();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
+                }
                 _logger.LogInformation("操作已取消: {OperationId}", operationId);
                 return Task.FromResult(true);
             }
@@ -501,6 +517,7 @@ public class MemoryAsyncProcessor : IMemoryAsyncProcessor
     /// </summary>
     private async Task ExecuteStepAsync(ProcessingStep step, Func<Task> action, CancellationToken cancellationToken)
     {
+        cancellationToken.ThrowIfCancellationRequested();
         step.Status = AsyncProcessingStatus.InProgress;
         step.StartedAt = DateTime.UtcNow;
         
