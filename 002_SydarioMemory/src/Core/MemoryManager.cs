@@ -147,11 +147,12 @@ public class MemoryManager : IMemoryManager
             }
 
             // 3. 尝试存储到PostgreSQL
+            string? memoryId = null;
             try
             {
                 // PostgreSQL is written before Milvus, and the Milvus entry reuses the id that
                 // storage returns, so the vector is keyed exactly like the row.
-                var memoryId = await _storage.StoreAsync(memory, cancellationToken);
+                memoryId = await _storage.StoreAsync(memory, cancellationToken);
                 
                 // 4. 存储向量到Milvus
                 var metadata = new Dictionary<string, object>
@@ -168,13 +169,13 @@ public class MemoryManager : IMemoryManager
                 _logger.LogInformation("记忆存储成功: {0}", memoryId);
                 return memoryId;
             }
-            catch (Exception dbEx)
+            catch (Exception dbEx) when (memoryId != null)
             {
-                _logger.LogWarning("数据库存储失败，使用内存模式: {0}", dbEx.Message);
-                // If either store throws, no exception reaches the caller. Instead it gets a
-                // synthetic id built from the memory's own Id and the current Unix seconds, which
-                // has no row or vector behind it.
-                return $"memory_{memory.Id}_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+                _logger.LogWarning("向量存储失败，记忆行已保存: {0}, {1}", memoryId, dbEx.Message);
+                // If only the vector write throws, the caller still gets the real row id; the keyword
+                // fallback in GetRelevantMemoriesAsync may add the missing vector later. A row storage
+                // failure propagates to the caller.
+                return memoryId!;
             }
         }
         catch (Exception ex)
