@@ -71,7 +71,7 @@ public static class MemoryMetrics
         lock (_lock)
         {
             _requestTimestampsMs.Enqueue(nowMs);
-            while (_requestTimestampsMs.Count > _maxSamples)
+            while (_requestTimestampsMs.Count > 0 && nowMs - _requestTimestampsMs.Peek() > 60_000)
                 _requestTimestampsMs.Dequeue();
         }
     }
