@@ -198,7 +198,7 @@ namespace Sydario.Memory.Integration
                 var sentenceWithPunctuation = trimmed + ".";
                 // Stops at the first sentence that does not fit, so later short sentences are not
                 // used to fill the remaining space; if even the first sentence is too long, the
-                // result is empty.
+                // content itself is cut to the limit below.
                 if (currentLength + sentenceWithPunctuation.Length > maxLength)
                 {
                     break;
@@ -209,6 +209,7 @@ namespace Sydario.Memory.Integration
             }
 
             var summary = string.Join(" ", summarySentences);
+            if (summary.Length == 0) summary = content;
             return summary.Length > maxLength ? summary.Substring(0, maxLength) + "..." : summary;
         }
 
@@ -411,11 +412,11 @@ namespace Sydario.Memory.Integration
 
             foreach (var (positive, negative) in contradictoryPairs)
             {
-                // Contains is a plain substring match, and each negative term contains its
-                // positive term, so "不是" also matches "是"; two memories that both say "不是" count
-                // as a conflict, as do any pair containing characters like 大 inside longer words.
-                if ((content1.Contains(positive) && content2.Contains(negative)) ||
-                    (content1.Contains(negative) && content2.Contains(positive)))
+                // Contains is a plain substring match; occurrences of the negative term are removed
+                // before looking for the positive term, but any pair containing characters like 大
+                // inside longer words still counts as a conflict.
+                if ((content1.Replace(negative, "").Contains(positive) && content2.Contains(negative)) ||
+                    (content1.Contains(negative) && content2.Replace(negative, "").Contains(positive)))
                 {
                     return true;
                 }
