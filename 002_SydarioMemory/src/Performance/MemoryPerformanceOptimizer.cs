@@ -466,21 +466,21 @@ public class MemoryPerformanceOptimizer : IMemoryPerformanceOptimizer
     private OptimizationImprovement CalculateActualImprovement(PerformanceComparison comparison)
     {
         // Response time, error rate and memory are better when lower, so they pass (before,
-        // after). Throughput and cache hit rate are better when higher, so they pass (after,
-        // before), and the base becomes the after value. For example, throughput 80 then 100 gives
-        // (100 - 80) / 100 * 100 = 20.
+        // after). Throughput and cache hit rate are better when higher, so they pass (before,
+        // after) and the sign is flipped, keeping the before value as the base. For example,
+        // throughput 80 then 100 gives (100 - 80) / 80 * 100 = 25.
         return new OptimizationImprovement
         {
             ResponseTimeImprovementPercent = CalculateImprovementPercent(
                 comparison.Before.AverageResponseTimeMs, comparison.After.AverageResponseTimeMs),
-            ThroughputImprovementPercent = CalculateImprovementPercent(
-                comparison.After.Throughput, comparison.Before.Throughput),
+            ThroughputImprovementPercent = -CalculateImprovementPercent(
+                comparison.Before.Throughput, comparison.After.Throughput),
             ErrorRateImprovementPercent = CalculateImprovementPercent(
                 comparison.Before.ErrorRate, comparison.After.ErrorRate),
             MemoryUsageImprovementPercent = CalculateImprovementPercent(
                 comparison.Before.MemoryUsageBytes, comparison.After.MemoryUsageBytes),
-            CacheHitRateImprovementPercent = CalculateImprovementPercent(
-                comparison.After.CacheHitRate, comparison.Before.CacheHitRate)
+            CacheHitRateImprovementPercent = -CalculateImprovementPercent(
+                comparison.Before.CacheHitRate, comparison.After.CacheHitRate)
         };
     }
 
