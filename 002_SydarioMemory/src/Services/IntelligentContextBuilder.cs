@@ -68,7 +68,7 @@ public class IntelligentContextBuilder
             // 构建上下文
             contextBuilder.AppendLine("=== 相关记忆上下文 ===");
             
-            var currentTokenCount = 0;
+            var currentTokenCount = convSection.Length / 4;
             // Each memory is fetched separately; an id that no longer resolves is skipped without
             // using budget.
             foreach (var memoryRelevance in sortedMemories)
