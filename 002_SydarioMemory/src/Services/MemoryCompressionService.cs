@@ -70,6 +70,8 @@ public class MemoryCompressionService
 
             // 压缩每个组
             var compressedMemories = new List<MemoryItem>();
+            var mergedMemories = new List<MemoryItem>();
+            var originalIdsToDelete = new List<string>();
             var totalSpaceSaved = 0;
 
             foreach (var group in memoryGroups)
@@ -85,6 +87,7 @@ public class MemoryCompressionService
                 // 合并和压缩组内记忆
                 var compressedMemory = await CompressMemoryGroupAsync(group, compressionRatio, cancellationToken);
                 compressedMemories.Add(compressedMemory);
+                mergedMemories.Add(compressedMemory);
 
                 // 计算节省的空间
                 var originalSize = group.Sum(m => m.Memory.Content.Length);
@@ -96,16 +99,22 @@ public class MemoryCompressionService
                 // 删除原始记忆
                 foreach (var memory in group)
                 {
-                    // Originals are deleted only after the merged memory is built, so a failed
-                    // compression leaves the group untouched.
-                    await _memoryManager.DeleteMemoryAsync(memory.Memory.Id, cancellationToken);
+                    // Originals are deleted only after all merged memories are stored, so a failed
+                    // compression or store leaves the groups untouched.
+                    originalIdsToDelete.Add(memory.Memory.Id);
                 }
             }
 
             // 保存压缩后的记忆
-            foreach (var compressedMemory in compressedMemories)
+            // A single memory is already stored, so only the merged memories are new.
+            foreach (var compressedMemory in mergedMemories)
             {
                 await _memoryManager.StoreMemoryAsync(compressedMemory, cancellationToken);
+            }
+
+            foreach (var originalId in originalIdsToDelete)
+            {
+                await _memoryManager.DeleteMemoryAsync(originalId, cancellationToken);
             }
 
             var result = new MemoryCompressionResult
