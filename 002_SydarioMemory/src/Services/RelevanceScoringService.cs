@@ -131,11 +131,18 @@ public class RelevanceScoringService : IMemoryRelevanceScorer
         catch (Exception ex)
         {
             // If the shared step fails, such as embedding the query, the array keeps the input
-            // length but every element is null.
+            // length and every element gets a zero score.
             _logger.LogError(ex, "批量计算记忆相关性评分失败");
             
-            // 返回空评分数组
-            return new MemoryRelevance[memories.Length];
+            // 返回零分评分数组
+            return memories.Select(memory => new MemoryRelevance
+            {
+                MemoryId = memory.Id,
+                Query = query,
+                RelevanceScore = 0,
+                Weights = weights,
+                CalculatedAt = DateTime.UtcNow
+            }).ToArray();
         }
     }
 
