@@ -146,8 +146,11 @@ public class MemoryRetrievalTool : ITool
             var hasTimeWindow = createdAfter.HasValue || createdBefore.HasValue;
 
             MemoryResult[] memories;
+            // The router adds the current session_id to every call, so the session narrows only a
+            // time window; a memory type also narrows a query.
+            var hasTypeFilter = Enum.TryParse<MemoryType>(memoryType, out _);
 
-            if (hasTimeWindow)
+            if (hasTimeWindow || (hasTypeFilter && !string.IsNullOrWhiteSpace(query)))
             {
                 // 时间窗优先：先按时间窗获取候选，再在候选集上做语义相似度重排
                 _logger.LogInformation("MemoryRetrievalTool 时间窗优先检索，用户: {0}, after={1}, before={2}, TopK: {3}", userId, createdAfter, createdBefore, maxCount);
@@ -158,7 +161,7 @@ public class MemoryRetrievalTool : ITool
                 var windowQuery = new MemoryQuery
                 {
                     UserId = userId,
-                    SessionId = string.IsNullOrEmpty(sessionId) ? null : sessionId,
+                    SessionId = string.IsNullOrEmpty(sessionId) || !hasTimeWindow ? null : sessionId,
                     Keyword = null,
                     MaxResults = candidateLimit,
                     CreatedAfter = createdAfter,

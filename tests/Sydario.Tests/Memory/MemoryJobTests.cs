@@ -65,6 +65,14 @@ public sealed class MemoryJobTests : IClassFixture<PostgreSQLFixture>, IDisposab
         Assert.Equal(cat, hit.Memory!.Id);
         Assert.True(hit.RelevanceScore > 0 && hit.TimeDecayScore > 0 && hit.ImportanceScore > 0);
 
+        // A memory type narrows the query; the session that the router adds to every call does not.
+        var dog = await _host.StoreAsync("my dog is named Rex", "semantic");
+        var typed = await _host.RunAsync("memory_retrieval", new()
+        {
+            ["user_id"] = _host.User, ["query"] = "what is my cat named", ["memory_type"] = "Semantic", ["session_id"] = "another-session", ["max_count"] = 1
+        });
+        Assert.Equal(dog, Assert.Single((MemoryResult[])typed.Data!).Memory!.Id);
+
         var none = await _host.RunAsync("memory_retrieval", new()
         {
             ["user_id"] = _host.User, ["created_after"] = "2001-01-01", ["created_before"] = "2001-01-02"
