@@ -148,9 +148,9 @@ namespace WslContainerd.Net.Abstractions
             {
                 throw new InvalidOperationException("WslContainerdOptions.ToolsDirectory is not configured.");
             }
-            // A value that does not start with /mnt/ is treated as a Windows path and converted. A
-            // Linux path outside /mnt/ is passed to the converter as well.
-            if (!ToolsDirectory.StartsWith("/mnt/", StringComparison.Ordinal))
+            // A value that does not start with / is treated as a Windows path and converted. A
+            // Linux absolute path is used as given.
+            if (!ToolsDirectory.StartsWith("/", StringComparison.Ordinal))
             {
                 return WslPathConverter.ConvertToWslPath(ToolsDirectory).TrimEnd('/');
             }
@@ -169,9 +169,9 @@ namespace WslContainerd.Net.Abstractions
             {
                 throw new InvalidOperationException("WslContainerdOptions.ScriptsDirectory is not configured.");
             }
-            // Same rule as the tools directory: anything not under /mnt/ goes through the
+            // Same rule as the tools directory: anything not starting with / goes through the
             // converter.
-            if (!ScriptsDirectory.StartsWith("/mnt/", StringComparison.Ordinal))
+            if (!ScriptsDirectory.StartsWith("/", StringComparison.Ordinal))
             {
                 return WslPathConverter.ConvertToWslPath(ScriptsDirectory).TrimEnd('/');
             }
