@@ -222,7 +222,7 @@ internal sealed class ContainerImageManager : IContainerImageManager
             }
 
             // 1. 使用nerdctl load命令加载镜像
-            var importCommand = $"load -i {imagePath}";
+            var importCommand = $"load -i \"{imagePath}\"";
             var result = await _nerdctlExecutor.ExecuteAsync(importCommand, logCallback);
 
             logCallback?.Invoke($"📋 导入命令: {importCommand}");

@@ -25,7 +25,12 @@ public sealed class WslContainerdRuntimeTests(WslRuntimeFixture fx) : IClassFixt
     [Fact]
     public async Task Environment_starts_containerd_and_loaded_image_carries_the_alias_name()
     {
-        await EnsureImageAsync();
+        Assert.True(await Runtime.EnsureEnvironmentAsync(fx.Log.Add), string.Join("\n", fx.Log));
+        // The archive lies in a folder whose name has a space, as under Program Files.
+        var tar = Path.Combine(fx.Dir, "image archives", Path.GetFileName(fx.ImageTar));
+        Directory.CreateDirectory(Path.GetDirectoryName(tar)!);
+        File.Copy(fx.ImageTar, tar, true);
+        Assert.True(await Runtime.LoadImageAsync(tar, "sydario/postgres:15", fx.Log.Add), string.Join("\n", fx.Log));
 
         Assert.True(await Runtime.IsAvailableAsync());
         Assert.StartsWith("v", await Runtime.GetVersionAsync());
