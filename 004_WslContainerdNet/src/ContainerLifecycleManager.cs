@@ -142,10 +142,10 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
             foreach (var line in lines)
             {
 
-                // Matching is a substring test on the whole table row, so a container whose name
-                // contains containerName, or a row that mentions it in another column, can decide
-                // the result; the first matching row wins.
-                if (line.Contains(containerName))
+                // Matching compares the last column (NAMES) of each table row with containerName;
+                // the first matching row wins.
+                var lineParts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (lineParts.Length > 0 && lineParts[lineParts.Length - 1] == containerName)
                 {
                     // 检查状态是否包含 "Up"
                     if (line.Contains("Up"))
@@ -205,7 +205,9 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
                 .Select(container => container.Trim())
                 .Where(container => !string.IsNullOrEmpty(container))
                 .ToList();
-            return containerIds.Any();
+            // The filter matches names that contain containerName; GetContainerInfoAsync keeps
+            // only the container with exactly that name.
+            return containerIds.Any() && await GetContainerInfoAsync(containerName) != null;
         }
         catch (Exception ex)
         {
@@ -239,10 +241,10 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
                     // 使用 inspect 命令获取容器详细信息
                     var inspectResult = await _nerdctlExecutor.ExecuteAsync($"inspect {trimmedId}");
 
-                    // The inspect output is only searched for the name as text, so the first ID
-                    // whose inspect output contains containerName anywhere is accepted, even if
-                    // the filter also matched similarly named containers.
-                    if (inspectResult.Success && inspectResult.Output.Contains(containerName))
+                    // The inspect output is searched for a "Name" field equal to containerName, so
+                    // similarly named containers matched by the filter are skipped.
+                    if (inspectResult.Success && System.Text.RegularExpressions.Regex.IsMatch(inspectResult.Output,
+                        "\"Name\"\\s*:\\s*\"/?" + System.Text.RegularExpressions.Regex.Escape(containerName) + "\""))
                     {
                         // 解析容器状态
                         var isRunning = await IsContainerRunningAsync(containerName);
@@ -302,7 +304,8 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
             var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             // Fields are split on whitespace, so columns that themselves contain spaces (command,
             // created time, status such as "Up 17 seconds") spread over several parts; only the
-            // first two and last two parts are used, with the second-to-last taken as status.
+            // first two and the last part are used, and the status is read from the columns
+            // separated by several spaces.
             if (parts.Length >= 7)
             {
                 // ps 输出格式: CONTAINER ID IMAGE STATUS NAMES
@@ -312,7 +315,9 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
                     id = id.Substring(0, 12);
 
                 var image = parts[1];
-                var status = parts[parts.Length - 2];
+                // 列之间以多个空格分隔，STATUS 为第五列
+                var columns = System.Text.RegularExpressions.Regex.Split(line, @"\s{2,}|\t");
+                var status = columns.Length >= 6 ? columns[4] : parts[parts.Length - 2];
                 var name = parts[parts.Length - 1];
 
                 return new ContainerInfo
@@ -588,7 +593,7 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
                 // 状态关键词：Up, Exited, Created, Running, Stopped, Paused
                 var statusIndex = -1;
                 // Scans from the third part for the first status keyword, e.g. in the sample row
-                // "Up" is found and the next part, "17", becomes the name because the status spans
+                // "Up" is found; the name is taken from the last part because the status spans
                 // several words.
                 for (int i = 2; i < parts.Length; i++)
                 {
@@ -602,13 +607,15 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
 
                 if (statusIndex >= 0)
                 {
-                    container.Status = parts[statusIndex];
+                    var statusColumn = System.Text.RegularExpressions.Regex.Split(line, @"\s{2,}|\t")
+                        .FirstOrDefault(col => col == parts[statusIndex] || col.StartsWith(parts[statusIndex] + " "));
+                    container.Status = statusColumn ?? parts[statusIndex];
                     container.State = parts[statusIndex];
 
-                    // 容器名称通常在状态之后
+                    // 容器名称在最后一列
                     if (statusIndex + 1 < parts.Length)
                     {
-                        container.Name = parts[statusIndex + 1];
+                        container.Name = parts[parts.Length - 1];
                     }
                 }
                 else
@@ -682,7 +689,7 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
             if (!success)
             {
                 // 兼容性处理：同名容器已存在时视为成功（避免误删已在使用的容器）
-                success = await ContainerExistsAsync(containerName);
+                success = await GetContainerInfoAsync(containerName) != null;
             }
 
             if (success)
@@ -997,7 +1004,7 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
         }
 
         // 清理多余的空白字符
-        var result = System.Text.RegularExpressions.Regex.Replace(cleaned.ToString(), @"\s+", " ");
+        var result = System.Text.RegularExpressions.Regex.Replace(cleaned.ToString(), @"[ \t]+", " ");
         result = System.Text.RegularExpressions.Regex.Replace(result, @"\n\s*\n", "\n"); // 清理多余的空行
         // Trimming means output that was only whitespace or non-ASCII becomes empty, which callers
         // turn into the empty-log marker.

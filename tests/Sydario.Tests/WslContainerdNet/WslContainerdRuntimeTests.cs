@@ -68,10 +68,14 @@ public sealed class WslContainerdRuntimeTests(WslRuntimeFixture fx) : IClassFixt
         Assert.True(await Runtime.RunContainerAsync("sydario/postgres:15", name, ports, env, volumes));
         Assert.Single(await Runtime.ListContainersAsync(), c => c.Name == name);
 
+        // A running container whose name starts with this one does not stand in for it.
+        Assert.True(await Runtime.RunContainerAsync("sydario/postgres:15", name + "-b"));
         Assert.True(await Runtime.StopContainerAsync(name));
         Assert.False(await Runtime.IsContainerRunningAsync(name));
         Assert.True(await Runtime.RemoveContainerAsync(name));
         Assert.False(await Runtime.ContainerExistsAsync(name));
+        Assert.True(await Runtime.StopContainerAsync(name + "-b"));
+        Assert.True(await Runtime.RemoveContainerAsync(name + "-b"));
     }
 
     [Fact]
