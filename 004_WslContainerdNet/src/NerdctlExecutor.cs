@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Text;
 using WslContainerd.Logging.Abstractions;
@@ -57,7 +58,16 @@ namespace WslContainerd.Net
                 var outputTask = process.StandardOutput.ReadToEndAsync();
                 var errorTask = process.StandardError.ReadToEndAsync();
 
-                await process.WaitForExitAsync();
+                using var cts = timeout.HasValue ? new CancellationTokenSource(timeout.Value) : new CancellationTokenSource();
+                try
+                {
+                    await process.WaitForExitAsync(cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    try { process.Kill(true); } catch (InvalidOperationException) { }
+                    throw new TimeoutException($"nerdctl 命令执行超时 ({timeout}): {arguments}");
+                }
 
                 var output = await outputTask;
                 var error = CombineFailureMessage(output, WslProcessOutput.NormalizeWslMessage(await errorTask));
