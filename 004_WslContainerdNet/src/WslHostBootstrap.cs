@@ -261,7 +261,7 @@ internal static class WslHostBootstrap
                         {
                                 // A zero exit code with no vmcompute still needs a reboot before
                                 // the platform takes effect.
-                                if (!IsHostComputeLikelyAvailable(log))
+                                if (last.IsReady && !IsHostComputeLikelyAvailable(log))
                                 {
                                         log?.Invoke("⚠️ 提权后仍无 vmcompute — 通常需要重启使「虚拟机平台」生效");
                                         return WslHostEnsureResult.NeedsReboot(
