@@ -44,9 +44,11 @@ internal static class WslProcessOutput
                         return string.Empty;
                 }
 
-                // A message is summarised as a proxy notice only when it mentions localhost and
-                // also contains "proxy", "代理" or starts with "wsl:". Any other localhost text
-                // passes through to the later checks.
+                // A message is treated as starting with a proxy notice only when it mentions
+                // localhost and also contains "proxy", "代理" or starts with "wsl:". The notice line
+                // is dropped and any text after it goes on to the later checks; a message holding
+                // only the notice is summarised as that notice. Any other localhost text passes
+                // through to the later checks.
                 if (text.Contains("localhost", StringComparison.OrdinalIgnoreCase))
                 {
                         bool isProxyNotice = text.Contains("proxy", StringComparison.OrdinalIgnoreCase)
@@ -54,7 +56,14 @@ internal static class WslProcessOutput
                                 || text.StartsWith("wsl:", StringComparison.OrdinalIgnoreCase);
                         if (isProxyNotice)
                         {
-                                return "WSL 环境提示（localhost 代理，可忽略）";
+                                int newline = text.IndexOf('\n');
+                                string rest = newline >= 0 ? text.Substring(newline + 1).Trim() : string.Empty;
+                                if (rest.Length == 0)
+                                {
+                                        return "WSL 环境提示（localhost 代理，可忽略）";
+                                }
+
+                                text = rest;
                         }
                 }
 
