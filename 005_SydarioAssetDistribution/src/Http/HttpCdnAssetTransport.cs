@@ -155,7 +155,8 @@ public sealed class HttpCdnAssetTransport : IAssetTransport
 
                 // Any success status other than 206 (for example 200) carries the full body, and
                 // appending it would duplicate the leading bytes, so the file restarts from zero.
-                if (startAt > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+                if (startAt > 0 && response.IsSuccessStatusCode
+                    && response.StatusCode != HttpStatusCode.PartialContent)
                 {
                     File.Delete(partialPath);
                     startAt = 0;
