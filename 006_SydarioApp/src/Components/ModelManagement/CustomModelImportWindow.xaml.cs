@@ -100,7 +100,14 @@ public partial class CustomModelImportWindow : Window
             return;
         }
 
-        await RefreshLocalOllamaAsync().ConfigureAwait(true);
+        try
+        {
+            await RefreshLocalOllamaAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            LocalOllamaHint.Text = $"加载本机模型失败: {ex.Message}";
+        }
     }
 
     private async Task RefreshLocalOllamaAsync()
