@@ -103,7 +103,7 @@ public static class ComfyImageGenClient
     {
         var yamlPath = WriteExtraModelPaths(paths);
         var yamlFp = File.Exists(yamlPath)
-            ? $"{File.GetLastWriteTimeUtc(yamlPath).Ticks}:{new FileInfo(yamlPath).Length}"
+            ? File.ReadAllText(yamlPath)
             : "";
         var yamlChanged = !string.Equals(_extraYamlFingerprint, yamlFp, StringComparison.Ordinal);
 
