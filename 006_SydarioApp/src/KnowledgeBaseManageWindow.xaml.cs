@@ -58,7 +58,16 @@ public partial class KnowledgeBaseManageWindow : Window
             // The legacy-user migration completes before the first reload, so the initial list
             // already includes migrated documents.
             if (_kb is not null)
-                await _kb.MigrateLegacyLocalUserAsync(_userId).ConfigureAwait(true);
+            {
+                try
+                {
+                    await _kb.MigrateLegacyLocalUserAsync(_userId).ConfigureAwait(true);
+                }
+                catch (Exception ex)
+                {
+                    WpfMessageBox.Show(this, ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
             await ReloadAsync();
         };
     }
@@ -274,7 +283,16 @@ public partial class KnowledgeBaseManageWindow : Window
         // Tamper prompts run only after _loading is cleared, because each handled prompt triggers
         // a nested reload that would otherwise return early.
         foreach (var (id, name) in tamperedToOffer)
-            await OfferTamperedAsync(id, name).ConfigureAwait(true);
+        {
+            try
+            {
+                await OfferTamperedAsync(id, name).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                WpfMessageBox.Show(this, ex.Message, "篡改处置", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
     }
 
     private async Task OfferTamperedAsync(Guid id, string filename)
@@ -443,7 +461,17 @@ public partial class KnowledgeBaseManageWindow : Window
         if (!TryGetDocumentId(sender, out var id))
             return;
 
-        var doc = await _kb.GetAsync(id).ConfigureAwait(true);
+        KnowledgeDocument? doc;
+        try
+        {
+            doc = await _kb.GetAsync(id).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(this, ex.Message, "修改失败", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         if (doc is null)
         {
             WpfMessageBox.Show(this, "文档不存在。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
