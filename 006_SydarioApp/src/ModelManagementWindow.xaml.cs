@@ -1375,7 +1375,7 @@ namespace Sydario.App
                         {
                             // The path is written without moving files. The message tells the user
                             // that existing models stay behind.
-                            var success = await _modelManagementService.SetDefaultStoragePathAsync(newPath, true);
+                            var success = await _modelManagementService.SetDefaultStoragePathAsync(newPath, false);
                             // Ollama is touched only after the path was saved.
                             if (success)
                             {
