@@ -38,6 +38,10 @@ public sealed class MemoryKnowledgeEmbeddingAdapter : IKnowledgeEmbeddingGenerat
             // A non-positive dimension from the memory embedder falls back to 1536, which matches
             // the hash fallback's dimension, so the collection size stays consistent.
             Dim = gen.GetEmbeddingDimension() > 0 ? gen.GetEmbeddingDimension() : 1536;
+            if (Dim != _fallback.Dim)
+            {
+                _fallback = new DefaultKnowledgeEmbeddingGenerator(Dim, $"kb-hash-v1-{Dim}");
+            }
             var name = gen.GetModelName();
             ModelId = string.IsNullOrWhiteSpace(name) ? _fallback.ModelId : name;
         }
@@ -50,8 +54,8 @@ public sealed class MemoryKnowledgeEmbeddingAdapter : IKnowledgeEmbeddingGenerat
     }
 
     /// <summary>
-    /// Each call opens its own scope so a scoped embedder is never held by this adapter. A null or
-    /// empty vector, or any exception, falls through to the hash embedder. The result can then come
+    /// Each call opens its own scope so a scoped embedder is never held by this adapter. A null,
+    /// empty or other-sized vector, or any exception, falls through to the hash embedder. The result can then come
     /// from a different model than ModelId reports.
     /// </summary>
     public async Task<float[]> EmbedAsync(string text, CancellationToken cancellationToken = default)
@@ -61,7 +65,7 @@ public sealed class MemoryKnowledgeEmbeddingAdapter : IKnowledgeEmbeddingGenerat
             using var scope = _scopeFactory.CreateScope();
             var gen = scope.ServiceProvider.GetRequiredService<IMemoryEmbeddingGenerator>();
             var vec = await gen.GenerateEmbeddingAsync(text, cancellationToken).ConfigureAwait(false);
-            if (vec is { Length: > 0 })
+            if (vec is { Length: > 0 } && vec.Length == Dim)
             {
                 return vec;
             }
