@@ -220,6 +220,7 @@ public sealed class LocalTtsService : IDisposable
         // A unique temp file per call lets overlapping calls avoid sharing a file; it is always
         // deleted in finally.
         var wavPath = Path.Combine(Path.GetTempPath(), $"sydario-piper-{Guid.NewGuid():N}.wav");
+        Process? process = null;
         try
         {
             var workDir = Path.GetDirectoryName(_piperExe)!;
@@ -235,23 +236,26 @@ public sealed class LocalTtsService : IDisposable
                 StandardInputEncoding = new UTF8Encoding(false)
             };
 
-            _piperProcess = Process.Start(psi);
-            if (_piperProcess is null)
+            process = Process.Start(psi);
+            _piperProcess = process;
+            if (process is null)
             {
                 return false;
             }
 
-            _piperProcess.StandardInput.Write(text);
+            // stderr is read in the background so piper never blocks on a full pipe.
+            var stderrTask = process.StandardError.ReadToEndAsync();
+            process.StandardInput.Write(text);
             // Closing stdin signals end of input; piper does not finish until it sees it.
-            _piperProcess.StandardInput.Close();
+            process.StandardInput.Close();
 
             // A 60-second limit keeps a hung piper from blocking the caller forever; on timeout
             // the call returns false and falls back to System.Speech.
-            if (!_piperProcess.WaitForExit(60_000))
+            if (!process.WaitForExit(60_000))
             {
                 try
                 {
-                    _piperProcess.Kill(entireProcessTree: true);
+                    process.Kill(entireProcessTree: true);
                 }
                 catch
                 {
@@ -264,20 +268,26 @@ public sealed class LocalTtsService : IDisposable
             // This is checked after piper exits, so a cancelled request does not play audio.
             cancellationToken.ThrowIfCancellationRequested();
 
+            // If Stop or a newer utterance ended this process, the call counts as handled.
+            if (!ReferenceEquals(_piperProcess, process))
+            {
+                return true;
+            }
+
             // A WAV header alone is 44 bytes, so anything shorter holds no audio.
-            if (_piperProcess.ExitCode != 0 || !File.Exists(wavPath) || new FileInfo(wavPath).Length < 44)
+            if (process.ExitCode != 0 || !File.Exists(wavPath) || new FileInfo(wavPath).Length < 44)
             {
                 var err = "";
                 try
                 {
-                    err = _piperProcess.StandardError.ReadToEnd();
+                    err = stderrTask.GetAwaiter().GetResult();
                 }
                 catch
                 {
                     /* ignore */
                 }
 
-                _logger.LogWarning("Piper 合成失败 exit={Code} err={Err}", _piperProcess.ExitCode, err);
+                _logger.LogWarning("Piper 合成失败 exit={Code} err={Err}", process.ExitCode, err);
                 return false;
             }
 
@@ -288,10 +298,10 @@ public sealed class LocalTtsService : IDisposable
             _soundPlayer.PlaySync();
             return true;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning("Piper 播报异常，回退 SAPI: {Message}", ex.Message);
-            return false;
+            return process is not null && !ReferenceEquals(_piperProcess, process);
         }
         finally
         {
@@ -307,8 +317,8 @@ public sealed class LocalTtsService : IDisposable
                 /* ignore */
             }
 
-            _piperProcess?.Dispose();
-            _piperProcess = null;
+            process?.Dispose();
+            Interlocked.CompareExchange(ref _piperProcess, null, process);
         }
     }
 
