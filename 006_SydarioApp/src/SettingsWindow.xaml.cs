@@ -1175,6 +1175,8 @@ public partial class SettingsWindow : Window
             modelsCurrentPath = paths.ModelsDir;
         }
 
+        if (string.IsNullOrWhiteSpace(modelsCurrentPath))
+            modelsCurrentPath = paths.ModelsDir;
         var modelsUnderRoot = SydarioDataRootProbe.IsPathUnderRoot(modelsCurrentPath, oldRoot);
         // The models folder migrates only when the checkbox is enabled and ticked, and the path is
         // still under the old root right now. The checkbox state may be stale since the pane
