@@ -120,7 +120,7 @@ internal static class ChatAttachmentThumbnailBuilder
         // The lazy match keeps adjacent runs separate.
         var matches = System.Text.RegularExpressions.Regex.Matches(
             xml,
-            "<w:t[^>]*>(.*?)</w:t>",
+            "<w:t(?:\\s[^>]*)?>(.*?)</w:t>",
             System.Text.RegularExpressions.RegexOptions.Singleline);
         if (matches.Count == 0)
             return null;
