@@ -255,6 +255,7 @@ public class StartupViewModel : INotifyPropertyChanged
         InitializeServices();
         
         // 开始服务初始化（在后台执行）
+        _isInitializing = true;
         _ = Task.Run(async () => await InitializeServicesAsync());
     }
 
