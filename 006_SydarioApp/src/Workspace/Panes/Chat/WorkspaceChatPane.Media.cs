@@ -355,6 +355,8 @@ public partial class WorkspaceChatPane
             {
                 Dispatcher.BeginInvoke(() =>
                 {
+                    if (!ReferenceEquals(_audioPreviewPlayer, player))
+                        return;
                     if (e.Exception != null)
                         ShowActionToast("播放中断：" + e.Exception.Message, true);
                     StopAudioPreview();
@@ -396,6 +398,8 @@ public partial class WorkspaceChatPane
             {
                 Dispatcher.BeginInvoke(() =>
                 {
+                    if (!ReferenceEquals(_audioPreviewPlayer, player))
+                        return;
                     if (e.Exception != null)
                         ShowActionToast("播放中断：" + e.Exception.Message, true);
                     StopAudioPreview();
