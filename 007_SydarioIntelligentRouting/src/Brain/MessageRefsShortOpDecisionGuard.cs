@@ -114,7 +114,10 @@ public static partial class MessageRefsShortOpDecisionGuard
             // Checks run in order, so an input containing both a translate and a summarize word
             // gets the translate guide; "译" alone also matches.
             if (op.Contains("翻译", StringComparison.Ordinal) || op.Contains("译", StringComparison.Ordinal))
-                return "将「## 关联消息」中的气泡全文完整、流畅地翻译成中文；保持原意与语气，不要遗漏情节；只输出译文。";
+            {
+                var target = Regex.Match(op, @"(?:译|翻)成([\u4e00-\u9fffA-Za-z]+)");
+                return "将「## 关联消息」中的气泡全文完整、流畅地翻译成" + (target.Success ? target.Groups[1].Value : "中文") + "；保持原意与语气，不要遗漏情节；只输出译文。";
+            }
             if (op.Contains("总结", StringComparison.Ordinal) || op.Contains("概括", StringComparison.Ordinal) || op.Contains("归纳", StringComparison.Ordinal))
                 return "总结「## 关联消息」中的气泡全文，抓住要点，用简洁中文输出。";
             if (op.Contains("改写", StringComparison.Ordinal) || op.Contains("润色", StringComparison.Ordinal))
