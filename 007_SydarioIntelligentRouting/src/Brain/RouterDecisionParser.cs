@@ -185,10 +185,10 @@ public class RouterDecisionParser
         }
 
         // 修复next_action字段，移除错误的注释
-        json = Regex.Replace(json, @"""next_action"":\s*""([^""/]*)/.*""", @"""next_action"": ""$1""");
+        json = Regex.Replace(json, @"""next_action"":\s*""([^""/]*)/[^""]*""", @"""next_action"": ""$1""");
 
         // 移除JSON中的注释行
-        json = Regex.Replace(json, @"//.*$", "", RegexOptions.Multiline);
+        json = Regex.Replace(json, @"(?<![:/])//.*$", "", RegexOptions.Multiline);
         
         // 将 \r\n（Windows 换行符）替换为 \n，避免影响字符串字面量
         json = Regex.Replace(json, @"\r\n", "\n");
@@ -200,7 +200,7 @@ public class RouterDecisionParser
         json = Regex.Replace(json, @"""\s*\n\s*""", @""",\n  """, RegexOptions.Multiline);
 
         // 修复缺少逗号分隔的连续字符串
-        json = Regex.Replace(json, @"""\s*""", @""", """);
+        json = Regex.Replace(json, @"(?<![:\\]\s*)""\s+""", @""", """);
 
         // 修复对象/数组闭合引号后缺少逗号的问题
         json = Regex.Replace(json, @"}\s*\n\s*""", @"},\n  """, RegexOptions.Multiline);
@@ -221,7 +221,7 @@ public class RouterDecisionParser
         }
 
         // 修复非法的转义序列
-        json = Regex.Replace(json, @"\\([^""\\/bfnrt])", @"\\$1");
+        json = Regex.Replace(json, @"\\([^""\\/bfnrtu])", @"\\$1");
 
         // 修复数字字段后的null值
         json = Regex.Replace(json, @"""context_turns"":\s*null", @"""context_turns"": 3", RegexOptions.IgnoreCase);
@@ -238,7 +238,7 @@ public class RouterDecisionParser
         json = Regex.Replace(json, @"[""]", @"""");
 
         // 修复非法转义字符前的单个反斜杠
-        json = Regex.Replace(json, @"([^\\])\\([^""\\/bfnrt])", @"$1\\$2");
+        json = Regex.Replace(json, @"([^\\])\\([^""\\/bfnrtu])", @"$1\\$2");
 
         // 【最终修复】修复属性名与值之间的格式问题（针对 "understanding": 用户询问 的情况）
         // 如果属性名后直接是冒号和中文，需要添加引号包裹中文值

@@ -19,6 +19,9 @@ public sealed class RoutingRuleTests
 
         var asked = await parser.ParseAsync("{\"next_action\":\"ask_user\",\"ask_user\":\"哪一天？\"}");
         Assert.Equal(("ask_user", "哪一天？"), (asked.NextAction, asked.AskUser));
+        // A link and a \u escape inside an answer are text, not a comment or a broken escape.
+        var answer = await parser.ParseAsync("{\"next_action\":\"direct_answer\",\"direct_answer\":\"见 https://example.com \\u4f60\\u597d\"}");
+        Assert.Equal("见 https://example.com 你好", answer.DirectAnswer);
 
         Assert.Equal("incomplete", (await parser.ParseAsync("just some words")).NextAction);
         Assert.Equal("incomplete", (await parser.ParseAsync("{\"next_action\": \"call_tool\", \"tool_calls\": [{\"tool\": \"date_")).NextAction);
