@@ -11,11 +11,15 @@ namespace Sydario.IntelligentRouting.Brain;
 public static class RoutingDecisionEnricher
 {
     /// <summary>
-    /// Checked before RetrievalPattern, so "明天有什么安排" is routed to memory_storage, not
-    /// memory_retrieval.
+    /// Checked before RetrievalPattern, but questions such as "明天有什么安排" are routed to
+    /// memory_retrieval, not memory_storage.
     /// </summary>
     private static readonly Regex PlanPattern = new(
         "我(会|要|打算|准备)|明天|后天|下周|提醒",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex QuestionPattern = new(
+        "什么|哪些|有没有",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex RetrievalPattern = new(
@@ -117,7 +121,7 @@ public static class RoutingDecisionEnricher
             return "ollama_inference";
         }
 
-        if (PlanPattern.IsMatch(userInput))
+        if (PlanPattern.IsMatch(userInput) && !QuestionPattern.IsMatch(userInput))
         {
             return "memory_storage";
         }

@@ -28,6 +28,18 @@ public sealed class RoutingRuleTests
     }
 
     [Fact]
+    public void A_tool_decision_without_calls_stores_a_plan_and_retrieves_for_a_question_about_one()
+    {
+        var plan = new RouterDecision { NextAction = "call_tool" };
+        RoutingDecisionEnricher.Enrich(plan, "提醒我明天查看邮件");
+        Assert.Equal("memory_storage", Assert.Single(plan.ToolCalls!).Tool);
+
+        var question = new RouterDecision { NextAction = "call_tool" };
+        RoutingDecisionEnricher.Enrich(question, "明天有什么安排");
+        Assert.Equal("memory_retrieval", Assert.Single(question.ToolCalls!).Tool);
+    }
+
+    [Fact]
     public void Shell_risk_is_safe_for_reading_high_for_destroying_and_medium_otherwise()
     {
         var classifier = new ShellRiskClassifier();
