@@ -501,7 +501,7 @@ public class ThinkingContext
         var sameDecision = recentRounds.Where(t => t.Decision == "call_tool").ToList();
         var sameReasoning = sameDecision.Select(t => t.Reasoning).Distinct().Count();
         
-        return sameReasoning == 1;
+        return sameDecision.Count > 1 && sameReasoning == 1;
     }
 }
 
