@@ -194,7 +194,7 @@ public class ConversationContextBuilder
             }
 
             // 查询最近的消息（按创建时间倒序取最近部分，再按时间升序返回）
-            var messages = await GetMessagesInAscendingOrderAsync(conversationId, maxTurns * 4);
+            var messages = await GetMessagesInAscendingOrderAsync(conversationId, maxTurns);
             
             _logger.LogInformation("获取到 {0} 条消息，会话: {1}", messages.Count, sessionId);
             return messages;
