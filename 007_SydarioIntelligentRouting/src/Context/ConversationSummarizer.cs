@@ -56,8 +56,8 @@ public class ConversationSummarizer : IConversationSummarizer
         SummarizationStrategy strategy,
         CancellationToken cancellationToken = default)
     {
-        // Any exception from the chosen strategy is caught, logged and turned into the fallback
-        // summary, so callers always get a summary object back.
+        // Any exception other than cancellation from the chosen strategy is caught, logged and
+        // turned into the fallback summary, so callers always get a summary object back.
         try
         {
             _logger.LogInformation("开始总结对话，轮次数: {0}, 策略: {1}", 
@@ -80,6 +80,10 @@ public class ConversationSummarizer : IConversationSummarizer
             };
 
             return summary;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
         }
         catch (Exception ex)
         {
@@ -125,6 +129,10 @@ public class ConversationSummarizer : IConversationSummarizer
                 updatedSummary.SummaryText.Length);
 
             return updatedSummary;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
         }
         catch (Exception ex)
         {
@@ -369,8 +377,8 @@ public class ConversationSummarizer : IConversationSummarizer
     /// </summary>
     private async Task<string> GenerateSummaryWithLLMAsync(string prompt, CancellationToken cancellationToken)
     {
-        // Model resolution and request errors give a fixed Chinese notice instead of an exception.
-        // That notice then parses as a summary with no labelled fields.
+        // Model resolution and request errors are logged and rethrown, so callers take their
+        // fallback path.
         try
         {
             // 调用Ollama生成总结
@@ -395,14 +403,14 @@ public class ConversationSummarizer : IConversationSummarizer
             }
             
             // 调用异步API进行总结
-            var response = await _ollamaService.GenerateTextAsync(request);
+            var response = await _ollamaService.GenerateTextAsync(request, cancellationToken);
 
             return response?.Response ?? string.Empty;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "LLM总结生成失败");
-            return "总结生成失败，请查看原始对话内容。";
+            throw;
         }
     }
 
@@ -488,14 +496,14 @@ public class ConversationSummarizer : IConversationSummarizer
         }
 
         // 更新总结
-        summary.KeyPoints = keyPoints;
+        summary.KeyPoints = keyPoints.Count > 0 || existingSummary == null ? keyPoints : summary.KeyPoints;
         summary.Tone = tone;
-        summary.MainTopics = mainTopics;
-        summary.UserPreferences = userPreferences;
-        summary.TodoItems = todoItems;
-        summary.OriginalTurnCount = turns.Count;
+        summary.MainTopics = mainTopics.Count > 0 || existingSummary == null ? mainTopics : summary.MainTopics;
+        summary.UserPreferences = userPreferences.Count > 0 || existingSummary == null ? userPreferences : summary.UserPreferences;
+        summary.TodoItems = todoItems.Count > 0 || existingSummary == null ? todoItems : summary.TodoItems;
+        summary.OriginalTurnCount = (existingSummary?.OriginalTurnCount ?? 0) + turns.Count;
         // The range is zero-based and inclusive, so an empty list gives (0, -1).
-        summary.TurnRange = (0, turns.Count - 1);
+        summary.TurnRange = (0, summary.OriginalTurnCount - 1);
         summary.LastUpdated = DateTime.UtcNow;
         
         return summary;
