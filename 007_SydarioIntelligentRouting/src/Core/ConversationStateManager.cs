@@ -54,7 +54,15 @@ namespace Sydario.IntelligentRouting.Core
             _logger.LogDebug("AI暂停思考，等待用户输入: {0}", askUserContent);
 
             // 使用信号量阻塞，直到用户提供输入
-            await session.UserInputSemaphore.WaitAsync(ct);
+            try
+            {
+                await session.UserInputSemaphore.WaitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                session.IsWaitingForUserInput = false;
+                throw;
+            }
 
             // 收到输入后，恢复运行
             session.IsWaitingForUserInput = false;
@@ -126,6 +134,10 @@ namespace Sydario.IntelligentRouting.Core
             // conversation.
             if (_sessions.TryRemove(conversationId, out var session))
             {
+                if (session.IsWaitingForUserInput && session.UserInputSemaphore.CurrentCount == 0)
+                {
+                    session.UserInputSemaphore.Release();
+                }
                 session.Dispose();
                 _logger.LogInformation("对话会话已结束: {0}", conversationId);
             }
