@@ -490,6 +490,8 @@ public static class IntelligentRoutingServiceExtensions
             options.EnablePerformanceMonitoring = true;
             // Cached entries that use this setting expire after 30 minutes.
             options.CacheTimeout = TimeSpan.FromMinutes(30);
+            // Values present in the supplied configuration override the defaults above.
+            configuration.Bind(options);
         });
         
         return services;
