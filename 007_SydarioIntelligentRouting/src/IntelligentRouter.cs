@@ -484,11 +484,11 @@ public sealed class IntelligentRouter
             }
 
             // 成本加分
-            if (request.MaxCost.HasValue && candidate.CostPerInputToken.HasValue)
+            if (request.MaxCost.HasValue && request.MaxCost.Value != 0 && candidate.CostPerInputToken.HasValue)
             {
                 // Divides the per-1000-token input price by the total MaxCost, not by the
                 // estimated request cost; a ratio below zero is clamped so expensive models get no
-                // penalty. A MaxCost of 0 throws DivideByZeroException from decimal division.
+                // penalty. A MaxCost of 0 skips this bonus.
                 var costRatio = 1.0 - (double)(candidate.CostPerInputToken.Value / request.MaxCost.Value);
                 score += Math.Max(0, costRatio) * 0.1;
             }
