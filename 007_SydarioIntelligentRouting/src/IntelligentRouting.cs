@@ -288,10 +288,9 @@ public sealed class IntelligentRoutingEngine
         ArgumentNullException.ThrowIfNull(request);
 
         // 检查缓存
-        var cacheKey = GenerateCacheKey(request);
-        // The key covers only content, capability and reasoning level. Strategy, limits, preferred
-        // models and streaming are not part of it, so a hit can return a decision made under
-        // different settings.
+        var cacheKey = $"{GenerateCacheKey(request)}_{strategy}";
+        // The key covers content, capability, reasoning level, limits, preferred models,
+        // streaming and the strategy, so a hit returns a decision made under the same settings.
         if (_cache.TryGetValue<RoutingDecision>(cacheKey, out var cachedDecision))
         {
             _logger?.LogDebug("Cache hit for request: {ContentPreview}", TruncateForLog(request.Content, 30));
@@ -361,7 +360,7 @@ public sealed class IntelligentRoutingEngine
         var request = new RoutingRequest { Content = content };
         // Fastest ranks mainly by AverageLatencyMs. A request built only from content leaves
         // RequiredCapability and RequiredReasoningLevel null, so all content-only requests with
-        // the same content share one cache key whatever the strategy.
+        // the same content and strategy share one cache key.
         return Route(request, RoutingStrategy.Fastest);
     }
 
@@ -828,7 +827,7 @@ public sealed class IntelligentRoutingEngine
     {
         // string.GetHashCode is randomized per process, so keys are only valid within this
         // process, and different contents can collide on the same key.
-        return $"route_{request.Content.GetHashCode()}_{request.RequiredCapability}_{request.RequiredReasoningLevel}";
+        return $"route_{request.Content.GetHashCode()}_{request.RequiredCapability}_{request.RequiredReasoningLevel}_{request.MaxLatencyMs}_{request.MaxCost}_{request.RequiresStreaming}_{request.RequiresAudioOutput}_{request.EstimatedContextLength}_{(request.PreferredModels is null ? "" : string.Join(",", request.PreferredModels))}";
     }
 
     private string TruncateForLog(string content, int maxLength)
