@@ -157,9 +157,14 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
             _logger.LogInformation("intent_index Milvus 批量写入 {Count} 条（skipDeletes={Skip})",
                 toInsert.Count, skipDeletes);
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            RollbackPersisted(toInsert.Select(t => t.MemoryId));
+            throw;
+        }
         catch (Exception ex)
         {
-            // Any exception, cancellation included, rolls back the reserved ids and disables
+            // Any other exception rolls back the reserved ids and disables
             // Milvus for the process.
             RollbackPersisted(toInsert.Select(t => t.MemoryId));
             MarkUnavailable(ex.Message);
