@@ -137,7 +137,8 @@ public static class BargeInAdjudicator
                                   || lower.StartsWith(g + " ", StringComparison.OrdinalIgnoreCase)
                                   || lower.StartsWith(g + "!", StringComparison.OrdinalIgnoreCase)
                                   || lower.StartsWith(g + "！", StringComparison.OrdinalIgnoreCase)
-                                  || t.StartsWith(g, StringComparison.Ordinal));
+                                  || (t.StartsWith(g, StringComparison.Ordinal)
+                                      && (!char.IsAsciiLetter(g[^1]) || t.Length == g.Length || !char.IsAsciiLetter(t[g.Length]))));
     }
 
     private static int CountTokenOverlap(string a, string b)
