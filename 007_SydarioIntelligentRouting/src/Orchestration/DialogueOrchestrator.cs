@@ -194,6 +194,12 @@ namespace Sydario.IntelligentRouting.Orchestration
                         // Removed from Active only. Its id stays in PresentationOrder until a
                         // drain passes over it.
                         state.Active.Remove(old.IntentId);
+
+                        if (!old.PresentationReleased)
+                        {
+                            old.PresentationReleased = true;
+                            old.PresentationGate.TrySetResult(false);
+                        }
                     }
                 }
 
