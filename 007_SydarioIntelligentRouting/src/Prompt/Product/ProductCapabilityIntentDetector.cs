@@ -14,7 +14,7 @@ public static partial class ProductCapabilityIntentDetector
     /// The negative lookahead keeps "introduce yourself" followed by 叫 from counting as a product
     /// identity question.
     /// </summary>
-    [GeneratedRegex(@"你是谁|你是什么|介绍一下你(自己)?(?!\s*叫)|who\s+are\s+you|what\s+are\s+you", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    [GeneratedRegex(@"你是谁|你是什么|介绍一下你(?>(自己)?)(?!\s*叫)|who\s+are\s+you|what\s+are\s+you", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex WhoAreYouProductPattern();
 
     /// <summary>
