@@ -83,7 +83,8 @@ public sealed class ReasoningEscalator : IReasoningEscalator
                     decision.ModelCall.PromptGuide = userText ?? context.UserInput?.Content ?? string.Empty;
             }
         }
-        else if (string.Equals(action, "call_tool", StringComparison.OrdinalIgnoreCase))
+
+        if (string.Equals(action, "call_tool", StringComparison.OrdinalIgnoreCase))
         {
             // For tool calls, only ollama_inference entries are touched: thinking is always
             // switched on, and max_tokens is added only when absent.
