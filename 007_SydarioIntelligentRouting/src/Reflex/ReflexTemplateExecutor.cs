@@ -155,7 +155,7 @@ public sealed class ReflexTemplateExecutor
         ReflexTemplateKind kind)
     {
         // A template from the exemplar matching the model's label is preferred; otherwise the
-        // first exemplar with slot markers is used, whatever its label.
+        // first exemplar of the same kind with slot markers is used, whatever its label.
         var exemplars = RoutingLabelExemplarStore.LoadFromModelPath(reflexResponse.ModelFilePath);
         var label = ExtractLabel(reflexResponse.Response);
 
@@ -180,7 +180,7 @@ public sealed class ReflexTemplateExecutor
 
         foreach (var json in EnumerateExemplarCandidates(exemplars))
         {
-            if (ReflexTemplateSpec.TryParseFromExemplarJson(json, out spec) && spec!.UsesSlotMarkers)
+            if (ReflexTemplateSpec.TryParseFromExemplarJson(json, out spec) && spec!.UsesSlotMarkers && spec.Kind == kind)
             {
                 if (spec.ToolCalls.Count == 0)
                 {
