@@ -436,6 +436,10 @@ public sealed class HabitStepInferrer : IHabitStepInferrer
                 return $"明天是{dateLabel}，{formattedZh}。";
             if (prompt.Contains("昨天", StringComparison.Ordinal))
                 return $"昨天是{dateLabel}，{formattedZh}。";
+            if (prompt.Contains("大后天", StringComparison.Ordinal))
+                return $"大后天是{dateLabel}，{formattedZh}。";
+            if (prompt.Contains("大前天", StringComparison.Ordinal))
+                return $"大前天是{dateLabel}，{formattedZh}。";
             if (prompt.Contains("后天", StringComparison.Ordinal))
                 return $"后天是{dateLabel}，{formattedZh}。";
             if (prompt.Contains("前天", StringComparison.Ordinal))

@@ -122,20 +122,20 @@ public static class RelativeDateOffsetParser
         unit = "day";
 
         // "大后天" contains "后天" and "大前天" contains "前天", so the longer tokens must be checked first.
-        // Both are given the same offset as the shorter tokens, ±2.
-        if (ContainsNamedDay(input, "大后天") || ContainsNamedDay(input, "day after tomorrow"))
+        // The longer tokens are given ±3, one day further than the shorter tokens.
+        if (ContainsNamedDay(input, "大后天"))
         {
-            offset = 2;
+            offset = 3;
             return true;
         }
 
         if (ContainsNamedDay(input, "大前天"))
         {
-            offset = -2;
+            offset = -3;
             return true;
         }
 
-        if (ContainsNamedDay(input, "后天"))
+        if (ContainsNamedDay(input, "后天") || ContainsNamedDay(input, "day after tomorrow"))
         {
             offset = 2;
             return true;
