@@ -53,7 +53,7 @@ public static class TemporalRangeResolver
 
         // Only some weekday forms are excluded here. "上周末" still resolves to the whole of last
         // week.
-        if (ContainsAny(input, "上周") && !ContainsAny(input, "上周一", "上周二", "上周三", "上周四", "上周五", "上周六", "上周日", "星期天"))
+        if (ContainsAny(input, "上周") && !ContainsAny(input, "上周一", "上周二", "上周三", "上周四", "上周五", "上周六", "上周日", "上周天", "星期天"))
             return TryResolveKind("last_week", anchorDate.Date, out rangeStart, out rangeEnd, out label, out resolvedDate);
 
         if (ContainsAny(input, "这周", "本周", "this week") && !ThisWeekdayZh.IsMatch(input))
