@@ -11,8 +11,8 @@ internal static class DateExpressionResolver
 {
     /// <summary>
     /// Counts may be Arabic digits or Chinese numerals. English forms take digits only and use the
-    /// n2/n3 groups, which ParseCountFromMatch also reads. Direction is not taken from the match;
-    /// TryMatchDays rescans the whole text.
+    /// n2/n3 groups, which ParseCountFromMatch also reads. TryMatchDays takes direction from the
+    /// matched text only.
     /// </summary>
     private static readonly Regex DaysDelta = new(
         @"(?:往前|向前|倒推|往回(?:推)?)\s*数?\s*(?<n>\d+|[一二三四五六七八九十两百零]+)\s*天|(?<n>\d+|[一二三四五六七八九十两百零]+)\s*天\s*(?:前|之前|后|之后)|(?<n2>\d+)\s*days?\s*(?:ago|later)|in\s+(?<n3>\d+)\s+days?",
@@ -20,10 +20,10 @@ internal static class DateExpressionResolver
 
     /// <summary>
     /// Every part before and after the number is optional, so any number followed by 月 matches,
-    /// including a bare month such as 五月. That resolves as +5 months from the anchor.
+    /// including a bare month such as 五月. TryMatchMonths rejects a match with no 个 or direction word.
     /// </summary>
     private static readonly Regex MonthsDelta = new(
-        @"(?:过|再|往前|向前)?(?<n>\d+|[一二三四五六七八九十两]+)\s*个?\s*月(?:前|之前|后|之后)?|in\s+(?<n2>\d+)\s+months?|(?<n3>\d+)\s+months?\s+ago",
+        @"(?:过|再|往前(?:推)?|向前(?:推)?|倒推)?(?<n>\d+|[一二三四五六七八九十两]+)\s*个?\s*月(?:以前|之前|前|以后|之后|后)?|in\s+(?<n2>\d+)\s+months?|(?<n3>\d+)\s+months?\s+ago",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -56,13 +56,12 @@ internal static class DateExpressionResolver
         // 昨天 / 前天 / 明天 / 后天 / 大后天 / 大前天 ...
         if (RelativeDateOffsetParser.TryParse(text, out var fixedOffset, out var unit, out _)
             && string.Equals(unit, "day", StringComparison.OrdinalIgnoreCase)
-            && fixedOffset is >= -2 and <= 2 && fixedOffset != 0
+            && fixedOffset is >= -3 and <= 3 && fixedOffset != 0
             && (ContainsAny(text, "明天", "昨天", "后天", "前天", "大后天", "大前天")
                 || text.Contains("tomorrow", StringComparison.OrdinalIgnoreCase)
                 || text.Contains("yesterday", StringComparison.OrdinalIgnoreCase)))
         {
-            // Only offsets ±1 and ±2 are taken here. 大后天 and 大前天 (±3) fail the range check and
-            // fall through to the day-count path.
+            // Offsets ±1 to ±3 are taken here, so 大后天 and 大前天 (±3) resolve on this path.
             resolved = anchor.AddDays(fixedOffset);
             return true;
         }
@@ -117,10 +116,10 @@ internal static class DateExpressionResolver
             return false;
         }
 
-        // 前 anywhere in the text wins over 后. "3天前后" therefore counts as the past, and so does any
-        // text that also contains ago.
-        var before = ContainsAny(text, "前", "往前", "向前", "倒推", "往回")
-            || text.Contains("ago", StringComparison.OrdinalIgnoreCase);
+        // 前 anywhere in the match wins over 后. "3天前后" therefore counts as the past, and so does any
+        // match that also contains ago.
+        var before = ContainsAny(match.Value, "前", "往前", "向前", "倒推", "往回")
+            || match.Value.Contains("ago", StringComparison.OrdinalIgnoreCase);
         var after = (text.Contains("后", StringComparison.Ordinal) && !before)
             || text.Contains("later", StringComparison.OrdinalIgnoreCase)
             || Regex.IsMatch(text, @"\bin\s+\d+\s+days?", RegexOptions.IgnoreCase);
@@ -151,16 +150,21 @@ internal static class DateExpressionResolver
             return false;
         }
 
+        if (match.Groups["n"].Success && !ContainsAny(match.Value, "个", "过", "再", "前", "后", "推"))
+        {
+            return false;
+        }
+
         var count = ParseCountFromMatch(match);
         if (count <= 0)
         {
             return false;
         }
 
-        // Unlike days, no direction word is needed; a month count without 前 or ago is taken as the
-        // future.
-        var before = ContainsAny(text, "前", "往前")
-            || text.Contains("ago", StringComparison.OrdinalIgnoreCase);
+        // A Chinese count needs 个 or a direction word; a month count without 前 or ago is taken as
+        // the future.
+        var before = ContainsAny(match.Value, "前", "倒推")
+            || match.Value.Contains("ago", StringComparison.OrdinalIgnoreCase);
         offset = before ? -count : count;
         return true;
     }
@@ -170,7 +174,7 @@ internal static class DateExpressionResolver
 
     /// <summary>
     /// Named groups are tried in order. A Chinese token that parses to 0 falls back to scanning the
-    /// whole match, where the first numeral digit decides the count.
+    /// whole match, where the numerals in it decide the count.
     /// </summary>
     private static int ParseCountFromMatch(Match m)
     {
@@ -202,50 +206,33 @@ internal static class DateExpressionResolver
     /// </summary>
     private static int ParseChineseNumber(string text)
     {
-        if (text.Contains('十'))
-        {
-            if (text.Contains('二') && text.IndexOf('二') < text.IndexOf('十'))
-            {
-                return 20;
-            }
-
-            if (text.Contains('三') && text.IndexOf('三') < text.IndexOf('十'))
-            {
-                return 30;
-            }
-
-            var tenAt = text.IndexOf('十');
-            if (tenAt + 1 < text.Length)
-            {
-                var units = new Dictionary<char, int>
-                {
-                    ['一'] = 1, ['二'] = 2, ['三'] = 3, ['四'] = 4, ['五'] = 5,
-                    ['六'] = 6, ['七'] = 7, ['八'] = 8, ['九'] = 9,
-                };
-                if (units.TryGetValue(text[tenAt + 1], out var u))
-                {
-                    return 10 + u;
-                }
-            }
-
-            return 10;
-        }
-
         var map = new Dictionary<char, int>
         {
-            ['一'] = 1, ['二'] = 2, ['两'] = 2, ['三'] = 3, ['四'] = 4, ['五'] = 5,
+            ['零'] = 0, ['一'] = 1, ['二'] = 2, ['两'] = 2, ['三'] = 3, ['四'] = 4, ['五'] = 5,
             ['六'] = 6, ['七'] = 7, ['八'] = 8, ['九'] = 9,
         };
 
+        var total = 0;
+        var current = 0;
         foreach (var ch in text)
         {
             if (map.TryGetValue(ch, out var value))
             {
-                return value;
+                current = value;
+            }
+            else if (ch == '十')
+            {
+                total += (current == 0 ? 1 : current) * 10;
+                current = 0;
+            }
+            else if (ch == '百')
+            {
+                total += (current == 0 ? 1 : current) * 100;
+                current = 0;
             }
         }
 
-        return 0;
+        return total + current;
     }
 
     /// <summary>

@@ -64,6 +64,10 @@ public sealed class RoutingToolJobTests : IClassFixture<PostgreSQLFixture>, IDis
         Assert.Equal("2026-03-06", await Resolve("明天"));
         Assert.Equal("2026-03-09", await Resolve("下周一"));
         Assert.Equal("2026-03-04", await Resolve("yesterday"));
+        Assert.Equal("2026-03-08", await Resolve("大后天"));
+        Assert.Equal("2026-03-08", await Resolve("3天后去前门"));
+        Assert.Equal("2026-01-05", await Resolve("两个月以前"));
+        Assert.Equal("2026-05-05", await Resolve("两个月后去前门"));
 
         var empty = await Tool("date_resolve").ExecuteAsync(Input(""), new() { ["expression"] = "" });
         Assert.Equal(DateResolveTool.SoftCannotResolve, empty.ErrorMessage);
