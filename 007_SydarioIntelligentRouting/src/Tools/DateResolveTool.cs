@@ -131,8 +131,12 @@ public sealed class DateResolveTool : ITool
             var timezoneLabel = $"UTC{(offset >= TimeSpan.Zero ? "+" : "")}{offset.Hours:00}:{Math.Abs(offset.Minutes):00}";
 
             // Range resolution runs first and falls back to the raw user content when no
-            // expression is given. It can therefore win over an explicit offset.
-            if (TemporalRangeResolver.TryResolve(
+            // expression is given. The raw content is not consulted when an explicit offset is
+            // supplied without an expression or range_kind.
+            if ((!string.IsNullOrWhiteSpace(expression)
+                    || !string.IsNullOrWhiteSpace(rangeKind)
+                    || !TryGetOffset(parameters, out _))
+                && TemporalRangeResolver.TryResolve(
                     expression ?? input?.Content,
                     anchor,
                     rangeKind,
@@ -162,10 +166,10 @@ public sealed class DateResolveTool : ITool
             string? usedUnit = null;
 
             // A structured offset takes precedence over the expression. An unknown unit string is
-            // passed through and treated as days by ApplyOffset.
-            if (TryGetOffset(parameters, out var structuredOffset))
+            // not applied; the call falls through to the expression or the soft failure.
+            var unit = NormalizeUnit(GetString(parameters, "unit") ?? "day");
+            if (TryGetOffset(parameters, out var structuredOffset) && unit is "day" or "week" or "month")
             {
-                var unit = NormalizeUnit(GetString(parameters, "unit") ?? "day");
                 resolved = ApplyOffset(anchor, structuredOffset, unit);
                 mode = "structured";
                 usedOffset = structuredOffset;
@@ -430,7 +434,7 @@ public sealed class DateResolveTool : ITool
         var u = (unit ?? "day").Trim().ToLowerInvariant();
         return u switch
         {
-            "days" or "d" => "day",
+            "" or "days" or "d" => "day",
             "weeks" or "w" => "week",
             "months" or "mo" or "m" => "month",
             _ => u,
