@@ -43,14 +43,17 @@ public class ToolExecutionMonitor
             Status = ExecutionStatus.Running
         };
 
-        // The list stored for a trace id is a plain List mutated inside AddOrUpdate, so concurrent
-        // starts under the same trace id are not serialized by the dictionary; several tools may
+        // The list stored for a trace id is a plain List mutated inside AddOrUpdate, so appends
+        // are serialized by the monitor lock rather than the dictionary; several tools may
         // share one trace id and each start appends its own entry.
-        _executionTraces.AddOrUpdate(traceId, new List<ExecutionTrace> { trace }, (key, existing) =>
+        lock (_lockObject)
         {
-            existing.Add(trace);
-            return existing;
-        });
+            _executionTraces.AddOrUpdate(traceId, new List<ExecutionTrace> { trace }, (key, existing) =>
+            {
+                existing.Add(trace);
+                return existing;
+            });
+        }
 
         _logger.LogDebug("记录工具执行开始: {ToolName}, TraceId: {TraceId}", toolName, traceId);
     }
@@ -61,6 +64,7 @@ public class ToolExecutionMonitor
     public void RecordExecutionComplete(string toolName, string traceId, bool success, TimeSpan executionTime, string? errorMessage = null)
     {
         // 更新执行跟踪
+        lock (_lockObject)
         if (_executionTraces.TryGetValue(traceId, out var traces))
         {
             // Matches the most recent still-running entry for this tool, so two overlapping runs
@@ -111,7 +115,10 @@ public class ToolExecutionMonitor
     {
         // Copies the list so callers can enumerate it, though the trace objects inside are shared
         // and may still change status.
-        return _executionTraces.TryGetValue(traceId, out var traces) ? new List<ExecutionTrace>(traces) : new List<ExecutionTrace>();
+        lock (_lockObject)
+        {
+            return _executionTraces.TryGetValue(traceId, out var traces) ? new List<ExecutionTrace>(traces) : new List<ExecutionTrace>();
+        }
     }
 
     /// <summary>
@@ -159,8 +166,8 @@ public class ToolExecutionMonitor
     /// </summary>
     public void Reset()
     {
-        // The lock only excludes the cleanup timer; recording methods do not take it and can add
-        // entries during or just after the clear.
+        // The lock excludes the cleanup timer and trace recording; metric updates do not take it
+        // and can add entries during or just after the clear.
         lock (_lockObject)
         {
             _toolMetrics.Clear();
@@ -343,8 +350,8 @@ public class ToolExecutionMonitor
             var tracesToRemove = new List<string>();
             foreach (var kvp in _executionTraces)
             {
-                // RemoveAll edits the shared list, which is not synchronized with concurrent
-                // appends from RecordExecutionStart.
+                // RemoveAll edits the shared list under the same lock that guards appends from
+                // RecordExecutionStart.
                 kvp.Value.RemoveAll(trace => trace.StartTime < cutoffTime);
                 if (kvp.Value.Count == 0)
                 {
