@@ -180,7 +180,11 @@ namespace Sydario.IntelligentRouting.Utils
                 {
                     // 计算响应时间百分位数
                     var responseTimes = _responseTimes.GetValueOrDefault(kvp.Key, new List<TimeSpan>());
-                    var percentiles = CalculatePercentiles(responseTimes);
+                    Percentiles percentiles;
+                    lock (responseTimes)
+                    {
+                        percentiles = CalculatePercentiles(responseTimes);
+                    }
 
                     report.Metrics[kvp.Key] = new PerformanceMetrics
                     {
