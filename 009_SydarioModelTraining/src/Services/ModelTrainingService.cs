@@ -623,11 +623,18 @@ public class ModelTrainingService : IModelTrainingService
 
                 lock (_lockObject)
                 {
-                    // Store results overwrite cached instances. A background training run keeps
-                    // mutating its own reference, not the one now in the cache.
-                    foreach (var t in tasks)
+                    // Cached instances are kept and returned in place of store copies, so a
+                    // background training run keeps mutating the reference held in the cache.
+                    for (var i = 0; i < tasks.Length; i++)
                     {
-                        _trainingTasks[t.Id] = t;
+                        if (_trainingTasks.TryGetValue(tasks[i].Id, out var cached))
+                        {
+                            tasks[i] = cached;
+                        }
+                        else
+                        {
+                            _trainingTasks[tasks[i].Id] = tasks[i];
+                        }
                     }
                 }
 
