@@ -128,16 +128,25 @@ public class ModelTrainingService : IModelTrainingService
                 return false;
             }
 
-            // Only a Created task can start. A second call for the same id sees Queued or later
-            // and returns false, so a task is never queued twice.
-            if (task.Status != TrainingTaskStatus.Created)
+            // Only a Created task can start. The check and the change to Queued share the lock, so
+            // a second call for the same id sees Queued or later and returns false, and a task is
+            // never queued twice.
+            bool queued;
+            lock (_lockObject)
+            {
+                queued = task.Status == TrainingTaskStatus.Created;
+                if (queued)
+                {
+                    task.Status = TrainingTaskStatus.Queued;
+                    task.StartedAt = DateTime.UtcNow;
+                }
+            }
+
+            if (!queued)
             {
                 _logger.LogWarning("训练任务状态不正确: 任务ID={TaskId}, 状态={Status}", taskId, task.Status);
                 return false;
             }
-
-            task.Status = TrainingTaskStatus.Queued;
-            task.StartedAt = DateTime.UtcNow;
 
             if (_persistenceService != null)
             {

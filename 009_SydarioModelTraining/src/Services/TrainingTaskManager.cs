@@ -97,11 +97,21 @@ public class TrainingTaskManager : IDisposable
             }
 
             // 启动训练任务
-            Task<TrainingResult> trainingTask = _trainingEngine.StartTrainingAsync(task, progressCallback, cancellationToken);
+            Task<TrainingResult> trainingTask;
+            lock (_lockObject)
+            {
+                if (_runningTasks.TryGetValue(task.Id, out var existingTask))
+                {
+                    _logger.LogWarning("训练任务已在运行: 任务ID={TaskId}", task.Id);
+                    return existingTask;
+                }
+
+                trainingTask = _trainingEngine.StartTrainingAsync(task, progressCallback, cancellationToken);
             
-            // 添加到运行中的任务列表
-            _runningTasks[task.Id] = trainingTask;
-            _activeTasks[task.Id] = task;
+                // 添加到运行中的任务列表
+                _runningTasks[task.Id] = trainingTask;
+                _activeTasks[task.Id] = task;
+            }
 
             // 设置任务完成后的清理逻辑
             trainingTask.ContinueWith(t =>
