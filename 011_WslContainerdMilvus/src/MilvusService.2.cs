@@ -484,9 +484,15 @@ public partial class MilvusService : IMilvusService, IServiceModule
     /// </summary>
     private static void ExtractMemoryIdAndTextDeep(object obj, ref string memoryId, ref string text)
     {
+        ExtractMemoryIdAndTextDeep(obj, ref memoryId, ref text, new HashSet<object>(ReferenceEqualityComparer.Instance));
+    }
+
+    private static void ExtractMemoryIdAndTextDeep(object obj, ref string memoryId, ref string text, HashSet<object> visited)
+    {
         // Fills only whichever of memoryId and text is still empty. Earlier finds are never
         // overwritten, so the first match in walk order wins.
         if (obj == null) return;
+        if (!obj.GetType().IsValueType && !visited.Add(obj)) return;
  
         // 小优化：short-circuit 当已经两者都抓取时直接返回
         if (!string.IsNullOrEmpty(memoryId) && !string.IsNullOrEmpty(text)) return;
@@ -510,7 +516,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
                 // 值可能仍为嵌套结构，递归
                 if (string.IsNullOrEmpty(memoryId) || string.IsNullOrEmpty(text))
                 {
-                    ExtractMemoryIdAndTextDeep(entry.Value, ref memoryId, ref text);
+                    ExtractMemoryIdAndTextDeep(entry.Value, ref memoryId, ref text, visited);
                 }
             }
             return;
@@ -521,7 +527,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
         {
             foreach (var item in enumerable)
             {
-                ExtractMemoryIdAndTextDeep(item, ref memoryId, ref text);
+                ExtractMemoryIdAndTextDeep(item, ref memoryId, ref text, visited);
                 if (!string.IsNullOrEmpty(memoryId) && !string.IsNullOrEmpty(text)) break;
             }
             return;
@@ -529,6 +535,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
  
         // 3) 反射读取属性: 如属性名包含 "memory" 且包含 "id" 则视为 memory_id；或名称为 "text"
         var type = obj.GetType();
+        if (type.IsPrimitive || type.IsEnum || obj is DateTime || obj is DateTimeOffset || obj is TimeSpan) return;
         // Non-public properties are read too. Getters that throw are ignored, and their property
         // is treated as null.
         foreach (var prop in type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
@@ -551,7 +558,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
             // 深入值做递归
             if (string.IsNullOrEmpty(memoryId) || string.IsNullOrEmpty(text))
             {
-                ExtractMemoryIdAndTextDeep(propValue, ref memoryId, ref text);
+                ExtractMemoryIdAndTextDeep(propValue, ref memoryId, ref text, visited);
             }
         }
     }
