@@ -223,8 +223,8 @@ public class MilvusService : IMilvusService, IServiceModule
                     new() { Name = "memory_text", Type = "VARCHAR", MaxLength = 65535 }
                 }
             };
-            // The id counter rises once per embedding, but that column is cut off below. The
-            // schema marks id as AutoId, so the server assigns the primary key.
+            // This per-record builder is not used for the insert below. The schema marks id as
+            // AutoId, so the server assigns the primary key.
             var insertVectors = (VectorEmbedding e) => new List<FieldData>
             {
                 new Int64FieldData("id", new[] { (long)id++ }),
@@ -236,13 +236,17 @@ public class MilvusService : IMilvusService, IServiceModule
                 new Int64FieldData("timestamp", new[] { e.Timestamp }),
                 FieldData.Create("memory_text", new[] { e.MemoryText })
             };
-            // GetRange(1, Fields.Count - 1) drops the first entry, id. With 7 schema fields, it
-            // keeps 6 entries per embedding. SelectMany then flattens them, so 4 embeddings
-            // produce 24 single-row FieldData items.
-            var vectorData = embeddings.Select(insertVectors)
-                .Select(a => a.ToList().GetRange(1, config.Fields.Count - 1))
-                .SelectMany(a => a)
-                .ToList();
+            // Each field becomes one column holding the values of all embeddings, in order. The
+            // id column is left out, so 4 embeddings produce 6 FieldData items of 4 rows each.
+            var vectorData = new List<FieldData>
+            {
+                FieldData.Create("memory_id", embeddings.Select(e => e.MemoryId).ToArray()),
+                FieldData.CreateFloatVector("vector", embeddings.Select(e => e.Vector).ToArray()),
+                new Int64FieldData("user_id", embeddings.Select(e => unchecked((long)e.UserId)).ToArray()),
+                FieldData.Create("memory_type", embeddings.Select(e => e.MemoryType).ToArray()),
+                new Int64FieldData("timestamp", embeddings.Select(e => e.Timestamp).ToArray()),
+                FieldData.Create("memory_text", embeddings.Select(e => e.MemoryText).ToArray())
+            };
 
             // 合并前：检查每个列表的大属性
             foreach (var item in vectorData)
@@ -441,14 +445,13 @@ public class MilvusService : IMilvusService, IServiceModule
             // 执行搜索
             _logger.LogDebug("执行向量搜索: vector长度={0}, topK={1}", searchVectors[0].Length, safeTopK);
 
-            await collection.DropAsync();
-
             var schema = CollectionSchemaBuilder.CreateDefaultSchema(vectorDim: 1536);
             var options = CreateCollectionOptions.Default;
 
-            await milvusClient.CreateCollectionAsync(collectionName, schema, options);
+            if (!await milvusClient.HasCollectionAsync(collectionName))
+                await milvusClient.CreateCollectionAsync(collectionName, schema, options);
             await collection.LoadAsync();
-            _logger.LogInformation("集合 {Collection} 已重建并载入内存", collectionName);
+            _logger.LogInformation("集合 {Collection} 已载入内存", collectionName);
             
             var searchResult = await collection.SearchAsync<float>("vector",
                 searchVectors, SimilarityMetricType.L2, safeTopK, searchParams);
@@ -647,7 +650,7 @@ public class MilvusService : IMilvusService, IServiceModule
             {
                 // 尝试获取集合，如果能成功则表示集合可访问
                 var collection = milvusClient.GetCollection(collectionName);
-                return true;
+                return await milvusClient.HasCollectionAsync(collectionName);
             }
             catch (Exception ex)
             {
@@ -1095,10 +1098,10 @@ public class MilvusService : IMilvusService, IServiceModule
                                         {
                                             invalidIdCount++;
 
-                                            // 安全删除：显式使用主键字段 "id" 构建删除表达式
+                                            // 安全删除：使用字符串字段 "memory_id" 构建删除表达式
                                             try
                                             {
-                                                string deleteExpr = $"id == \"{EscapeFilterValue(memoryId)}\"";
+                                                string deleteExpr = $"memory_id == \"{EscapeFilterValue(memoryId)}\"";
                                                 await collection.DeleteAsync(deleteExpr);
                                                 deletedCount++;
                                                 _logger.LogDebug("已删除无效ID: {MemoryId}", memoryId);
