@@ -82,11 +82,12 @@ namespace WslContainerd.Milvus
                 searchParams.ExtraParameters["nprobe"] = "8";
 
                 // With the L2 metric, a smaller distance means a closer match. Keep this in mind
-                // at the final sort, which orders by Score descending.
+                // at the final sort, which orders by Score ascending.
                 var results = await collection.SearchAsync("vector", searchVectors, SimilarityMetricType.L2, topK, searchParams);
                 _logger.LogInformation("Milvus 搜索返回对象: {0}", results.GetType().FullName ?? results.GetType().Name);
 
                 // 尝试反射读取结果类型的 IDs（排除 Entities/Fields 等无用名称）
+                bool hadHits = false;
                 try
                 {
                     // The result type is not bound at compile time. Property names are probed by
@@ -139,6 +140,7 @@ namespace WslContainerd.Milvus
                                 }
                             }
 
+                            hadHits = stringIds.Count > 0 || intIds.Count > 0;
                             // A string id is taken to be the memory_id itself, so no follow-up
                             // query is made and "text" is absent from Metadata on this path.
                             if (stringIds.Count > 0)
@@ -798,10 +800,10 @@ namespace WslContainerd.Milvus
                     _logger.LogWarning("Milvus 搜索结果解析失败，返回空结果以避免中断: {0}", exMap.Message);
                 }
 
-                // If no hit could be mapped, the method falls back to returning up to topK
-                // arbitrary rows that have a non-empty memory_id. These rows are not ranked by
-                // similarity, and the search filter is not applied to them.
-                if (mapped.Count == 0)
+                // If the search returned hits but none could be mapped, the method falls back to
+                // returning up to topK rows that have a non-empty memory_id and match the search
+                // filter. These rows are not ranked by similarity.
+                if (mapped.Count == 0 && hadHits)
                 {
                     // 如果搜索解析失败，尝试通过 Query 回退拉取少量记录
                     try
@@ -812,7 +814,7 @@ namespace WslContainerd.Milvus
                         // The limit uses the same rule as before: topK × 3 with a minimum of 10.
                         // Only the first topK rows that have a memory_id are kept.
                         queryParams.Limit = Math.Max(10, topK * 3);
-                        var qrows = await collection.QueryAsync("memory_id != ''", queryParams);
+                        var qrows = await collection.QueryAsync(string.IsNullOrWhiteSpace(filter) ? "memory_id != ''" : $"memory_id != '' && ({filter})", queryParams);
                         var rowsProp = qrows.GetType().GetProperty("Results");
                         // Only a Results property of row dictionaries is read here. Any other
                         // shape leaves mapped empty, and the method then returns an empty result.
@@ -855,10 +857,10 @@ namespace WslContainerd.Milvus
                     }
                 }
 
-                // Results are sorted by Score from highest to lowest. Rows from the query fallback
+                // Results are sorted by Score from lowest to highest. Rows from the query fallback
                 // all have a score of 0, so their relative order follows the stable sort.
                 var finalResults = mapped
-                    .OrderByDescending(r => r.Score)
+                    .OrderBy(r => r.Score)
                     .Take(topK)
                     .ToList();
                 // The log preview shows at most five non-empty memory_ids.
