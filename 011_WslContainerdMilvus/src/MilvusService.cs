@@ -22,9 +22,10 @@ namespace WslContainerd.Milvus
         private readonly MilvusServiceOptions _options;
         private MilvusClient? _milvusClient;
         /// <summary>
-        /// Stays empty until StartMilvusAsync copies the name from the options. While it is empty,
-        /// IsRunningAsync, GetVersionAsync and CheckVectorDatabaseHealthAsync report not running,
-        /// "Unknown" or unhealthy without asking the runtime.
+        /// Taken from the options when the service is built, so a new instance can check and stop
+        /// a container that an earlier run started. While it is empty, IsRunningAsync,
+        /// GetVersionAsync and CheckVectorDatabaseHealthAsync report not running, "Unknown" or
+        /// unhealthy without asking the runtime.
         /// </summary>
         private string _milvusContainerName = string.Empty;
         
@@ -59,6 +60,7 @@ namespace WslContainerd.Milvus
             // A null options argument falls back to defaults, so the container and image names
             // always come from an options instance.
             _options = options ?? new MilvusServiceOptions();
+            _milvusContainerName = _options.MilvusContainerName;
         }
 
         /// <summary>

@@ -19,6 +19,9 @@ public class MilvusJobTests(MilvusFixture fx)
         // 006 cleans old data next: the probe's 32-hex memory_id rows are found and deleted.
         Assert.True(await Milvus.CleanupOldDataAsync(fx.Log.Add));
         Assert.True(fx.Log.Any(l => l.StartsWith("🎉 删除完成") && l.EndsWith("失败 0 条")), string.Join("\n", fx.Log));
+
+        // A service built after the program restarts sees the running container, so it can also stop it.
+        Assert.True(await new MilvusService(new TestLogger(fx.Log), fx.Wsl.Runtime, fx.Options).IsRunningAsync());
     }
 
     [Fact]
