@@ -741,6 +741,15 @@ namespace Sydario.ModelManagement.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "加载模型配置失败");
+                // Keep a copy of the unreadable file before the factory sync rewrites it.
+                try
+                {
+                    File.Copy(_configFilePath, _configFilePath + ".bak-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), false);
+                }
+                catch (Exception copyEx)
+                {
+                    _logger.LogError(copyEx, "备份模型配置失败");
+                }
             }
 
             return new Dictionary<string, ModelConfiguration>();
