@@ -52,7 +52,8 @@ public class ModelIntegrityService : IModelIntegrityService
             }
 
             // 检查模型文件是否存在
-            if (!await CheckModelFileExistsAsync(modelName))
+            if (!string.IsNullOrEmpty(config.StoragePath) && !Directory.Exists(config.StoragePath)
+                && !await CheckModelFileExistsAsync(modelName))
             {
                 result.Status = ModelIntegrityStatus.NotFound;
                 result.ErrorMessage = "模型文件不存在";
