@@ -145,7 +145,7 @@ namespace Sydario.Knowledge.Storage
         }
 
         /// <summary>
-        /// Write unsealed bytes to a unique temp file (ReadOnly) for handler-level plaintext reads.
+        /// Write unsealed bytes to a unique temp file for handler-level plaintext reads.
         /// Caller must <see cref="File.Delete"/> when done. Returns null for a missing or unreadable source.
         /// </summary>
         public async Task<string> OpenSealedToTempAsync(string storedPath, string originalFilename, System.Threading.CancellationToken ct = default)
@@ -163,9 +163,7 @@ namespace Sydario.Knowledge.Storage
             Directory.CreateDirectory(dir);
             var dest = Path.Combine(dir, ext);
             await File.WriteAllBytesAsync(dest, plain, ct);
-            // The ReadOnly attribute must be cleared before File.Delete can remove this file;
-            // setting it is best effort and a failure still returns the path.
-            try { File.SetAttributes(dest, File.GetAttributes(dest) | FileAttributes.ReadOnly); } catch { }
+            // The file is left writable so the caller's File.Delete can remove it.
             return dest;
         }
 
