@@ -102,8 +102,8 @@ public sealed class KnowledgeRepository
     }
 
     /// <summary>
-    /// The status list here omits 'tampered', unlike the unique index, so a tampered row with the
-    /// same hash is still returned as an active match.
+    /// The status list here matches the unique index, so a tampered row with the same hash is not
+    /// returned as an active match.
     /// </summary>
     public async Task<KnowledgeDocument?> FindActiveByShaDocumentAsync(string userId, string sha256)
     {
@@ -120,7 +120,7 @@ public sealed class KnowledgeRepository
             version_group_id AS VersionGroupId, COALESCE(superseded, FALSE) AS Superseded
             FROM kb_documents
             WHERE user_id = @userId AND content_sha256 = @sha256
-              AND status NOT IN ('deleted', 'replaced', 'failed')
+              AND status NOT IN ('deleted', 'replaced', 'failed', 'tampered')
             LIMIT 1
             """, new { userId, sha256 });
         return rows.FirstOrDefault();

@@ -40,6 +40,9 @@ public sealed class KnowledgeRuleTests(PostgreSQLFixture postgres) : IClassFixtu
         var doc = (await _kb.Kb.GetAsync(id))!;
         Assert.Equal(("tampered", false), (doc.Status, doc.TrainingEligible));
         Assert.Empty(await _kb.Host.Get<KnowledgeRepository>().GetChunksForDocumentAsync(id));
+
+        // Importing the clean file again makes a new document; the tampered copy is no duplicate.
+        Assert.NotEqual(id, await _kb.ImportAsync(_kb.Write("plan.txt", "Migration plan: move the archive to cold storage in June.")));
     }
 
     [Fact]
