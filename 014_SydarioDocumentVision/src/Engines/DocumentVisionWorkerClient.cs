@@ -89,9 +89,8 @@ public sealed class DocumentVisionWorkerClient : IDisposable
                         return resp;
                     lastFailure = resp;
                     _logger.LogWarning("Worker 通道异常，重启后重试 ({Attempt}/2) op={Op}: {Err}", attempt, op, resp.Error);
-                    // Called outside the lock here, concurrently with other callers that may hold
-                    // it.
-                    KillUnlocked();
+                    // SendOnceUnlocked has already killed the worker under the lock, so the retry
+                    // starts a new one.
                 }
                 catch (OperationCanceledException)
                 {
@@ -101,7 +100,8 @@ public sealed class DocumentVisionWorkerClient : IDisposable
                 {
                     _logger.LogError(ex, "Worker SendAsync 未预期异常 op={Op}", op);
                     lastFailure = new WorkerWireResponse { Ok = false, Error = ex.Message };
-                    KillUnlocked();
+                    lock (_gate)
+                        KillUnlocked();
                     if (attempt == 2)
                         return lastFailure;
                 }
