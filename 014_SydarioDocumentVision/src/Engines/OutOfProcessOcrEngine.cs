@@ -13,6 +13,7 @@ public sealed class OutOfProcessOcrEngine : ITextExtractionEngine
     private readonly IDocumentVisionComputeGate _gate;
     private readonly ILogger<OutOfProcessOcrEngine> _logger;
     private readonly object _lock = new();
+    private readonly SemaphoreSlim _initLock = new(1, 1);
     private bool _ready;
     private string? _initError;
 
@@ -40,6 +41,15 @@ public sealed class OutOfProcessOcrEngine : ITextExtractionEngine
         // Throws on cancellation even when the engine is already ready, so a cancelled call never
         // returns silently.
         cancellationToken.ThrowIfCancellationRequested();
+        lock (_lock)
+        {
+            if (_ready) return;
+        }
+
+        // Only one probe drives the shared worker at a time; later callers re-check readiness.
+        await _initLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
         lock (_lock)
         {
             if (_ready) return;
@@ -109,6 +119,11 @@ public sealed class OutOfProcessOcrEngine : ITextExtractionEngine
         // device fails.
         try { _client.Reset(); } catch { }
         _logger.LogError(lastError, "文档识别 OCR Worker 所有后端均失败");
+        }
+        finally
+        {
+            _initLock.Release();
+        }
     }
 
     /// <summary>
