@@ -1,86 +1,46 @@
+using Sydario.Memory.Core;
 using Sydario.Memory.Models;
+using Sydario.Memory.Storage;
+using System.Text.Json;
 
 namespace Sydario.Memory.Integration;
 
 /// <summary>
-/// 记忆压缩选项
+/// 记忆处理器接口
 /// </summary>
-public class CompressionOptions
+public interface IMemoryProcessor
 {
     /// <summary>
-    /// 模型名称
+    /// 压缩记忆内容
     /// </summary>
-    public string? ModelName { get; set; }
+    /// <param name="content">原始内容</param>
+    /// <param name="options">压缩选项</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    /// <returns>压缩后的内容</returns>
+    Task<string> CompressContentAsync(string content, CompressionOptions options, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 压缩比
+    /// 生成记忆摘要
     /// </summary>
-    public float TargetRatio { get; set; } = 0.5f;
+    /// <param name="content">原始内容</param>
+    /// <param name="options">摘要选项</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    /// <returns>记忆摘要</returns>
+    Task<string> GenerateSummaryAsync(string content, SummaryOptions options, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 最大长度
+    /// 提取关键信息
     /// </summary>
-    public int MaxLength { get; set; } = 500;
+    /// <param name="content">原始内容</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    /// <returns>关键信息</returns>
+    Task<KeyInformation[]> ExtractKeyInformationAsync(string content, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 是否保留关键信息
+    /// 检测记忆冲突
     /// </summary>
-    public bool PreserveKeyInformation { get; set; } = true;
-}
-
-/// <summary>
-/// 摘要选项
-/// </summary>
-public class SummaryOptions
-{
-    /// <summary>
-    /// 摘要类型
-    /// </summary>
-    public SummaryType Type { get; set; }
-
-    /// <summary>
-    /// 最大长度
-    /// </summary>
-    public int MaxLength { get; set; } = 200;
-
-    /// <summary>
-    /// 是否包含关键信息
-    /// </summary>
-    public bool IncludeKeyInformation { get; set; } = true;
-
-    /// <summary>
-    /// 模型名称
-    /// </summary>
-    public string? ModelName { get; set; }
-}
-
-/// <summary>
-/// 记忆冲突信息
-/// </summary>
-public class MemoryConflict
-{
-    /// <summary>
-    /// 冲突类型
-    /// </summary>
-    public ConflictType Type { get; set; }
-
-    /// <summary>
-    /// 相关记忆ID
-    /// </summary>
-    public string[] ConflictingMemoryIds { get; set; } = Array.Empty<string>();
-
-    /// <summary>
-    /// 冲突程度
-    /// </summary>
-    public float Severity { get; set; }
-
-    /// <summary>
-    /// 冲突描述
-    /// </summary>
-    public string Description { get; set; } = string.Empty;
-
-    /// <summary>
-    /// 建议解决方案
-    /// </summary>
-    public string SuggestedResolution { get; set; } = string.Empty;
+    /// <param name="memories">记忆数组</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    /// <returns>冲突检测结果</returns>
+    Task<MemoryConflict[]> DetectConflictsAsync(MemoryItem[] memories, CancellationToken cancellationToken = default);
 }
