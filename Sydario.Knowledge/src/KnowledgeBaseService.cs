@@ -79,8 +79,8 @@ public sealed class KnowledgeBaseService : IKnowledgeBaseService
         {
             // Sealing leftover plain blobs runs once per instance, on the first call that reaches
             // this point.
-            var sealed0 = _blobs.SealExistingPlainFiles();
-            if (sealed0 > 0) _logger?.LogInformation("KB sealed {Count} legacy plain blobs", sealed0);
+            var sealedCount = _blobs.SealExistingPlainFiles();
+            if (sealedCount > 0) _logger?.LogInformation("KB sealed {Count} legacy plain blobs", sealedCount);
         }
         catch (Exception ex) { _logger?.LogWarning(ex, "KB SealExistingPlainFiles failed"); }
         if (_vectors is not null)

@@ -416,8 +416,8 @@ namespace WslContainerd.Milvus
                     {
                         foreach (var row in rows)
                         {
-                            var rtyp = row.GetType();
-                            var fieldsProp = rtyp.GetProperty("Fields") ?? rtyp.GetProperty("OutputFields") ?? rtyp.GetProperty("Entity");
+                            var rowType = row.GetType();
+                            var fieldsProp = rowType.GetProperty("Fields") ?? rowType.GetProperty("OutputFields") ?? rowType.GetProperty("Entity");
                             var dict = fieldsProp?.GetValue(row) as System.Collections.IDictionary;
                             if (dict != null)
                             {

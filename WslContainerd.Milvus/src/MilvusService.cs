@@ -668,8 +668,8 @@ namespace WslContainerd.Milvus
                 }
 
                 // 3. 基础健康检查
-                var state0 = await client.HealthAsync();
-                if (!state0.IsHealthy)
+                var health = await client.HealthAsync();
+                if (!health.IsHealthy)
                 {
                     logCallback?.Invoke("⚠️ Milvus 健康检查未通过，服务不可用");
                     return false;

@@ -439,16 +439,16 @@ public static class ComfyImageGenClient
         var yaml = sb.ToString();
         File.WriteAllText(yamlPath, yaml);
 
-        var ui = FindUnder(root, "extra_model_paths.yaml", "ComfyUI");
-        if (!string.IsNullOrWhiteSpace(ui))
-            File.WriteAllText(ui, yaml);
+        var foundYamlPath = FindUnder(root, "extra_model_paths.yaml", "ComfyUI");
+        if (!string.IsNullOrWhiteSpace(foundYamlPath))
+            File.WriteAllText(foundYamlPath, yaml);
         else
         {
-            var ui2 = Directory.Exists(root)
+            var comfyUiDir = Directory.Exists(root)
                 ? Directory.EnumerateDirectories(root, "ComfyUI", SearchOption.AllDirectories).FirstOrDefault()
                 : null;
-            if (!string.IsNullOrWhiteSpace(ui2))
-                File.WriteAllText(Path.Combine(ui2, "extra_model_paths.yaml"), yaml);
+            if (!string.IsNullOrWhiteSpace(comfyUiDir))
+                File.WriteAllText(Path.Combine(comfyUiDir, "extra_model_paths.yaml"), yaml);
         }
 
         return yamlPath;

@@ -1249,11 +1249,11 @@ public class StartupViewModel : INotifyPropertyChanged
     {
         try
         {
-            using var k1 = Microsoft.Win32.Registry.LocalMachine
+            using var servicingRebootKey = Microsoft.Win32.Registry.LocalMachine
                 .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");
-            using var k2 = Microsoft.Win32.Registry.LocalMachine
+            using var updateRebootKey = Microsoft.Win32.Registry.LocalMachine
                 .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
-            return k1 is not null || k2 is not null;
+            return servicingRebootKey is not null || updateRebootKey is not null;
         }
         catch
         {

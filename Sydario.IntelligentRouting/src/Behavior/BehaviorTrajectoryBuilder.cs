@@ -40,7 +40,7 @@ public static class BehaviorTrajectoryBuilder
             steps.Add(new ToolPlanStep
             {
                 Tool = tool.ToolName ?? string.Empty,
-                ParamsDigest = DiggestParams(tool.Metadata),
+                ParamsDigest = DigestParams(tool.Metadata),
                 Success = tool.Success,
                 DurationMs = ReadDurationMs(tool),
                 Round = context.Round,
@@ -190,7 +190,7 @@ public static class BehaviorTrajectoryBuilder
         return 0;
     }
 
-    private static string? DiggestParams(Dictionary<string, object>? metadata)
+    private static string? DigestParams(Dictionary<string, object>? metadata)
     {
         if (metadata == null || metadata.Count == 0)
         {

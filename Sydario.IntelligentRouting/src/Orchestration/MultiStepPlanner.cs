@@ -265,10 +265,10 @@ namespace Sydario.IntelligentRouting.Orchestration
             }
 
             // 查找本次观察对应的动作
-            var shouldContinue = context.Actions.FirstOrDefault(a => a.StepNumber == observation.StepNumber);
+            var observedAction = context.Actions.FirstOrDefault(a => a.StepNumber == observation.StepNumber);
 
             // 如果配置了期望结果且达到，可以终止
-            if (shouldContinue != null && !string.IsNullOrEmpty(shouldContinue.ExpectedOutcome))
+            if (observedAction != null && !string.IsNullOrEmpty(observedAction.ExpectedOutcome))
             {
                 // A step with an ExpectedOutcome ends the run as soon as it succeeds, and the
                 // outcome text is never compared with the data. A failed step of this kind

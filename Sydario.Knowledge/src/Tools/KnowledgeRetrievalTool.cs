@@ -71,11 +71,11 @@ public sealed class KnowledgeRetrievalTool : ITool
                 docId = did;
 
             IReadOnlyList<Guid>? docIds = null;
-            if (parameters.TryGetValue("document_ids", out var didsObj) &&
-                !string.IsNullOrWhiteSpace(didsObj?.ToString()))
+            if (parameters.TryGetValue("document_ids", out var documentIdsObj) &&
+                !string.IsNullOrWhiteSpace(documentIdsObj?.ToString()))
             {
                 docIds = new List<Guid>();
-                foreach (var part in didsObj!.ToString()!.Split(new[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (var part in documentIdsObj!.ToString()!.Split(new[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     if (Guid.TryParse(part, out var g))
                         ((List<Guid>)docIds).Add(g);

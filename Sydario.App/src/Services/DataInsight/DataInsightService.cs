@@ -205,7 +205,7 @@ public sealed class DataInsightService : IDataInsightService
         {
             var synthesisModel = await ResolveDeepModelAsync().ConfigureAwait(false);
 
-            var gopts = await _ollama.GenerateTextAsync(new OllamaGenerateRequest
+            var synthesisResponse = await _ollama.GenerateTextAsync(new OllamaGenerateRequest
             {
                 Model = synthesisModel,
                 Prompt = synthesisPrompt,
@@ -216,7 +216,7 @@ public sealed class DataInsightService : IDataInsightService
             }).ConfigureAwait(false);
             // Some models put the answer in the thinking channel even with Think off, so the
             // thinking text is tried when the response holds no JSON object.
-            payload = ParseOrFallback(ExtractJsonObject(gopts.Response) ?? ExtractJsonObject(gopts.Thinking), stats, previous);
+            payload = ParseOrFallback(ExtractJsonObject(synthesisResponse.Response) ?? ExtractJsonObject(synthesisResponse.Thinking), stats, previous);
         }
         catch (Exception ex)
         {
@@ -284,7 +284,7 @@ public sealed class DataInsightService : IDataInsightService
 
     private static List<string> ExtractRoughTopics(IReadOnlyList<string> texts)
     {
-        var word = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var wordCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in texts)
         {
             // Splits on whitespace and common CJK and ASCII punctuation; CJK text with no
@@ -293,11 +293,11 @@ public sealed class DataInsightService : IDataInsightService
             {
                 if (part.Length is < 2 or > 12) continue;
                 if (part.All(char.IsDigit)) continue;
-                word[part] = word.GetValueOrDefault(part) + 1;
+                wordCounts[part] = wordCounts.GetValueOrDefault(part) + 1;
             }
         }
         // Ties keep no defined order beyond the sort's stability over dictionary enumeration.
-        return word.OrderByDescending(kv => kv.Value).Take(8).Select(kv => kv.Key).ToList();
+        return wordCounts.OrderByDescending(kv => kv.Value).Take(8).Select(kv => kv.Key).ToList();
     }
 
     /// <summary>
@@ -323,11 +323,11 @@ public sealed class DataInsightService : IDataInsightService
             _logger.LogDebug(ex, "解析深度模型失败，回退路由偏好");
         }
 
-        var p2 = await _prefs.GetUserPreferencesAsync();
+        var preferences = await _prefs.GetUserPreferencesAsync();
         var fromInst = await OllamaModelResolver.TryResolveInstalledAsync(_prefs, _models).ConfigureAwait(false);
-        return fromInst ?? (string.IsNullOrWhiteSpace(p2.DefaultRouterModelId)
+        return fromInst ?? (string.IsNullOrWhiteSpace(preferences.DefaultRouterModelId)
             ? string.Empty
-            : p2.DefaultRouterModelId);
+            : preferences.DefaultRouterModelId);
     }
 
     private static InsightReportPayload ParseOrFallback(string? json, InsightDomainStats stats, InsightReportRow? previous)

@@ -688,9 +688,9 @@ public partial class WorkspaceChatPane : UserControl
             }
 
             string? userInputForTurn = null;
-            if (root.TryGetProperty("user_input_for_turn", out var uefEl) && uefEl.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("user_input_for_turn", out var userInputEl) && userInputEl.ValueKind == JsonValueKind.String)
             {
-                userInputForTurn = uefEl.GetString();
+                userInputForTurn = userInputEl.GetString();
             }
 
             // is_refresh_revision is accepted as a boolean true or as a string that parses as
