@@ -196,7 +196,7 @@ public static class ServiceCollectionExtensions
                 return new Sydario.PostgreSQL.SydarioPostgreSQLService(logger, runtime, options);
             });
 
-            // P2 (tools/architecture/sydario-host-connectivity-hardening.md)：宿主连通性单一真相注册表 +
+            // 宿主连通性单一真相注册表 +
             // 守卫（端口分配走此入口，与 WSL sshd 转发纳管联动）+ 出问题停机运行监控。
             services.AddSingleton<global::Sydario.App.Services.HostConnectivity.HostPortCatalog>(sp =>
                 new global::Sydario.App.Services.HostConnectivity.HostPortCatalog(sp.GetRequiredService<Sydario.PostgreSQL.IPostgreSQLService>()));
@@ -244,7 +244,7 @@ public static class ServiceCollectionExtensions
                 return new WslContainerd.Ollama.OllamaInferenceManager(logger);
             });
 
-            // 后台常驻引导（nativeRuntimeHost §1）：aiModelsAutoLoadOnStartup 时拉起 §1.1 常驻集；
+            // 后台常驻引导：aiModelsAutoLoadOnStartup 时拉起常驻集；
             // 直接以嵌入基座（IOllamaModelManager）走 keep_alive=-1 预热，覆盖「首选基座」之外的嵌入基座。
             services.AddSingleton(provider =>
             {
@@ -361,7 +361,7 @@ public static class ServiceCollectionExtensions
                     provider.GetService<Sydario.AssetDistribution.IAssetAcquireService>());
             });
 
-            // 必需模型运行时门禁（prepareCalendar §7.2.3 必需模型失效 / §13.3 硬门禁）：
+            // 必需模型运行时门禁（必需模型失效 / 硬门禁）：
             // 启动期统一探测（Ollama 存活→/api/show 存在），缺失时发现流程 CTA + 弱输入占位 + 路由跳过。
             services.AddSingleton<Services.IRequiredModelsGate>(provider =>
             {
@@ -397,11 +397,11 @@ public static class ServiceCollectionExtensions
             // 日志和服务初始化
             services.AddSingleton<Utils.LogManager>();
 
-            // 🚀 Phase 2新实现 - 现代化服务初始化器（无Legacy依赖）
+            // 🚀 现代化服务初始化器（无Legacy依赖）
             services.AddSingleton<Utils.ModernServiceInitializer>();
 
-            // 启动：Ollama 模型预热（§1.5.0；§1.3.1.6 默认冷启动预热）
-            // geometry 附录2.9.3：含 NumPredict + BlockUntilWarm 两旋钮；BindOptions 工具链独立一份，App 与包解耦。
+            // 启动：Ollama 模型预热（默认冷启动预热）
+            // 含 NumPredict + BlockUntilWarm 两旋钮；BindOptions 工具链独立一份，App 与包解耦。
             services.AddSingleton(provider =>
             {
                 // The warmup options are read when first resolved, from the configuration
@@ -461,7 +461,7 @@ public static class ServiceCollectionExtensions
                 );
             });
 
-            // F1.5 渐进启动统一控制器（geometry 附录2.31 / architecture §2.5 / §4.4）
+            // 渐进启动统一控制器
             services.AddSingleton<Core.Interfaces.IServiceOrchestrator, Core.Services.ServiceOrchestrator>();
             // ServiceOrchestrator and ApplicationService are singletons, so the startup control
             // state lives for the whole process.
@@ -483,10 +483,10 @@ public static class ServiceCollectionExtensions
             // Memory vectors from Ollama's embedding model (MemorySystemOptions names nomic-embed-text).
             Sydario.Memory.DependencyInjection.MemoryServiceExtensions.UseOllamaEmbeddingGenerator(services);
 
-            // P3-A 文档多模态旁路（geometry §3.4）：注册默认旁路实现（无 DB 回调 / 无 OCR 进程）
-            // F3.11a：须在 AddKnowledgeBase 之前/之后均可（TryAddSingleton）；此处保持显式声明便于审计。
+            // 文档多模态旁路：注册默认旁路实现（无 DB 回调 / 无 OCR 进程）
+            // 须在 AddKnowledgeBase 之前/之后均可（TryAddSingleton）；此处保持显式声明便于审计。
             Sydario.DocumentVision.DependencyInjection.DocumentVisionServiceExtensions.AddDocumentVision(services);
-            // 资产连接器（memory-evolution-rfc.md §8.4）：BlobStore / CDN / 发现 / 分片 / 调度；轻注册失败不影响 App
+            // 资产连接器：BlobStore / CDN / 发现 / 分片 / 调度；轻注册失败不影响 App
             services.Configure<Sydario.AssetDistribution.AssetDistributionOptions>(
                 configuration.GetSection("AssetDistribution"));
             // The data root is passed as a delegate, so ISydarioDataPaths is read when the asset
@@ -495,22 +495,22 @@ public static class ServiceCollectionExtensions
                 services,
                 dataRoot: sp => sp.GetRequiredService<global::Sydario.App.Configuration.ISydarioDataPaths>().DataRoot);
 
-            // Task_P3_4_CDN.md §3.2-3.4：CDN 模型发现导入
+            // CDN 模型发现导入
             services.AddSingleton<Services.ICdnModelImportService, Services.CdnModelImportService>();
 
-            // P3-B 离线意图嵌入包装机（geometry b-roll §3.1）：两段式安装向导 + 执行器
+            // 离线意图嵌入包装机：两段式安装向导 + 执行器
             services.AddSingleton<Services.IIntentEmbeddingModelBootstrap, Services.IntentEmbeddingModelBootstrap>();
-            // P3-2 Piper TTS 资产包装机（窗口 2 [1.6]）：默认两段式、声线可见清单；退化说明由 VoiceOutputService 真相链口径承载
+            // Piper TTS 资产包装机：默认两段式、声线可见清单；退化说明由 VoiceOutputService 真相链口径承载
             services.AddSingleton<global::Sydario.App.Services.Voice.IPiperTtsBootstrap, global::Sydario.App.Services.Voice.PiperTtsBootstrap>();
 
-            // P3-A 知识库工作区：文档视觉/PDF 管线（provider 覆盖包内桩 + 支持自动入库）
+            // 知识库工作区：文档视觉/PDF 管线（provider 覆盖包内桩 + 支持自动入库）
             services.AddSingleton<Sydario.Knowledge.IKnowledgePdfTextProvider, Services.DocumentVisionKnowledgePdfProvider>();
             // The PDF text provider and visual enricher are registered before AddKnowledgeBase.
             // Which registration wins depends on how that extension adds its own, so keep this
             // order in mind when moving them.
             services.AddSingleton<Sydario.Knowledge.IKnowledgeVisualEnricher, Services.OllamaKnowledgeVisualEnricher>();
 
-            // Phase M: Knowledge Base（SQLite 常驻索引；iterative-fidelity-convergence Phase M）
+            // Knowledge Base（SQLite 常驻索引）
             Sydario.Knowledge.DependencyInjection.KnowledgeServiceExtensions.AddKnowledgeBase(services);
             // Knowledge blobs are stored under KnowledgeBlobsDir from the shared paths object.
             services.AddSingleton(provider =>
@@ -590,7 +590,7 @@ public static class ServiceCollectionExtensions
                     promptPackService: provider.GetService<IntelligentRouting.Prompt.Pack.IPromptPackService>());
             });
 
-            // 术语注解：仅在导入已完成后的离线队列写入 LLM 产物；失败 MUST 保全导入结果（§5.5.5 Failure semantics）
+            // 术语注解：仅在导入已完成后的离线队列写入 LLM 产物；失败 MUST 保全导入结果
             services.AddSingleton(provider =>
                 new Sydario.Knowledge.KnowledgeTermEnrichmentQueue(
                     provider.GetRequiredService<Sydario.Knowledge.Storage.KnowledgeRepository>(),
@@ -613,16 +613,16 @@ public static class ServiceCollectionExtensions
                         provider.GetRequiredService<Sydario.Knowledge.IKnowledgeLocalLlm>(),
                         fallback: lexicalFallback,
                         promptPack: promptPackService),
-                    // §5.3.2 Phase 1：ONNX 模式当前降级为确定性词面重排
+                    // ONNX 模式当前降级为确定性词面重排
                     "onnx" => lexicalFallback,
                     _ => lexicalFallback,
                 };
             });
 
-            // Phase O: Intelligent Routing (consumes KB read-only contracts)
+            // Intelligent Routing (consumes KB read-only contracts)
             Sydario.IntelligentRouting.DependencyInjection.IntelligentRoutingServiceExtensions.AddIntelligentRouting(services);
 
-            // §5.5.2 Stage 0：共享提示词包（目录布局与 spec §10.2.1 相对路径一致）
+            // 共享提示词包
             services.AddSingleton<IntelligentRouting.Prompt.Pack.IPromptPackService>(sp =>
             {
                 // The prompt pack root is ConfigDir/prompt-pack. PromptSlotTelemetry and
@@ -633,12 +633,12 @@ public static class ServiceCollectionExtensions
                 return new IntelligentRouting.Prompt.Pack.PromptPackService(logger, Path.Combine(paths.ConfigDir, "prompt-pack"));
             });
 
-            // §16.1.2：提示词槽位运行期成长遥测（守卫在槽位绑定中介，store 落提示词包根）
+            // 提示词槽位运行期成长遥测（守卫在槽位绑定中介，store 落提示词包根）
             services.AddSingleton(sp =>
             {
                 var paths = sp.GetRequiredService<global::Sydario.App.Configuration.ISydarioDataPaths>();
                 var promptPackRoot = Path.Combine(paths.ConfigDir, "prompt-pack");
-                // §16.1.2：门决策回路 store 对齐共享提示词包根
+                // 门决策回路 store 对齐共享提示词包根
                 IntelligentRouting.Capability.GateGrowthRecorder.Configure(promptPackRoot, enabled: true);
                 return new IntelligentRouting.Prompt.Growth.PromptSlotTelemetry(promptPackRoot);
             });
@@ -649,7 +649,7 @@ public static class ServiceCollectionExtensions
                 return new IntelligentRouting.Feedback.FeedbackChipCatalog(logger, Path.Combine(paths.ConfigDir, "feedback-chips"));
             });
 
-            // P1：shell 命令执行（风险分级 + 强制临时时长 + 追踪）
+            // shell 命令执行（风险分级 + 强制临时时长 + 追踪）
             services.AddSingleton<IntelligentRouting.Shell.IShellCommandConsentService, Services.ShellCommandConsentService>();
             // The executor chains the risk classifier, the consent service and the run store, and
             // writes per-command logs under ShellLogsDir. The classifier and run store must come
@@ -664,7 +664,7 @@ public static class ServiceCollectionExtensions
                 return new IntelligentRouting.Shell.ShellCommandExecutor(classifier, consent, runStore, logger, paths.ShellLogsDir);
             });
 
-            // GUI T7 Digest 触发契约（Task_GUI_T7 §3.2）
+            // Digest 触发契约
             services.AddSingleton<Services.ConversationDigestScheduler>();
             services.AddSingleton<IntelligentRouting.Prompt.IConversationDigestScheduler>(sp =>
                 sp.GetRequiredService<Services.ConversationDigestScheduler>());
@@ -725,8 +725,8 @@ public static class ServiceCollectionExtensions
                 return new Sydario.Knowledge.Tools.KnowledgeStatsTool(knowledgeBase, logger);
             });
 
-            // T2：ReferencedDocuments 摘要实现注入（gui-t7-referenced-digest.md §3.1）：
-            // 经 App 侧 Ollama 推理管理器实现摘要，以接口承载（§11.4.2）
+            // ReferencedDocuments 摘要实现注入：
+            // 经 App 侧 Ollama 推理管理器实现摘要，以接口承载
             services.AddSingleton<Sydario.Knowledge.Tools.IReferencedDocumentDigester>(sp =>
                 new Sydario.App.Services.OllamaReferencedDocumentDigester(
                     sp.GetRequiredService<WslContainerd.Ollama.IOllamaInferenceManager>(),
@@ -752,7 +752,7 @@ public static class ServiceCollectionExtensions
                     provider.GetService<Sydario.Knowledge.IKnowledgeVisualEnricher>());
             });
 
-            // Register Document Vision Tool（§30.3 平台 OCR 入口）
+            // Register Document Vision Tool（平台 OCR 入口）
             services.AddScoped<Sydario.DocumentVision.Tools.DocumentOcrTool>(provider =>
             {
                 var service = provider.GetRequiredService<Sydario.DocumentVision.Abstractions.IDocumentVisionService>();
@@ -760,7 +760,7 @@ public static class ServiceCollectionExtensions
                 return new Sydario.DocumentVision.Tools.DocumentOcrTool(service, logger);
             });
 
-            // Image generation（G004 / T7.5-pre）工具层经由 DI 取得生图服务。
+            // Image generation 工具层经由 DI 取得生图服务。
             services.AddSingleton<Sydario.App.ImageGen.IImageGenerationService,
                 Sydario.App.ImageGen.ImageGenerationService>();
             // Both image tools share the singleton generation service, so its state persists
@@ -796,7 +796,7 @@ public static class ServiceCollectionExtensions
                 return new IntelligentRouting.Tools.EnhancedToolExecutor(toolRegistry, logger);
             });
 
-            // Reflex Manager singleton (T3.3 / scenario-cleanup-ledger.md §6)
+            // Reflex Manager singleton
             services.AddSingleton(provider =>
             {
                 var inference = provider.GetRequiredService<ModelTraining.API.IModelInferenceService>();
@@ -879,7 +879,7 @@ public static class ServiceCollectionExtensions
                 return new ModelTraining.Services.RoutingFeedbackToTrainingSampleConverter(logger);
             });
 
-            // Shared between RoutingTrainingDataService and AutoTrainingTriggerService（P1-6）
+            // Shared between RoutingTrainingDataService and AutoTrainingTriggerService
             services.AddSingleton<ModelTraining.Services.AutoTrainingRuntimeStatus>();
 
             services.AddSingleton<ModelTraining.Services.RoutingTrainingDataService>(provider =>
@@ -914,24 +914,24 @@ public static class ServiceCollectionExtensions
                 return new ModelTraining.Services.RoutingTrainingDataExportService(persistence, dataService, logger);
             });
 
-            // 个性化模型预览分支与机械训练核（P4，spec personalized-model-branching.md geometry）
+            // 个性化模型预览分支与机械训练核
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.LiveConversationCorpusSource>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.DebugImportCorpusSource>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, global::Sydario.App.Services.KnowledgeBaseCorpusSource>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.Behavior24hCorpusSourceStub>();
             services.AddSingleton<ModelTraining.Personal.ITrainingCorpusSource, ModelTraining.Personal.MultimodalCorpusSourceStub>();
-            // §1.5：Ollama Runtime HTTP 绑定（加载 / 卸载预览模型）与 Modelfile 发布
+            // Ollama Runtime HTTP 绑定（加载 / 卸载预览模型）与 Modelfile 发布
             services.AddSingleton<ModelTraining.Personal.IPersonalRouterOllamaBinder, global::Sydario.App.Services.PersonalRouterOllamaBinder>();
             services.AddSingleton<ModelTraining.Personal.IOllamaModelfilePublisher, global::Sydario.App.Services.OllamaModelfilePublisher>();
             services.AddSingleton<ModelTraining.Personal.ISampleConsumptionStore, ModelTraining.Personal.SampleConsumptionStore>();
             services.AddSingleton<ModelTraining.Personal.IPersonalArtifactStore, ModelTraining.Personal.PersonalArtifactStore>();
-            // P8 训练轨迹导出：语料+工具+最终回答 → ChatML JSONL / DPO
+            // 训练轨迹导出：语料+工具+最终回答 → ChatML JSONL / DPO
             services.AddSingleton<ModelTraining.Personal.ITrainingTrajectoryExporter, ModelTraining.Personal.TrainingTrajectoryExporter>();
             services.AddSingleton<ModelTraining.Personal.IPersonalLoraTrainingService, ModelTraining.Personal.PersonalLoraTrainingService>();
 
             services.AddSingleton<ModelTraining.API.IGpuResourceMonitor, ModelTraining.Services.NvidiaSmiGpuResourceMonitor>();
 
-            // 自动训练触发（P5 / FR-E3）
+            // 自动训练触发
             services.AddSingleton<ModelTraining.Services.AutoTrainingTriggerService>(provider =>
             {
                 var persistence = provider.GetRequiredService<ModelTraining.Services.TrainingPersistenceService>();
@@ -969,7 +969,7 @@ public static class ServiceCollectionExtensions
                     logger);
             });
 
-            // 本机零注册用户身份（spec dataSourcesDb.localUser geometry；窗口 5）
+            // 本机零注册用户身份
             services.AddSingleton<global::Sydario.App.Services.ILocalUserIdentityService>(provider =>
             {
                 var logger = provider.GetRequiredService<LoggingFactory>().CreateAppLogger();
@@ -977,7 +977,7 @@ public static class ServiceCollectionExtensions
                 return new global::Sydario.App.Services.LocalUserIdentityService(logger, paths.ConfigDir);
             });
 
-            // 本机个人数据分类重置（spec localUserDataReset geometry；窗口 5）
+            // 本机个人数据分类重置
             services.AddSingleton<global::Sydario.App.Services.ILocalUserDataResetService>(provider =>
             {
                 var logger = provider.GetRequiredService<LoggingFactory>().CreateAppLogger();
@@ -998,7 +998,7 @@ public static class ServiceCollectionExtensions
                     provider.GetRequiredService<Sydario.Memory.Integration.IMemoryEmbeddingGenerator>().GetEmbeddingDimension());
             });
 
-            // Calendar day content pipeline (spec §2.5 contract C7/C8; GUI T9.3)
+            // Calendar day content pipeline
             services.AddSingleton<Workspace.Panes.Calendar.ICalendarDayContentAggregator>(
                 _ => new Workspace.Panes.Calendar.CalendarDayContentAggregator());
             // The provider interface forwards to the aggregator singleton, so both names share one
@@ -1006,10 +1006,10 @@ public static class ServiceCollectionExtensions
             services.AddSingleton<Workspace.Panes.Calendar.ICalendarDayContentProvider>(sp =>
                 sp.GetRequiredService<Workspace.Panes.Calendar.ICalendarDayContentAggregator>());
 
-            // 数据检索交互区（spec dataRetrieval GUI T9.4）：单一检索真相层
+            // 数据检索交互区：单一检索真相层
             services.AddSingleton<Services.DataInsight.IDataInsightService, Services.DataInsight.DataInsightService>();
 
-            // 测试数据导入（spec testConvoImport GUI T9.5）：批量会话 JSON→PG + 按会话 Digest
+            // 测试数据导入：批量会话 JSON→PG + 按会话 Digest
             services.AddSingleton<Services.TestDataImport.IConversationTestDataImportService>(provider =>
             {
                 var logger = provider.GetRequiredService<LoggingFactory>().CreateAppLogger();
@@ -1070,7 +1070,7 @@ public static class ServiceCollectionExtensions
                 return new ModelTraining.Services.ModelTrainingService(logger, persistence, inferenceEngine, inferenceService, trainingLifecycle);
             });
 
-            // 路由器 GUI T6：智能路由页核心链路（经 Ollama 推理管理器）
+            // 智能路由页核心链路（经 Ollama 推理管理器）
             services.AddScoped<IntelligentRouting.Tools.OllamaInferenceTool>(provider =>
             {
                 var inferenceManager = provider.GetRequiredService<WslContainerd.Ollama.IOllamaInferenceManager>();

@@ -5,9 +5,8 @@ namespace Sydario.App.ImageGen;
 /// <summary>
 /// 写实图工具包管理（显式获取/移除包，含显存/版权门禁）与文生图 / 编辑作业（后台队列 + 取消）。
 /// 后端由容器内 ComfyUI（官方 CUDA 镜像，WSL 侧 7998）承载（原生流程图见
-/// <c>runtime-assets/packs/edge-ai-toolkit/src/programs/imagegen/imagegen-graph.md</c>；能力规格见
-/// <c>performance/写实图生成视频/方案A-CDN资产与harness缺口-10.md</c>——本服务已替换掉
-/// 旧内联 STEP 10 的 stable-diffusion.cpp 路线）。
+/// <c>runtime-assets/packs/edge-ai-toolkit/src/programs/imagegen/imagegen-graph.md</c>——本服务已替换掉
+/// 旧内联 stable-diffusion.cpp 路线）。
 /// </summary>
 public interface IImageGenerationService
 {
@@ -40,7 +39,7 @@ public interface IImageGenerationService
 
     /// <summary>
     /// 写实图包按需获取边界：先确认语义链已就绪（SD1.5 → <c>sydario-imagegen</c>；Qwen-Image-Edit →
-    /// <c>sydario-imageedit</c>），再调 W2 引擎把目录包（含 CLIP/UNet 等共享依赖）落盘
+    /// <c>sydario-imageedit</c>），再调引擎把目录包（含 CLIP/UNet 等共享依赖）落盘
     /// （<c>runtime-assets/packs/&lt;catalogId&gt;.yaml</c>）；不支持的 catalogId 抛；语义链未就绪/磁盘/取消分别抛
     /// <see cref="ImageGenPrerequisiteException"/> / <see cref="PackDiskInsufficientException"/>。SD1.5（≈4.3GB）与
     /// Qwen-Image-Edit（≈32.4GB）的 <see cref="AcquireProgress.StepPercent"/> 均按总字节数线性解读。
@@ -49,10 +48,10 @@ public interface IImageGenerationService
 
     /// <summary>
     /// 移除写实图包（包隔离）：<see cref="PackCatalog.RemovePackageAsync"/> 若本次操作后包集中<strong>所有功能包</strong>
-    /// 均无再被引用的（`W6`）即把 <paramref name="catalogId"/> 自身 manifest 文件移除、顺带清其按清单登记的成功产物记录
+    /// 均无再被引用的即把 <paramref name="catalogId"/> 自身 manifest 文件移除、顺带清其按清单登记的成功产物记录
     /// （不动 <c>getting-started</c> 或其它包可能共享的产物，由包隔离保证），并维护磁盘与 Postgres 两份包集合记录；
     /// 否则（仍被其它功能包所需，如 <c>text2image</c> 由多个 imagegen 入口共享）保留 manifest 与产物，维护包集合记录。
-    /// 不支持的 catalogId 不改动本机；磁盘/Postgres 失败按 W2 反馈抛出。写实图续用但包缺失时先重新运行打包文件中的
+    /// 不支持的 catalogId 不改动本机；磁盘/Postgres 失败时抛出。写实图续用但包缺失时先重新运行打包文件中的
     /// <c>setup/05-install-imagegen.ps1</c> 恢复 manifest，再用本方法。
     /// </summary>
     Task RemovePackageAsync(string catalogId, CancellationToken cancellationToken = default);

@@ -198,7 +198,7 @@ public class ContainerServiceManager
     }
 
     /// <summary>
-    /// Phase 1：Splash 完成后执行本机端口相关校验（Milvus / Ollama 宿主健康检查等）。
+    /// Splash 完成后执行本机端口相关校验（Milvus / Ollama 宿主健康检查等）。
     /// 取消或超时后停止后续耗时步骤，避免卡在「正在确认 AI 推理接口」。
     /// </summary>
     public async Task FinalizeHostDependentServicesAsync(

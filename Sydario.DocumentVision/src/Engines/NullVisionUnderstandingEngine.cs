@@ -3,7 +3,7 @@ using Sydario.DocumentVision.Abstractions.Models;
 
 namespace Sydario.DocumentVision.Engines;
 
-/// <summary>未接入 Ollama 视觉引擎时的兜底（O0 默认）。</summary>
+/// <summary>未接入 Ollama 视觉引擎时的兜底（默认）。</summary>
 public sealed class NullVisionUnderstandingEngine : IVisionUnderstandingEngine
 {
     public bool IsAvailable => false;

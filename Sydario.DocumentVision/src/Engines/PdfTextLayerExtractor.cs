@@ -10,7 +10,7 @@ namespace Sydario.DocumentVision.Engines;
 /// <summary>PdfPig 文本层逐页抽取，判定 needs_ocr。</summary>
 public sealed class PdfTextLayerExtractor : IPdfTextLayerExtractor
 {
-    /// <summary>默认文本层字符阈值；低于此值视为扫描件页，走 OCR（O0 默认 40）。</summary>
+    /// <summary>默认文本层字符阈值；低于此值视为扫描件页，走 OCR（默认 40）。</summary>
     public const int NeedsOcrCharThreshold = 40;
 
     private readonly ILogger<PdfTextLayerExtractor> _logger;

@@ -100,7 +100,7 @@ namespace Sydario.IntelligentRouting.Brain
             // contract protocol, never a partial prompt and never the localized one.
             try
             {
-                // §5.17.3.1 → PromptLocaleProvider SSOT.
+                // PromptLocaleProvider SSOT.
                 var locale = _localeProvider.ResolveLocale(context);
 
                 // A persona already on the context is reused, and a newly built one is stored
@@ -108,7 +108,7 @@ namespace Sydario.IntelligentRouting.Brain
                 var persona = context.Persona ?? await _personaBuilder.BuildAsync(context.UserInput?.UserId, ct);
                 context.Persona = persona;
 
-                // §5.17.3.3 Step1/4: apply Goal 10 recipe resolution.
+                // Apply recipe resolution.
                 var routeResolution = _scenarioResolver?.Resolve(context, null)
                                       ?? ("chat.route_l1", TurnContextAspects.None);
                 var baseScenarioId = routeResolution.Item1;
@@ -179,7 +179,7 @@ namespace Sydario.IntelligentRouting.Brain
                         hintsBuilder.AppendLine($"- {hint}");
                 }
 
-                // Goal 9 §5.12.8 / F15 — 产品能力模板（按意图加载，非每轮全量）
+                // 产品能力模板（按意图加载，非每轮全量）
                 if (aspects.HasFlag(TurnContextAspects.ProductCapabilityIntro))
                 {
                     var capabilityText = context.UserInput?.Content ?? string.Empty;
@@ -205,7 +205,7 @@ namespace Sydario.IntelligentRouting.Brain
                 if (hintsBuilder.Length > 0)
                     hintsSection = hintsBuilder.ToString();
 
-                // 构建历史摘要部分（P0: digest + 压缩窗口）
+                // 构建历史摘要部分（digest + 压缩窗口）
                 string? historySection = null;
                 var userIdForDigest = context.UserInput?.UserId ?? string.Empty;
                 var digestText = _digestStore?.TryGet(userIdForDigest, context.UserInput?.SessionId);
@@ -223,7 +223,7 @@ namespace Sydario.IntelligentRouting.Brain
                     historySection = digestBuilder.ToString();
                 }
 
-                // P2: prefer raw messages; resolver already surfaces WorkingSummary in History slot.
+                // Prefer raw messages; resolver already surfaces WorkingSummary in History slot.
                 if (context.RecentMessages != null && context.RecentMessages.Count > 0)
                 {
                     var historyBuilder = new StringBuilder(historySection ?? string.Empty);
@@ -289,7 +289,7 @@ namespace Sydario.IntelligentRouting.Brain
                     historySection = historyBuilder.ToString();
                 }
 
-                // B4-1: Goal 10 §6.3.2 — render mailbox-delivered user supplements into prompt.
+                // Render mailbox-delivered user supplements into prompt.
                 if (context.PendingUserSupplements != null && context.PendingUserSupplements.Count > 0)
                 {
                     var supBuilder = new StringBuilder();
@@ -360,7 +360,7 @@ namespace Sydario.IntelligentRouting.Brain
                 // When goals name preferred tools, only those tools are listed. If none of them
                 // are registered and available, the section says no tools are available.
                 var preferredTools = MultiGoalTracker.PreferredToolNames(context);
-                // Goal 10 §5.16: Layer separation — purposes stay singular; shared prefix is protocol/compliance/persona only.
+                // Layer separation — purposes stay singular; shared prefix is protocol/compliance/persona only.
                 var systemPrompt = _promptComposer.Compose(new PromptComposeRequest
                 {
                     Mode = PromptComposeMode.Routing,

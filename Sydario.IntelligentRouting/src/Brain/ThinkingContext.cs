@@ -91,12 +91,12 @@ public class ThinkingContext
     public Func<string, Task>? ProgressReporter { get; set; }
 
     /// <summary>
-    /// ODRB-R.15/R.16: optional user-visible progress channel. Unlike the
+    /// Optional user-visible progress channel. Unlike the
     /// internal ProgressReporter (which trace loggers may consume), entries
     /// pushed here are intended to be relayed verbatim to the caller via
     /// SSE/WS status frames. Reserved for short pass-through acknowledgements
     /// (e.g. user_supplement absorb) so trace text never leaks into the
-    /// reply channel. ODRB-R.44 tightens the failure-chain UX.
+    /// reply channel.
     /// </summary>
     public Func<string, Task>? UserVisibleProgressReporter { get; set; }
 
@@ -108,7 +108,7 @@ public class ThinkingContext
     public List<MailboxItem> PendingUserSupplements { get; set; } = new();
 
     /// <summary>
-    /// ODRB-R.13: track which Mailbox Messages this turn has already factored
+    /// Track which Mailbox Messages this turn has already factored
     /// into its current goals/context, so the absorb step can skip messages
     /// that were already in the persisted transcript before the turn started
     /// (orphans/replays). Populated lazily after the first absorb pass.
@@ -116,7 +116,7 @@ public class ThinkingContext
     public List<Guid> ReferencedMessageIds { get; set; } = new();
 
     /// <summary>
-    /// ODRB-R.6: sliding-window recent messages for the bound Intent (filtered by
+    /// Sliding-window recent messages for the bound Intent (filtered by
     /// AppendToExistingIntent). Empty for new Conversation. Used by the
     /// validation/runtime guidance when the agent should resolve "刚才/继续"/
     /// "再来一次"-style references without invoking the clarify protocol.
@@ -128,24 +128,24 @@ public class ThinkingContext
     /// <summary>Transcript filter mode: //intent_related, //highly_related, etc.</summary>
     public string? HistoryMode { get; set; }
 
-    /// <summary>P89B.7 - prompt-base scenario slug (overrides resume-driven Scenario for prompt body selection).</summary>
+    /// <summary>Prompt-base scenario slug (overrides resume-driven Scenario for prompt body selection).</summary>
     public string? PromptBaseScenario { get; set; }
 
-    /// <summary>P89B.7 - composable aspect tags computed by PromptAspectClassifier.</summary>
+    /// <summary>Composable aspect tags computed by PromptAspectClassifier.</summary>
     public TurnContextAspects? PromptAspects { get; set; }
 
-    /// <summary>P89B.9 - prompt-recipe external profile (default/direct_answer/grounded/...). Tool schema is always full.</summary>
+    /// <summary>Prompt-recipe external profile (default/direct_answer/grounded/...). Tool schema is always full.</summary>
     public string? PromptRecipeProfile { get; set; }
 
-    /// <summary>Phase 14 - reasoning tier from the action classifier (T0/T1/T2/T3). Used by the
+    /// <summary>Reasoning tier from the action classifier (T0/T1/T2/T3). Used by the
     /// generation pipeline to pick think ON/OFF and token budget. May be null when the user's opening has
     /// not yet been classified (e.g. first /turn round).</summary>
     public string? ReasoningTier { get; set; }
 
-    /// <summary>Phase 14 - generation budget hint matching <see cref="ReasoningTier"/> for diagnostics.</summary>
+    /// <summary>Generation budget hint matching <see cref="ReasoningTier"/> for diagnostics.</summary>
     public string? GenBudgetHint { get; set; }
 
-    /// <summary>ODRB-R.57/R.90: normalized form of the latest retrieval query (round participates in StagnationCount).</summary>
+    /// <summary>Normalized form of the latest retrieval query (round participates in StagnationCount).</summary>
     public string? LastRetrievalQuerySignature { get; set; }
 
     public int LastRetrievalCount { get; set; }
@@ -178,7 +178,7 @@ public class ThinkingContext
 
     public void UpdateWithResult(ActionResult result)
     {
-        // ODRB-R.94 attention jitter: promote recent evidence into WorkingSummary for prompt.
+        // Attention jitter: promote recent evidence into WorkingSummary for prompt.
         if (result.ToolResults != null)
         {
             ToolResults.AddRange(result.ToolResults);
@@ -207,7 +207,7 @@ public class ThinkingContext
             }
         }
 
-        // Phase 14-4: track memory-derived evidence so validation can require a
+        // Track memory-derived evidence so validation can require a
         // memory_retrieval before allowing still_thinking outside STABLE_CHAT.
         // Only a memory_retrieval result that returned fragments counts as evidence.
         if (result.Source == "memory_retrieval")
@@ -419,7 +419,7 @@ public class ThinkingContext
 
     public bool ShouldCoolDownRetrieval(string currentQuery)
     {
-        // Phase 9.5.5 D.2: same/similar query retried within 2 rounds is stagnation, not exploration.
+        // Same/similar query retried within 2 rounds is stagnation, not exploration.
         if (string.IsNullOrEmpty(currentQuery) || string.IsNullOrEmpty(LastRetrievalQuerySignature))
             return false;
         

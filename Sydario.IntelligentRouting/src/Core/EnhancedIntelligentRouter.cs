@@ -102,7 +102,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
         var sessionKey = input.UserId + ":" + input.SessionId;
         _logger.LogDebug("开始处理用户输入，用户: {0}, 内容: {1}", input.UserId, input.Content);
 
-        // V3.5修复：确保工具已初始化（在工具准备好之前不处理消息）
+        // 确保工具已初始化（在工具准备好之前不处理消息）
         await EnsureToolsInitializedAsync(cancellationToken);
 
         try
@@ -114,7 +114,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
                 return CreateErrorResult(input, "输入不能为空");
             }
 
-            // Step-2 Stage-4: 检测隐式纠偏信号（B8: 用户话语信号写回）
+            // 检测隐式纠偏信号（用户话语信号写回）
             // 必须在 ThinkAsync 之前运行，确保本轮的 reflex_gap / capability_self_knowledge 能立即被发现
             if (_serviceProvider is not null && Sydario.IntelligentRouting.Evolution.ImplicitCorrectionSignalParser.TryParse(input.Content, out var gapId))
             {
@@ -154,7 +154,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
             // session's task. Every downstream async call receives this token, not the caller's.
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, taskCts.Token);
 
-            // Phase 4: 先会话历史与对话状态（快），再 Reflex，使缓存瞬时反馈先于 embedding 等重操作
+            // 先会话历史与对话状态（快），再 Reflex，使缓存瞬时反馈先于 embedding 等重操作
             if (onIntermediateFeedback != null)
             {
                 // A progress callback must never fail the turn, so its exceptions are logged and
@@ -428,7 +428,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
     }
 
     /// <summary>
-    /// 确保工具已初始化（V3.5修复：防止工具未准备好就处理消息）
+    /// 确保工具已初始化（防止工具未准备好就处理消息）
     /// </summary>
     private async Task EnsureToolsInitializedAsync(CancellationToken cancellationToken = default)
     {

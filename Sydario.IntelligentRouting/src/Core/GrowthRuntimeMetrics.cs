@@ -1,7 +1,7 @@
 namespace Sydario.IntelligentRouting.Core;
 
 /// <summary>
-/// 进程内增长指标（SEAL Step 1 自开发；Evolution 模块复用口径）。
+/// 进程内增长指标（自开发；Evolution 模块复用口径）。
 /// </summary>
 public sealed class GrowthRuntimeMetrics
 {

@@ -49,7 +49,7 @@ public static class IntelligentRoutingServiceExtensions
     /// <returns>服务集合</returns>
     public static IServiceCollection AddIntelligentRouting(this IServiceCollection services)
     {
-        // A/B 测试管理器（default.md §6.6）：把路由偏好 NudgeUp/NudgeDown 的闭环反馈
+        // A/B 测试管理器：把路由偏好 NudgeUp/NudgeDown 的闭环反馈
         // 从累积器推进到 Treatment 驱动（达样本量+统计显著才晋升 main），并持久化实验状态。
         services.AddSingleton<AbTestManager>(provider =>
         {
@@ -60,25 +60,25 @@ public static class IntelligentRoutingServiceExtensions
             return new AbTestManager(logger, hub);
         });
 
-        // 路由纵深防护（r8 优化建议）：分级决策短路（启用 + 各层阈值）
+        // 路由纵深防护：分级决策短路（启用 + 各层阈值）
         services.AddSingleton<DecisionTierOptions>();
 
-        // 路由演化可调项（r8 优化建议 J3）：ExemplarMiner 最低高置信路由次数
+        // 路由演化可调项：ExemplarMiner 最低高置信路由次数
         services.AddSingleton<EvolutionOptions>();
 
-        // 分类器规格晋升参数（default.md §7.3）：AccuracyGate / CalibrationScorer
+        // 分类器规格晋升参数：AccuracyGate / CalibrationScorer
         services.AddSingleton<ClassifierGraduationOptions>();
 
-        // 语言路由选项与提供者（default.md §10）
+        // 语言路由选项与提供者
         services.AddSingleton<LanguageRouterOptions>();
         services.AddSingleton<IPromptLocaleProvider, PromptLocaleProvider>();
-        // Prompt 契约 v1（default.md §9.5）
+        // Prompt 契约 v1
         services.AddSingleton<PromptBudgetManager>();
         services.AddSingleton<IPromptPackService, PromptPackService>();
         services.AddSingleton<IPromptRecipeRegistry, StaticPromptRecipeRegistry>();
         services.AddSingleton<IPromptScenarioResolver, PromptScenarioResolver>();
         services.AddSingleton<IReasoningEscalator, ReasoningEscalator>();
-        // Prompt 契约 v2：禁令记忆 / 遥测 / 自增长（default.md §5.4 + §5.7 + §8）
+        // Prompt 契约 v2：禁令记忆 / 遥测 / 自增长
         services.AddSingleton<PromptSlotTelemetry>();
         services.AddSingleton<PromptPromotionGate>();
         // Registered by concrete type only, so consumers must ask for PromptGrowthJob itself. The
@@ -94,7 +94,7 @@ public static class IntelligentRoutingServiceExtensions
             provider.GetRequiredService<IWslContainerdLogger>(),
             provider.GetRequiredService<PromptBudgetManager>(),
             provider.GetRequiredService<IPromptPackService>()));
-        // 人格预算（default.md §9.5.7）：IPersonaContextBuilder / IRoutingSessionStateStore / IContinuityHeaderBuilder
+        // 人格预算：IPersonaContextBuilder / IRoutingSessionStateStore / IContinuityHeaderBuilder
         services.AddSingleton<IPersonaContextBuilder, PersonaContextBuilder>();
         // The same singleton store is read both by the continuity header builder and by
         // RouterBrain's prompt manager, so session state written by one is visible to the other.
@@ -105,7 +105,7 @@ public static class IntelligentRoutingServiceExtensions
             provider.GetService<Sydario.PostgreSQL.IPostgreSQLService>(),
             provider.GetService<ILatestDigestLookup>()));
 
-        // TOC 贴合握手（default.md §9.9.1.4/§10.3）：AgentProfile 仓储 + 发布闸 + 合规 overlay
+        // TOC 贴合握手：AgentProfile 仓储 + 发布闸 + 合规 overlay
         services.AddSingleton<IAgentProfileRepository>(provider => new AgentProfileRepository(
             provider.GetRequiredService<IWslContainerdLogger>(),
             provider.GetService<Sydario.PostgreSQL.IPostgreSQLService>()));
@@ -115,13 +115,13 @@ public static class IntelligentRoutingServiceExtensions
         // Other overlays can replace this one by registering ICompliancePromptOverlay later,
         // because a single resolve takes the last registration.
         services.AddSingleton<ICompliancePromptOverlay, NullCompliancePromptOverlay>();
-        // 身份维护（改名/语气）服务（default.md §9.9.2.4）
+        // 身份维护（改名/语气）服务
         services.AddSingleton<IAgentIdentityService, AgentIdentityService>();
 
         // 记忆写入前净化（敏感信息不入长期记忆）
         services.AddSingleton<MemoryStoragePolicy>();
 
-        // 本机风格学习（语气/格式指示注入对话，default.md 端侧人格适应）
+        // 本机风格学习（语气/格式指示注入对话，端侧人格适应）
         services.AddSingleton<IStyleLearningService, StyleLearningService>();
 
         // 最终路由策略数据层（四类：反射/快路由/重推理注入/自蒸馏 各一张表）
@@ -149,7 +149,7 @@ public static class IntelligentRoutingServiceExtensions
             var inferenceManager = provider.GetService<IOllamaInferenceManager>();
             var userPreferences = provider.GetService<IUserPreferencesService>();
             var modelConfig = provider.GetService<IModelConfigurationService>();
-            // 人格差距补全（default.md §9.9.1.6）：发布闸 + 贴合正文仓储
+            // 人格差距补全：发布闸 + 贴合正文仓储
             var profileRepository = provider.GetService<IAgentProfileRepository>();
             var publishGate = provider.GetService<IProfilePublishGate>();
             var packService = provider.GetService<IPromptPackService>();
@@ -158,7 +158,7 @@ public static class IntelligentRoutingServiceExtensions
 
         // 处理工具系统服务
         services.AddSingleton<ISystemClock, SystemClockService>();
-        // v2 内置工具（default.md §9.9.4.2.3）：system.datetime / date.resolve /
+        // v2 内置工具：system.datetime / date.resolve /
         // conversation.recall / shell.command
         services.AddSingleton(provider => new SystemDateTimeTool(
             provider.GetRequiredService<ISystemClock>(),
@@ -231,7 +231,7 @@ public static class IntelligentRoutingServiceExtensions
             // registered, so if its factory throws because PostgreSQL is missing, that exception
             // still surfaces here.
             var abTestManager = provider.GetService<AbTestManager>();
-            // Prompt 契约 v2（default.md §5.7 / §5.4）
+            // Prompt 契约 v2
             var promptPackService = provider.GetRequiredService<IPromptPackService>();
             var scenarioResolver = provider.GetRequiredService<IPromptScenarioResolver>();
             var recipeRegistry = provider.GetRequiredService<IPromptRecipeRegistry>();
@@ -324,7 +324,7 @@ public static class IntelligentRoutingServiceExtensions
             var logger = provider.GetRequiredService<IWslContainerdLogger>();
             return new ConversationStateManager(logger);
         });
-        // 会话滚动摘要（default.md §5.4.4）
+        // 会话滚动摘要
         services.AddSingleton<ISessionRollingDigestStore, SessionRollingDigestStore>();
         // The digest store is required here, while ContextRouter and the prompt manager take it as
         // optional.
@@ -354,7 +354,7 @@ public static class IntelligentRoutingServiceExtensions
             var reflexConditionedInputFactory = provider.GetService<IReflexConditionedInputFactory>();
             return new ReflexManager(logger, inferenceService, modelManager, trainingNotifier, reflexConditionedInputFactory);
         });
-        // 记忆写入路径（default.md §5.4.3）：习惯步骤推断服务（REST 端点 / BFF 零本地推理调用）
+        // 记忆写入路径：习惯步骤推断服务（REST 端点 / BFF 零本地推理调用）
         services.AddSingleton<IHabitStepInferrer, HabitStepInferrer>();
 
         // 意图向量（单源 Milvus）：配置（纯类，随 options 同步解析一次） + 查询向量化器 +

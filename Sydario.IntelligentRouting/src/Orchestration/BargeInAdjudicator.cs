@@ -1,6 +1,6 @@
 namespace Sydario.IntelligentRouting.Orchestration;
 
-/// <summary>插话裁定策略（3.2 / P4 候选意图 + 裁定）</summary>
+/// <summary>插话裁定策略（候选意图 + 裁定）</summary>
 public static class BargeInAdjudicator
 {
     private static readonly string[] StopKeywords =

@@ -4,7 +4,7 @@ namespace Sydario.IntelligentRouting.Orchestration;
 
 /// <summary>
 /// In.Reply / In.Stream 呈现项。
-/// Payload：Reply 的 RoutingResult 或 Stream 的 OnToken 回调；由 ApplicationFacade 转为 OnMessage（P0.U-A）。
+/// Payload：Reply 的 RoutingResult 或 Stream 的 OnToken 回调；由 ApplicationFacade 转为 OnMessage。
 /// </summary>
 public sealed class PresentationItem
 {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace Sydario.IntelligentRouting.Policy;
 
-/// <summary>可注入的 L0 策略引擎（3.1 策略增强组件）</summary>
+/// <summary>可注入的 L0 策略引擎（策略增强组件）</summary>
 public sealed class RouterPolicyEngine : IRouterPolicyEngine
 {
     private readonly IRoutingStrategyProvider _strategyProvider;

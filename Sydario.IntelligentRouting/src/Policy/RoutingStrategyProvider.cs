@@ -2,7 +2,7 @@ using WslContainerd.Logging.Abstractions;
 
 namespace Sydario.IntelligentRouting.Policy;
 
-/// <summary>路由策略提供者统一入口（3.1 第一段策略增强）</summary>
+/// <summary>路由策略提供者统一入口（策略增强）</summary>
 public sealed class RoutingStrategyProvider : IRoutingStrategyProvider
 {
     private readonly RoutingStrategyRepository? _repository;

@@ -9,7 +9,7 @@ public interface IReferencedDocumentPromptProfiles
     string GetDigestSystemPrompt(string profile = "default");
 }
 
-/// <summary>P2 预留 Profile；默认侧任务提示词由 <see cref="IPromptPackService"/> 提供。</summary>
+/// <summary>预留 Profile；默认侧任务提示词由 <see cref="IPromptPackService"/> 提供。</summary>
 public sealed class DefaultReferencedDocumentPromptProfiles : IReferencedDocumentPromptProfiles
 {
     private readonly IPromptPackService? _promptPack;

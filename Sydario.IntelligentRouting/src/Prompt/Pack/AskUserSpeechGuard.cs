@@ -1,6 +1,6 @@
 namespace Sydario.IntelligentRouting.Prompt.Pack;
 
-/// <summary>过滤澄清问题的占位 / 英文枚举泄漏（Bug 3），统一返回友好话术。</summary>
+/// <summary>过滤澄清问题的占位 / 英文枚举泄漏，统一返回友好话术。</summary>
 public static class AskUserSpeechGuard
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Sydario.IntelligentRouting.Prompt.Pack;
 
 /// <summary>
-/// 4.7.2 Prompt Management — 资产注册描述（Domain 元数据）。
+/// Prompt Management — 资产注册描述（Domain 元数据）。
 /// 物理路径仍由 <see cref="PromptPackPaths"/> 解析；覆盖路径委托 <see cref="PromptOverridePaths"/>。
 /// </summary>
 public sealed class PromptAssetDescriptor
@@ -14,7 +14,7 @@ public sealed class PromptAssetDescriptor
     /// <summary>A/B/C，与 registry.json 中 layer 字段一致。</summary>
     public string Layer { get; init; } = string.Empty;
 
-    /// <summary>P0 可编辑（可写 overrides/）。</summary>
+    /// <summary>可编辑（可写 overrides/）。</summary>
     public bool Editable { get; init; }
 
     /// <summary>运行时存在 __Section__ 块切片。</summary>

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Sydario.IntelligentRouting.Prompt.Product;
 
-/// <summary>产品总览 / 引导配置类提问检测（Bug 1）。</summary>
+/// <summary>产品总览 / 引导配置类提问检测。</summary>
 public static partial class ProductCapabilityIntentDetector
 {
     [GeneratedRegex(

@@ -359,7 +359,7 @@ namespace Sydario.App.Workspace.Panes.Chat
             return null;
         }
 
-        // ===== Phase 5: 引用 / 反馈（文件级方法，类型使用本类 nested PendingReference） =====
+        // ===== 引用 / 反馈（文件级方法，类型使用本类 nested PendingReference） =====
 
         private void ReferenceBubble(ChatBubbleMeta meta)
         {
@@ -387,7 +387,7 @@ namespace Sydario.App.Workspace.Panes.Chat
             ShowActionToast($"已引用（共 {_pendingReferences.Count} 条）", false);
         }
 
-        // ===== Phase 4（简版）: 路由编排器接入 =====
+        // ===== 路由编排器接入 =====
 
         /// <summary>
         /// 基于 DialogueOrchestrator 的统一编排路径：
@@ -435,7 +435,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                 MessageParts = messageParts?.ToList() ?? new List<MessagePartDto>()
             };
 
-            // Phase A：进 thinking
+            // 进 thinking
             await Dispatcher.InvokeAsync(() =>
             {
                 _progressBubbleShown = false;
@@ -443,7 +443,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                 SetRoutingUiActive(true, false);
             });
 
-            // ✅ step 3：先取消同 session 已有活动意图把旧气泡清掉
+            // 先取消同 session 已有活动意图把旧气泡清掉
             //   - HandleToolRequestAsync (自动搜索路径..) 可能已经开过一个意图
             //   - 不先取消 BeginIntent 会抛「already has active intent」
             if (orchestrator.HasActiveIntent(sessionKey))
@@ -571,7 +571,7 @@ namespace Sydario.App.Workspace.Panes.Chat
                         oldRow.Visibility = Visibility.Collapsed;
                 });
 
-                // ✅ P0a: SkipHabit=true → KeywordProcessingFilter 跳过本轮的 RecordWordCount/
+                // SkipHabit=true → KeywordProcessingFilter 跳过本轮的 RecordWordCount/
                 //   WordAlignment。刷新 = 重新生成回答，输入字词完全等同上一轮，
                 //   再统计一遍会让同一段问题被反复计数。
                 var input = new UserInput
