@@ -963,7 +963,7 @@ namespace Sydario.IntelligentRouting.Brain
                 // Up to four generation attempts per call. An attempt with a non-empty Response
                 // ends the loop at once. Otherwise GenerationBudgetPolicy picks the think flag and
                 // budget tier for the next attempt, or ends the loop when it returns Fail.
-                const int maxAttempts = 4;
+                const int maxAttempts = GenerationBudgetPolicy.MaxAttemptsPerTurn;
                 for (int attempt = 0; attempt < maxAttempts; attempt++)
                 {
                     var thinkingBuffer = new System.Text.StringBuilder();
@@ -978,7 +978,7 @@ namespace Sydario.IntelligentRouting.Brain
                     // token linked to the caller's ct. If the stream hangs, that one attempt is
                     // cancelled and the whole call is not.
                     if (tier == GenBudgetTier.Unlimited)
-                        attemptCts.CancelAfter(TimeSpan.FromSeconds(180));
+                        attemptCts.CancelAfter(TimeSpan.FromSeconds(GenerationBudgetPolicy.UnlimitedWallClockSeconds));
 
                     _logger.LogInformation("专家生成 attempt={Attempt} think={Think} tier={Tier} num_predict={NumPredict}",
                         attempt, think, tier, numPredict);
@@ -1033,7 +1033,7 @@ namespace Sydario.IntelligentRouting.Brain
                     }
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested && tier == GenBudgetTier.Unlimited)
                     {
-                        _logger.LogWarning("无限档生成超时（{Seconds}s）", 180);
+                        _logger.LogWarning("无限档生成超时（{Seconds}s）", GenerationBudgetPolicy.UnlimitedWallClockSeconds);
                         // A timed-out attempt becomes an empty response that keeps the thinking
                         // streamed so far. The retry classifier below can then treat it like any
                         // other empty answer.

@@ -32,9 +32,9 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
     {
         // Only 768-dimension vectors are accepted, matching the fixed collection; other sizes are
         // rejected before reaching memory or Milvus.
-        if (vector.Length != 768)
+        if (vector.Length != IntentVectorOptions.ExpectedDimension)
         {
-            _logger.LogError("intent_index 拒绝写入：维度 {0} != {1}", vector.Length, 768);
+            _logger.LogError("intent_index 拒绝写入：维度 {0} != {1}", vector.Length, IntentVectorOptions.ExpectedDimension);
             return false;
         }
 
@@ -57,9 +57,9 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
         foreach (var item in items)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (item.Vector.Length != 768)
+            if (item.Vector.Length != IntentVectorOptions.ExpectedDimension)
             {
-                _logger.LogError("intent_index 拒绝写入：维度 {0} != {1}", item.Vector.Length, 768);
+                _logger.LogError("intent_index 拒绝写入：维度 {0} != {1}", item.Vector.Length, IntentVectorOptions.ExpectedDimension);
                 continue;
             }
 
@@ -120,7 +120,7 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
             // 768 check.
             var dim = toInsert[0].Vector.Length;
             if (!await _milvus.CreateCollectionAsync(
-                    "sydario_intent_skills_v1", dim).ConfigureAwait(false))
+                    IntentVectorOptions.CollectionName, dim).ConfigureAwait(false))
             {
                 RollbackPersisted(toInsert.Select(t => t.MemoryId));
                 MarkUnavailable("create");
@@ -135,7 +135,7 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     await _milvus.DeleteInCollectionByMemoryIdAsync(
-                        "sydario_intent_skills_v1", item.MemoryId).ConfigureAwait(false);
+                        IntentVectorOptions.CollectionName, item.MemoryId).ConfigureAwait(false);
                 }
             }
 
@@ -146,7 +146,7 @@ public sealed class MilvusIntentSkillIndex : IIntentSkillIndex
                 ["text"] = t.MetadataJson
             }).ToArray();
 
-            if (!await _milvus.InsertVectorsAsync("sydario_intent_skills_v1", vectors, metadatas)
+            if (!await _milvus.InsertVectorsAsync(IntentVectorOptions.CollectionName, vectors, metadatas)
                     .ConfigureAwait(false))
             {
                 RollbackPersisted(toInsert.Select(t => t.MemoryId));

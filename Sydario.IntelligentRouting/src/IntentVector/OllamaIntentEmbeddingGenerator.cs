@@ -28,14 +28,14 @@ public sealed class OllamaIntentEmbeddingGenerator : IIntentEmbeddingGenerator
         _modelResident = modelResident;
     }
 
-    public string ModelId => "nomic-embed-text";
+    public string ModelId => IntentVectorOptions.ModelId;
 
     /// <summary>
     /// Persisting needs both the given dimension and the first probed dimension to be 768; before
     /// any embedding succeeds this is always false.
     /// </summary>
     public bool CanPersist(int dimension)
-        => dimension == 768 && _probedDimension == 768;
+        => dimension == IntentVectorOptions.ExpectedDimension && _probedDimension == IntentVectorOptions.ExpectedDimension;
 
     public async Task<IntentEmbedding?> EmbedAsync(string text,
         CancellationToken cancellationToken = default)
@@ -88,13 +88,13 @@ public sealed class OllamaIntentEmbeddingGenerator : IIntentEmbeddingGenerator
                 _loggedProbe = true;
                 _probedDimension = vec.Length;
                 _logger.LogInformation("intent_embed model={0} dim={1}", ModelId, vec.Length);
-                if (vec.Length != 768)
+                if (vec.Length != IntentVectorOptions.ExpectedDimension)
                 {
                     _logger.LogError(
                         "intent_embed 维度 {0} 与约定 {1} 不一致，拒绝写入意图库。升级模型需删除集合 {2} 后重建。",
                         vec.Length,
-                        768,
-                        "sydario_intent_skills_v1");
+                        IntentVectorOptions.ExpectedDimension,
+                        IntentVectorOptions.CollectionName);
                 }
             }
         }

@@ -345,7 +345,7 @@ Ollama推理工具使用说明:
             return string.Join("", responseBuilder);
         }
 
-        const int maxAttempts = 4;
+        const int maxAttempts = Sydario.IntelligentRouting.Generation.GenerationBudgetPolicy.MaxAttemptsPerTurn;
         // The requested max_tokens is mapped to a tier once. Later attempts move between tiers and
         // no longer use the raw number.
         var tier = Sydario.IntelligentRouting.Generation.GenerationBudgetPolicy.FromNumPredict(maxTokens);
@@ -356,7 +356,7 @@ Ollama推理工具使用说明:
             // Only the unlimited tier has a 180-second limit, because it has no token cap to bound
             // how long it runs. The limit is linked so that caller cancellation still applies.
             if (tier == Sydario.IntelligentRouting.Generation.GenBudgetTier.Unlimited)
-                attemptCts.CancelAfter(TimeSpan.FromSeconds(180));
+                attemptCts.CancelAfter(TimeSpan.FromSeconds(Sydario.IntelligentRouting.Generation.GenerationBudgetPolicy.UnlimitedWallClockSeconds));
             OllamaGenerateResponse response;
             try
             {
@@ -373,7 +373,7 @@ Ollama推理工具使用说明:
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && tier == Sydario.IntelligentRouting.Generation.GenBudgetTier.Unlimited)
             {
-                _logger.LogWarning("工具推理无限档超时（{Seconds}s）", 180);
+                _logger.LogWarning("工具推理无限档超时（{Seconds}s）", Sydario.IntelligentRouting.Generation.GenerationBudgetPolicy.UnlimitedWallClockSeconds);
                 return string.Empty;
             }
 

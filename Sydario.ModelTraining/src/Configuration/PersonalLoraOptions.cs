@@ -20,7 +20,7 @@ public sealed class PersonalLoraOptions
     /// 最低 VRAM GB。本机可用 VRAM 大于等于它时走 Personal 模式；小于它时走 Bootstrap。
     /// 默认 <c>8 GB</c>。
     /// </summary>
-    public double MinVramGb { get; set; } = 8.0;
+    public double MinVramGb { get; set; } = ModelTrainingPaths.PersonalMinVramGb;
 
     /// <summary>
     /// Personal 模式下的最小训练样本数。

@@ -564,7 +564,7 @@ public class InferenceEngine : IInferenceEngine
                 // The fallback embedding is a 64-dimension vector from the shared text-hash
                 // helper, marked with source "hash_fallback" so callers can tell it apart from a
                 // model vector.
-                var vector = Sydario.ModelTraining.Services.TextHashEmbedding.Compute(request.Input, 64);
+                var vector = Sydario.ModelTraining.Services.TextHashEmbedding.Compute(request.Input, Sydario.ModelTraining.Services.TextHashEmbedding.DefaultDimensions);
                 var embEnd = DateTime.UtcNow;
                 return new Sydario.ModelTraining.API.InferenceResult
                 {

@@ -45,7 +45,8 @@ public static class RoutingTrainingDataAnalyzer
         report.DistinctLabelCount = distribution.Count;
         // ML.NET needs at least 4 samples and 2 label classes. With zero samples neither ML.NET
         // nor the stats fallback is reported.
-        report.CanUseMlNet = samples.Length >= 4 && distribution.Count >= 2;
+        report.CanUseMlNet = samples.Length >= Engines.MlNetTextClassificationTrainer.MinSamplesForMlNet
+            && distribution.Count >= Engines.MlNetTextClassificationTrainer.MinDistinctLabels;
         report.WillUseStatsFallback = samples.Length > 0 && !report.CanUseMlNet;
 
         // This difference includes rows removed by cleaning as well as by deduplication.
