@@ -257,12 +257,8 @@ namespace Sydario.Memory.Cache
                 // 检查分布式缓存
                 if (_options.EnableDistributedCache)
                 {
-                    // The remote cache is cast to IMemoryCache here. This throws
-                    // InvalidCastException if the instance does not implement that interface, and
-                    // the catch then reports false. When both layers are disabled, the method
-                    // returns false.
-                    var distributedExists = await ((IMemoryCache)_redisCache).ContainsAsync(key, cancellationToken);
-                    return distributedExists;
+                    // When both layers are disabled, the method returns false.
+                    return await _redisCache.ContainsAsync(key, cancellationToken);
                 }
 
                 return false;
@@ -326,10 +322,8 @@ namespace Sydario.Memory.Cache
                     ? await _localCache.GetStatisticsAsync(cancellationToken)
                     : new CacheStatistics { LastUpdated = DateTime.UtcNow };
 
-                // This relies on the same IMemoryCache cast as ContainsAsync; a failed cast drops
-                // both sets of figures and the method returns an empty statistics object.
                 var distributedStats = _options.EnableDistributedCache
-                    ? await ((IMemoryCache)_redisCache).GetStatisticsAsync(cancellationToken)
+                    ? await _redisCache.GetStatisticsAsync(cancellationToken)
                     : new CacheStatistics { LastUpdated = DateTime.UtcNow };
 
                 // 合并统计信息

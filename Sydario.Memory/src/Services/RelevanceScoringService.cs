@@ -211,8 +211,7 @@ public class RelevanceScoringService : IMemoryRelevanceScorer
     {
         // The calculation runs synchronously and is only wrapped to fit the async interface.
         // Vectors of different lengths give 0.
-        var similarity = await Task.FromResult(VectorSimilarityCalculator.CalculateCosineSimilarity(memoryEmbedding, queryEmbedding));
-        return similarity;
+        return await Task.FromResult(VectorSimilarityCalculator.CalculateCosineSimilarity(memoryEmbedding, queryEmbedding));
     }
 
     /// <summary>
