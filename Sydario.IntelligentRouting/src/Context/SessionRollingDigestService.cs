@@ -33,7 +33,7 @@ public sealed class SessionRollingDigestService
     /// <summary>
     /// 在本轮对话结束后调度更新（不阻塞主路径）。
     /// </summary>
-    public void EnqueueAfterTurnAsync(
+    public void EnqueueAfterTurn(
         string? userId,
         string? sessionId,
         IReadOnlyList<string>? recentUserLines,

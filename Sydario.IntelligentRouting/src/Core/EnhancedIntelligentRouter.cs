@@ -264,7 +264,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
                         aiMsgs.Add(finalResponse);
                         // The returned task is not awaited, so the digest runs without holding up
                         // the reply, and its failures do not reach the catch below.
-                        digest.EnqueueAfterTurnAsync(input.UserId, input.SessionId, userMsgs, aiMsgs);
+                        digest.EnqueueAfterTurn(input.UserId, input.SessionId, userMsgs, aiMsgs);
                     }
                 }
             }
