@@ -28,7 +28,7 @@ public partial class SystemInternalToolsPane
         // first load show up without pressing refresh.
         IsVisibleChanged += delegate
         {
-            if (base.IsVisible)
+            if (IsVisible)
             {
                 RefreshToolsList();
             }
@@ -59,14 +59,14 @@ public partial class SystemInternalToolsPane
         HostPortsRepairStatusText.Text = "正在检查并修复…";
         try
         {
-            Sydario.App.Services.HostConnectivity.HostConnectivityResult r = await hostGuard.RequestRepairAsync("settings system tools", delegate(string msg)
+            var result = await hostGuard.RequestRepairAsync("settings system tools", delegate(string msg)
             {
                 // Progress messages may arrive off the UI thread, so each is posted to the
                 // dispatcher before it touches the status text.
                 Dispatcher.BeginInvoke(() => HostPortsRepairStatusText.Text = msg);
             });
             // The final result overwrites whatever progress message was shown last.
-            HostPortsRepairStatusText.Text = r.Message;
+            HostPortsRepairStatusText.Text = result.Message;
         }
         catch (Exception ex)
         {
@@ -85,8 +85,7 @@ public partial class SystemInternalToolsPane
     {
         try
         {
-            App app = Application.Current as App;
-            if (!(app == null))
+            if (Application.Current is App app)
             {
                 IToolRegistry toolRegistry = app.Services.GetService<IToolRegistry>();
                 if (toolRegistry == null)
@@ -99,15 +98,15 @@ public partial class SystemInternalToolsPane
                 }
                 // Sorting is by Priority first, then by Name ignoring case; a null Name still
                 // sorts, and the display falls back to the unnamed label.
-                List<ToolListItem> items = toolRegistry.GetAllTools().OrderBy((ITool t) => t.Priority).ThenBy((ITool t) => t.Name, StringComparer.OrdinalIgnoreCase)
-                    .Select(delegate(ITool t)
+                List<ToolListItem> items = toolRegistry.GetAllTools().OrderBy(t => t.Priority).ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
+                    .Select(t =>
                     {
-                        string text = (string.IsNullOrWhiteSpace(t.Name) ? "" : t.Name.Trim());
-                        string text2 = FormatToolDisplayName(text);
+                        string toolName = (string.IsNullOrWhiteSpace(t.Name) ? "" : t.Name.Trim());
+                        string displayName = FormatToolDisplayName(toolName);
                         return new ToolListItem
                         {
-                            DisplayName = text2,
-                            ToolTip = ((string.IsNullOrEmpty(text) || string.Equals(text2, text, StringComparison.Ordinal)) ? text2 : (text2 + "（" + text + "）")),
+                            DisplayName = displayName,
+                            ToolTip = ((string.IsNullOrEmpty(toolName) || string.Equals(displayName, toolName, StringComparison.Ordinal)) ? displayName : (displayName + "（" + toolName + "）")),
                             CategoryLabel = FormatToolCategory(t.Category),
                             AvailabilityLabel = (t.IsAvailable ? "可用" : "不可用"),
                             AvailabilityBrush = (t.IsAvailable ? new SolidColorBrush(Color.FromRgb(40, 167, 69)) : new SolidColorBrush(Color.FromRgb(153, 153, 153)))
@@ -122,7 +121,7 @@ public partial class SystemInternalToolsPane
         }
         catch (Exception ex)
         {
-            StartupLogger.LogError(ex, "加载系统内部工具列表失败", Array.Empty<object>());
+            StartupLogger.LogError(ex, "加载系统内部工具列表失败");
             // On failure the old ItemsSource is left in place, so stale rows may show under the
             // error text.
             EmptyText.Text = "加载失败: " + ex.Message;

@@ -803,7 +803,7 @@ public class MemoryPostgreSQLStorage : IMemoryStorage
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "映射MemoryItem时发生异常", Array.Empty<object>());
+            _logger.LogError(ex, "映射MemoryItem时发生异常");
             throw;
         }
     }

@@ -290,7 +290,7 @@ public class MemoryRetrievalTool : ITool
                 if (memoryResults.Count == 0)
                 {
                     // 无任何向量候选，执行文本回退查询
-                    _logger.LogWarning("向量检索有效结果为0，触发PostgreSQL文本回退", Array.Empty<object>());
+                    _logger.LogWarning("向量检索有效结果为0，触发PostgreSQL文本回退");
                     // The fallback query sets no SessionId, Types, UseCache or TTL override, so
                     // session_id, memory_type, use_cache and ttl_seconds do not reach it.
                     var fallbackQuery = new MemoryQuery { UserId = userId, Keyword = query, MaxResults = maxCount };
@@ -467,7 +467,7 @@ public class MemoryRetrievalTool : ITool
             {
                 // An empty result is reported as Success = true with ErrorMessage
                 // "no_memory_found". Callers must check Data or count, not just Success.
-                _logger.LogWarning("记忆检索无有效结果，返回 no_memory_found（软结果）", Array.Empty<object>());
+                _logger.LogWarning("记忆检索无有效结果，返回 no_memory_found（软结果）");
                 return new ToolResult
                 {
                     ToolName = Name,
@@ -509,7 +509,7 @@ public class MemoryRetrievalTool : ITool
         {
             // On an exception, Data is still an empty array, so consumers can read Length without
             // a null check. raw_error carries the exception message.
-            _logger.LogError(ex, "记忆检索工具执行失败，返回 no_memory_found 标记", Array.Empty<object>());
+            _logger.LogError(ex, "记忆检索工具执行失败，返回 no_memory_found 标记");
             return new ToolResult
             {
                 ToolName = Name,
