@@ -31,8 +31,6 @@ public enum DialogueMessageKind
 public enum BargeInAction
 {
     Inject,
-    Merge,
-    Interrupt,
     CancelActive,
     SpawnParallel
 }

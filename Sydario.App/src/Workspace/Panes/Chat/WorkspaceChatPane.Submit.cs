@@ -155,7 +155,7 @@ public partial class WorkspaceChatPane : UserControl
             if (orchestrator.HasActiveIntent(sessionKey))
             {
                 var decision = orchestrator.Adjudicate(sessionKey, message, false);
-                if (decision.Action == BargeInAction.Merge)
+                if (decision.Action == BargeInAction.Inject)
                 {
                     // When injection fails, control falls through to BeginIntent and the message
                     // is routed as a new turn.
@@ -170,7 +170,7 @@ public partial class WorkspaceChatPane : UserControl
                         return;
                     }
                 }
-                else if (decision.Action == BargeInAction.Interrupt)
+                else if (decision.Action == BargeInAction.CancelActive)
                 {
                     // An interrupt cancels the active intent before BeginIntent, so the new intent
                     // does not run alongside the old one.
