@@ -767,7 +767,7 @@ internal sealed class ContainerLifecycleManager : IContainerLifecycleManager
                 var wslPath = ConvertWindowsPathToWslPath(volume.Key);
 
                 // 添加卷映射
-                command += $" -v {wslPath}:{volume.Value}";
+                command += $" -v \"{wslPath}:{volume.Value}\"";
             }
         }
 

@@ -29,7 +29,7 @@ internal sealed class ContainerdServiceManager
 
             // 先检查 containerd 是否已存在
             var (containerdExists, _, _) = await _wslCommandExecutor.ExecuteWSLCommandAsync(
-                $"test -f {_options.ContainerdPath}", logCallback);
+                $"test -f '{_options.ContainerdPath}'", logCallback);
 
             if (!containerdExists)
             {
@@ -63,7 +63,7 @@ internal sealed class ContainerdServiceManager
             // sed strips a trailing carriage return from each line so a script saved with Windows
             // line endings still runs under sh. The tools directory is exported in the same shell
             // so the script can see it.
-            string startCmd = $"export WSL_CONTAINERD_TOOLS_DIR={toolsDir} && sed 's/\\r$//' {startScript} | sh";
+            string startCmd = $"export WSL_CONTAINERD_TOOLS_DIR='{toolsDir}' && sed 's/\\r$//' '{startScript}' | sh";
             var (success, output, error) = await _wslCommandExecutor.ExecuteWSLCommandAsync(startCmd, logCallback);
 
             if (success)
@@ -80,7 +80,7 @@ internal sealed class ContainerdServiceManager
             string fixScript = _options.FixScriptPath;
 
             var (fixSuccess, _, _) = await _wslCommandExecutor.ExecuteWSLCommandAsync(
-                $"export WSL_CONTAINERD_TOOLS_DIR={toolsDir} && sed 's/\\r$//' {fixScript} | sh", logCallback);
+                $"export WSL_CONTAINERD_TOOLS_DIR='{toolsDir}' && sed 's/\\r$//' '{fixScript}' | sh", logCallback);
 
             // The start script is retried only when the fix script succeeds, and only once; any
             // other path ends in false.
@@ -141,7 +141,7 @@ internal sealed class ContainerdServiceManager
 
             // 检查 ctr 命令是否可用
             var (ctrSuccess, ctrOutput, _) = await _wslCommandExecutor.ExecuteWSLCommandAsync(
-                $"{_options.CtrPath} version", logCallback);
+                $"'{_options.CtrPath}' version", logCallback);
 
             // A running process is not enough; ctr must answer and print "Version" before the
             // service counts as healthy.

@@ -43,7 +43,7 @@ namespace WslContainerd.Net
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = "wsl.exe",
-                    Arguments = $"--distribution {_options.WslDistributionName} --user root --exec sh -c \"{_options.CtrPath} {arguments}\"",
+                    Arguments = $"--distribution {_options.WslDistributionName} --user root --exec sh -c \"'{_options.CtrPath}' {arguments}\"",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

@@ -37,7 +37,7 @@ namespace WslContainerd.Net
                 var processInfo = new ProcessStartInfo
                 {
                     FileName = "wsl",
-                    Arguments = $"--distribution {_options.WslDistributionName} --user root --exec {_options.NerdctlPath} {arguments}",
+                    Arguments = $"--distribution {_options.WslDistributionName} --user root --exec \"{_options.NerdctlPath}\" {arguments}",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

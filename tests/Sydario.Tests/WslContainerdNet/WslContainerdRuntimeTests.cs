@@ -58,7 +58,7 @@ public sealed class WslContainerdRuntimeTests(WslRuntimeFixture fx) : IClassFixt
         var name = "sydario-pg-" + Guid.NewGuid().ToString("N")[..6];
         var ports = new Dictionary<string, string> { ["15432"] = "5432" };
         var env = new Dictionary<string, string> { ["POSTGRES_PASSWORD"] = "change me" };
-        var volumes = new Dictionary<string, string> { [Path.Combine(fx.Dir, "pgdata")] = "/var/lib/postgresql/data" };
+        var volumes = new Dictionary<string, string> { [Path.Combine(fx.Dir, "pg data")] = "/var/lib/postgresql/data" };
 
         Assert.True(await Runtime.RunContainerAsync("sydario/postgres:15", name, ports, env, volumes, fx.Log.Add));
         Assert.True(await Runtime.IsContainerRunningAsync(name));

@@ -18,13 +18,15 @@ public sealed class WslRuntimeFixture : IDisposable
     public string Dir { get; } = Directory.CreateTempSubdirectory("sydario-wsl-").FullName;
     private string Distro { get; } = "sydario-test-" + Guid.NewGuid().ToString("N")[..8];
     public string ImageTar => Path.Combine(Dir, "postgres-15.tar");
-    public string HelperPath => Path.Combine(Dir, "app", "Sydario.ElevationHelper.exe");
+    public string HelperPath => Path.Combine(AppDir, "Sydario.ElevationHelper.exe");
+    // The program folder has a space in its path, as under Program Files.
+    private string AppDir => Path.Combine(Dir, "Program Files", "Sydario");
     public List<string> Log { get; } = new();
     public IWslContainerdRuntime Runtime { get; }
 
     public WslRuntimeFixture()
     {
-        var app = Path.Combine(Dir, "app");
+        var app = AppDir;
         var tools = Directory.CreateDirectory(Path.Combine(app, "tools", "linux", "bin")).FullName;
         foreach (var tool in new[] { "nerdctl", "ctr", "containerd" })
             File.WriteAllText(Path.Combine(tools, tool), "");
