@@ -111,12 +111,15 @@ public sealed class LocalTtsService : IDisposable
             /* ignore */
         }
 
+        // The process leaves the field before it is killed, so the call that started it sees that
+        // it is no longer current as soon as it wakes.
+        var process = Interlocked.Exchange(ref _piperProcess, null);
         try
         {
-            if (_piperProcess is { HasExited: false })
+            if (process is { HasExited: false })
             {
                 // The whole process tree is killed so piper's child processes do not linger.
-                _piperProcess.Kill(entireProcessTree: true);
+                process.Kill(entireProcessTree: true);
             }
         }
         catch
@@ -125,8 +128,7 @@ public sealed class LocalTtsService : IDisposable
         }
         finally
         {
-            _piperProcess?.Dispose();
-            _piperProcess = null;
+            process?.Dispose();
         }
 
         if (_sapiAvailable && _synthesizer is not null && _synthType is not null)
