@@ -454,7 +454,7 @@ namespace WslContainerd.PostgreSQL
         /// nerdctl exec 前缀：以容器内的超级用户密码执行
         /// </summary>
         private string ContainerExecPrefix(bool interactive)
-            => $"{_containerRuntime.NerdctlPath} exec {(interactive ? "-i " : "")}-e PGPASSWORD={ShellQuote(_options.DefaultPassword)} {_options.ContainerName}";
+            => $"{ShellQuote(_containerRuntime.NerdctlPath)} exec {(interactive ? "-i " : "")}-e PGPASSWORD={ShellQuote(_options.DefaultPassword)} {_options.ContainerName}";
 
         private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
