@@ -511,7 +511,9 @@ internal sealed class ContainerImageManager : IContainerImageManager
             {
                 var repository = parts[0];
                 var tag = parts[1];
-                var size = parts[2];
+                // Columns are set apart by runs of spaces; SIZE (the sixth) holds a space itself.
+                var columns = System.Text.RegularExpressions.Regex.Split(line, @"\s{2,}|\t");
+                var size = columns.Length > 5 ? columns[5] : "";
                 return new ImageInfo
                 {
                     Id = parts.Length > 2 ? parts[2] : "",

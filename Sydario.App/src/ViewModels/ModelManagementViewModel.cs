@@ -191,10 +191,11 @@ namespace Sydario.App.ViewModels
         /// </summary>
         public async Task SearchModelsAsync(string searchText)
         {
-            await _modelOperationsService.SearchModelsAsync(searchText, message =>
+            var results = await _modelOperationsService.SearchModelsAsync(searchText, message =>
             {
                 _logger.AddLog(message);
             });
+            _logger.AddLog($"搜索结果: {string.Join(", ", results)}");
         }
 
         /// <summary>

@@ -134,10 +134,14 @@ public class RouterInterruptManager
     /// <summary>
     /// 任务完成
     /// </summary>
-    public void CompleteTask(string sessionKey, bool success)
+    public void CompleteTask(string sessionKey, bool success, CancellationTokenSource? taskSource = null)
     {
         // Only tracked tasks are logged; calling this twice or for an unknown key does nothing.
-        if (_activeTasks.TryRemove(sessionKey, out var task))
+        // Given the source StartTask returned, only that task's entry is removed, so a task
+        // started since for the same session stays tracked.
+        if (_activeTasks.TryGetValue(sessionKey, out var task)
+            && (taskSource is null || ReferenceEquals(task.CancellationSource, taskSource))
+            && _activeTasks.TryRemove(KeyValuePair.Create(sessionKey, task)))
         {
             task.Status = success ? TaskStatus.Completed : TaskStatus.Failed;
             task.EndTime = DateTime.UtcNow;

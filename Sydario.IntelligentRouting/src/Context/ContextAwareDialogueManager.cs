@@ -14,6 +14,7 @@ using Sydario.IntelligentRouting.Core.Models;
 using Sydario.IntelligentRouting.Memory;
 using Sydario.IntelligentRouting.Tools;
 using Sydario.PostgreSQL;
+using Sydario.PostgreSQL.Models;
 
 namespace Sydario.IntelligentRouting.Context
 {
@@ -254,6 +255,31 @@ namespace Sydario.IntelligentRouting.Context
                         // Returns a copy so callers can't change the cached list outside the lock.
                         return new List<ConversationTurn>(_conversationHistoryCache[sessionKey]);
                     }
+                }
+
+                // Turns written to conversation_messages (PostgreSQL configured) are read back from
+                // there, pairing the user and AI messages of each turn id.
+                if (_pgService != null && Guid.TryParse(sessionKey.Split(':')[1], out var conversationGuid))
+                {
+                    var messages = await _pgService.GetConversationMessagesAsync(conversationGuid, 40, cancellationToken);
+                    var storedTurns = messages.GroupBy(m => m.TurnId)
+                        .Where(g => g.Any(m => m.Role == MessageRole.User) && g.Any(m => m.Role == MessageRole.Assistant))
+                        .Select(g => new ConversationTurn
+                        {
+                            TurnId = g.Key,
+                            UserInput = g.First(m => m.Role == MessageRole.User).Content,
+                            UserTimestamp = g.First(m => m.Role == MessageRole.User).CreatedAt,
+                            AssistantResponse = g.First(m => m.Role == MessageRole.Assistant).Content,
+                            AssistantTimestamp = g.First(m => m.Role == MessageRole.Assistant).CreatedAt,
+                            Importance = (g.First().Importance ?? 1) / 3f
+                        })
+                        .OrderBy(t => t.UserTimestamp)
+                        .ToList();
+                    lock (_lockObject)
+                    {
+                        _conversationHistoryCache[sessionKey] = storedTurns;
+                    }
+                    return storedTurns;
                 }
 
                 // 从memory_retrieval工具检索

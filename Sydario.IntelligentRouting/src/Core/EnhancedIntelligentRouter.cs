@@ -105,6 +105,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
         // 确保工具已初始化（在工具准备好之前不处理消息）
         await EnsureToolsInitializedAsync(cancellationToken);
 
+        CancellationTokenSource? taskCts = null;
         try
         {
             // 1. 基础验证
@@ -149,7 +150,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
             }
 
             // 4. Start a tracked task for this session
-            var taskCts = _interruptManager.StartTask(sessionKey, input);
+            taskCts = _interruptManager.StartTask(sessionKey, input);
             // The linked token fires on either caller cancellation or an interrupt of this
             // session's task. Every downstream async call receives this token, not the caller's.
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, taskCts.Token);
@@ -279,7 +280,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
             // so that fast-path latency and reflex-hit counts agree.
             var isFastPath = agentResponse.Source is "reflex" or "reflex_template" or "habit_step";
             _metrics.RecordRequest(sessionKey, stopwatch.ElapsedMilliseconds, true, 0, isFastPath);
-            _interruptManager.CompleteTask(sessionKey, true);
+            _interruptManager.CompleteTask(sessionKey, true, taskCts);
 
             RecordGrowthFromAgentSource(agentResponse.Source);
 
@@ -370,7 +371,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
             _logger.LogWarning("处理被用户取消");
             // The task is marked incomplete and the exception is rethrown. No request metric is
             // recorded for cancelled turns.
-            _interruptManager.CompleteTask(sessionKey, false);
+            _interruptManager.CompleteTask(sessionKey, false, taskCts);
             throw;
         }
         catch (Exception ex)
@@ -378,7 +379,7 @@ public class EnhancedIntelligentRouter : IIntelligentRouter
             _logger.LogError(ex, "处理用户输入失败");
             stopwatch.Stop();
             _metrics.RecordRequest(sessionKey, stopwatch.ElapsedMilliseconds, false, 0, false);
-            _interruptManager.CompleteTask(sessionKey, false);
+            _interruptManager.CompleteTask(sessionKey, false, taskCts);
             return CreateErrorResult(input, ex);
         }
     }

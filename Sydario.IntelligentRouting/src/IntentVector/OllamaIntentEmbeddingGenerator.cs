@@ -68,7 +68,7 @@ public sealed class OllamaIntentEmbeddingGenerator : IIntentEmbeddingGenerator
         {
             vec = await _ollama.EmbedAsync(ModelId, text, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             MarkUnavailable(ex.Message);
             return null;

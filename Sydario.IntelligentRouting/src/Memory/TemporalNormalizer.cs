@@ -37,40 +37,40 @@ public sealed class TemporalNormalizer : ITemporalNormalizer
         if (TomorrowRegex.IsMatch(normalized))
         {
             var date = reference.Date.AddDays(1);
+            times[TomorrowRegex.Match(normalized).Value] = date;
             normalized = TomorrowRegex.Replace(normalized, date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-            times["event_time"] = date;
         }
 
         // 后天
         if (AfterTomorrowRegex.IsMatch(normalized))
         {
             var date = reference.Date.AddDays(2);
+            times[AfterTomorrowRegex.Match(normalized).Value] = date;
             normalized = AfterTomorrowRegex.Replace(normalized, date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-            times["event_time"] = date;
         }
 
         // 昨天
         if (YesterdayRegex.IsMatch(normalized))
         {
             var date = reference.Date.AddDays(-1);
+            times[YesterdayRegex.Match(normalized).Value] = date;
             normalized = YesterdayRegex.Replace(normalized, date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-            times["event_time"] = date;
         }
 
         // 前天
         if (BeforeYesterdayRegex.IsMatch(normalized))
         {
             var date = reference.Date.AddDays(-2);
+            times[BeforeYesterdayRegex.Match(normalized).Value] = date;
             normalized = BeforeYesterdayRegex.Replace(normalized, date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-            times["event_time"] = date;
         }
 
         // 今天
         if (TodayRegex.IsMatch(normalized))
         {
             var date = reference.Date;
+            times[TodayRegex.Match(normalized).Value] = date;
             normalized = TodayRegex.Replace(normalized, date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-            times["event_time"] = date;
         }
 
         // 下周X
@@ -81,7 +81,7 @@ public sealed class TemporalNormalizer : ITemporalNormalizer
             // 2024-03-10 下周一 is 2024-03-11.
             var nextMonday = StartOfWeek(reference.Date).AddDays(7);
             var date = NextOrSame(nextMonday, day);
-            times["event_time"] = date;
+            times[m.Value] = date;
             return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         });
 
@@ -93,12 +93,13 @@ public sealed class TemporalNormalizer : ITemporalNormalizer
             // 本周X can resolve to a day already past, e.g. 本周一 asked on Wednesday gives that week's
             // Monday.
             var date = NextOrSame(monday, day);
-            times["event_time"] = date;
+            times[m.Value] = date;
             return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         });
 
         // 绝对日期：10/3 或 2026-10-3
-        foreach (Match match in SpecificDateRegex.Matches(normalized))
+        // Read from the original text, so the dates written in above are not counted again.
+        foreach (Match match in SpecificDateRegex.Matches(text))
         {
             if (match.Success)
             {
@@ -116,12 +117,11 @@ public sealed class TemporalNormalizer : ITemporalNormalizer
                 }
                 catch
                 {
-                    // Invalid dates such as 2/30 are skipped and leave earlier event_time values
-                    // untouched.
+                    // Invalid dates such as 2/30 are skipped.
                     continue;
                 }
 
-                times["event_time"] = date;
+                times[match.Value] = date;
             }
         }
 

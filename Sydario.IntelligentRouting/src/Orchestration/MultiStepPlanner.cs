@@ -85,8 +85,8 @@ namespace Sydario.IntelligentRouting.Orchestration
 
                     // Act: 执行动作
                     var observation = await ExecuteActionAsync(action, context, cancellationToken);
-                    // Failed tool calls still produce an observation. Exceptions inside
-                    // ExecuteActionAsync never reach this loop.
+                    // Failed tool calls still produce an observation. Only the caller's
+                    // cancellation leaves ExecuteActionAsync as an exception.
                     context.Observations.Add(observation);
 
                     // Observe: 观察结果并决定是否继续
@@ -232,10 +232,10 @@ namespace Sydario.IntelligentRouting.Orchestration
                     ErrorMessage = $"不支持的动作类型: {action.ActionType}"
                 };
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
-                // Any exception from the tool, cancellation included, becomes a failed observation
-                // instead of ending the run.
+                // Any exception from the tool becomes a failed observation instead of ending the
+                // run; the caller's cancellation ends the run as a failure.
                 sw.Stop();
                 _logger.LogError(ex, "执行动作失败: {0}", action.ToolName ?? "unknown");
                 return new OrchestrationObservation

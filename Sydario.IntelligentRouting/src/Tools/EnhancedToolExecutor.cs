@@ -237,7 +237,8 @@ namespace Sydario.IntelligentRouting.Tools
             // 分析工具依赖关系，识别可以并行执行的工具
             var executionBatches = AnalyzeDependencies(toolCalls);
 
-            // Results are appended in batch order, which need not match the order of toolCalls.
+            // Results are appended in batch order, which is the order of toolCalls while no call
+            // has dependencies.
             var allResults = new List<ToolResult>();
 
             // 按批次并行执行
@@ -415,14 +416,16 @@ namespace Sydario.IntelligentRouting.Tools
                     // 记录最后一次异常（从结果中创建异常）
                     lastException = new Exception(result.ErrorMessage);
                 }
-                catch (Exception ex) when (IsRetryableException(ex, retryPolicy) && attempt < retryPolicy.MaxRetryAttempts)
+                catch (Exception ex) when (IsRetryableException(ex, retryPolicy) && attempt < retryPolicy.MaxRetryAttempts
+                    && !cancellationToken.IsCancellationRequested)
                 {
                     // The when filter lets a retryable exception on the final attempt fall through
-                    // to the catch below, which returns an error result.
+                    // to the catch below, which returns an error result. The caller's own
+                    // cancellation passes both catches and reaches ExecuteToolAsync.
                     lastException = ex;
                     _logger.LogWarning("工具 {0} 第 {1} 次执行失败，准备重试: {2}", toolName, attempt + 1, ex.Message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     // 不可重试的异常，直接返回错误结果
                     return CreateErrorResult(toolName, ex.Message);
@@ -465,10 +468,10 @@ namespace Sydario.IntelligentRouting.Tools
                 {
                     var toolCall = remaining[i];
                     // GetToolDependencies currently returns nothing, so every call lands in the
-                    // first batch.
+                    // first batch. Inserting at the front keeps the batch in the given order.
                     if (GetToolDependencies(toolCall).All(dep => completed.Contains(dep)))
                     {
-                        currentBatch.Add(toolCall);
+                        currentBatch.Insert(0, toolCall);
                         remaining.RemoveAt(i);
                     }
                 }

@@ -78,8 +78,18 @@ public class CacheManager : ICacheManager
     {
         try
         {
-            _memoryCache.Remove(key);
-            RecordCacheRemove(key);
+            // Set and GetAsync store under "{prefix}:{type}:{key}", so the entry of every type
+            // kept for this key is removed.
+            var prefix = _configuration.KeyPrefix + ":";
+            var cacheKeys = _memoryCache is MemoryCache memoryCache
+                ? memoryCache.Keys.OfType<string>()
+                    .Where(k => k.StartsWith(prefix) && k[prefix.Length..].Split(':', 2) is [_, var rest] && rest == key).ToList()
+                : [key];
+            foreach (var cacheKey in cacheKeys)
+            {
+                _memoryCache.Remove(cacheKey);
+                RecordCacheRemove(cacheKey);
+            }
         }
         catch (Exception ex)
         {
@@ -187,13 +197,17 @@ public class CacheManager : ICacheManager
 
     private void UpdateStatistics(string key, Action<CacheStatistics> updateAction)
     {
-        if (!_statistics.TryGetValue(key, out var stats))
+        // Warmup runs its factories at once, so several threads may record here together.
+        lock (_statistics)
         {
-            stats = new CacheStatistics();
-            _statistics[key] = stats;
-        }
+            if (!_statistics.TryGetValue(key, out var stats))
+            {
+                stats = new CacheStatistics();
+                _statistics[key] = stats;
+            }
 
-        updateAction(stats);
+            updateAction(stats);
+        }
     }
 }
 

@@ -8,6 +8,7 @@ using System.Threading;
 
 using Sydario.Logging.Interfaces;
 using Sydario.Logging.Models;
+using Sydario.Logging.Utils;
 
 namespace Sydario.Logging.Handlers
 {
@@ -261,9 +262,10 @@ namespace Sydario.Logging.Handlers
 
         private string ExportToJson(List<LogEntry> logs)
         {
-            return JsonSerializer.Serialize(logs, new JsonSerializerOptions
+            return JsonSerializer.Serialize(logs.Cast<object>(), new JsonSerializerOptions
             {
-                WriteIndented = true
+                WriteIndented = true,
+                Converters = { new ExceptionJsonConverter() }
             });
         }
 

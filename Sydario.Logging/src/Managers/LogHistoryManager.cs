@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Sydario.Logging.Interfaces;
 using Sydario.Logging.Models;
+using Sydario.Logging.Utils;
 
 namespace Sydario.Logging.Managers;
 
@@ -214,9 +215,11 @@ public class LogHistoryManager
     /// <returns>JSON字符串</returns>
     private string ExportToJson()
     {
-        return JsonSerializer.Serialize(_filteredLogs, new JsonSerializerOptions
+        // Entries are written as objects, so a derived entry keeps its own fields.
+        return JsonSerializer.Serialize(_filteredLogs.Cast<object>(), new JsonSerializerOptions
         {
-            WriteIndented = true
+            WriteIndented = true,
+            Converters = { new ExceptionJsonConverter() }
         });
     }
 

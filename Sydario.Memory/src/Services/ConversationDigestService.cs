@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
 using Sydario.IntelligentRouting.SystemClock;
 using Sydario.Memory.Models;
@@ -97,7 +98,7 @@ public sealed class ConversationDigestService : IConversationDigestService
     }
 
     /// <summary>
-    /// 聚合用户消息并写入一条摘要记忆（ID 为新生成的 GUID）。
+    /// 聚合用户消息并写入一条摘要记忆（ID 由用户、周期类型与起始日算出，重跑时替换同一周期的摘要）。
     /// </summary>
     private async Task<int> UpsertDigestAsync(
         string userId,
@@ -141,11 +142,12 @@ public sealed class ConversationDigestService : IConversationDigestService
             digest.Append("- ").AppendLine(t);
         }
 
-        // Every run makes a new GUID, so running again over the same range stores another copy
-        // instead of replacing the old one.
+        // The id is derived from user, period kind and start, so running again over the same range
+        // replaces that period's digest instead of storing another copy.
         var item = new MemoryItem
         {
-            Id = Guid.NewGuid().ToString(),
+            Id = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(
+                $"{userId}|{periodKind}|{periodStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}"))).ToString(),
             UserId = userId,
             Content = digest.ToString(),
             Type = MemoryType.Episodic,
@@ -164,6 +166,7 @@ public sealed class ConversationDigestService : IConversationDigestService
             }
         };
 
+        await _memoryManager.DeleteMemoryAsync(item.Id, cancellationToken).ConfigureAwait(false);
         await _memoryManager.StoreMemoryAsync(item, cancellationToken).ConfigureAwait(false);
         return 1;
     }

@@ -348,10 +348,10 @@ namespace Sydario.ModelManagement.Services
             {
                 // Reached only by failures before or outside the inner try, such as a missing
                 // configuration or a duplicate download; these are rethrown, unlike the failures
-                // handled inside.
+                // handled inside. A download still running keeps its status.
                 lock (_lockObject)
                 {
-                    if (_downloadStatuses.TryGetValue(modelName, out var status))
+                    if (_downloadStatuses.TryGetValue(modelName, out var status) && status.State != DownloadState.Downloading)
                     {
                         status.State = DownloadState.Failed;
                         status.ErrorMessage = ex.Message;
@@ -734,8 +734,11 @@ namespace Sydario.ModelManagement.Services
             try
             {
                 // The delete result is ignored; a delete that finds nothing still lets the
-                // re-download go ahead, but a delete exception aborts the repair.
+                // re-download go ahead, but a delete exception aborts the repair. The delete also
+                // removes the saved configuration, so it is saved again for the download to find.
+                var config = await FindConfigurationByDisplayNameAsync(modelName);
                 await DeleteModelAsync(modelName);
+                if (config != null) await _configurationService.SaveConfigurationAsync(config);
                 return await DownloadModelAsync(modelName, progress, cancellationToken);
             }
             catch (Exception ex)

@@ -6,9 +6,9 @@ namespace Sydario.ModelTraining.Personal;
 public interface IPersonalArtifactStore
 {
     /// <summary>
-    /// 确保数据集记录存在
+    /// 确保数据集记录存在，返回该名称所存的数据集 id
     /// </summary>
-    Task EnsureDatasetAsync(Guid datasetId, string name, int sampleCount, CancellationToken ct = default);
+    Task<Guid> EnsureDatasetAsync(Guid datasetId, string name, int sampleCount, CancellationToken ct = default);
 
     /// <summary>
     /// 新增训练任务

@@ -23,12 +23,11 @@ public sealed class LiveConversationCorpusSource : ITrainingCorpusSource
         CorpusLoadOptions options,
         CancellationToken cancellationToken = default)
     {
-        // Fetched with onlyCorrect true, so the IncludeIncorrectFeedback check below can
-        // only drop rows, never add incorrect ones. The limit is at least 1 even when MaxRecords
-        // is zero or negative.
+        // Incorrect rows are fetched only when IncludeIncorrectFeedback asks for them. The limit
+        // is at least 1 even when MaxRecords is zero or negative.
         RoutingFeedbackData[] rows = await _persistence.GetRoutingFeedbackForTrainingAsync(
             userId,
-            onlyCorrect: true,
+            onlyCorrect: !options.IncludeIncorrectFeedback,
             limit: Math.Max(1, options.MaxRecords),
             cancellationToken);
 

@@ -19,11 +19,11 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
         _logger = logger;
     }
 
-    public async Task EnsureDatasetAsync(Guid datasetId, string name, int sampleCount, CancellationToken ct = default)
+    public async Task<Guid> EnsureDatasetAsync(Guid datasetId, string name, int sampleCount, CancellationToken ct = default)
     {
         // Upsert keyed on the name column: if a dataset with this name exists, its original id is
-        // kept and only the sample count and timestamp change, so the row's id can differ from
-        // datasetId.
+        // kept and only the sample count and timestamp change, so the stored id is read back and
+        // returned.
         const string sql = @"
             INSERT INTO datasets (id, name, description, task_type, source, sample_count, created_at, updated_at)
             VALUES (@Id, @Name, @Description, 'chat', 'user_personal', @SampleCount, NOW(), NOW())
@@ -35,6 +35,7 @@ public sealed class PersonalArtifactStore : IPersonalArtifactStore
             Description = "personal lora dataset",
             SampleCount = sampleCount
         });
+        return await _pg.ExecuteScalarAsync<Guid>("sydario", "SELECT id FROM datasets WHERE name = @Name", new { Name = name });
     }
 
     public async Task InsertJobAsync(PersonalTrainingJob job, Guid datasetId, CancellationToken ct = default)

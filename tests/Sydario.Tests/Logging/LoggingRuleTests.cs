@@ -1,3 +1,4 @@
+using Sydario.Logging.Managers;
 using Sydario.Logging.Models;
 using Sydario.Logging.Services;
 using Sydario.Logging.Utils;
@@ -30,5 +31,22 @@ public class LoggingRuleTests
         logging.LogError("e");
 
         Assert.Equal(kept, logging.GetLogHistory().Count);
+    }
+
+    [Fact]
+    public void Json_export_writes_thrown_exceptions_and_health_check_fields()
+    {
+        using var logging = new LoggingService(new LoggingConfiguration { GlobalMinimumLevel = LogLevel.Debug });
+        try { throw new InvalidOperationException("disk full"); }
+        catch (Exception ex) { logging.LogError(ex, "save failed"); }
+        logging.LogHealthCheck("postgres", "tcp", true, TimeSpan.FromMilliseconds(5));
+        var file = Path.GetTempFileName();
+
+        Assert.True(new LogHistoryManager(logging).ExportLogs(file, "json"));
+
+        var json = File.ReadAllText(file);
+        Assert.Contains("InvalidOperationException: disk full", json);
+        Assert.Contains("\"ServiceName\": \"postgres\"", json);
+        File.Delete(file);
     }
 }

@@ -160,6 +160,9 @@ public sealed class MemoryJobTests : IClassFixture<PostgreSQLFixture>, IDisposab
 
         Assert.Equal(2, written); // today's and this week's
         Assert.Equal(2, (await Manager.RetrieveMemoriesAsync(new MemoryQuery { UserId = _host.User, Keyword = "摘要" })).Length);
+        // A second run over the same days replaces those digests.
+        Assert.Equal(2, await _host.Get<IConversationDigestService>().BuildDigestsForUserAsync(_host.User));
+        Assert.Equal(2, (await Manager.RetrieveMemoriesAsync(new MemoryQuery { UserId = _host.User, Keyword = "摘要", MaxResults = 30 })).Length);
         var preview = await _host.Get<ILatestDigestLookup>().GetLatestDigestPreviewAsync(_host.User);
         Assert.NotNull(preview);
         Assert.Matches("^(日|周)摘要 ", preview);

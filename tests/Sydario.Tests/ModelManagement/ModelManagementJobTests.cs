@@ -55,7 +55,12 @@ public sealed class ModelManagementJobTests
         {
             var reports = new List<DownloadProgressInfo>();
             var started = DateTime.UtcNow;
-            Assert.True(await management.DownloadModelAsync(model, new InlineProgress<DownloadProgressInfo>(reports.Add)));
+            var download = management.DownloadModelAsync(model, new InlineProgress<DownloadProgressInfo>(reports.Add));
+            // A second request while it runs is refused and leaves the running download's status as it is.
+            while ((await management.GetDownloadStatusAsync(model))?.State != DownloadState.Downloading && !download.IsCompleted) await Task.Delay(1);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => management.DownloadModelAsync(model));
+            Assert.Equal(DownloadState.Downloading, (await management.GetDownloadStatusAsync(model)).State);
+            Assert.True(await download);
             Assert.NotEmpty(reports);
             var status = await management.GetDownloadStatusAsync(model);
             Assert.Equal((DownloadState.Completed, 100), (status.State, status.Progress));
@@ -74,6 +79,8 @@ public sealed class ModelManagementJobTests
 
             Assert.True(await management.VerifyModelIntegrityAsync(model));
             Assert.Equal(ModelIntegrityStatus.Verified, (await management.GetModelAsync(model))!.IntegrityStatus);
+            Assert.True(await management.RepairModelAsync(model));
+            Assert.True(await host.Get<IOllamaService>().IsModelDownloadedAsync(model));
 
             Assert.True(await management.DeleteModelAsync(model));
             Assert.False(await host.Get<IOllamaService>().IsModelDownloadedAsync(model));

@@ -109,4 +109,20 @@ public class ModelTrainingRuleTests(PostgreSQLFixture pg) : IClassFixture<Postgr
         Assert.True(gate.Allowed);
         Assert.Null(gate.TotalVramGb);
     }
+
+    [Fact]
+    public async Task PersonalSamples_KeepIncorrectFeedback_AndADatasetNameUsedAgainKeepsItsFirstId()
+    {
+        using var host = new ModelTrainingTestHost(pg);
+        var persistence = host.Get<TrainingPersistenceService>();
+        await persistence.SaveRoutingFeedbackAsync(host.UserId, "will it rain tomorrow", "ok", "{\"next_action\":\"weather_lookup\"}", isCorrect: true);
+        await persistence.SaveRoutingFeedbackAsync(host.UserId, "what did I note", "ok", "{\"next_action\":\"weather_lookup\"}", isCorrect: false);
+
+        Assert.Equal(2, await host.Get<IPersonalLoraTrainingService>().CountPendingSamplesAsync(host.UserId, continueFromParent: false));
+
+        var store = host.Get<IPersonalArtifactStore>();
+        var name = "personal-" + host.UserId + "-router";
+        var first = await store.EnsureDatasetAsync(Guid.NewGuid(), name, 1);
+        Assert.Equal(first, await store.EnsureDatasetAsync(Guid.NewGuid(), name, 2));
+    }
 }

@@ -1,6 +1,11 @@
+using Microsoft.Extensions.Caching.Memory;
 using Sydario.IntelligentRouting.Brain;
+using Sydario.IntelligentRouting.Concurrency;
+using Sydario.IntelligentRouting.Core.Models;
+using Sydario.IntelligentRouting.Memory;
 using Sydario.IntelligentRouting.Profile;
 using Sydario.IntelligentRouting.Shell;
+using Sydario.IntelligentRouting.Utils;
 using Xunit;
 
 namespace Sydario.Tests.Routing;
@@ -65,5 +70,44 @@ public sealed class RoutingRuleTests
         Assert.False(await gate.CanAutoPublishAsync("identity.agent_name", 0.99));
         Assert.False(await gate.CanAutoPublishAsync("style.reply", 0.5));
         Assert.True(await gate.CanAutoPublishAsync("style.reply", 0.9));
+    }
+
+    [Fact]
+    public async Task Each_time_expression_keeps_its_own_date()
+    {
+        var result = await new TemporalNormalizer().NormalizeAsync("明天交报告，下周三开会", new DateTime(2026, 3, 5, 9, 30, 0));
+
+        Assert.Equal("2026-03-06交报告，2026-03-11开会", result.NormalizedText);
+        Assert.Equal(2, result.AbsoluteTimes.Count);
+        Assert.Equal(new DateTime(2026, 3, 6), result.AbsoluteTimes["明天"]);
+        Assert.Equal(new DateTime(2026, 3, 11), result.AbsoluteTimes["下周三"]);
+    }
+
+    [Fact]
+    public async Task A_cancelled_turn_that_ends_late_leaves_the_turn_that_replaced_it_tracked()
+    {
+        var interrupts = new RouterInterruptManager(new TestLogger());
+        var first = interrupts.StartTask("u:s", new UserInput { Content = "去北京" });
+        await interrupts.ExecuteInterruptAsync("u:s", InterruptAction.CancelAndStart);
+        var second = interrupts.StartTask("u:s", new UserInput { Content = "不对，去上海" });
+
+        interrupts.CompleteTask("u:s", false, first);
+
+        Assert.Equal(1, interrupts.GetActiveTaskCount());
+        Assert.True(await interrupts.ExecuteInterruptAsync("u:s", InterruptAction.Cancel));
+        Assert.True(second.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task Cache_counts_a_concurrent_warmup_and_removes_by_the_key_it_was_set_with()
+    {
+        var cache = new CacheManager(new MemoryCache(new MemoryCacheOptions()), new TestLogger());
+        await cache.WarmupAsync(Enumerable.Range(0, 2000).ToDictionary(i => "k" + i,
+            i => (Func<Task<string>>)(async () => { await Task.Delay(1); return "v" + i; })));
+        Assert.Equal(2000, cache.GetStatistics().MissCount);
+
+        cache.Set("user", "old");
+        cache.Remove("user");
+        Assert.Equal("new", await cache.GetAsync("user", () => Task.FromResult("new")));
     }
 }

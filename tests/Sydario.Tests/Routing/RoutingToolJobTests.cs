@@ -1,6 +1,10 @@
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Sydario.IntelligentRouting.Context;
 using Sydario.IntelligentRouting.Core.Models;
+using Sydario.IntelligentRouting.Intent;
+using Sydario.IntelligentRouting.IntentVector;
+using Sydario.IntelligentRouting.Orchestration;
 using Sydario.IntelligentRouting.SystemClock;
 using Sydario.IntelligentRouting.Tools;
 using Sydario.PostgreSQL;
@@ -20,10 +24,12 @@ namespace Sydario.Tests.Routing;
 public sealed class RoutingToolJobTests : IClassFixture<PostgreSQLFixture>, IDisposable
 {
     private static readonly TimeZoneInfo Zone = TimeZoneInfo.CreateCustomTimeZone("test+8", TimeSpan.FromHours(8), "test+8", "test+8");
+    private readonly PostgreSQLFixture _postgres;
     private readonly RoutingTestHost _host;
 
     public RoutingToolJobTests(PostgreSQLFixture postgres)
     {
+        _postgres = postgres;
         _host = new RoutingTestHost(postgres, s => s.AddSingleton<ISystemClock>(
             new FixedSystemClock(new DateTimeOffset(2026, 3, 5, 1, 30, 0, TimeSpan.Zero), Zone)));
     }
@@ -127,5 +133,104 @@ public sealed class RoutingToolJobTests : IClassFixture<PostgreSQLFixture>, IDis
         Assert.True(answered.Success, answered.ErrorMessage);
         Assert.Contains($"{model}: world hello", Json(answered.Data) + Json(answered.Metadata));
         Assert.True(await _host.Get<IOllamaService>().DeleteModelAsync(model));
+    }
+
+    /// <summary>A tool that records the tag it is called with; the tag "wait" waits until cancelled.</summary>
+    private sealed class ProbeTool : ITool
+    {
+        public List<string> Calls { get; } = new();
+        public string Name => "probe";
+        public string Description => "probe";
+        public string Version => "1";
+        public ToolCategory Category => ToolCategory.SystemManagement;
+        public int Priority => 0;
+        public bool IsAvailable => true;
+        public ToolParameter[] SupportedParameters => [];
+        public IntentType[] SupportedIntents => [];
+        public ToolHelpInfo GetHelpInfo() => new();
+        public Task<bool> InitializeAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Task<bool> CleanupAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public ToolValidationResult ValidateParameters(Dictionary<string, object> parameters) => new() { IsValid = true, ValidatedParameters = parameters };
+
+        public async Task<ToolResult> ExecuteAsync(UserInput input, Dictionary<string, object> parameters, CancellationToken cancellationToken = default)
+        {
+            var tag = parameters["tag"].ToString()!;
+            lock (Calls) Calls.Add(tag);
+            if (tag == "wait") await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new ToolResult { ToolName = Name, Success = true, Data = tag };
+        }
+    }
+
+    private async Task<ProbeTool> RegisterProbeAsync()
+    {
+        var probe = new ProbeTool();
+        Assert.True(await _host.Get<IToolRegistry>().RegisterToolAsync(probe));
+        return probe;
+    }
+
+    private static ToolCall Call(string tag) => new() { ToolName = "probe", Parameters = new() { ["tag"] = tag } };
+
+    [Fact]
+    public async Task Tool_batches_run_in_the_given_order_and_a_cancelled_call_is_not_a_failure()
+    {
+        var probe = await RegisterProbeAsync();
+        var executor = _host.Get<IToolExecutor>();
+
+        await executor.ExecuteToolsAsync([Call("a"), Call("b"), Call("c")]);
+        Assert.Equal(["a", "b", "c"], probe.Calls);
+        var parallel = await executor.ExecuteToolsInParallelAsync([Call("a"), Call("b"), Call("c")]);
+        Assert.Equal(["a", "b", "c"], parallel.Select(r => r.Data));
+
+        var failed = 0;
+        executor.ToolExecutionFailed += (_, _) => failed++;
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        var cancelled = await executor.ExecuteToolAsync("probe", Input("等一下"), new() { ["tag"] = "wait" }, cancel.Token);
+        Assert.Equal("执行被取消", cancelled.ErrorMessage);
+        Assert.Equal(0, failed);
+        Assert.Single(probe.Calls, "wait");
+    }
+
+    [Fact]
+    public async Task A_cancelled_multi_step_plan_stops_and_reports_failure()
+    {
+        var probe = await RegisterProbeAsync();
+        var plan = new OrchestrationPlan { Goal = "test", Steps = [new() { ToolName = "probe", Parameters = new() { ["tag"] = "wait" } }, new() { ToolName = "probe", Parameters = new() { ["tag"] = "after" } }] };
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+
+        var result = await new MultiStepPlanner(_host.Get<IToolRegistry>(), new TestLogger()).ExecuteAsync(Input("两步"), plan, new OrchestrationBudget(), cancel.Token);
+
+        Assert.False(result.Success);
+        Assert.Equal(["wait"], probe.Calls);
+    }
+
+    [Fact]
+    public async Task Intent_embedding_cancelled_by_its_caller_does_not_stop_later_embeddings()
+    {
+        Assert.True(await _host.Get<IOllamaService>().DownloadModelAsync(IntentVectorOptions.ModelId));
+        var embeddings = _host.Get<IIntentEmbeddingGenerator>();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => embeddings.EmbedAsync("明天天气", new CancellationToken(true)));
+
+        Assert.NotNull(await embeddings.EmbedAsync("明天天气"));
+    }
+
+    [Fact]
+    public async Task Dialogue_history_stored_in_postgres_is_read_back_by_a_restarted_program()
+    {
+        var user = PostgreSQLFixture.NewUser();
+        var session = Guid.NewGuid();
+        await _host.Get<IContextAwareDialogueManager>().StoreConversationTurnAsync(user, session.ToString(), "我们周末去看樱花吧", "好的，樱花季正合适");
+        try
+        {
+            using var restarted = new RoutingTestHost(_postgres);
+            var context = await restarted.Get<IContextAwareDialogueManager>().GetIntelligentContextAsync(user, session.ToString(), "去哪里看");
+
+            var turn = Assert.Single(context.ContextTurns);
+            Assert.Equal(("我们周末去看樱花吧", "好的，樱花季正合适"), (turn.UserInput, turn.AssistantResponse));
+        }
+        finally
+        {
+            await _host.Get<IPostgreSQLService>().ExecuteNonQueryAsync(PostgreSQLFixture.Database, "DELETE FROM conversations WHERE id = @id", new { id = session });
+        }
     }
 }

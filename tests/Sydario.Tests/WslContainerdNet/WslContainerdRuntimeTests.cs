@@ -35,7 +35,7 @@ public sealed class WslContainerdRuntimeTests(WslRuntimeFixture fx) : IClassFixt
         Assert.True(await Runtime.IsAvailableAsync());
         Assert.StartsWith("v", await Runtime.GetVersionAsync());
         var images = await Runtime.ListImagesAsync();
-        Assert.Contains(images, i => i.Repository == "sydario/postgres" && i.Tag == "15");
+        Assert.Contains(images, i => i.Repository == "sydario/postgres" && i.Tag == "15" && i.Size.EndsWith("B"));
         Assert.DoesNotContain(images, i => i.Repository == "postgres");
         Assert.True(await Runtime.ImageExistsAsync("sydario/postgres:15"));
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Sydario.Logging.Interfaces;
 using Sydario.Logging.Models;
+using Sydario.Logging.Utils;
 
 namespace Sydario.Logging.Consumers.FileLog
 {
@@ -431,9 +432,10 @@ namespace Sydario.Logging.Consumers.FileLog
         /// </summary>
         private void ExportToJson(string filePath, IEnumerable<LogEntry> entries)
         {
-            var json = System.Text.Json.JsonSerializer.Serialize(entries, new System.Text.Json.JsonSerializerOptions
+            var json = System.Text.Json.JsonSerializer.Serialize(entries.Cast<object>(), new System.Text.Json.JsonSerializerOptions
             {
                 WriteIndented = true,
+                Converters = { new ExceptionJsonConverter() },
                 Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
             });
             File.WriteAllText(filePath, json, Encoding.UTF8);

@@ -132,6 +132,7 @@ public partial class WorkspaceChatPane
             UpdateAttachmentStripUi();
             UpdatePendingMediaStripUi();
             ResetInputOptionToggles();
+            MessageInput.Text = string.Empty;
 
             // 引用文件：在发送瞬间冻结进用户投影（初始化清单 + 封印副本）；失败只降级，绝不吞掉消息。
             IReadOnlyList<SealedAttachmentInfo> sealedAttachments = System.Array.Empty<SealedAttachmentInfo>();
@@ -321,7 +322,6 @@ public partial class WorkspaceChatPane
                     useKnowledgeTree,
                     deepThink
                 });
-            MessageInput.Text = string.Empty;
 
             // 路由输入类型（文本 / 音频 / 混合）
             var inputType = hasText && hasAudio
