@@ -263,15 +263,16 @@ namespace Sydario.IntelligentRouting.Context
                 {
                     var messages = await _pgService.GetConversationMessagesAsync(conversationGuid, 40, cancellationToken);
                     var storedTurns = messages.GroupBy(m => m.TurnId)
-                        .Where(g => g.Any(m => m.Role == MessageRole.User) && g.Any(m => m.Role == MessageRole.Assistant))
-                        .Select(g => new ConversationTurn
+                        .Select(g => (User: g.FirstOrDefault(m => m.Role == MessageRole.User), Ai: g.FirstOrDefault(m => m.Role == MessageRole.Assistant)))
+                        .Where(p => p.User != null && p.Ai != null)
+                        .Select(p => new ConversationTurn
                         {
-                            TurnId = g.Key,
-                            UserInput = g.First(m => m.Role == MessageRole.User).Content,
-                            UserTimestamp = g.First(m => m.Role == MessageRole.User).CreatedAt,
-                            AssistantResponse = g.First(m => m.Role == MessageRole.Assistant).Content,
-                            AssistantTimestamp = g.First(m => m.Role == MessageRole.Assistant).CreatedAt,
-                            Importance = (g.First().Importance ?? 1) / 3f
+                            TurnId = p.User!.TurnId,
+                            UserInput = p.User.Content,
+                            UserTimestamp = p.User.CreatedAt,
+                            AssistantResponse = p.Ai!.Content,
+                            AssistantTimestamp = p.Ai.CreatedAt,
+                            Importance = (p.User.Importance ?? 1) / 3f
                         })
                         .OrderBy(t => t.UserTimestamp)
                         .ToList();
