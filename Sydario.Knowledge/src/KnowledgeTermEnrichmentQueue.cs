@@ -85,8 +85,7 @@ public sealed class KnowledgeTermEnrichmentQueue : IAsyncDisposable
             Aliases = Merge(existing.Aliases, reply.Aliases, 16),
             Keywords = Merge(existing.Keywords, reply.Keywords, 24)
         };
-        fresh.MetadataJson = KnowledgeRoutingMetadata.MergeIntoMetadataJson(fresh.MetadataJson, merged);
-        await _repo.UpdateDocumentAsync(fresh);
+        await _repo.MergeMetadataAsync(documentId, KnowledgeRoutingMetadata.MergeIntoMetadataJson(null, merged));
         _catalog?.Invalidate(fresh.UserId);
         _logger?.LogInformation("KB terms enriched {DocumentId} aliases={Aliases} keywords={Keywords}",
             documentId, merged.Aliases.Count, merged.Keywords.Count);

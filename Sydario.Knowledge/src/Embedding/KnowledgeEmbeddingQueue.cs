@@ -73,12 +73,7 @@ public sealed class KnowledgeEmbeddingQueue : IAsyncDisposable
                     // bad document cannot stop the worker.
                     try
                     {
-                        var doc = await _repo.GetByIdAsync(docId);
-                        if (doc != null)
-                        {
-                            doc.MetadataJson = KnowledgeTags.MergeEmbedStatus(doc.MetadataJson, "embed_failed");
-                            await _repo.UpdateDocumentAsync(doc);
-                        }
+                        await _repo.MergeMetadataAsync(docId, KnowledgeTags.MergeEmbedStatus(null, "embed_failed"));
                     }
                     catch
                     {
@@ -103,8 +98,7 @@ public sealed class KnowledgeEmbeddingQueue : IAsyncDisposable
             if (doc == null || doc.Status != "ready")
                 return;
 
-            doc.MetadataJson = KnowledgeTags.MergeEmbedStatus(doc.MetadataJson, "embed_pending");
-            await _repo.UpdateDocumentAsync(doc);
+            await _repo.MergeMetadataAsync(documentId, KnowledgeTags.MergeEmbedStatus(null, "embed_pending"));
 
             await _vectors.EnsureAsync(ct);
             // Old vectors for the document are deleted first so that chunks removed since the last
@@ -115,8 +109,7 @@ public sealed class KnowledgeEmbeddingQueue : IAsyncDisposable
             if (chunks.Count == 0)
             {
                 // A document with no chunks is marked ready right away with no vectors.
-                doc.MetadataJson = KnowledgeTags.MergeEmbedStatus(doc.MetadataJson, "embed_ready");
-                await _repo.UpdateDocumentAsync(doc);
+                await _repo.MergeMetadataAsync(documentId, KnowledgeTags.MergeEmbedStatus(null, "embed_ready"));
                 return;
             }
 
@@ -148,11 +141,9 @@ public sealed class KnowledgeEmbeddingQueue : IAsyncDisposable
                 }
             }
 
-            // The document is read again before writing the final status so changes made to it
-            // during embedding are kept, falling back to the earlier copy if it is gone.
-            var fresh = await _repo.GetByIdAsync(documentId) ?? doc;
-            fresh.MetadataJson = KnowledgeTags.MergeEmbedStatus(fresh.MetadataJson, "embed_ready");
-            await _repo.UpdateDocumentAsync(fresh);
+            // Only the status key is written, so changes made to the document during embedding
+            // are kept.
+            await _repo.MergeMetadataAsync(documentId, KnowledgeTags.MergeEmbedStatus(null, "embed_ready"));
             Interlocked.Increment(ref _success);
             _logger?.LogInformation(
                 "KB embed done doc={DocumentId} chunks={Chunks} batch={Batch} ms={Ms} pending≈{Pending} ok={Ok} fail={Fail}",

@@ -250,6 +250,17 @@ public sealed class KnowledgeRepository
     }
 
     /// <summary>
+    /// Merges the top-level keys of a JSON object into the stored metadata, so the background
+    /// queues write only their own keys and keep what other writers stored meanwhile.
+    /// </summary>
+    public async Task MergeMetadataAsync(Guid documentId, string metadataJson)
+    {
+        await _pg.ExecuteNonQueryAsync(DatabaseName,
+            "UPDATE kb_documents SET metadata = COALESCE(metadata, '{}'::jsonb) || CAST(@metadataJson AS JSONB), updated_at = @updatedAt WHERE id = @documentId",
+            new { documentId, metadataJson, updatedAt = DateTime.UtcNow });
+    }
+
+    /// <summary>
     /// One INSERT per chunk with no enclosing transaction; a failure midway leaves the earlier
     /// chunks stored.
     /// </summary>
