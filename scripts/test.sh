@@ -21,9 +21,10 @@ for d in stubs/*/bin; do [ -d "$d" ] && ! ls "$d"/../*.csproj >/dev/null 2>&1 &&
 # Stand-in servers: each stubs/<name>/start.sh starts its server in the background and waits for it.
 for s in stubs/*/start.sh; do [ -f "$s" ] && bash "$s"; done
 dotnet build Sydario.slnx -nologo -v q -clp:ErrorsOnly
+# Minimal console output names each failed test with its message.
 out=$(mktemp)
 set +e
-dotnet test tests/Sydario.Tests/Sydario.Tests.csproj --no-build -nologo -v q "$@" | tee "$out"
+dotnet test tests/Sydario.Tests/Sydario.Tests.csproj --no-build -nologo -v q --logger "console;verbosity=minimal" "$@" | tee "$out"
 rc=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.

@@ -371,6 +371,8 @@ public class MemoryManager : IMemoryManager
     {
         try
         {
+            await EnsureDatabaseInitializedAsync();
+
             _logger.LogInformation("开始删除记忆: {0}", memoryId);
 
             // 1. 从PostgreSQL删除记忆
