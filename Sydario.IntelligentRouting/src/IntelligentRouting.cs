@@ -228,8 +228,8 @@ public sealed class IntelligentRoutingEngine
         _embeddingCache = new Dictionary<string, double[]>();
         _routingStats = new Dictionary<string, int>();
 
-        // These rules go through AddRule and are kept in priority order, but Route never reads
-        // _rules; UpdateAverageResponseTime does use its count.
+        // These rules go through AddRule and are kept in priority order; RankCandidates favours
+        // the target model of the first enabled rule whose keyword the request contains.
         InitializeDefaultRules();
     }
 
@@ -580,11 +580,14 @@ public sealed class IntelligentRoutingEngine
     }
 
     /// <summary>
-    /// The strategy sets the base score, then the preferred-model bonus and the context fit are
-    /// applied for every strategy. A strategy with no case here, such as Semantic, starts from 0.
+    /// The strategy sets the base score, then the keyword-rule bonus, the preferred-model bonus
+    /// and the context fit are applied for every strategy. A strategy with no case here, such as
+    /// Semantic, starts from 0.
     /// </summary>
     private List<ModelCapability> RankCandidates(List<ModelCapability> candidates, RoutingRequest request, RoutingStrategy strategy)
     {
+        var rule = _rules.FirstOrDefault(r => r.IsEnabled && candidates.Any(c => c.Name == r.TargetModel)
+            && r.Keywords.Any(k => request.Content.Contains(k, StringComparison.OrdinalIgnoreCase)));
         var scored = candidates.Select(candidate =>
         {
             var score = 0.0;
@@ -631,6 +634,12 @@ public sealed class IntelligentRoutingEngine
                     if (request.PreferredModels?.Contains(candidate.Name) == true)
                         score += 0.4;
                     break;
+            }
+
+            // 关键词规则加分
+            if (rule?.TargetModel == candidate.Name)
+            {
+                score += rule.Confidence;
             }
 
             // 首选模型加分

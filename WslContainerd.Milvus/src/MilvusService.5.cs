@@ -1219,7 +1219,7 @@ public class MilvusService : IMilvusService, IServiceModule
                     // single-quoted shell string. For example, a'b becomes a'\''b.
                     var quotedMetaDir = metaDir.Replace("'", "'\\''");
                     var deleteDataFilesCommand =
-                        $"cd '/var/lib/docker/volumes/{quotedMetaDir}/_data' && find . -name '*.seg.json' -type f | head -5 | xargs rm -f";
+                        $"cd '/var/lib/docker/volumes/{quotedMetaDir}/_data' && find . -name '*.seg.json' -type f ! -readable | head -5 | xargs rm -f";
                     var result = await _wslService.ExecuteCommandAsync(deleteDataFilesCommand);
                     _logger.LogInformation("删除特定分片文件结果: {Result}", result);
                 }

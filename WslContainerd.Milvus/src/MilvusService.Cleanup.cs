@@ -371,9 +371,8 @@ namespace WslContainerd.Milvus
                 // A topK of zero or less is raised to 1, so the limit is always at least one row.
                 q.Limit = Math.Max(1, topK);
                 var res = await collection.QueryAsync("memory_id != ''", q);
-                // Only the "Fields" dictionary layout is read here; any other result shape gives
-                // no ids and falls through to the search.
-                var fields = res.GetType().GetProperty("Fields")?.GetValue(res) as System.Collections.IDictionary;
+                // The query returns one column per output field; each is read by its name.
+                System.Collections.IDictionary fields = res.ToDictionary(f => f.Name, f => f.GetType().GetProperty("Data")?.GetValue(f));
                 if (fields != null)
                 {
                     foreach (var key in fields.Keys)

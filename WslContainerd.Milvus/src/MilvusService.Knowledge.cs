@@ -56,6 +56,7 @@ public partial class MilvusService : IMilvusService, IServiceModule
                 var vectors = new List<ReadOnlyMemory<float>> { qv };
                 var parameters = new SearchParameters();
                 parameters.OutputFields.Add("memory_id");
+                parameters.OutputFields.Add("vector");
                 // 👇 关键：设置 param 等价于在命令里的 --param "{...}"
                 parameters.ExtraParameters["nprobe"] = "256";
                 parameters.ExtraParameters["search_k"] = "1000";
@@ -88,13 +89,12 @@ public partial class MilvusService : IMilvusService, IServiceModule
                             for (int fieldIdx = 0; fieldIdx < longFields.Count; fieldIdx++)
                             {
                                 var f = longFields[fieldIdx];
-                                var vecs = results.FieldsData.OfType<IReadOnlyList<ReadOnlyMemory<float>>>().FirstOrDefault();
-                                if (vecs == null || vecs.Count <= fieldIdx) continue;
+                                var vecs = results.FieldsData.OfType<FloatVectorFieldData>().FirstOrDefault()?.Data;
+                                if (vecs == null || vecs.Count < f.Data.Count) continue;
                                 for (int i = 0; i < f.Data.Count; i++)
                                 {
-                                    // The vector is picked by field index, not by row index, so
-                                    // every row of a field is judged by that one vector.
-                                    var vecArr = (ReadOnlyMemory<float>)vecs[fieldIdx];
+                                    // Each row is judged by its own vector.
+                                    var vecArr = vecs[i];
                                     // A row counts as a real hit only when its vector has exactly
                                     // 768 components and at least one is non-zero; a vector of any
                                     // other length is treated as all-zero and its ID is dropped.

@@ -234,8 +234,9 @@ public class RouterDecisionParser
         json = Regex.Replace(json, @"""ask_user"":\s*null", @"""ask_user"": null", RegexOptions.IgnoreCase);
 
         // 修复中文引号为普通引号
-        json = Regex.Replace(json, @"[""]", @"""");
-        json = Regex.Replace(json, @"[""]", @"""");
+        // Only quotes that open or close a key or value are replaced; quotes inside the text stay.
+        json = Regex.Replace(json, @"(?<=[{\[,:]\s*)\u201C", @"""");
+        json = Regex.Replace(json, @"\u201D(?=\s*[:,}\]])", @"""");
 
         // 修复非法转义字符前的单个反斜杠
         json = Regex.Replace(json, @"([^\\])\\([^""\\/bfnrtu])", @"$1\\$2");

@@ -281,14 +281,9 @@ internal static class DateExpressionResolver
     private static DateTime NextWeekday(DateTime anchor, int targetDow)
     {
         var todayDow = (int)anchor.DayOfWeek;
-        // The offset is always 1 to 7 days. The same weekday as the anchor goes to a full week
-        // ahead, so on a Wednesday 下周三 gives +7. 下周四 gives only +1, the coming Thursday, rather
-        // than the one in the following calendar week.
-        var delta = ((targetDow - todayDow) + 7) % 7;
-        if (delta == 0)
-        {
-            delta = 7;
-        }
+        // The day falls in the following Monday-to-Sunday week: days to next Monday plus the
+        // target's place in the week, so on a Wednesday 下周三 gives +7 and 下周四 gives +8.
+        var delta = 7 - (todayDow + 6) % 7 + (targetDow + 6) % 7;
 
         return anchor.AddDays(delta);
     }

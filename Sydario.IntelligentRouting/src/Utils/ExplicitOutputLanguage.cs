@@ -44,6 +44,11 @@ public static partial class ExplicitOutputLanguage
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex SpanishRequest();
 
+    [GeneratedRegex(
+        "(?:翻译成|翻译为|译成|译为|translate.{0,80}?\\b(?:into|to)\\b)\\s*(?:纯)?\\s*(\\w+)",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static partial Regex TranslationTarget();
+
     public static string? TryGet(string? userInput)
     {
         if (string.IsNullOrWhiteSpace(userInput))
@@ -52,6 +57,13 @@ public static partial class ExplicitOutputLanguage
         }
 
         var normalized = userInput.Trim();
+
+        // 「把这句英文翻译成中文」：翻译目标语言优先于文中提到的其他语言
+        var target = TranslationTarget().Match(normalized);
+        if (target.Success && TryGet(target.Groups[1].Value) is { } targetLanguage)
+        {
+            return targetLanguage;
+        }
 
         if (EnglishRequest().IsMatch(normalized))
         {

@@ -453,10 +453,11 @@ namespace Sydario.ModelManagement.Services
 
                     // The token source may be stored under the requested display name or the
                     // Ollama name, so both keys are checked and both removed; an in-progress
-                    // download is disposed without being cancelled first.
+                    // download is cancelled before its source is disposed.
                     if ((!string.IsNullOrEmpty(requestName) && _downloadCancellationTokens.TryGetValue(requestName, out var cts))
                         || _downloadCancellationTokens.TryGetValue(ollamaName, out cts))
                     {
+                        cts.Cancel();
                         cts.Dispose();
                         if (!string.IsNullOrEmpty(requestName))
                         {
@@ -566,6 +567,7 @@ namespace Sydario.ModelManagement.Services
                     if ((!string.IsNullOrEmpty(requestName) && _downloadCancellationTokens.TryGetValue(requestName, out var cts))
                         || _downloadCancellationTokens.TryGetValue(ollamaName, out cts))
                     {
+                        cts.Cancel();
                         cts.Dispose();
                         if (!string.IsNullOrEmpty(requestName))
                         {

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Caching.Memory;
+using Sydario.IntelligentRouting;
 using Sydario.IntelligentRouting.Brain;
 using Sydario.IntelligentRouting.Concurrency;
 using Sydario.IntelligentRouting.Core.Models;
@@ -27,6 +28,10 @@ public sealed class RoutingRuleTests
         // A link and a \u escape inside an answer are text, not a comment or a broken escape.
         var answer = await parser.ParseAsync("{\"next_action\":\"direct_answer\",\"direct_answer\":\"见 https://example.com \\u4f60\\u597d\"}");
         Assert.Equal("见 https://example.com 你好", answer.DirectAnswer);
+
+        // Full-width quotes around keys and values are read; one inside the answer stays.
+        var curly = await parser.ParseAsync("{\u201Cnext_action\u201D: \u201Cdirect_answer\u201D, \u201Cdirect_answer\u201D: \u201C他说\u201C你好\u201D。\u201D}");
+        Assert.Equal(("direct_answer", "他说\u201C你好\u201D。"), (curly.NextAction, curly.DirectAnswer));
 
         Assert.Equal("incomplete", (await parser.ParseAsync("just some words")).NextAction);
         Assert.Equal("incomplete", (await parser.ParseAsync("{\"next_action\": \"call_tool\", \"tool_calls\": [{\"tool\": \"date_")).NextAction);
@@ -109,5 +114,20 @@ public sealed class RoutingRuleTests
         cache.Set("user", "old");
         cache.Remove("user");
         Assert.Equal("new", await cache.GetAsync("user", () => Task.FromResult("new")));
+    }
+
+    [Fact]
+    public void Output_language_is_the_translation_target_and_rules_steer_the_routing_engine()
+    {
+        Assert.Equal("zh", ExplicitOutputLanguage.TryGet("把这句英文翻译成中文：Good morning"));
+        Assert.True(LanguageRouter.LooksLikeExplicitOutputAlreadySatisfied("Translate this English sentence into Chinese: Good morning", "早上好"));
+        Assert.Equal("en", ExplicitOutputLanguage.TryGet("用英文回答"));
+
+        var engine = new IntelligentRoutingEngine();
+        engine.RegisterModels([
+            new ModelCapability { Name = "Mistral", Type = ModelType.Chat },
+            new ModelCapability { Name = "CodeLlama", Type = ModelType.Chat }]);
+        Assert.Equal("CodeLlama", engine.Route(new RoutingRequest { Content = "帮我 debug 这段 Python 代码" }).SelectedModel);
+        Assert.Equal("Mistral", engine.Route(new RoutingRequest { Content = "帮我写一封邮件" }).SelectedModel);
     }
 }

@@ -69,6 +69,7 @@ public sealed class RoutingToolJobTests : IClassFixture<PostgreSQLFixture>, IDis
         }
         Assert.Equal("2026-03-06", await Resolve("明天"));
         Assert.Equal("2026-03-09", await Resolve("下周一"));
+        Assert.Equal("2026-03-13", await Resolve("next friday"));
         Assert.Equal("2026-03-04", await Resolve("yesterday"));
         Assert.Equal("2026-03-08", await Resolve("大后天"));
         Assert.Equal("2026-03-08", await Resolve("3天后去前门"));
