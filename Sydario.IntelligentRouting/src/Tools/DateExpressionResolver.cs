@@ -280,11 +280,8 @@ internal static class DateExpressionResolver
 
     private static DateTime NextWeekday(DateTime anchor, int targetDow)
     {
-        var todayDow = (int)anchor.DayOfWeek;
-        // The day falls in the following Monday-to-Sunday week: days to next Monday plus the
-        // target's place in the week, so on a Wednesday 下周三 gives +7 and 下周四 gives +8.
-        var delta = 7 - (todayDow + 6) % 7 + (targetDow + 6) % 7;
-
-        return anchor.AddDays(delta);
+        // The day falls in the following Monday-to-Sunday week, so on a Wednesday 下周三 gives +7
+        // and 下周四 gives +8. The anchor is a date, so no time of day is lost.
+        return TemporalRangeResolver.DateInCurrentWeek(anchor.AddDays(7), targetDow);
     }
 }
